@@ -1,0 +1,176 @@
+using System.Text.Json;
+using ZennoZo.Application.External;
+using ZennoZo.Application.OneC;
+using ZennoZo.Application.Regulation;
+using ZennoZo.Application.Regulation.Planning;
+using ZennoZo.Application.Audit;
+using ZennoZo.Domain.Mercury;
+using ZennoZo.Domain.Regulation;
+using ZennoZo.Domain.Sync;
+using ZennoZo.Domain.Tasks;
+
+namespace ZennoZo.Application.Mercury;
+
+/// <summary>
+/// ФГИС «Меркурий» сервиса. Вход — задание на приёмку; исход — сверка вета
+/// с журналом приёмки и обработка (переток) партии.
+/// </summary>
+public sealed partial class MercuryService : IExternalOperationSource, IMercuryResultSink
+{
+    // ------------------------------------------------------------ READ
+
+    /// <summary>
+    /// Контекст приёмки задания для «Меркурия»: строки из снимка приёмки,
+    /// продавец задания и объём по входящим ВСД.
+    /// </summary>
+    /// <remarks>
+    /// Позиции берём из снимка приёмки задания, который 1С прислал при
+    /// создании задания. Берутся только строки из набора mercuryLines.
+    /// </remarks>
+    public async Task<MercuryReceiptContext?> BuildReceiptContextAsync(
+        IReadOnlySet<int> mercuryLines,
+        WarehouseTask task,
+        Guid? exclude,
+        IReadOnlyList<MercuryIncomingDocument> incoming,
+        IReadOnlyDictionary<Guid, MercuryProductLink> links,
+        CancellationToken ct)
+    {
+        var op = await external.FindByTaskAsync(task.Id, OperationKind.MercuryReceipt, ct);
+        var frozenJson = op?.Steps.FirstOrDefault(s => s.System == ExternalSystem.OneC)?.Payload;
+        // Without the 1С step payload of the receipt operation there is no acceptance snapshot, so
+        // no context is built.
+        if (frozenJson is null) return null;
+
+        var frozen = FrozenAcceptanceFacts.Parse(frozenJson);
+
+        // Продавец — из поставщика задания в 1С; имя, номер и недостающий
+        // ИНН — из первого документа ЭДО этого задания.
+        string? sellerInn = null;
+        if (onecImportService is not null)
+        {
+            var supplier = await onecImportService.FindTaskSupplierAsync(task.Id, ct);
+            sellerInn = supplier?.Counterparty.Inn;
+        }
+
+        string? sellerName = null;
+        string? number = null;
+        if (edoInbox is not null)
+        {
+            var byTask =
+                (await edoInbox.ListAsync(task.Id, 20, ct)).FirstOrDefault();
+            if (byTask is not null)
+            {
+                // The supplier's ИНН from 1С takes precedence; the document's ИНН only fills a
+                // gap. Name and number always come from the document.
+                sellerInn ??= byTask.Document.Seller.Inn;
+                sellerName = byTask.Document.Seller.Name;
+                number = byTask.Document.Number;
+            }
+        }
+
+        // Строки — как в снимке приёмки (тем же номером), объём — из ВСД.
+        var lines = new List<MercuryReceiptLine>();
+        // Lines keep the snapshot's line number, so results map back to acceptance lines.
+        foreach (var line in frozen.Lines.Where(l => mercuryLines.Contains(l.LineNo)))
+        {
+            var taskLine = task.Lines.FirstOrDefault(l => l.ProductId == line.ProductId);
+            // Snapshot lines whose product is no longer on the task are skipped.
+            if (taskLine is null) continue;
+
+            // Certificates are matched to a line by product name, case-insensitively, so every
+            // incoming document with that name adds to this line. An accepted volume, when set,
+            // replaces the document's own volume.
+            var business = incoming
+                .Where(d => string.Equals(d.Document.ProductName, taskLine.ProductName, StringComparison.OrdinalIgnoreCase))
+                .Sum(d => d.AcceptedVolume ?? d.Document.Volume);
+            links.TryGetValue(taskLine.ProductId, out var link);
+            var perUnit = link?.VolumePerUnit;
+            lines.Add(new MercuryReceiptLine(
+                line.LineNo, taskLine.ProductId, taskLine.ProductName, taskLine.Gtin, taskLine.Unit,
+                line.Accepted,
+                perUnit is > 0m ? business / perUnit.Value : business,
+                link?.ProductItemGuid, link?.SubProductGuid, perUnit));
+        }
+
+        return new MercuryReceiptContext(
+            task.Id,
+            task.Number,
+            sellerInn,
+            sellerName,
+            current.Current.EnterpriseGuids,
+            lines,
+            number);
+    }
+
+    /// <summary>
+    /// Сверка складских записей «Меркурия» с нашими партиями: остатки по всем
+    /// площадкам, ожидаемые записи по привязкам партий и сопоставление. Пишет
+    /// прогон в историю и запись в аудит.
+    /// </summary>
+    public async Task<MercuryReconciliationRun> ReconcileAsync(string? actor, CancellationToken ct)
+    {
+        var settings = current.Current;
+        var runGuid = Guid.NewGuid();
+
+        // Runs that cannot start are still recorded through FinishAsync with the reason, but only
+        // completed runs write an audit entry.
+        if (!Configured)
+            return await FinishAsync(new MercuryReconciliationRun(
+                runGuid, clock.UtcNow, actor, Array.Empty<MercuryReconciliationItem>(),
+                "Меркурий не подключён."), ct);
+        if (!Licensed)
+            return await FinishAsync(new MercuryReconciliationRun(
+                runGuid, clock.UtcNow, actor, Array.Empty<MercuryReconciliationItem>(),
+                "Модуль «Меркурий» не входит в лицензию — сверка ждёт лицензии."), ct);
+
+        var stock = new List<MercuryStockEntry>();
+        foreach (var enterprise in settings.EnterpriseGuids)
+        {
+            var fetched = await veterinary.ListStockEntriesAsync(enterprise, ct);
+            // One failing site aborts the whole run with an empty result rather than comparing a
+            // partial stock list.
+            if (!fetched.Succeeded)
+                return await FinishAsync(new MercuryReconciliationRun(
+                    runGuid, clock.UtcNow, actor, Array.Empty<MercuryReconciliationItem>(),
+                    $"Меркурий не ответил: {fetched.Error!.Message}"), ct);
+            stock.AddRange(fetched.Value!);
+        }
+
+        var links = await accounting.ListLinksAsync(ct);
+        var allocations = await accounting.ListAllocationsAsync(null, null, ct);
+        var ours = new List<MercuryExpectedEntry>();
+        foreach (var link in links)
+        {
+            var entry = await accounting.CurrentStockEntryAsync(link.StockEntryGuid, ct);
+            // Linked entries that are gone, or that sit at a site outside the configured ones, are
+            // left out, so sites not being fetched produce no expected entries.
+            if (entry is null || !settings.EnterpriseGuids.Contains(entry.EnterpriseGuid, StringComparer.OrdinalIgnoreCase))
+                continue;
+            var hasAllocations = allocations.Any(a => a.StockEntryGuid.Equals(entry.StockEntryGuid, StringComparison.OrdinalIgnoreCase));
+            ours.Add(new MercuryExpectedEntry(
+                entry.StockEntryGuid,
+                entry.StockEntryUuid,
+                entry.Status == MercuryStockEntryStatus.Available ? entry.Quantity : 0,
+                entry.Unit,
+                link.LotId,
+                hasAllocations));
+        }
+
+        // The full set of linked entry guids is passed separately from the filtered expected list,
+        // so the comparison can still tell linked entries from entries with no link at all.
+        var items = MercuryReconciler.Compare(ours, stock,
+            links.Select(l => l.StockEntryGuid).ToHashSet(StringComparer.OrdinalIgnoreCase));
+
+        var run = await FinishAsync(new MercuryReconciliationRun(
+            runGuid, clock.UtcNow, actor, items), ct);
+        await AuditAsync("mercury.reconciliation",
+            new
+            {
+                actor,
+                items = items.Count,
+                byState = items.GroupBy(i => i.State.ToString())
+                    .ToDictionary(g => g.Key, g => g.Count())
+            });
+        return run;
+    }
+}

@@ -1,0 +1,29 @@
+using ZennoZo.Domain.Items;
+using ZennoZo.Domain.Regulation.Catalog;
+using ZennoZo.Domain.Regulation.Documents;
+using ZennoZo.Domain.Regulation.Planning;
+using ZennoZo.Domain.Regulation.Receiving;
+using ZennoZo.Domain.Sync;
+
+namespace ZennoZo.Application.Regulation;
+
+/// <summary>
+/// Only TaskId, ShipmentDocumentId, SenderInn and TransferDate are required; the optional fields
+/// default to null, and Transaction to BusinessTransaction.Regular.
+/// </summary>
+public sealed record ChestnyZnakAcceptancePlan(
+    Guid TaskId,
+    string ShipmentDocumentId,
+    string SenderInn,
+    DateTimeOffset TransferDate,
+    string? ProductGroup = null,
+    string? DocumentNumber = null,
+    DateTimeOffset? DocumentDate = null,
+    string? TurnoverType = null,
+    BusinessTransaction Transaction = BusinessTransaction.Regular,
+    string? SenderCountry = null);
+
+public sealed record ChestnyZnakAcceptancePlanResult(
+    OperationExecution Operation,
+    bool Created,
+    IReadOnlyList<string> Skipped);

@@ -1,0 +1,15 @@
+namespace ZennoZo.Domain.PutAway;
+
+/// <summary>
+/// The built-in suggestion policy: the tree-first algorithm of TZ §9.3, wrapping
+/// <see cref="LocationSuggester"/>. Replaceable without touching consumers (SPEC-11); declared
+/// Suggested/Built-in in PLUGIN_CATALOG.
+/// </summary>
+public sealed class DefaultLocationSuggestionPolicy : ILocationSuggestionPolicy
+{
+    /// <summary>
+    /// Passes the request through unchanged; the returned value is null when no location fits.
+    /// </summary>
+    public Guid? Suggest(SuggestionRequest r) =>
+        LocationSuggester.Suggest(r.ProductId, r.State, r.WarehouseId, r.Locations, r.Placements);
+}
