@@ -12,7 +12,7 @@ public sealed record LicenseHistoryItem(
     string          InstalledBy,
     string          DocumentSha256,
     string          KeyId,
-    LicenseDocument Document,
-    string          Problem,
+    LicenseDocument? Document,
+    string?         Problem,
     bool            Released,
     bool            InEffect);

@@ -18,9 +18,9 @@ public static class LicensePolicy
     public static readonly TimeSpan ClockTolerance = TimeSpan.FromHours(24);
 
     /// <summary>
-    /// Evaluation caps: at most 3 operators and 5 PLCs.
+    /// Evaluation caps: at most 3 warehouses and 5 mobile devices.
     /// </summary>
-    public static readonly LicenseLimits EvaluationLimits = new(MaxOperators: 3, MaxPlcs: 5);
+    public static readonly LicenseLimits EvaluationLimits = new(Warehouses: 3, MobileDevices: 5);
 
     /// <summary>
     /// Any status not listed, including future enum values, maps to NOT_LICENSED.

@@ -12,8 +12,14 @@ namespace ZennoZo.Licensing
 
         Info = 1,
 
-        Warning = 2,
+        /// <summary>Пробный период, до конца больше недели.</summary>
+        Attention = 2,
 
-        Critical = 3,
+        /// <summary>Срок подходит к концу: лицензия или пробный период.</summary>
+        Advisory = 3,
+
+        Warning = 4,
+
+        Critical = 5,
     }
 }
