@@ -96,10 +96,10 @@ public sealed class EtrnDocument
         // of its stage or NextCheckAt.
         var due = _titles.Any(t => t.NeedsSend(now) || t.NeedsPoll(now) || t.NeedsLookup(now));
         // Otherwise the document itself is checked only while it exists at the operator and is
-        // either mid-chain (after Draft, up to ArrivedAtConsignee) or waiting on a cancellation; a
+        // either mid-chain (after Draft, up to ReceivedByConsignee) or waiting on a cancellation; a
         // null NextCheckAt counts as due at once.
         if (!due)
-            due = Stage is > EtrnDocumentStage.Draft and <= EtrnDocumentStage.ArrivedAtConsignee
+            due = Stage is > EtrnDocumentStage.Draft and <= EtrnDocumentStage.ReceivedByConsignee
                       or EtrnDocumentStage.CancelRequested
                   && ProviderDocumentId is not null
                   && (NextCheckAt ?? DateTimeOffset.MinValue) <= now;
@@ -266,7 +266,7 @@ public sealed class EtrnDocument
         // The final false marks this as found again rather than a fresh send, unlike Submitted.
         title.Submit(providerTitleId, at, pollAt, false);
         // The event kind depends on who answered: the operator itself, or some other lookup.
-        Record(at, actor == Provider ? EtrnEventKind.FoundAtOperator : EtrnEventKind.LookedUpInformer, kind,
+        Record(at, actor == Provider ? EtrnEventKind.LookupFound : EtrnEventKind.UncertainResolved, kind,
             actor, $"найден у оператора: документ {ProviderDocumentId}" + (providerTitleId is null ? "" : $", титул {providerTitleId}"));
     }
 
@@ -279,8 +279,8 @@ public sealed class EtrnDocument
 
         // The operator never got it, so the same signed bytes are resent; the title is not signed
         // again.
-        title.FailRetryable("Оператор не получал титул: повтор теми же байтами.", retryAt, afterSend: false);
-        Record(at, actor == Provider ? EtrnEventKind.AbsentAtOperator : EtrnEventKind.LookedUpInformer, kind,
+        title.FailRetryable("Оператор не получал титул: повтор теми же байтами.", retryAt, countAttempt: false);
+        Record(at, actor == Provider ? EtrnEventKind.LookupAbsent : EtrnEventKind.UncertainResolved, kind,
             actor, "у оператора нет: повтор с теми же байтами и подписью");
     }
 
@@ -290,7 +290,7 @@ public sealed class EtrnDocument
         if (title.Status != EtrnTitleStatus.Uncertain)
             throw new DomainException("etrn.illegal_transition", $"Title {kind} of {Number} is {title.Status}, not uncertain.");
 
-        title.BecomeUncertain(reason, nextLookupAt, recordAttempt: false);
+        title.BecomeUncertain(reason, nextLookupAt, countAttempt: false);
         // An event is written only when no further lookup is scheduled; a retried lookup only
         // changes the title's times.
         if (nextLookupAt is null)
@@ -430,7 +430,7 @@ public sealed class EtrnDocument
             throw new DomainException("etrn.already_cancelled", $"{Number} is already {Stage}.");
         // Once the carrier has accepted, one-sided cancellation is refused at every later stage
         // too.
-        if (Stage is EtrnDocumentStage.AcceptedByCarrier or EtrnDocumentStage.ArrivedAtConsignee or EtrnDocumentStage.Completed)
+        if (Stage is EtrnDocumentStage.AcceptedByCarrier or EtrnDocumentStage.ReceivedByConsignee or EtrnDocumentStage.Completed)
             throw new DomainException("etrn.cancel_after_acceptance",
                 $"{Number}: the carrier has accepted the cargo; the waybill can only be corrected or annulled by agreement of all signers.");
         // Cancelling is blocked while the operator may still answer for a title, or while it is

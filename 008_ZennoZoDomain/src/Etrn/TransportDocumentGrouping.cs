@@ -75,15 +75,15 @@ public static class TransportDocumentGrouping
             var tag = first.Primary ? "" : "-c" + ConsignorTag(first.Consignor);
             return new TransportDocumentGroup(
                 Key: "s" + joined + tag,
-                ReceiptId: facts.ShipmentId,
+                ShipmentId: facts.ShipmentId,
                 Number: facts.Number + "/" + joined + (first.Primary ? "" : $"-{ConsignorIndex(parts, first)}"),
                 Stops: stops,
-                Destination: first.Stop.Destination,
-                Address: first.Stop.Destination.Address,
+                Consignee: first.Stop.Destination,
+                DeliveryAddress: first.Stop.Destination.Address,
                 Consignor: first.Consignor,
-                Primary: first.Primary,
+                DefaultConsignor: first.Primary,
                 Lines: b.SelectMany(p => p.Lines.Select(l => new TransportDocumentLine(p.Stop.Sequence, l.LineNo))).ToList(),
-                Reason: !first.Primary || stops.Any(splitStops.Contains) ? RuleSplitByConsignor
+                Rule: !first.Primary || stops.Any(splitStops.Contains) ? RuleSplitByConsignor
                     : stops.Count > 1 ? RuleMergedStops : RuleOnePerStop);
         }).ToList();
     }

@@ -97,7 +97,7 @@ public sealed partial class StockLedger
                 // Without a reservation only the unreserved part of the placement can be taken;
                 // with one, the reserved portion may be used, and the reservation was checked
                 // above to cover the quantity.
-                src.Remove(m.Quantity, allowReservedPortion: reservation != null, m.At);
+                src.Remove(m.Quantity, consumeReservation: reservation != null, m.At);
                 _changed[src.Id] = src;
                 if (reservation != null)
                 {

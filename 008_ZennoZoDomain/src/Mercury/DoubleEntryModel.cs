@@ -1,18 +1,6 @@
 namespace ZennoZo.Domain.Mercury;
 
 /// <summary>
-/// Состояния записей между ZennoZo reserve и фактическими остатками Mercury.
-/// </summary>
-public enum MercuryReconciliationState
-{
-    Match,
-    ExpectedMissingInMercury,
-    MercuryHasUnexpectedEntry,
-    QuantityMismatch,
-    PendingAllocation
-}
-
-/// <summary>
 /// Ожидаемая ZennoZo-сторона записи Mercury ВСД.
 /// </summary>
 public sealed record MercuryExpectedEntry(

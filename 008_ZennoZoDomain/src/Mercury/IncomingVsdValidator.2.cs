@@ -95,7 +95,7 @@ public static class IncomingVsdValidator
         if (vsd.ExpiryDate is { } exp) checks.Add($"годен до {exp:dd.MM.yyyy}");
 
         return new IncomingVsdValidation(
-            issues.Count == 0 ? IncomingVsdMatchState.Matched : IncomingVsdMatchState.Mismatch,
+            issues.Count == 0 ? IncomingVsdMatchState.Matched : IncomingVsdMatchState.NeedsReview,
             line?.LineNo, toGive, issues, checks);
     }
 

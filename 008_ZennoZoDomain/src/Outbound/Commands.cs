@@ -10,7 +10,7 @@ public sealed record OrderLineUse(
     string? SourceLineRef,
     decimal? OrderQuantity,
     decimal Committed,
-    IReadOnlyList<(Guid, string, int, decimal)> Shipments)
+    IReadOnlyList<(Guid ShipmentId, string Number, int LineNo, decimal Quantity)> Shipments)
 {
     /// <summary>
     /// Computed on each read, never stored. Example: ordered 10 and committed 4 gives 6; committed

@@ -28,9 +28,9 @@ public static class OrderQuantityCap
         {
             return 0m;
         }
-        // Once shipped or completed, what was actually loaded counts, even if it differs from the
+        // Once shipped or delivered, what was actually loaded counts, even if it differs from the
         // plan.
-        if (shipment.Status is OutboundStatus.Shipped or OutboundStatus.Completed)
+        if (shipment.Status is OutboundStatus.Shipped or OutboundStatus.Delivered)
         {
             return line.LoadedQuantity;
         }

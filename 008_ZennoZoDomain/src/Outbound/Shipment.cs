@@ -559,7 +559,7 @@ public sealed class Shipment
         var movement = new Movement(input.EventId, MovementType.Pick, line.ProductId, quantity,
             placement.LocationId, StockState.Available, staging, StockState.Picked, input.At, input.Actor,
             placement.Lot, placement.ExpiryDate, placement.AggregateId, placement.MarkedCode,
-            ShipmentId: Id, TaskId: allocation.ReservationId, DeviceId: input.DeviceId, Codes: codes);
+            taskId: Id, reservationId: allocation.ReservationId, deviceId: input.DeviceId, markedCodes: codes);
 
         // The movement runs before the allocation and the pick maps are updated. A refused
         // movement leaves no trace in the shipment.
@@ -728,7 +728,7 @@ public sealed class Shipment
             // One shortage is recorded per short line, and it blocks confirmation. Only dispatch
             // under AllowShortShipment, or a dispatcher's resolution, clears it.
             var discrepancy = new Discrepancy(Guid.NewGuid(), DiscrepancyType.Shortage,
-                line.LineNo, shortfall, null, note, BlocksConfirmation: true, at, by);
+                line.LineNo, shortfall, null, note, isAutomatic: true, at, by);
             _discrepancies.Add(discrepancy);
             opened.Add(discrepancy);
         }
@@ -890,8 +890,8 @@ public sealed class Shipment
             var movement = new Movement(movementId, MovementType.Load, line.ProductId, sources[i].Sum(p => p.qty),
                 key.LocationId, StockState.Picked, key.LocationId, StockState.Loaded, input.At, input.Actor,
                 key.Lot, key.ExpiryDate, key.AggregateId, key.MarkedCode,
-                ShipmentId: Id, DeviceId: input.DeviceId, Codes: sourceCodes.Count > 0 ? sourceCodes : null,
-                VehicleId: Route.Vehicle.Id);
+                taskId: Id, deviceId: input.DeviceId, markedCodes: sourceCodes.Count > 0 ? sourceCodes : null,
+                vehicleId: Route.Vehicle.Id);
             ApplyOrRefuse(ledger, movement);
             movementIds[sources[i].Key] = movementId;
         }
@@ -1010,7 +1010,7 @@ public sealed class Shipment
         var movementIds = ApplyGrouped(ledger, input.EventId, "unload", portions,
             key => new Movement(Guid.Empty, MovementType.Unload, line.ProductId, decimal.One,
                 key.LocationId, StockState.Loaded, key.LocationId, StockState.Picked, input.At, input.Actor,
-                ShipmentId: Id, DeviceId: input.DeviceId, VehicleId: Route.Vehicle.Id, Reason: input.Reason));
+                taskId: Id, deviceId: input.DeviceId, vehicleId: Route.Vehicle.Id, reason: input.Reason));
 
         var record = new UnloadRecord(input.EventId, stop.Sequence, line.LineNo, quantity, codes,
             Route.Vehicle.Id, input.Actor, input.At, input.DeviceId,
@@ -1120,10 +1120,10 @@ public sealed class Shipment
 
         var target = input.TargetLocationId;
         var movementIds = ApplyGrouped(ledger, input.EventId, "return", portions,
-            key => new Movement(Guid.Empty, MovementType.Return, line.ProductId, decimal.One,
+            key => new Movement(Guid.Empty, MovementType.ReturnToStorage, line.ProductId, decimal.One,
                 key.LocationId, StockState.Picked, target, StockState.Available, input.At, input.Actor,
-                ShipmentId: Id, DeviceId: input.DeviceId,
-                Reason: input.Reason ?? (IsCancelling ? "Отмена отгрузки: " + CancelReason : "Возврат отобранного на хранение")));
+                taskId: Id, deviceId: input.DeviceId,
+                reason: input.Reason ?? (IsCancelling ? "Отмена отгрузки: " + CancelReason : "Возврат отобранного на хранение")));
 
         // The returned quantity is booked on the originating allocations after the ledger
         // movements succeed. A refused movement therefore leaves the allocations untouched.
@@ -1168,7 +1168,7 @@ public sealed class Shipment
                 line.LineNo, quantity, null,
                 $"Возвращено на хранение после отбора для «{Stop(line.StopSequence).Destination.Name}»: {quantity}"
                       + (string.IsNullOrWhiteSpace(input.Reason) ? "" : " (" + input.Reason + ")"),
-                BlocksConfirmation: true, input.At, input.Actor));
+                isAutomatic: true, input.At, input.Actor));
         }
 
         var returned = new ReturnRecord(input.EventId, Stop(line.StopSequence).Sequence, line.LineNo, quantity, codes,
@@ -1444,11 +1444,11 @@ public sealed class Shipment
                     // on the time. Re-running dispatch for the same shipment would therefore reuse
                     // ids, which ApplyOrRefuse refuses.
                     var movement = new Movement(OutboundCodes.DerivedId(Id, $"dispatch:{line.LineNo}:{i}"),
-                        MovementType.Shipment, line.ProductId, groups[i].Sum(p => p.qty),
+                        MovementType.Dispatch, line.ProductId, groups[i].Sum(p => p.qty),
                         key.LocationId, StockState.Loaded, null, null, at, by,
-                        key.Lot, key.ExpiryDate, key.AggregateId, key.MarkedCode, ShipmentId: Id,
-                        Codes: groupCodes.Count > 0 ? groupCodes : null,
-                        VehicleId: Route.Vehicle.Id, DestinationName: stop.Destination.Name);
+                        key.Lot, key.ExpiryDate, key.AggregateId, key.MarkedCode, taskId: Id,
+                        markedCodes: groupCodes.Count > 0 ? groupCodes : null,
+                        vehicleId: Route.Vehicle.Id, destination: stop.Destination.Name);
                     ApplyOrRefuse(ledger, movement);
                 }
             }

@@ -29,9 +29,9 @@ public static class LocationSuggester
             .OrderBy(l => l.Code, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        // All three quarantine states look only at quarantine leaves and never fall back to
-        // storage; null when none is open.
-        if (state is StockState.Quarantine or StockState.FrozenQuarantine or StockState.RecountQuarantine)
+        // Quarantine looks only at quarantine leaves and never falls back to storage; null when
+        // none is open.
+        if (state is StockState.Quarantine)
         {
             // Candidates are sorted by code ignoring case, so the first quarantine leaf is chosen
             // by code order.

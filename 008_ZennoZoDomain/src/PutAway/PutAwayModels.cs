@@ -13,7 +13,7 @@ public sealed record PutAwayLineSpec(
     string Unit,
     decimal Quantity,
     StockState State,
-    Guid? SuggestedLocationId,
+    Guid? SuggestedLocationId = null,
     IReadOnlyList<string>? MarkedCodes = null);
 
 /// <summary>

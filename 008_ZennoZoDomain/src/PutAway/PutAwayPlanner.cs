@@ -24,8 +24,8 @@ public static class PutAwayPlanner
         var result = new List<PutAwayLineSpec>();
         foreach (var line in receipt.Lines)
         {
-            // Any mode other than Count is planned per code, not per quantity.
-            if (line.Mode != ReceivingMode.Count)
+            // Any mode other than Quantity is planned per code, not per quantity.
+            if (line.Mode != ReconciliationMode.Quantity)
             {
                 PlanMarked(receipt, line, result);
                 continue;
@@ -138,7 +138,7 @@ public static class PutAwayPlanner
             if (codes.Count > 0)
                 result.Add(new PutAwayLineSpec(
                     result.Count + 1, line.LineNo, line.ProductId, line.ProductName, line.Unit,
-                    codes.Count, state, Codes: codes.Distinct(StringComparer.Ordinal).ToList()));
+                    codes.Count, state, MarkedCodes: codes.Distinct(StringComparer.Ordinal).ToList()));
         }
     }
 }

@@ -50,8 +50,8 @@ public sealed class PutAwayTask
         Guid receivingLocationId, IReadOnlyList<PutAwayLineSpec> lines, DateTimeOffset at)
     {
         // Putaway follows a receipt that is finished or handed over to sync; there is stock to place then.
-        if (receivingTask.Status is not (WarehouseTaskStatus.Done or
-                WarehouseTaskStatus.AwaitingSync or WarehouseTaskStatus.Synced or WarehouseTaskStatus.SyncFailed))
+        if (receivingTask.Status is not (WarehouseTaskStatus.PhysicallyConfirmed or
+                WarehouseTaskStatus.Synchronizing or WarehouseTaskStatus.Completed or WarehouseTaskStatus.SyncFailed))
             throw new DomainException("putaway.not_accepted",
                 "Goods can only be put away after the receipt is physically confirmed.");
         // A task with no lines could never complete, since completion needs every line done.
@@ -149,11 +149,11 @@ public sealed class PutAwayTask
                 "Choose a storage location, not the receiving area.");
 
         var resolved = ResolveCodes(line, quantity, codes);
-        // A returned line is placed back as available stock; every other state keeps the state it
+        // Accepted goods leave Receiving as available stock; every other state keeps the state it
         // was received in.
-        var dest = line.State == StockState.Returned ? StockState.Available : line.State;
+        var dest = line.State == StockState.Receiving ? StockState.Available : line.State;
 
-        var movement = new Movement(movementId, MovementType.Move, line.ProductId, quantity,
+        var movement = new Movement(movementId, MovementType.PutAway, line.ProductId, quantity,
             ReceivingLocationId, line.State, target.Id, dest, at, actor, null, null, null, null,
             ReceivingTaskId, Id, null, line.SuggestedLocationId, deviceId, null, resolved, null, null, null);
 

@@ -1,4 +1,3 @@
-using ZennoZo.Domain.Documents;
 using ZennoZo.Domain.Tasks;
 
 namespace ZennoZo.Domain.Receiving;

@@ -91,7 +91,7 @@ public sealed record ReceiptResult(
             // A manual-quantity rejection has no scan to point at, so its
             // quantity is the only honest source; in scan mode each distinct
             // rejected code counts once.
-            decimal rejectedCount = line.Mode == ReceivingMode.ManualQuantity
+            decimal rejectedCount = line.Mode == ReconciliationMode.Quantity
                 ? rejectedDiscrepancies.Sum(d => d.Quantity)
                 : rejectedCodes.Count;
 
@@ -112,9 +112,7 @@ public sealed record ReceiptResult(
                 rejectedCodes);
         }).ToList();
 
-        // Discrepancies of type None are left out of the result.
         var discrepancies = receipt.Discrepancies
-            .Where(d => d.Type != DiscrepancyType.None)
             .Select(d => new ReceiptResultDiscrepancy(
                 d.Type, d.LineNo, d.Quantity, d.Resolution, d.RawPayload, d.Note,
                 d.ResolutionNote))

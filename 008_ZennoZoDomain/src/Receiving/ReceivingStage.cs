@@ -48,7 +48,7 @@ public static class ReceivingStages
     /// (an inventory count, a transfer between zones, ...) gives <c>false</c>.
     /// </summary>
     public static bool IsReceiving(WarehouseTaskType type) =>
-        type == WarehouseTaskType.GoodsIn || type == WarehouseTaskType.ReturnCustomer;
+        type == WarehouseTaskType.Receiving || type == WarehouseTaskType.ReturnCustomer;
 
     /// <summary>
     /// The stage, or <c>null</c> if <paramref name="task"/> is not an arrival at all

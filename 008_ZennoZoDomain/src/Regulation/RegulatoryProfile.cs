@@ -177,6 +177,9 @@ public sealed class RegulatoryProfile
     public bool IsValidAt(DateTimeOffset date)
         => (ValidFrom is null || ValidFrom <= date) && (ValidTo is null || date < ValidTo);
 
+    /// <summary>The profile names a product, not only a GTIN.</summary>
+    public bool IsProductSpecific => ProductId is not null;
+
     public bool AppliesTo(RegulatedOperation operation)
         => Operations is null || Operations.Contains(operation);
 

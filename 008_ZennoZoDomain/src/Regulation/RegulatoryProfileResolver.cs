@@ -75,15 +75,15 @@ public sealed class RegulatoryProfileResolver
         // Every flag comes from the winning record alone. Nothing is merged from the overridden
         // one.
         return new ResolvedRegulation(
-            Mode: candidates[0].ChestnyZnakMode,
+            ChestnyZnakMode: candidates[0].ChestnyZnakMode,
             ChestnyZnakRequired: candidates[0].ChestnyZnakRequired,
-            Group: candidates[0].ChestnyZnakGroup,
+            ChestnyZnakGroup: candidates[0].ChestnyZnakGroup,
             MercuryRequired: candidates[0].MercuryRequired,
             EtrnRequired: candidates[0].EtrnRequired,
             Profile: candidates[0],
-            Explanation: explanation,
-            Overridden: source,
-            OverrideWarning: warning);
+            Reason: explanation,
+            Overrides: source,
+            Warning: warning);
     }
 
     /// <summary>Предупреждение о переопределении ручной записью.</summary>

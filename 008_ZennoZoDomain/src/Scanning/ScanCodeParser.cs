@@ -68,7 +68,7 @@ public static class ScanCodeParser
         {
             s = s[2..];
         }
-        if (!Gtin.TryNormalize(s, out var gtin, requireCheckDigit: true))
+        if (!Gtin.TryNormalize(s, out var gtin, verifyCheckDigit: true))
         {
             return null;
         }

@@ -1,5 +1,3 @@
-using ZennoZo.Domain.Products;
-
 namespace ZennoZo.Domain.Scanning;
 
 /// <summary>

@@ -3,7 +3,6 @@ using ZennoZo.Domain.Etrn;
 using ZennoZo.Domain.Inventory;
 using ZennoZo.Domain.Locations;
 using ZennoZo.Domain.Regulation;
-using ZennoZo.Domain.Sync.EdoAdapterContracts;
 
 namespace ZennoZo.Domain.Sync;
 

@@ -85,6 +85,9 @@ public sealed partial class ExternalStep
     /// <summary>The status a refused read returns to once it is retried.</summary>
     public ExternalStepStatus? ResumeTo { get; private set; }
 
+    /// <summary>Reading the other side was refused: the step is (or may be) there, waiting for credentials.</summary>
+    public bool ReadRefused => ResumeTo is not null;
+
     /// <summary>
     /// A pending, failed or waiting-for-signature step is run again by the agent.
     /// </summary>

@@ -49,7 +49,7 @@ public sealed class OperationExecution
             throw new DomainException(
                 "operation.parent_required",
                 "A Честный ЗНАК acceptance belongs to the 1C acceptance it is built from and to one product group.");
-        if ((kind == OperationKind.EdoOutgoingInvoice || kind == OperationKind.EdoUpdForScans)
+        if ((kind == OperationKind.EdoSellerTitle || kind == OperationKind.EdoBuyerTitle)
             && Subject == null)
             throw new DomainException("operation.subject_required", "An ЭДО title belongs to one consignment (subject).");
         if (kind == OperationKind.EtrnTitle && Subject == null)

@@ -526,10 +526,10 @@ public sealed class WarehouseTask
 
         var line = lineNo is { } n ? _lines.Single(l => l.LineNo == n) : null;
 
-        // On marked lines, damage, defect and rejection must name one accepted unit by its code.
+        // On marked lines, damage and rejection must name one accepted unit by its code.
         // No unit may be reported twice.
         if (line is not null && line.Mode != ReconciliationMode.Quantity
-            && type is DiscrepancyType.Damaged or DiscrepancyType.Defect or DiscrepancyType.Rejected)
+            && type is DiscrepancyType.Damaged or DiscrepancyType.Rejected)
         {
             // A marked unit is reported by its own code, never by a lump count: the document needs to
             // know which units are short and which are damaged.
@@ -563,7 +563,7 @@ public sealed class WarehouseTask
         // Accepting an excess as part of the order raises the line's expected quantity by the
         // finding's quantity. Inventory is excluded because its excess is already measured against
         // the count.
-        if (d is { Type: DiscrepancyType.Excess, Resolution: DiscrepancyResolution.AcceptedAsPartOfOrder,
+        if (d is { Type: DiscrepancyType.Excess, Resolution: DiscrepancyResolution.Accepted,
                     LineNo: { } lineNo }
             && Type != WarehouseTaskType.Inventory)
         {

@@ -1,5 +1,3 @@
-using ZennoZo.Proto.V1;
-
 namespace ZennoZo.Domain.Tasks;
 
 /// <summary>

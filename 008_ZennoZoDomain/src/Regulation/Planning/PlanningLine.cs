@@ -24,7 +24,7 @@ public sealed record PlanningLine(
     string? ProfileReason = null)
 {
     /// <summary>Строка подлежит маркировке.</summary>
-    public bool ChestnyZnakRequired => Mode != ChestnyZnakMode.NotRequired;
+    public bool ChestnyZnakRequired => Mode != ChestnyZnakMode.None;
 }
 
 /// <summary>

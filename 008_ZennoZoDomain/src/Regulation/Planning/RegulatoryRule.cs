@@ -130,4 +130,20 @@ public sealed record RegulatoryRule
     /// </summary>
     public bool IsValidAt(DateTimeOffset at) =>
         (ValidFrom is not { } from || at >= from) && (ValidTo is not { } to || at < to);
+
+    /// <summary>
+    /// Whether the rule answers this event for this line of this consignment: the event is one of
+    /// <see cref="Events"/>, every non-empty list holds the value of its dimension, and the
+    /// Mercury/ЭТрН flags, when set, equal the line's.
+    /// </summary>
+    internal bool Matches(WarehouseEvent e, PlanningConsignment c, PlanningLine line) =>
+        Events.Contains(e.Type)
+        && (Modes.Count == 0 || Modes.Contains(line.Mode))
+        && (ProductGroups.Count == 0 || (line.ProductGroup is { } g && ProductGroups.Contains(g, StringComparer.OrdinalIgnoreCase)))
+        && (Transactions.Count == 0 || Transactions.Contains(c.Transaction))
+        && (Roles.Count == 0 || Roles.Any(e.OurRoles.Contains))
+        && (Transport.Count == 0 || Transport.Contains(e.Transport))
+        && (Countries.Count == 0 || (c.Counterparty.Country is { } country && Countries.Contains(country, StringComparer.OrdinalIgnoreCase)))
+        && (Mercury is not { } mercury || mercury == line.MercuryRequired)
+        && (EtrnFlag is not { } etrn || etrn == line.EtrnRequired);
 }

@@ -1,0 +1,3 @@
+namespace ZennoZo.Domain.Regulation;
+
+public enum RegulatedOperation { Receiving, Shipping, Transfer, Return, Inventory }
