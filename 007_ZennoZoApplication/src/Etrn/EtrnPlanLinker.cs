@@ -66,7 +66,7 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
     }
 
     /// <inheritdoc />
-    public async Task<(ExternalActionState State, string? Message)?> StateAsync(
+    public async Task<(ExternalActionState State, string? Outcome)?> StateAsync(
         StoredRegulatoryPlan plan,
         StoredPlannedAction action,
         CancellationToken ct = default)

@@ -28,7 +28,7 @@ public sealed class EtrnReceiptSource : IEtrnReceiptSource
         this.settings = settings;
     }
 
-    public async Task<(EtrnReceivedCargo? Cargo, IReadOnlyList<string> Gaps)> ReceivedAsync(
+    public async Task<(EtrnReceivedCargo? Cargo, IReadOnlyList<string> Problems)> ReceivedAsync(
         Guid taskId, CancellationToken ct = default)
     {
         var task = await tasks.FindByIdAsync(taskId, ct).ConfigureAwait(false);

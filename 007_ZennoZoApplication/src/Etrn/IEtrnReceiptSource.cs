@@ -7,5 +7,5 @@ public interface IEtrnReceiptSource
     /// <summary>
     /// Фактический груз задачи — расхождения и пересчёт, вместе со списком проблем сбора.
     /// </summary>
-    Task<(EtrnReceivedCargo Cargo, IReadOnlyList<string> Problems)> ReceivedAsync(Guid taskId, CancellationToken ct = default);
+    Task<(EtrnReceivedCargo? Cargo, IReadOnlyList<string> Problems)> ReceivedAsync(Guid taskId, CancellationToken ct = default);
 }

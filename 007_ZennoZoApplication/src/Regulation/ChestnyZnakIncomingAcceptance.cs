@@ -1,15 +1,11 @@
-using ZennoZo.Domain.Items;
-using ZennoZo.Domain.Regulation.Catalog;
-using ZennoZo.Domain.Regulation.Documents;
 using ZennoZo.Domain.Regulation.Planning;
-using ZennoZo.Domain.Regulation.Receiving;
 using ZennoZo.Domain.Sync;
 
 namespace ZennoZo.Application.Regulation;
 
 /// <summary>
 /// Only TaskId, ShipmentDocumentId, SenderInn and TransferDate are required; the optional fields
-/// default to null, and Transaction to BusinessTransaction.Regular.
+/// default to null, and Transaction to BusinessTransaction.Domestic.
 /// </summary>
 public sealed record ChestnyZnakAcceptancePlan(
     Guid TaskId,
@@ -20,7 +16,7 @@ public sealed record ChestnyZnakAcceptancePlan(
     string? DocumentNumber = null,
     DateTimeOffset? DocumentDate = null,
     string? TurnoverType = null,
-    BusinessTransaction Transaction = BusinessTransaction.Regular,
+    BusinessTransaction Transaction = BusinessTransaction.Domestic,
     string? SenderCountry = null);
 
 public sealed record ChestnyZnakAcceptancePlanResult(

@@ -4,11 +4,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Xml.XPath;
-using ZennoZo.Domain.Items;
-using ZennoZo.Domain.Regulation.Documents;
-using ZennoZo.Domain.Regulation.Integration;
 using ZennoZo.Domain.Regulation.Planning;
-using ZennoZo.Domain.Regulation.Receiving;
 using ZennoZo.Domain.Sync;
 
 namespace ZennoZo.Application.Regulation;

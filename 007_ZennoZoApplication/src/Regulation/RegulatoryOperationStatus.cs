@@ -1,5 +1,4 @@
 using ZennoZo.Domain.Regulation.Planning;
-using ZennoZo.Domain.Regulation.Receiving;
 using ZennoZo.Domain.Sync;
 
 namespace ZennoZo.Application.Regulation;

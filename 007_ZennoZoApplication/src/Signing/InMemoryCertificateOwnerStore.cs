@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using ZennoZo.Application.Regulation;
-using ZennoZo.Application.Suggestions;
 
 namespace ZennoZo.Application.Signing;
 

@@ -37,11 +37,11 @@ public static class SignatureErrors
 			return RegulatoryError.CertificateInvalid(system, result.Code, result.Message);
 		}
 
-		// Anything not recognised falls back to Rejected, with a generic code when the signer gave
+		// Anything not recognised falls back to Refused, with a generic code when the signer gave
 		// none.
 		var kind = SignatureCodes.IsConfigurationProblem(result.Code)
-			? RegulatoryErrorKind.Configuration
-			: RegulatoryErrorKind.Rejected;
+			? RegulatoryErrorKind.NotConfigured
+			: RegulatoryErrorKind.Refused;
 
 		return new RegulatoryError(kind, result.Code ?? "SIGNING_FAILED",
 			result.Message ?? "Подпись не получилась.")
