@@ -95,7 +95,7 @@ public sealed class SignerHost : IDisposable
             Directory.CreateDirectory(AgentProcess.LogDirectory);
             File.AppendAllText(LogFile, $"{e.At:yyyy-MM-dd HH:mm:ss} {e.Op,-4} {e.Outcome,-9} {e.Code ?? "-"} client={e.Client ?? "?"} pid={e.ClientProcessId?.ToString() ?? "?"} cert={e.Thumbprint ?? "-"} bytes={e.Length} sha256={e.Sha256 ?? "-"} purpose=\"{e.Purpose ?? "-"}\"{Environment.NewLine}");
         }
-        catch (System.IO.IOException) { }
+        catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException) { }
     }
 
     public string Describe()
