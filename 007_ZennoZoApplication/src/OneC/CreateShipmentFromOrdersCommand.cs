@@ -17,5 +17,5 @@ public sealed record CreateShipmentFromOrdersCommand(
     string? RouteId = null,
     Guid? WarehouseLocationId = null,
     string? StagingLocation = null,
-    ShortShipmentPolicy Policy = ShortShipmentPolicy.RequireReason,
+    ShortShipmentPolicy Policy = ShortShipmentPolicy.RequireResolution,
     Guid? Id = null);

@@ -13,7 +13,7 @@ public sealed record OneCSubmissionResult(
     string? Message = null)
 {
     public static OneCSubmissionResult NotSupported(string message) =>
-        new(WriteBackOutcome.NotSupported, Message: message);
+        new(WriteBackOutcome.Rejected, Message: message);
 
     /// <summary>
     /// On success the reference is DocumentNumber, falling back to DocumentId, and the text is
@@ -22,9 +22,9 @@ public sealed record OneCSubmissionResult(
     /// </summary>
     public WriteBackResult ToWriteBackResult() => new(
         Outcome,
-        Outcome == WriteBackOutcome.Success ? DocumentNumber ?? DocumentId : null,
+        Outcome == WriteBackOutcome.Recorded ? DocumentNumber ?? DocumentId : null,
         Posted,
-        Outcome == WriteBackOutcome.Success ? Reason : Message);
+        Outcome == WriteBackOutcome.Recorded ? Reason : Message);
 }
 
 public sealed record OneCIntegrationStatus(

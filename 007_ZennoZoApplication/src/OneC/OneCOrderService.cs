@@ -79,7 +79,7 @@ public sealed class OneCOrderService
     public async Task<OneCOrderSyncResult> SyncAsync(string actor, CancellationToken ct = default)
     {
         // With no entitlements service, this check is skipped.
-        _entitlements?.EnsureNewWork(LicenseGate.OrdersAndShipments);
+        _entitlements?.EnsureNewWork(LicenseGate.ImportOrders);
         var caps = await _oneC.CapabilitiesAsync(ct);
         // A null capabilities result does not stop the sync. Only an explicit false does.
         if (caps is { Supported: false } || caps is { Features.Orders: false })
@@ -222,10 +222,10 @@ public sealed class OneCOrderService
             var shipment = await LiveShipmentAsync(stored.Order.SourceId, stored, ct);
             // Changed requires both a flag and a live shipment. A flagged order with no live
             // shipment shows as Pending or Shipped.
-            var state = stored.Flag != null && shipment != null ? OneCOrderState.Changed
+            var state = stored.Flag != null && shipment != null ? OneCOrderState.ChangedAfterStart
                 : shipment != null ? OneCOrderState.InShipment
-                : stored.Order.IsOpen ? OneCOrderState.Pending
-                : OneCOrderState.Shipped;
+                : stored.Order.IsOpen ? OneCOrderState.New
+                : OneCOrderState.NotReady;
             result.Add(new OneCOrderView(stored, state, shipment));
         }
         return result;
@@ -446,7 +446,7 @@ public sealed class OneCOrderService
     /// <summary>Отбор ещё не начат — пересоздание безопасно; иначе правку
     /// заказов решает склад вручную.</summary>
     private static bool NotStarted(Shipment s) =>
-        (s.Status is OutboundStatus.Accepted or OutboundStatus.Planned)
+        (s.Status is OutboundStatus.Planned)
         && s.Picks.Count == 0;
 
     /// <summary>Зеркалит покупателя, перевозчика и товары заказа в справочники.</summary>

@@ -76,7 +76,7 @@ public sealed class OutboundService
                 return existing;
             }
 
-            entitlements?.EnsureNewWork(LicenseGate.ShipmentPlanning);
+            entitlements?.EnsureNewWork(LicenseGate.CreateShipment);
             IReadOnlyList<Product> catalog = await products.ListAsync(ct);
             DateTimeOffset now = clock.UtcNow;
             var stops = new List<StopSpec>();
@@ -96,10 +96,10 @@ public sealed class OutboundService
                     // product's dispatch rule expects a per-event reconciliation; every other mode
                     // falls back to bulk.
                     LineTracking tracking = l.Tracking ?? (await regulation.ResolveAsync(
-                        product, RegulatedOperation.Dispatch, now, ct)).ReconciliationMode switch
+                        product, RegulatedOperation.Shipping, now, ct)).ReconciliationMode switch
                         {
-                            ReconciliationMode.ExpectedEvent => LineTracking.Tracked,
-                            _ => LineTracking.Bulk,
+                            ReconciliationMode.Individual => LineTracking.Individual,
+                            _ => LineTracking.Quantity,
                         };
                     lines.Add(new OutboundLineSpec(l.LineNo, product.Id, product.Name, product.Gtin,
                         product.Unit, l.Quantity, tracking, l.SourceLineRef, l.SourceOrderId, l.SourceOrderNumber,
@@ -258,7 +258,7 @@ public sealed class OutboundService
                 // location qualifies.
                 candidates.AddRange(onHand.Where(p =>
                     p.State == StockState.Available &&
-                    tree.PurposeOf(p.LocationId) == LocationPurpose.Stock &&
+                    tree.PurposeOf(p.LocationId) == LocationPurpose.Storage &&
                     tree.IsEffectivelyActive(p.LocationId) &&
                     (shipment.WarehouseLocationId is not Guid root || tree.IsWithin(p.LocationId, root))));
             }
@@ -284,7 +284,7 @@ public sealed class OutboundService
                     }
 
                     decimal take = Math.Min(need, placement.Available);
-                    if (line.Tracking == LineTracking.Tracked)
+                    if (line.Tracking == LineTracking.Individual)
                     {
                         // Tracked lines move whole units only. For example, 2.6 available becomes
                         // 2, and 0.4 becomes 0 and is skipped below.
@@ -300,7 +300,7 @@ public sealed class OutboundService
                     // so a retried run produces the same id.
                     shipment.Allocate(
                         OutboundCodes.DerivedId(shipment.Id, "auto:" + line.LineNo.ToString() + ":" + line.Allocations.Count),
-                        line.LineNo, placement.Id, take, ledger, clock.UtcNow, codes: null, others: null);
+                        line.LineNo, placement.Id, take, ledger, clock.UtcNow, codes: null, otherShipments: null);
                 }
             }
 
@@ -320,7 +320,7 @@ public sealed class OutboundService
                 return NoChange;
             }
 
-            entitlements?.EnsureNewWork(LicenseGate.AllocationConfirmation);
+            entitlements?.EnsureNewWork(LicenseGate.ReleaseShipment);
             shipment.ConfirmAllocation(clock.UtcNow);
             return Changed;
         }, ct);
@@ -448,7 +448,7 @@ public sealed class OutboundService
         Shipment saved = await MutateAsync(shipmentId, async (shipment, _) =>
         {
             // Dispatching again is a no-op for a shipment already dispatched or delivered.
-            if (shipment.Status is OutboundStatus.Dispatched or OutboundStatus.Delivered)
+            if (shipment.Status is OutboundStatus.Shipped or OutboundStatus.Delivered)
             {
                 return (null, false);
             }
@@ -597,7 +597,7 @@ public sealed class OutboundService
     {
         // Finished or cancelled shipments skip the gate; it is consulted only while the shipment
         // can still change.
-        if (gate is not null && s.Status is not (OutboundStatus.Dispatched or OutboundStatus.Delivered or OutboundStatus.Cancelled))
+        if (gate is not null && s.Status is not (OutboundStatus.Shipped or OutboundStatus.Delivered or OutboundStatus.Cancelled))
         {
             await gate.BeforeChangeAsync(s, change, actor, ct);
         }
@@ -679,9 +679,9 @@ public sealed class OutboundService
         // quarantined staged keys are loaded. This means the stock a later step moves into is
         // already present in the ledger.
         IEnumerable<StockKey> ledgerKeys =
-            picks.SelectMany(p => new[] { p.StagedKey(StockState.Picked), p.StagedKey(StockState.Quarantined) })
+            picks.SelectMany(p => new[] { p.StagedKey(StockState.Picked), p.StagedKey(StockState.Quarantine) })
                 .Concat(
-                    placements.Values.SelectMany(p => stagings.SelectMany(st => new[] { p.Key.At(st, StockState.Picked), p.Key.At(st, StockState.Quarantined) })))
+                    placements.Values.SelectMany(p => stagings.SelectMany(st => new[] { p.Key.At(st, StockState.Picked), p.Key.At(st, StockState.Quarantine) })))
                 .Concat(returnTarget is Guid bin
                     ? picks.Select(p => p.StagedKey(StockState.Picked).At(bin, StockState.Available))
                     : Array.Empty<StockKey>());
@@ -799,7 +799,7 @@ public sealed class OutboundService
             return (warehouse.Id, existing.Id);
         }
 
-        Location area = warehouse.AddChild(Guid.NewGuid(), LocationKind.Area, warehouse.Code + "-SHIP",
+        Location area = warehouse.AddChild(Guid.NewGuid(), LocationKind.Zone, warehouse.Code + "-SHIP",
             StagingAreaName, LocationPurpose.Shipping);
         // The new area is written within the caller's transaction, so it rolls back with the
         // shipment.

@@ -1,4 +1,3 @@
-using ZennoZo.Domain.Entities;
 
 namespace ZennoZo.Application.Pairing;
 

@@ -56,9 +56,9 @@ public sealed class WriteBackService
     public async Task<OperationExecution?> PlanAcceptanceAsync(
         WarehouseTask receipt, CancellationToken ct = default)
     {
-        if (!ReceivingStages.IsReceiving(receipt.Type) || receipt.Status != WarehouseTaskStatus.Received)
+        if (!ReceivingStages.IsReceiving(receipt.Type) || receipt.Status != WarehouseTaskStatus.PhysicallyConfirmed)
             return null;
-        var existing = await _operations.FindByTaskAsync(receipt.Id, OperationKind.Acceptance, ct);
+        var existing = await _operations.FindByTaskAsync(receipt.Id, OperationKind.ReceiptAcceptance, ct);
         // Planning is repeatable: a second call returns the operation already stored instead of a
         // duplicate.
         if (existing is not null) return existing;
@@ -67,7 +67,7 @@ public sealed class WriteBackService
         var id = Guid.NewGuid();
         var payload = OneCContract.Acceptance(id, receipt, ReceiptResult.From(receipt), await ProductsAsync(ct));
         var operation = OperationExecution.Plan(
-            id, receipt.Id, OperationKind.Acceptance, null, _clock.UtcNow,
+            id, receipt.Id, OperationKind.ReceiptAcceptance, null, _clock.UtcNow,
             new Dictionary<ExternalSystem, string> { [ExternalSystem.OneC] = payload });
 
         await _operations.SaveAsync(operation, ct);
@@ -81,12 +81,12 @@ public sealed class WriteBackService
     public async Task<OperationExecution?> PlanPlacementAsync(
         PutAwayTask putAway, CancellationToken ct = default)
     {
-        if (putAway.Status != PutAwayStatus.OperationCompleted) return null;
-        var existing = await _operations.FindByTaskAsync(putAway.ReceivingTaskId, OperationKind.Placement, ct);
+        if (putAway.Status != PutAwayStatus.Completed) return null;
+        var existing = await _operations.FindByTaskAsync(putAway.ReceivingTaskId, OperationKind.ReceiptPlacement, ct);
         if (existing is not null) return existing;
 
         var acceptance = await _operations.FindByTaskAsync(
-            putAway.ReceivingTaskId, OperationKind.Acceptance, ct);
+            putAway.ReceivingTaskId, OperationKind.ReceiptAcceptance, ct);
         // Without an acceptance no placement is planned, and null is returned.
         if (acceptance is null) return null;      // the receipt itself is not in 1С yet
 
@@ -101,7 +101,7 @@ public sealed class WriteBackService
             id, acceptance.Id, receipt, putAway, await ProductsAsync(ct),
             new LocationTree(await _locations.ListAsync(ct)));
         var operation = OperationExecution.Plan(
-            id, receipt.Id, OperationKind.Placement, acceptance.Id, _clock.UtcNow,
+            id, receipt.Id, OperationKind.ReceiptPlacement, acceptance.Id, _clock.UtcNow,
             new Dictionary<ExternalSystem, string> { [ExternalSystem.OneC] = payload });
 
         await _operations.SaveAsync(operation, ct);
@@ -119,16 +119,16 @@ public sealed class WriteBackService
         {
             var task = await _tasks.FindByIdAsync(taskId, ct);
             if (task is null || !ReceivingStages.IsReceiving(task.Type)
-                || task.Status is not (WarehouseTaskStatus.Received or WarehouseTaskStatus.Uploading
+                || task.Status is not (WarehouseTaskStatus.PhysicallyConfirmed or WarehouseTaskStatus.Synchronizing
                     or WarehouseTaskStatus.SyncFailed))
                 return false;
 
             var reports = await _operations.ListByTaskAsync(taskId, ct);
-            var acceptance = reports.FirstOrDefault(o => o.Kind == OperationKind.Acceptance);
+            var acceptance = reports.FirstOrDefault(o => o.Kind == OperationKind.ReceiptAcceptance);
             if (acceptance is null) return false;
 
             var putAway = await _putAways.FindByReceivingTaskIdAsync(taskId, ct);
-            var placement = reports.FirstOrDefault(o => o.Kind == OperationKind.Placement);
+            var placement = reports.FirstOrDefault(o => o.Kind == OperationKind.ReceiptPlacement);
             // A put-away exists but its placement is not planned yet. The status is left alone,
             // otherwise a confirmed acceptance alone would mark the receiving synchronized.
             if (putAway is not null && placement is null) return false;
@@ -140,14 +140,14 @@ public sealed class WriteBackService
             var before = task.Status;
             // Received moves to uploading first, so the transitions below only have to start from
             // uploading or failed.
-            if (task.Status == WarehouseTaskStatus.Received)
+            if (task.Status == WarehouseTaskStatus.PhysicallyConfirmed)
                 task.BeginSync();
 
             if (rejected is not null)
             {
                 // Only an uploading task is marked failed. One already failed keeps its status and
                 // first error.
-                if (task.Status == WarehouseTaskStatus.Uploading)
+                if (task.Status == WarehouseTaskStatus.Synchronizing)
                     task.MarkSyncFailed(rejected.LastError ?? "1С отклонила операцию");
             }
             else
@@ -203,7 +203,7 @@ public sealed class WriteBackService
 
         // The statuses of the receivings follow their records.
         foreach (var task in await _tasks.ListActiveAsync(false, ct))
-            if (task.Status is WarehouseTaskStatus.Received or WarehouseTaskStatus.Uploading
+            if (task.Status is WarehouseTaskStatus.PhysicallyConfirmed or WarehouseTaskStatus.Synchronizing
                 or WarehouseTaskStatus.SyncFailed)
                 try { await SyncTaskStatusAsync(task.Id, ct); }
                 catch (ConcurrencyException) { /* picked up by the next pass */ }
@@ -266,7 +266,7 @@ public sealed class WriteBackService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            result = new WriteBackResult(WriteBackOutcome.Failed, null, null, ex.Message);
+            result = new WriteBackResult(WriteBackOutcome.Unavailable, null, null, ex.Message);
         }
 
         await _uow.InTransactionAsync(async () =>

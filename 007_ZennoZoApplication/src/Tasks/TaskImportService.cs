@@ -2,6 +2,7 @@ using ZennoZo.Application.Abstractions;
 using ZennoZo.Application.OneC;
 using ZennoZo.Application.Regulation;
 using ZennoZo.Domain.Catalog;
+using ZennoZo.Domain.Common;
 using ZennoZo.Domain.Locations;
 using ZennoZo.Domain.Regulation;
 using ZennoZo.Domain.Tasks;
@@ -51,6 +52,69 @@ public sealed class TaskImportService
         _chestnyZnak = chestnyZnak;
         _masterData = masterData;
         _entitlements = entitlements;
+    }
+
+    /// <summary>
+    /// Imports the open tasks of the source: a new document becomes a ready task, a changed one
+    /// replaces the lines of a task not yet started, a started one is counted as locked. A task of
+    /// a warehouse beyond the licensed count is not imported (Blocked). A document that fails is
+    /// reported in Errors and the rest are still imported; an unreachable source throws
+    /// <see cref="TaskSourceUnavailableException"/>.
+    /// </summary>
+    public async Task<ImportResult> ImportAsync(CancellationToken ct = default)
+    {
+        _entitlements?.EnsureNewWork(LicenseGate.ImportTasks);
+        var documents = await _source.GetOpenTasksAsync(ct);
+        var warehouses = await WarehouseKeysAsync(ct);
+        int created = 0, updated = 0, unchanged = 0, locked = 0, blocked = 0;
+        var errors = new List<string>();
+        foreach (var doc in documents)
+        {
+            try
+            {
+                var key = doc.Warehouse.SourceId ?? "name:" + doc.Warehouse.Name;
+                if (_entitlements is not null && !_entitlements.CanUseWarehouse(key, warehouses))
+                {
+                    blocked++;
+                    continue;
+                }
+
+                var warehouse = await EnsureWarehouseAsync(doc.Warehouse, ct);
+                if (!warehouses.Contains(key, StringComparer.OrdinalIgnoreCase)) warehouses.Add(key);
+                var lines = await BuildLinesAsync(doc, ct);
+                var task = await _tasks.FindBySourceIdAsync(doc.SourceId, ct);
+                if (task is null)
+                {
+                    task = WarehouseTask.Create(Guid.NewGuid(), doc.SourceId, doc.Number, doc.Type, doc.Date,
+                        warehouse.Id, warehouse.Name, lines, _clock.UtcNow);
+                    task.MarkReady();
+                    await _tasks.SaveAsync(task, ct);
+                    created++;
+                }
+                else if (SameLines(task, lines))
+                {
+                    unchanged++;
+                }
+                else if (task.Status is WarehouseTaskStatus.New or WarehouseTaskStatus.Ready)
+                {
+                    task.ReplaceLines(lines);
+                    await _tasks.SaveAsync(task, ct);
+                    updated++;
+                }
+                else
+                {
+                    locked++;
+                }
+
+                await RecordSupplierAsync(task.Id, doc, ct);
+            }
+            catch (Exception ex) when (ex is DomainException or OneCNotSupportedException)
+            {
+                errors.Add($"{doc.Number}: {ex.Message}");
+            }
+        }
+
+        return new ImportResult(created, updated, unchanged, locked, errors, blocked);
     }
 
     /// <summary>

@@ -78,7 +78,7 @@ public sealed class ReceivingService
                 // status goes straight to Start and is not gated. Without a registered
                 // entitlements service no check is made.
                 if (task.Status < WarehouseTaskStatus.InProgress)
-                    entitlements?.EnsureNewWork(LicenseGate.CreateTasks);
+                    entitlements?.EnsureNewWork(LicenseGate.StartTask);
                 task.Start(deviceId, clock.UtcNow);
                 await tasks.SaveAsync(task, ct);
             }
@@ -183,7 +183,7 @@ public sealed class ReceivingService
             var task = await LoadAsync(taskId, ct);
             // A receipt already past review is not re-confirmed, but acceptance still runs, which
             // makes a repeated call safe to retry.
-            if (task.Status == WarehouseTaskStatus.ConfirmationRequired)
+            if (task.Status == WarehouseTaskStatus.NeedsReview)
             {
                 task.ConfirmAfterReview(actor, clock.UtcNow);
                 await tasks.SaveAsync(task, ct);
@@ -205,7 +205,7 @@ public sealed class ReceivingService
         var putAway = await putAways.FindByReceivingTaskIdAsync(task.Id, ct);
         // An existing put-away means the goods were already accepted; creating a second one would
         // move the same stock off the dock twice.
-        if (putAway is not null || task.Status != WarehouseTaskStatus.Confirmed
+        if (putAway is not null || task.Status != WarehouseTaskStatus.PhysicallyConfirmed
             || !ReceivingStages.IsReceiving(task.Type))
         {
             return new ReceiptView(task, putAway);
@@ -226,15 +226,15 @@ public sealed class ReceivingService
         // created here.
         var subtree = tree.Subtree(warehouseId);
         var unplaced = subtree.FirstOrDefault(
-            l => l.Purpose == LocationPurpose.Reception && l.IsActive);
+            l => l.Purpose == LocationPurpose.Receiving && l.IsActive);
         if (unplaced is null)
         {
             // The new reception point's code is the warehouse code with "-RCV" appended, so a
             // warehouse coded A1 gets A1-RCV.
             unplaced = warehouse.AddChild(
-                Guid.NewGuid(), LocationKind.StorageZone,
+                Guid.NewGuid(), LocationKind.Zone,
                 warehouse.Code + "-RCV", ReceivingAreaName,
-                LocationPurpose.Reception);
+                LocationPurpose.Receiving);
             await locations.UpsertAsync(unplaced, ct);
             // The tree is rebuilt so the suggestion policy below can see the reception point just
             // created.

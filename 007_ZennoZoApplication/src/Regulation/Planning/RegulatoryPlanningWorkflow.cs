@@ -20,7 +20,7 @@ public sealed record RegulatoryPlanView(
 /// <param name="StatedBy">Кем сообщены.</param>
 public sealed record SupplierFacts(
     PlanningParty Supplier,
-    BusinessTransaction Transaction = BusinessTransaction.Undeclared,
+    BusinessTransaction Transaction = BusinessTransaction.Unknown,
     string StatedBy = "администратор");
 
 /// <summary>
