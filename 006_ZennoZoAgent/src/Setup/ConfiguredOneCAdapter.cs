@@ -1,3 +1,5 @@
+using System.Net.Http.Headers;
+using System.Text;
 using ZennoZo.Adapters.OneC;
 using ZennoZo.Application.Abstractions;
 using ZennoZo.Application.OneC;
@@ -73,7 +75,13 @@ public sealed class ConfiguredOneCAdapter(SetupService setup, IHttpClientFactory
             {
                 try
                 {
-                    var adapter = OneCAdapters.Create(mode, http.CreateClient("OneC"));
+                    var client = http.CreateClient("OneC");
+                    client.BaseAddress = uri;
+                    client.Timeout = TimeSpan.FromSeconds(config.TimeoutSeconds > 0 ? config.TimeoutSeconds : 30);
+                    if (!string.IsNullOrEmpty(config.Username))
+                        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                            Convert.ToBase64String(Encoding.UTF8.GetBytes($"{config.Username}:{config.Password}")));
+                    var adapter = OneCAdapters.Create(mode, client);
                     built = new Built(fingerprint, adapter, null, adapter.Id);
                 }
                 catch (InvalidOperationException e)

@@ -54,7 +54,7 @@ public sealed class SetupSummaryService
         // instead of making a network call with an unusable address.
         if (IsRequested("1c") && oneCConfigured)
         {
-            oneCStatus = await _oneC.CheckAsync(force: true, ct);
+            oneCStatus = await _oneC.CheckAsync(refresh: true, ct);
         }
         else
             oneCStatus = _oneC.Last;
@@ -65,9 +65,9 @@ public sealed class SetupSummaryService
         // excluded even when its own flag is set.
         bool IsLocationActive(Location l) => tree.IsEffectivelyActive(l.Id);
         var active = all.Where(IsLocationActive).ToList();
-        // A storage zone counts only if it lies below city level, its purpose is storage, and it
+        // A storage zone counts only if it lies below warehouse level, its purpose is storage, and it
         // has no active children. Nested storage is therefore counted once, at its leaves.
-        bool IsLeafStorage(Location l) => l.Kind > LocationKind.LocalityCity
+        bool IsLeafStorage(Location l) => l.Kind > LocationKind.Warehouse
             && tree.PurposeOf(l.Id) == LocationPurpose.Storage
             && !active.Any(c => c.ParentId == l.Id);
         var storageZones = active.Count(IsLeafStorage);
@@ -164,9 +164,9 @@ public sealed class SetupSummaryService
             try { test = await i.TestConnectionAsync(ct); }
             catch (Exception e) when (e is not OperationCanceledException)
             {
-                test = new ConnectionTestResult(i.System, i.Provider, Ok: false, _clock.UtcNow,
+                test = new ConnectionTestResult(i.System, i.Provider, Connected: false, _clock.UtcNow,
                     i.Capabilities, new Dictionary<string, string>(), new RegulatoryError(
-                        RegulatoryErrorKind.Internal, "CHECK_FAILED", e.Message, null)
+                        RegulatoryErrorKind.Unavailable, "CHECK_FAILED", e.Message, null)
                     { System = i.System }, null);
             }
         }

@@ -105,13 +105,13 @@ public static class StarterLayout
 
             if (bins > 0)
             {
-                var storage = await Ensure(warehouse, LocationKind.Zone, $"{wh}-{prefix}", $"Зона хранения {prefix}", LocationPurpose.General);
+                var storage = await Ensure(warehouse, LocationKind.Zone, $"{wh}-{prefix}", $"Зона хранения {prefix}", LocationPurpose.Storage);
                 // Bins are added only when the storage zone is active and sits directly under this
                 // warehouse. If its code is matched somewhere else, it is reported as skipped and
                 // no bins are made.
                 if (storage is { Kind: LocationKind.Zone, IsActive: true, ParentId: { } p } && p == warehouse.Id)
                     for (var i = 1; i <= bins; i++)
-                        await Ensure(storage, LocationKind.Bin, $"{prefix}-{i:00}", $"Ячейка {prefix}-{i:00}", LocationPurpose.General);
+                        await Ensure(storage, LocationKind.Bin, $"{prefix}-{i:00}", $"Ячейка {prefix}-{i:00}", LocationPurpose.Storage);
             }
 
             if (r.Shipping != false && !subtree.Any(l => l.Purpose == LocationPurpose.Shipping && l.IsActive))
