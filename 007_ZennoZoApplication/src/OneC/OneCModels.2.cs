@@ -30,7 +30,7 @@ public sealed record OneCSubmissionResult(
 public sealed record OneCIntegrationStatus(
     string Adapter,
     bool Reachable,
-    OneCCapabilities Capabilities,
+    OneCCapabilities? Capabilities,
     string? Error,
     DateTimeOffset CheckedAt,
     long ElapsedMs);
