@@ -18,12 +18,12 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
     /// </summary>
     private static readonly ExternalActionState[] Severity =
     [
-        ExternalActionState.BusinessBlocker,
-        ExternalActionState.Failed,
-        ExternalActionState.Retrying,
-        ExternalActionState.EnterpriseRequired,
-        ExternalActionState.InProgress,
-        ExternalActionState.AwaitingExternalState,
+        ExternalActionState.Rejected,
+        ExternalActionState.FailedRetryable,
+        ExternalActionState.Uncertain,
+        ExternalActionState.NeedsConfiguration,
+        ExternalActionState.Processing,
+        ExternalActionState.WaitingForProvider,
     ];
 
     private readonly IMercuryRepository repository;
@@ -45,7 +45,7 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
     {
         // Null means the linker gives no state: the action is not for Mercury or is no longer
         // planned.
-        if (action.System != ExternalSystem.Mercury || action.Outcome != PlannedActionOutcome.Planned) return null;
+        if (action.System != ExternalSystem.Mercury || action.Outcome != PlannedActionOutcome.Required) return null;
         // Both the stored provider and the adapter must be ready, or unconfigured cases return
         // null.
         var configured = this.settings.Current.HasProvider && this.adapter.IsConfigured;
@@ -54,7 +54,7 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
             case "TASK":
                 var docs = await this.repository.ListIncomingAsync(plan.SubjectId, ct);
                 if (docs.Count == 0) return configured
-                    ? (ExternalActionState.AwaitingExternalState, "Ждёт входящего эВСД поставщика в Меркурии; гашение — само, после сверки с приёмкой.")
+                    ? (ExternalActionState.WaitingForProvider, "Ждёт входящего эВСД поставщика в Меркурии; гашение — само, после сверки с приёмкой.")
                     : null;
                 var states = new List<(ExternalActionState State, string? Reason)>();
                 foreach (var doc in docs)
@@ -65,17 +65,17 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
                         var step = operation.Step(ExternalSystem.Mercury);
                         states.Add((ExternalActionStates.From(step), step.LastError));
                     }
-                    else if (doc.MatchState == IncomingVsdMatchState.Problem)
+                    else if (doc.MatchState == IncomingVsdMatchState.NeedsReview)
                     {
-                        states.Add((ExternalActionState.EnterpriseRequired, $"эВСД {doc.Document.Number ?? doc.Document.Uuid[..8]}: {string.Join(" ", doc.ProblemList)}"));
+                        states.Add((ExternalActionState.NeedsConfiguration, $"эВСД {doc.Document.Number ?? doc.Document.Uuid[..8]}: {string.Join(" ", doc.ProblemList)}"));
                     }
-                    else if (doc.MatchState == IncomingVsdMatchState.Discharged)
+                    else if (doc.MatchState == IncomingVsdMatchState.Extinguished)
                     {
                         states.Add((ExternalActionState.Succeeded, "Погашен в Меркурии."));
                     }
                     else
                     {
-                        states.Add((ExternalActionState.AwaitingExternalState, "эВСД получен, ждёт сверки с приёмкой."));
+                        states.Add((ExternalActionState.WaitingForProvider, "эВСД получен, ждёт сверки с приёмкой."));
                     }
                 }
 
@@ -100,8 +100,8 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
                         // With no current snapshot, only an annulled latest snapshot changes the
                         // message; the state stays AwaitingExternalState.
                         return latest?.DiscardKind == "ANNULLED"
-                            ? (ExternalActionState.AwaitingExternalState, "эВСД аннулированы — ждёт изменения груза или «Пересобрать».")
-                            : (ExternalActionState.AwaitingExternalState, "Сведения пересобираются: рейс снова погружают.");
+                            ? (ExternalActionState.WaitingForProvider, "эВСД аннулированы — ждёт изменения груза или «Пересобрать».")
+                            : (ExternalActionState.WaitingForProvider, "Сведения пересобираются: рейс снова погружают.");
                     }
 
                     var subject = current.Subject(consignment);
@@ -111,20 +111,20 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
                     foreach (var document in issued.Where(d => d.Consignment == subject))
                     {
                         var withdrawal = await this.operations.FindByTaskAsync(
-                            plan.SubjectId, OperationKind.MercuryWithdraw, $"withdraw-{document.Uuid}", ct);
+                            plan.SubjectId, OperationKind.MercuryWithdrawVsd, $"withdraw-{document.Uuid}", ct);
                         if (withdrawal is not null && withdrawal.Step(ExternalSystem.Mercury).Status != ExternalStepStatus.Succeeded)
                         {
                             var step = withdrawal.Step(ExternalSystem.Mercury);
                             // An unfinished withdrawal is never reported as Succeeded.
                             return (ExternalActionStates.From(step) == ExternalActionState.Succeeded
-                                ? ExternalActionState.AwaitingExternalState
+                                ? ExternalActionState.WaitingForProvider
                                 : ExternalActionStates.From(step), "эВСД аннулируется по решению человека.");
                         }
                     }
 
                     // Submit operations are looked up by the consignment subject as their task
                     // key.
-                    var operation = await this.operations.FindByTaskAsync(plan.SubjectId, OperationKind.MercurySubmit, subject, ct);
+                    var operation = await this.operations.FindByTaskAsync(plan.SubjectId, OperationKind.MercuryOutgoingVsd, subject, ct);
                     if (operation is not null)
                     {
                         var step = operation.Step(ExternalSystem.Mercury);
@@ -137,12 +137,12 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
                         // Only WAITING_FOR_MANUAL is treated as waiting; any other outbound plan
                         // state needs enterprise action.
                         return (outbound.State == "WAITING_FOR_MANUAL"
-                            ? ExternalActionState.AwaitingExternalState
-                            : ExternalActionState.EnterpriseRequired, outbound.Note);
+                            ? ExternalActionState.WaitingForProvider
+                            : ExternalActionState.NeedsConfiguration, outbound.Note);
                     }
 
                     return configured
-                        ? (ExternalActionState.AwaitingExternalState, "Ждёт распределения по записям складского журнала Меркурия.")
+                        ? (ExternalActionState.WaitingForProvider, "Ждёт распределения по записям складского журнала Меркурия.")
                         : null;
                 }
                 // A shipment action without a consignment falls through and returns null.
@@ -153,7 +153,7 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
                 {
                     // The first write-off operation in list order decides the state; other kinds
                     // are ignored.
-                    if (operation.Kind == OperationKind.MercuryWriteOff)
+                    if (operation.Kind == OperationKind.MercuryInventory)
                     {
                         var step = operation.Step(ExternalSystem.Mercury);
                         return (ExternalActionStates.From(step), step.LastError);
@@ -161,7 +161,7 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
                 }
 
                 return configured
-                    ? (ExternalActionState.EnterpriseRequired, "Списание не оформлено: нет подходящей записи складского журнала.")
+                    ? (ExternalActionState.NeedsConfiguration, "Списание не оформлено: нет подходящей записи складского журнала.")
                     : null;
 
             default:

@@ -19,14 +19,14 @@ public sealed class MercuryDispatchGate : IShipmentDispatchGate
     public MercuryDispatchGate(MercuryService mercury) => bot = mercury;
 
     /// <summary>
-    /// Only a Ready shipment that is not being cancelled is frozen; any other status or a
+    /// Only a Loaded shipment that is not being cancelled is frozen; any other status or a
     /// cancelling shipment returns without calling the service.
     /// </summary>
     public async Task PrepareAsync(Shipment shipment, CancellationToken ct = default)
     {
         // Рейс готов, но ещё не отправлен: он замораживается сразу.
         // Если этот же рейс уже отменяют — замораживать нечего.
-        if (shipment.Status == OutboundStatus.Ready && !shipment.IsCancelling)
+        if (shipment.Status == OutboundStatus.Loaded && !shipment.IsCancelling)
             await bot.FreezeReadyAsync(shipment, "СкладСкан (автоматически)", false, ct);
     }
 

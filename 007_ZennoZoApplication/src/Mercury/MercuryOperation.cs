@@ -56,9 +56,9 @@ public sealed class MercuryOperation :
 
     public string AuditTopic(OperationExecution operation) => operation.Kind switch
     {
-        OperationKind.MercuryIncomingReceipt => "mercury.incoming",
-        OperationKind.MercuryOutgoingShipment => "mercury.outgoing",
-        OperationKind.MercuryVetDocumentWithdraw => "mercury.withdraw",
+        OperationKind.MercuryIncomingVsd => "mercury.incoming",
+        OperationKind.MercuryOutgoingVsd => "mercury.outgoing",
+        OperationKind.MercuryWithdrawVsd => "mercury.withdraw",
         _ => "mercury.inventory",
     };
 
@@ -67,8 +67,8 @@ public sealed class MercuryOperation :
     /// step must have both one of the four kinds and a Mercury payload frozen under this key.
     /// </summary>
     public bool Owns(OperationExecution operation) =>
-        operation.Kind is OperationKind.MercuryIncomingReceipt or OperationKind.MercuryOutgoingShipment
-            or OperationKind.MercuryLocalInventoryApply or OperationKind.MercuryVetDocumentWithdraw
+        operation.Kind is OperationKind.MercuryIncomingVsd or OperationKind.MercuryOutgoingVsd
+            or OperationKind.MercuryInventory or OperationKind.MercuryWithdrawVsd
         && FrozenEnvelope.IsOf(operation.Steps.FirstOrDefault(s => s.System == ExternalSystem.Mercury)?.Payload, Key);
 
     public bool CanSend => _settings.Current.HasProvider && _adapter.IsConfigured;
@@ -82,19 +82,19 @@ public sealed class MercuryOperation :
             // Negative seconds are clamped to zero, and retry delays to at least one second.
             var o = _options();
             return new ExternalOperationTiming(
-                uncertainTimeout: TimeSpan.FromSeconds(Math.Max(0, o.UncertainLookupDelaySeconds)),
-                catchUpWindow: TimeSpan.FromSeconds(60),
-                retryBase: TimeSpan.FromSeconds(Math.Max(1, o.RetryBaseSeconds)),
-                retryMax: TimeSpan.FromSeconds(Math.Max(1, o.RetryMaxSeconds)),
-                pollBase: TimeSpan.FromSeconds(Math.Max(0, o.PollBaseSeconds)),
-                pollMax: TimeSpan.FromSeconds(Math.Max(0, o.PollMaxSeconds)));
+                UncertainLookupDelay: TimeSpan.FromSeconds(Math.Max(0, o.UncertainLookupDelaySeconds)),
+                WaitingForSignatureRetry: TimeSpan.FromSeconds(60),
+                RetryBase: TimeSpan.FromSeconds(Math.Max(1, o.RetryBaseSeconds)),
+                RetryMax: TimeSpan.FromSeconds(Math.Max(1, o.RetryMaxSeconds)),
+                PollBase: TimeSpan.FromSeconds(Math.Max(0, o.PollBaseSeconds)),
+                PollMax: TimeSpan.FromSeconds(Math.Max(0, o.PollMaxSeconds)));
         }
     }
 
     public RegulatoryResult<BuiltOperation> Build(MercuryOperationInput input)
     {
-        if (input.Kind is not (OperationKind.MercuryOutgoingShipment or OperationKind.MercuryIncomingReceipt
-            or OperationKind.MercuryVetDocumentWithdraw or OperationKind.MercuryLocalInventoryApply))
+        if (input.Kind is not (OperationKind.MercuryOutgoingVsd or OperationKind.MercuryIncomingVsd
+            or OperationKind.MercuryWithdrawVsd or OperationKind.MercuryInventory))
             return new RegulatoryError(RegulatoryErrorKind.Refused, "MERCURY_KIND", $"{input.Kind} is not a Mercury operation.");
         // The frozen XML must be of the kind named in the metadata, because SubmitAsync sends the
         // body under meta.Kind.

@@ -17,19 +17,19 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     /// <summary>Фиксация сведений для Меркурия по полностью погруженному рейсу. Идемпотентно: текущий снимок возвращается как есть.</summary>
     public async Task<ReadyState> FreezeReadyAsync(Shipment shipment, string actor, bool force = false, CancellationToken ct = default)
     {
-        var snapshots = await bqc.ListSnapshotsAsync(shipment.Id, ct);
+        var snapshots = await _repository.ListSnapshotsAsync(shipment.Id, ct);
         var existing = snapshots.LastOrDefault(s => s.IsCurrent);
         // Idempotent: once a current snapshot exists it is returned unchanged, even if the
-        // shipment has since left Loading or is being cancelled.
+        // shipment has since left Loaded or is being cancelled.
         if (existing is not null) return new ReadyState(existing, true);
         // Only a fully loaded trip that is not being cancelled can be frozen. Anything else
         // reports not ready and writes nothing.
-        if (shipment.Status != OutboundStatus.Loading || shipment.IsCancelling) return new ReadyState(null, false);
+        if (shipment.Status != OutboundStatus.Loaded || shipment.IsCancelling) return new ReadyState(null, false);
 
-        var facts = shipment.ReadyFacts(bqo.UtcNow);
-        var warehouseEvent = await bqk.ReadyToDispatchEventAsync(shipment, facts, ct);
-        var plan = await bqk.PreviewAsync(warehouseEvent, ct);
-        var lines = MercuryLines(plan.Actions.Where(a => a.System == ExternalSystem.Mercury && a.Outcome != PlannedActionOutcome.Skipped)
+        var facts = shipment.ReadyFacts(_clock.UtcNow);
+        var warehouseEvent = await _planning.ReadyToDispatchEventAsync(shipment, facts, ct);
+        var plan = await _planning.PreviewAsync(warehouseEvent, ct);
+        var lines = MercuryLines(plan.Actions.Where(a => a.System == ExternalSystem.Mercury && a.Outcome != PlannedActionOutcome.NotRequired)
             .Select(a => (a.Consignment, a.Lines)));
         // A trip with no Mercury actions left after skipping has nothing to certify, so no
         // snapshot is created.
@@ -51,10 +51,10 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             facts, Sha256(facts), facts.FrozenAt, actor);
         // Snapshot insert and plan run in one transaction, so a plan never exists without its
         // snapshot.
-        var inserted = await bqm.InTransactionAsync(async () =>
+        var inserted = await _uow.InTransactionAsync(async () =>
         {
-            if (!await bqc.InsertSnapshotAsync(snapshot, ct)) return false;
-            await bqk.PlanAsync(warehouseEvent, actor, ct);
+            if (!await _repository.InsertSnapshotAsync(snapshot, ct)) return false;
+            await _planning.PlanAsync(warehouseEvent, actor, ct);
             return true;
         }, ct);
         // A false insert means another writer stored the snapshot first. Its current snapshot is
@@ -85,9 +85,9 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     public async Task<int> FreezeReadyShipmentsAsync(CancellationToken ct = default)
     {
         var frozen = 0;
-        foreach (var shipment in await bqh.ListAsync(false, ct))
+        foreach (var shipment in await _shipments.ListAsync(false, ct))
         {
-            if (shipment.Status != OutboundStatus.Loading || shipment.IsCancelling) continue;
+            if (shipment.Status != OutboundStatus.Loaded || shipment.IsCancelling) continue;
             // Trips that already have a current snapshot are skipped. The count covers only newly
             // created snapshots.
             if (await CurrentSnapshotAsync(shipment.Id, ct) is not null) continue;
@@ -101,19 +101,19 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     {
         var planned = 0;
         // Each pass looks at no more than 500 current plans. The rest wait for later passes.
-        foreach (var plan in await bqj.ListCurrentAsync(500, ct))
+        foreach (var plan in await _plans.ListCurrentAsync(500, ct))
         {
-            if (plan.EventType != WarehouseEventType.ReadyToDispatch) continue;
+            if (plan.EventType != WarehouseEventType.ShipmentReadyToDispatch) continue;
             if (await CurrentSnapshotAsync(plan.SubjectId, ct) is not { } snapshot) continue;
             // Stops of a snapshot with a requested annulment are not processed.
             if (await AnnulmentRequestedAsync(snapshot, ct)) continue;
             foreach (var action in plan.Actions.Where(a => a.System == ExternalSystem.Mercury
-                && a.Outcome == PlannedActionOutcome.Planned && a.Operation == "VSD_OUTGOING"
+                && a.Outcome == PlannedActionOutcome.Required && a.Operation == "VSD_OUTGOING"
                 && a.Consignment is not null))
             {
                 // An existing operation for this stop means it has already been processed. This
                 // makes repeated passes safe.
-                if (await bqf.FindByTaskAsync(plan.SubjectId, OperationKind.VsdOutgoing,
+                if (await _operations.FindByTaskAsync(plan.SubjectId, OperationKind.MercuryOutgoingVsd,
                         snapshot.Subject(action.Consignment), ct) is not null)
                     continue;
                 var outcome = await PlanStopAsync(snapshot, action.Consignment, action.Lines, ct);
@@ -129,7 +129,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     public async Task<MercuryOutboundPlan?> PlanStopAsync(MercuryShipmentSnapshot snapshot, string consignment,
         IReadOnlyList<int> mercuryLines, CancellationToken ct = default)
     {
-        var s = bqb.Current;
+        var s = _settings.Current;
         var shipmentId = snapshot.ShipmentId;
         var subject = snapshot.Subject(consignment);
         var facts = snapshot.Facts;
@@ -142,9 +142,9 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             kind != FailureKind ? problemOrReason : null,
             policy, transactionType, operationId, ct);
 
-        var shipment = await bqh.FindAsync(shipmentId, ct);
+        var shipment = await _shipments.FindAsync(shipmentId, ct);
         // Returns null and records nothing unless the trip is still loading and not cancelling.
-        if (shipment is null || shipment.Status != OutboundStatus.Loading || shipment.IsCancelling)
+        if (shipment is null || shipment.Status != OutboundStatus.Loaded || shipment.IsCancelling)
             return null;
         // The consignment key must resolve to a stop sequence that exists in the snapshot.
         if (MercuryOutboundKeys.Stop(consignment) is not int sequence
@@ -153,7 +153,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
 
         // Frozen and current facts are compared only on this stop's Mercury lines, so changes at
         // other stops do not block it.
-        var changes = MercuryShipmentFacts.Differences(facts, shipment.ReadyFacts(bqo.UtcNow),
+        var changes = MercuryShipmentFacts.Differences(facts, shipment.ReadyFacts(_clock.UtcNow),
             mercuryLines.Select(line => (sequence, line)).ToList());
         if (changes.Count > 0)
             return await Plan("NEEDS_REVIEW",
@@ -176,7 +176,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
 
         var demand = Demand(stop, mercuryLines);
         var policy = s.PolicyFor(enterprise);
-        var existing = (await bqc.ListAllocationsAsync(shipmentId, subject, ct)).ToList();
+        var existing = (await _repository.ListAllocationsAsync(shipmentId, subject, ct)).ToList();
         IReadOnlyList<MercuryAllocation> allocations;
         // Saved choices, manual or from an earlier automatic pass, are reused rather than
         // recomputed. Staleness is checked below.
@@ -199,7 +199,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 return await Plan("NEEDS_REVIEW", string.Join(" ", result.Problems), result.Policy, decision.Type, null);
             allocations = result.Portions.Select(p => new MercuryAllocation(Guid.NewGuid(), shipmentId, subject,
                 p.LineNo, p.ProductId, p.Source.Lot.Id, p.Source.Entry.StockEntryGuid, p.Source.Entry.StockEntryUuid,
-                p.Quantity, p.Source.Entry.Unit, result.Policy, bqo.UtcNow, SystemActor, p.Source.ExpiryDate)).ToList();
+                p.Quantity, p.Source.Entry.Unit, result.Policy, _clock.UtcNow, SystemActor, p.Source.ExpiryDate)).ToList();
         }
 
         List<string> stale = [];
@@ -207,7 +207,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // must be chosen again.
         foreach (var a in allocations)
         {
-            var entry = await bqc.CurrentStockEntryAsync(a.MercuryStockEntryGuid, ct);
+            var entry = await _repository.CurrentStockEntryAsync(a.MercuryStockEntryGuid, ct);
             if (entry is null || entry.StockEntryUuid != a.MercuryStockEntryUuid)
                 stale.Add(MercuryAllocator.Short(a.MercuryStockEntryGuid));
         }
@@ -224,24 +224,24 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             consignor, consignee,
             allocations.Select((a, i) => new MercuryOutgoingConsignment($"c{i + 1}",
                 a.MercuryStockEntryGuid, a.MercuryStockEntryUuid, a.AllocatedQuantity, a.Unit,
-                IncomingServiceGuid: null)).ToList(),
+                UnitGuid: null!)).ToList(),
             decision.Type!.Value, facts.Route.Vehicle.Plate, facts.Route.Vehicle.TrailerPlate, facts.Number,
             DateOnly.FromDateTime(facts.FrozenAt.UtcDateTime),
             s.OutgoingPurposeGuid, s.CargoExpertized);
-        var meta = new MercuryOperationMeta(MercuryApplicationKind.DomesticTransportation, requestGuid, enterprise.Guid,
+        var meta = new MercuryOperationMeta(MercuryApplicationKind.PrepareOutgoingConsignment, requestGuid, enterprise.Guid,
             null, null,
             allocations.Select(a => new MercuryOperationSource(a.MercuryStockEntryGuid,
                 a.MercuryStockEntryUuid, a.AllocatedQuantity, a.ZennoZoLotId)).ToList(),
             consignee.EnterpriseGuid, decision.Type, null, "исходящий эВСД, " + consignment, facts.Number);
 
-        var frozen = await bqm.InTransactionAsync(async () =>
+        var frozen = await _uow.InTransactionAsync(async () =>
         {
             // Only freshly computed allocations replace the unfrozen ones. The replacement commits
             // together with the frozen operation.
             if (existing.Count == 0)
             {
-                await bqc.DeleteUnfrozenAllocationsAsync(shipmentId, subject, ct);
-                await bqc.InsertAllocationsAsync(allocations, ct);
+                await _repository.DeleteUnfrozenAllocationsAsync(shipmentId, subject, ct);
+                await _repository.InsertAllocationsAsync(allocations, ct);
             }
             return await FreezeOutgoingAsync(operationId, shipmentId, subject, request, meta, ct);
         }, ct);
@@ -267,8 +267,36 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             allocations[0].PolicyUsed, decision.Type, frozen.Value.Operation.Id);
     }
 
+    /// <summary>The plan state whose text is a problem found rather than a reason.</summary>
+    private const string FailureKind = MercuryOutboundPlan.NeedsReview;
+
+    /// <summary>Записывает исход оформления точки в план исходящего эВСД (по предмету редакции).</summary>
+    private async Task<MercuryOutboundPlan> Record(Guid shipmentId, string consignment, int revision, string kind,
+        string? problem, string? reason, MercuryAllocationPolicy? policy, MercuryTransactionType? transactionType,
+        Guid? operationId, CancellationToken ct)
+    {
+        var plan = new MercuryOutboundPlan(shipmentId, MercuryOutboundKeys.Subject(consignment, revision), kind,
+            problem ?? reason, policy, transactionType, operationId, _clock.UtcNow);
+        await _repository.SaveOutboundPlanAsync(plan, ct);
+        return plan;
+    }
+
     /// <summary>
-    /// A line without lots, or whose lots all lack a source, gives one demand for its whole shipped
+    /// Замораживает заявку исходящего эВСД точки и закрепляет за ней выбранные записи журнала.
+    /// </summary>
+    private async Task<RegulatoryResult<FrozenOperation>> FreezeOutgoingAsync(Guid operationId, Guid shipmentId,
+        string subject, MercuryOutgoingRequest request, MercuryOperationMeta meta, CancellationToken ct)
+    {
+        var frozen = await _coordinator.FreezeAsync(_handler, new MercuryOperationInput(operationId, shipmentId,
+            OperationKind.MercuryOutgoingVsd, null, subject, VetIsApplicationXml.Build(request), meta, _clock.UtcNow,
+            new { consignment = subject, request.WaybillNumber, sources = request.Consignments.Count }), SystemActor, ct);
+        if (frozen.Succeeded)
+            await _repository.SetAllocationOperationAsync(shipmentId, subject, frozen.Value!.Operation.Id, ct);
+        return frozen;
+    }
+
+    /// <summary>
+    /// A line without lots, or whose lots all lack a lot number, gives one demand for its whole shipped
     /// quantity. Otherwise each lot gives its own demand. For example, a line with lots of 4 and 6
     /// gives two demands, 4 and 6.
     /// </summary>
@@ -277,29 +305,12 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         var demand = new List<MercuryDemand>();
         foreach (var l in stop.Lines.Where(x => mercuryLines.Contains(x.LineNo)))
         {
-            if (l.Lots.Count == 0 || l.Lots.All(x => x.Source is null))
+            if (l.Lots.Count == 0 || l.Lots.All(x => string.IsNullOrWhiteSpace(x.Lot)))
                 demand.Add(new MercuryDemand(l.LineNo, l.ProductId, l.ShippedQuantity, l.Unit));
             else
-                demand.AddRange(l.Lots.Select(x => new MercuryDemand(l.LineNo, l.ProductId, x.ShippedQuantity, x.Unit)));
+                demand.AddRange(l.Lots.Select(x => new MercuryDemand(l.LineNo, l.ProductId, x.Quantity, l.Unit, x.Lot, x.ExpiryDate)));
         }
         return demand;
-    }
-
-    /// <summary>Свободные записи складского журнала по товарам; доля уже выбранного для исключаемой точки возвращается в остаток.</summary>
-    public async Task<IReadOnlyList<MercuryAllocationCandidate>> CandidatesAsync(IReadOnlySet<Guid> productIds,
-        string enterpriseGuid, Guid? excludeSubject, string? excludeConsignment, CancellationToken ct = default)
-    {
-        // An empty product set returns no candidates without querying.
-        if (productIds.Count == 0) return [];
-        var entries = await bqc.FreeEntriesAsync(enterpriseGuid, productIds, ct);
-        var own = new List<MercuryAllocation>();
-        // The excluded stop's own allocations in this shipment are summed per entry and passed
-        // back as free share. This way, re-choosing does not count its own earlier reservation
-        // against the stock.
-        if (excludeSubject is not null)
-            own.AddRange((await bqc.ListAllocationsAsync(excludeSubject, excludeConsignment, ct))
-                .Where(a => a.ShipmentId == excludeSubject));
-        return entries.Select(e => new MercuryAllocationCandidate(e, own.Sum(a => a.StockEntryShare(e.StockEntryGuid)))).ToList();
     }
 
     /// <summary>Ручной выбор записей журнала для точки; после сохранения точка оформляется заново.</summary>
@@ -312,15 +323,15 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             ?? throw new DomainException("mercury.not_ready", "Рейс ещё не погружен полностью: сведения для Меркурия не зафиксированы.");
         var subject = snapshot.Subject(consignment);
         // Once an operation exists for the stop, its allocations are fixed.
-        if (await bqf.FindByTaskAsync(shipmentId, OperationKind.VsdOutgoing, subject, ct) is not null)
+        if (await _operations.FindByTaskAsync(shipmentId, OperationKind.MercuryOutgoingVsd, subject, ct) is not null)
             throw new DomainException("mercury.allocation_frozen",
                 "Исходящий эВСД этой точки уже оформляется — выбор записей журнала изменить нельзя.");
-        var shipment = await bqh.FindAsync(shipmentId, ct);
+        var shipment = await _shipments.FindAsync(shipmentId, ct);
         var stop = snapshot.Facts.Stops.FirstOrDefault(x => x.Sequence == stopSequence)
             ?? throw new DomainException("mercury.stop_not_found", "Нет такой точки.");
         var lines = MercuryLinesOf(await ReadyPlanAsync(shipmentId, ct), consignment);
         var demand = Demand(stop, lines);
-        var enterprise = bqb.Current.EnterpriseFor(shipment.WarehouseLocationId)
+        var enterprise = _settings.Current.EnterpriseFor(shipment.WarehouseLocationId)
             ?? throw new DomainException("mercury.not_configured", "Не настроена площадка Меркурия.");
         var candidates = await CandidatesAsync(demand.Select(x => x.ProductId).ToHashSet(), enterprise.Guid,
             shipmentId, subject, ct);
@@ -330,13 +341,13 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
 
         var allocations = result.Portions.Select(p => new MercuryAllocation(Guid.NewGuid(), shipmentId, subject,
             p.LineNo, p.ProductId, p.Source.Lot.Id, p.Source.Entry.StockEntryGuid, p.Source.Entry.StockEntryUuid,
-            p.Quantity, p.Source.Entry.Unit, MercuryAllocationPolicy.Manual, bqo.UtcNow, actor, p.Source.ExpiryDate)).ToList();
+            p.Quantity, p.Source.Entry.Unit, MercuryAllocationPolicy.Manual, _clock.UtcNow, actor, p.Source.ExpiryDate)).ToList();
         // Deleting unfrozen allocations and inserting the new ones is atomic, so the stop never
         // holds a mix of old and new choices.
-        await bqm.InTransactionAsync(async () =>
+        await _uow.InTransactionAsync(async () =>
         {
-            await bqc.DeleteUnfrozenAllocationsAsync(shipmentId, subject, ct);
-            await bqc.InsertAllocationsAsync(allocations, ct);
+            await _repository.DeleteUnfrozenAllocationsAsync(shipmentId, subject, ct);
+            await _repository.InsertAllocationsAsync(allocations, ct);
             return true;
         }, ct);
         await AuditAsync("mercury.outgoing.manual", new

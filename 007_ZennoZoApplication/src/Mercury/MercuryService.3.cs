@@ -3,7 +3,6 @@ using ZennoZo.Application.Abstractions;
 using ZennoZo.Application.External;
 using ZennoZo.Application.Regulation.Planning;
 using ZennoZo.Domain.Audit;
-using ZennoZo.Domain.Core;
 using ZennoZo.Domain.Mercury;
 using ZennoZo.Domain.Regulation.Planning;
 using ZennoZo.Domain.Sync;
@@ -15,7 +14,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
 {
     /// <summary>Состояние действия о "Меркурии" для зон: последний снимок по нему, есть ли в отгрузке
     /// строка с кодом "Меркурия" и — если действие аннулировано — снимок аннулирования.</summary>
-    public sealed record ReadyState(MercuryShipmentSnapshot Snapshot, bool HasMercuryLines,
+    public sealed record ReadyState(MercuryShipmentSnapshot? Snapshot, bool HasMercuryLines,
         MercuryShipmentSnapshot? Annulled = null);
 
     /// <summary>Состояние остановки — для диспетчеризации зон.</summary>
@@ -35,7 +34,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         {
             // CancellationToken.None keeps the write from being cancelled along with the caller;
             // details are serialized with MercuryOperation.Json.
-            await bqn.WriteAsync(new AuditEvent(bqo.UtcNow, AuditActor, action, null,
+            await _audit.WriteAsync(new AuditEvent(_clock.UtcNow, AuditActor, action, null,
                 JsonSerializer.Serialize(details, MercuryOperation.Json)), CancellationToken.None);
         }
         catch (Exception)

@@ -10,14 +10,14 @@ namespace ZennoZo.Application.Mercury;
 
 public sealed partial class MercuryService : IExternalOperationSource, IMercuryResultSink
 {
-    public async Task ApplyAsync(OperationExecution operation, InstructionMeta meta, MercuryApplicationOutcome outcome, CancellationToken ct)
+    public async Task ApplyAsync(OperationExecution operation, MercuryOperationMeta meta, MercuryApplicationOutcome outcome, CancellationToken ct)
     {
-        var at = clock.UtcNow;
+        var at = _clock.UtcNow;
 
         // Every outcome is recorded before the status check, so rejected and failed applications
         // are kept too. The stock and certificate payload is serialized only for Completed
         // outcomes, and errors are joined as "code: message; …".
-        await vsd.RecordApplicationAsync(new MercuryApplicationRecord(
+        await _repository.RecordApplicationAsync(new MercuryApplicationRecord(
             outcome.ApplicationId, operation.Id, meta.Kind.ToString(), outcome.Status.ToString(),
             outcome.Status == MercuryApplicationStatus.Completed
                 ? JsonSerializer.Serialize(new
@@ -43,28 +43,28 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 // Without an incoming document id, or when it is not found, the case exits before
                 // anything else: no stock entries are recorded, no lot is made and no audit entry
                 // is written.
-                var document = meta.IncomingDocumentId is { } documentId ? await vsd.FindIncomingAsync(documentId, ct) : null;
+                var document = meta.IncomingDocumentId is { } documentId ? await _repository.FindIncomingAsync(documentId, ct) : null;
                 if (document is null)
                 {
                     break;
                 }
 
-                // Prefer the stock entry whose VisId matches the extinguished certificate and fall
+                // Prefer the stock entry made from the extinguished certificate and fall
                 // back to the first one. With no stock entries, entry is null and no lot is
                 // created or linked.
-                var entry = outcome.StockEntries.FirstOrDefault(e => e.VisId == meta.VetDocumentUuid)
+                var entry = outcome.StockEntries.FirstOrDefault(e => e.SourceVetDocumentUuid == meta.VetDocumentUuid)
                             ?? outcome.StockEntries.FirstOrDefault();
                 // Every returned stock entry is recorded, not only the one chosen for the lot.
                 foreach (var stockEntry in outcome.StockEntries)
                 {
-                    await vsd.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
+                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
                 }
 
                 Guid? lotId = document.LotId;
                 if (entry is not null)
                 {
-                    var task = await tasks.FindByIdAsync(document.TaskId!.Value, ct);
-                    var line = task?.Lines.FirstOrDefault(l => l.Id == document.PositionId);
+                    var task = await _tasks.FindByIdAsync(document.TaskId!.Value, ct);
+                    var line = task?.Lines.FirstOrDefault(l => l.LineNo == document.LineNo);
                     // A lot is created only when the document has none yet, so running the same
                     // outcome again reuses the existing lot instead of making a second one.
                     if (lotId is null && line is not null)
@@ -73,35 +73,35 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                         // единицы одной позиции слились бы в одну партию с одним номером в печати
                         var vet = document.Document;
                         var lot = new ZennoZoLot(
-                            LotId: Guid.NewGuid(),
+                            Id: Guid.NewGuid(),
                             ProductId: line.ProductId,
-                            BatchNo: vet.BatchId ?? entry.BatchId
+                            LotNumber: vet.BatchId ?? entry.BatchId
                                      ?? $"{task!.Number}/{line.LineNo}/{vet.Number ?? vet.Uuid[..8]}",
                             ProductionDate: entry.ProductionDate ?? vet.ProductionDate,
                             ExpiryDate: entry.ExpiryDate ?? vet.ExpiryDate,
                             ReceivedAt: at,
-                            InboundTaskId: task.Id,
-                            InboundPositionLineNo: line.LineNo,
+                            TaskId: task.Id,
+                            LineNo: line.LineNo,
                             Unit: entry.Unit);
-                        await vsd.InsertLotAsync(lot, ct);
+                        await _repository.InsertLotAsync(lot, ct);
                         lotId = lot.Id;
                     }
 
                     if (lotId is { } linkedLotId)
                     {
-                        await vsd.LinkAsync(new MercuryLotLink(
+                        await _repository.LinkAsync(new MercuryLotLink(
                             entry.StockEntryGuid, linkedLotId,
-                            Reason: $"гашение эВСД {document.Document.Number ?? document.Document.Uuid}",
-                            At: at, Actor: SystemActor), ct);
+                            Source: $"гашение эВСД {document.Document.Number ?? document.Document.Uuid}",
+                            LinkedAt: at, LinkedBy: SystemActor), ct);
                     }
                 }
 
-                // The document is marked Accepted even when no stock entry came back. In that case
+                // The document is marked extinguished even when no stock entry came back. In that case
                 // the result stock-entry fields and possibly the lot stay null.
-                await vsd.UpdateIncomingAsync(document with
+                await _repository.UpdateIncomingAsync(document with
                 {
-                    Document = document.Document with { Status = MercuryVetDocumentStatus.Accepted },
-                    MatchState = IncomingVsdMatchState.Accepted,
+                    Document = document.Document with { Status = MercuryVetDocumentStatus.Utilized },
+                    MatchState = IncomingVsdMatchState.Extinguished,
                     ResultStockEntryGuid = entry?.StockEntryGuid,
                     ResultStockEntryUuid = entry?.StockEntryUuid,
                     LotId = lotId,
@@ -121,15 +121,15 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             {
                 foreach (var stockEntry in outcome.StockEntries)
                 {
-                    await vsd.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
+                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
                 }
 
                 // Only outgoing and outgoing-transport certificates are stored as issued
                 // documents. Other types are ignored here.
                 foreach (var document in outcome.VetDocuments
-                             .Where(v => v.Type is MercuryVetDocumentType.Outgoing or MercuryVetDocumentType.OutgoingTransport))
+                             .Where(v => v.Type is MercuryVetDocumentType.Outgoing or MercuryVetDocumentType.Transport))
                 {
-                    await vsd.InsertOutgoingAsync(new MercuryOutgoingDocument(
+                    await _repository.InsertOutgoingAsync(new MercuryOutgoingDocument(
                         document.Uuid, operation.TaskId, operation.Subject ?? "", operation.Id, outcome.ApplicationId,
                         document.Number, document.SourceStockEntryGuid, document.Volume, document.Unit,
                         document.Status.ToString().ToUpperInvariant(), at), ct);
@@ -137,10 +137,10 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
 
                 // The outbound plan is found by task and subject, and is marked DONE only after
                 // its certificates have been stored.
-                var plan = await vsd.FindOutboundPlanAsync(operation.TaskId, operation.Subject ?? "", ct);
+                var plan = await _repository.FindOutboundPlanAsync(operation.TaskId, operation.Subject ?? "", ct);
                 if (plan is not null)
                 {
-                    await vsd.SaveOutboundPlanAsync(plan with { State = "DONE", UpdatedAt = at }, ct);
+                    await _repository.SaveOutboundPlanAsync(plan with { State = "DONE", UpdatedAt = at }, ct);
                 }
 
                 await AuditAsync("mercury.outgoing.issued", new
@@ -156,7 +156,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             {
                 foreach (var stockEntry in outcome.StockEntries)
                 {
-                    await vsd.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
+                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
                 }
 
                 await AuditAsync("mercury.outgoing.withdrawn", new
@@ -183,7 +183,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                         }
 
                         var withdrawn = await WithdrawalOfAsync(shipment.ShipmentId, document.Uuid, ct);
-                        if (withdrawn?.Step(ExternalSystem.Mercury).Status != ExternalStepStatus.Confirmed)
+                        if (withdrawn?.Step(ExternalSystem.Mercury).Status != ExternalStepStatus.Succeeded)
                         {
                             allWithdrawn = false;
                         }
@@ -202,23 +202,23 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             {
                 foreach (var stockEntry in outcome.StockEntries)
                 {
-                    await vsd.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
+                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
                 }
 
                 // Close a source only if its current stock entry still has the UUID sent in the
                 // application. If the UUID differs, a newer version has replaced it and is left
                 // open.
-                foreach (var source in meta.SourceList.Where(x => x.Kind == MercuryOperationSource.VisibleUnitKindValue))
+                foreach (var source in meta.SourceList)
                 {
-                    var current = await vsd.CurrentStockEntryAsync(source.Guid, ct);
+                    var current = await _repository.CurrentStockEntryAsync(source.Guid, ct);
                     if (current is not null && current.StockEntryUuid == source.Uuid)
                     {
-                        // Closing writes a new record with quantity 0 and status Closed, under the
+                        // Closing writes a new record with quantity 0 and status Consumed, under the
                         // same application id as the newly created entries.
-                        await vsd.RecordStockEntryAsync(current with
+                        await _repository.RecordStockEntryAsync(current with
                         {
                             Quantity = 0,
-                            Status = MercuryStockEntryStatus.Closed,
+                            Status = MercuryStockEntryStatus.Consumed,
                             UpdatedAt = at
                         }, appDocumentId, ct);
                     }

@@ -1,6 +1,4 @@
-using ZennoZo.Application.Common;
 using ZennoZo.Application.External;
-using ZennoZo.Application.Items;
 using ZennoZo.Domain.Catalog;
 using ZennoZo.Domain.Common;
 using ZennoZo.Domain.Mercury;
@@ -10,27 +8,19 @@ using ZennoZo.Domain.Tasks;
 namespace ZennoZo.Application.Mercury;
 
 /// <summary>Integration of Mercury (ВСД).</summary>
-public sealed partial class MercuryService(
-    IMercuryRepository repository,
-    ITransaction transaction,
-    IClock clock,
-    IAppLogger logger,
-    Licensing.ILicenseService licenses,
-    IExternalResultReader external,
-    IOperationLogRepository operationLog,
-    IImmediateOperationRunner immediateOperationRunner)
-    : IExternalOperationSource, IMercuryResultSink
+public sealed partial class MercuryService : IExternalOperationSource, IMercuryResultSink
 {
-    private readonly IOperationLogRepository _operationLog = operationLog;
-
-    private async Task<IReadOnlyList<MercuryAllocationCandidate>> CandidatesAsync(
+    /// <summary>Свободные записи складского журнала по товарам; доля уже выбранного для исключаемой точки возвращается в остаток.</summary>
+    public async Task<IReadOnlyList<MercuryAllocationCandidate>> CandidatesAsync(
         IReadOnlySet<Guid> productIds,
+        string enterpriseGuid,
         Guid? excludeSubject,
         string? excludeConsignment,
-        string enterpriseGuid,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
-        var lots = (await repository.ListLotsAsync(null, ct))
+        // An empty product set returns no candidates without querying.
+        if (productIds.Count == 0) return [];
+        var lots = (await _repository.ListLotsAsync(null, ct))
             .Where(l => productIds.Contains(l.ProductId))
             .ToDictionary(l => l.Id);
 
@@ -38,13 +28,15 @@ public sealed partial class MercuryService(
         // Caches the abandoned verdict per operation, so many allocations sharing one operation
         // cost one log lookup.
         var abandoned = new Dictionary<Guid, bool>();
-        foreach (var allocation in await repository.ListAllocationsAsync(null, null, ct))
+        foreach (var allocation in await _repository.ListAllocationsAsync(null, null, ct))
         {
+            // The excluded stop's own choices are not held against the stock it chooses from again.
+            if (allocation.SubjectId == excludeSubject && allocation.Consignment == excludeConsignment) continue;
             if (allocation.OperationId is { } operationId)
             {
                 if (!abandoned.TryGetValue(operationId, out var cached))
                 {
-                    var op = await _operationLog.FindAsync(operationId, ct);
+                    var op = await _operations.FindAsync(operationId, ct);
                     // An allocation stops holding stock only when its operation's Mercury step
                     // Failed or was Skipped. If the operation log entry is missing, the allocation
                     // still counts as held.
@@ -57,18 +49,18 @@ public sealed partial class MercuryService(
         }
 
         var candidates = new List<MercuryAllocationCandidate>();
-        foreach (var link in await repository.ListLinksAsync(ct))
+        foreach (var link in await _repository.ListLinksAsync(ct))
         {
             // A link counts only if its lot is for a requested product and its entry still has
             // stock at this enterprise. Enterprise GUIDs are compared case-insensitively.
             if (lots.TryGetValue(link.LotId, out var lot)
-                && await repository.CurrentStockEntryAsync(link.StockEntryGuid, ct) is { } entry
+                && await _repository.CurrentStockEntryAsync(link.StockEntryGuid, ct) is { } entry
                 && entry.HasStock
                 && string.Equals(entry.EnterpriseGuid, enterpriseGuid, StringComparison.OrdinalIgnoreCase))
             {
                 // Sums the held quantities of every allocation on this stock entry, across all
                 // lots.
-                var held = allocations.Where(a => a.StockEntryGuid == link.StockEntryGuid).Sum(a => a.AllocatedQuantity);
+                var held = allocations.Where(a => a.MercuryStockEntryGuid == link.StockEntryGuid).Sum(a => a.AllocatedQuantity);
                 // Remaining quantity is clamped at zero. For example, 10 in stock with 12 held
                 // gives 0, not -2.
                 candidates.Add(new MercuryAllocationCandidate(lot, entry, Math.Max(0m, entry.Quantity - held)));
@@ -79,13 +71,13 @@ public sealed partial class MercuryService(
 
     public async Task<MercuryIncomingDocument> ConfirmIncomingAsync(
         Guid documentId,
-        int lineNo,
-        string reason,
         Guid taskId,
+        int lineNo,
+        string? reason,
         string actor,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
-        var document = await repository.FindIncomingAsync(documentId, ct)
+        var document = await _repository.FindIncomingAsync(documentId, ct)
             ?? throw new DomainException("mercury.vsd_not_found", "эВСД не найден.");
         // Once an operation is attached, the match is locked, so it cannot change while the
         // certificate is being processed.
@@ -98,7 +90,7 @@ public sealed partial class MercuryService(
             throw new DomainException("mercury.reason_required", "Укажите причину решения.");
         }
 
-        var task = await repository.FindTaskAsync(taskId, ct)
+        var task = await _tasks.FindByIdAsync(taskId, ct)
             ?? throw new DomainException("mercury.task_not_found", "Приёмка не найдена.");
         var line = task.Lines.FirstOrDefault(l => l.LineNo == lineNo)
             ?? throw new DomainException("mercury.line_not_found", "Нет такой строки приёмки.");
@@ -107,14 +99,14 @@ public sealed partial class MercuryService(
         {
             TaskId = task.Id,
             LineNo = line.LineNo,
-            MatchState = IncomingVsdMatchState.Manual,
+            MatchState = IncomingVsdMatchState.ConfirmedByPerson,
             MatchedBy = actor,
             Problems = [.. document.ProblemList, $"Подтверждено человеком: {reason.Trim()}"],
             AcceptedVolume = document.Document.Volume,
-            UpdatedAt = clock.UtcNow
+            UpdatedAt = _clock.UtcNow
         };
-        await repository.UpdateIncomingAsync(confirmed, ct);
-        await AuditAsync("mercury.incoming.confirmed", (document.Document.Uuid, task.Number, lineNo, actor, reason), ct);
+        await _repository.UpdateIncomingAsync(confirmed, ct);
+        await AuditAsync("mercury.incoming.confirmed", new { document.Document.Uuid, task.Number, lineNo, actor, reason });
         return confirmed;
     }
 }

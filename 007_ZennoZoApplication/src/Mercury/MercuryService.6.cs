@@ -3,7 +3,6 @@ using ZennoZo.Application.External;
 using ZennoZo.Application.OneC;
 using ZennoZo.Application.Regulation;
 using ZennoZo.Application.Regulation.Planning;
-using ZennoZo.Application.Audit;
 using ZennoZo.Domain.Mercury;
 using ZennoZo.Domain.Regulation;
 using ZennoZo.Domain.Sync;
@@ -35,7 +34,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         IReadOnlyDictionary<Guid, MercuryProductLink> links,
         CancellationToken ct)
     {
-        var op = await external.FindByTaskAsync(task.Id, OperationKind.MercuryReceipt, ct);
+        var op = await _operations.FindByTaskAsync(task.Id, OperationKind.ReceiptAcceptance, ct);
         var frozenJson = op?.Steps.FirstOrDefault(s => s.System == ExternalSystem.OneC)?.Payload;
         // Without the 1С step payload of the receipt operation there is no acceptance snapshot, so
         // no context is built.
@@ -46,18 +45,18 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // Продавец — из поставщика задания в 1С; имя, номер и недостающий
         // ИНН — из первого документа ЭДО этого задания.
         string? sellerInn = null;
-        if (onecImportService is not null)
+        if (_masterData is not null)
         {
-            var supplier = await onecImportService.FindTaskSupplierAsync(task.Id, ct);
+            var supplier = await _masterData.FindTaskSupplierAsync(task.Id, ct);
             sellerInn = supplier?.Counterparty.Inn;
         }
 
         string? sellerName = null;
         string? number = null;
-        if (edoInbox is not null)
+        if (_edo is not null)
         {
             var byTask =
-                (await edoInbox.ListAsync(task.Id, 20, ct)).FirstOrDefault();
+                (await _edo.ListAsync(task.Id, 20, ct)).FirstOrDefault();
             if (byTask is not null)
             {
                 // The supplier's ИНН from 1С takes precedence; the document's ИНН only fills a
@@ -78,10 +77,10 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             if (taskLine is null) continue;
 
             // Certificates are matched to a line by product name, case-insensitively, so every
-            // incoming document with that name adds to this line. An accepted volume, when set,
+            // incoming document with that name but the excluded one adds to this line. An accepted volume, when set,
             // replaces the document's own volume.
             var business = incoming
-                .Where(d => string.Equals(d.Document.ProductName, taskLine.ProductName, StringComparison.OrdinalIgnoreCase))
+                .Where(d => d.Id != exclude && string.Equals(d.Document.ProductName, taskLine.ProductName, StringComparison.OrdinalIgnoreCase))
                 .Sum(d => d.AcceptedVolume ?? d.Document.Volume);
             links.TryGetValue(taskLine.ProductId, out var link);
             var perUnit = link?.VolumePerUnit;
@@ -97,7 +96,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             task.Number,
             sellerInn,
             sellerName,
-            current.Current.EnterpriseGuids,
+            _settings.Current.EnterpriseGuids,
             lines,
             number);
     }
@@ -107,50 +106,50 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     /// площадкам, ожидаемые записи по привязкам партий и сопоставление. Пишет
     /// прогон в историю и запись в аудит.
     /// </summary>
-    public async Task<MercuryReconciliationRun> ReconcileAsync(string? actor, CancellationToken ct)
+    public async Task<MercuryReconciliationRun> ReconcileAsync(string? actor, CancellationToken ct = default)
     {
-        var settings = current.Current;
+        var settings = _settings.Current;
         var runGuid = Guid.NewGuid();
 
         // Runs that cannot start are still recorded through FinishAsync with the reason, but only
         // completed runs write an audit entry.
         if (!Configured)
             return await FinishAsync(new MercuryReconciliationRun(
-                runGuid, clock.UtcNow, actor, Array.Empty<MercuryReconciliationItem>(),
+                runGuid, _clock.UtcNow, actor, Array.Empty<MercuryReconciliationItem>(),
                 "Меркурий не подключён."), ct);
         if (!Licensed)
             return await FinishAsync(new MercuryReconciliationRun(
-                runGuid, clock.UtcNow, actor, Array.Empty<MercuryReconciliationItem>(),
+                runGuid, _clock.UtcNow, actor, Array.Empty<MercuryReconciliationItem>(),
                 "Модуль «Меркурий» не входит в лицензию — сверка ждёт лицензии."), ct);
 
         var stock = new List<MercuryStockEntry>();
         foreach (var enterprise in settings.EnterpriseGuids)
         {
-            var fetched = await veterinary.ListStockEntriesAsync(enterprise, ct);
+            var fetched = await _adapter.ListStockEntriesAsync(enterprise, ct);
             // One failing site aborts the whole run with an empty result rather than comparing a
             // partial stock list.
             if (!fetched.Succeeded)
                 return await FinishAsync(new MercuryReconciliationRun(
-                    runGuid, clock.UtcNow, actor, Array.Empty<MercuryReconciliationItem>(),
+                    runGuid, _clock.UtcNow, actor, Array.Empty<MercuryReconciliationItem>(),
                     $"Меркурий не ответил: {fetched.Error!.Message}"), ct);
             stock.AddRange(fetched.Value!);
         }
 
-        var links = await accounting.ListLinksAsync(ct);
-        var allocations = await accounting.ListAllocationsAsync(null, null, ct);
+        var links = await _repository.ListLinksAsync(ct);
+        var allocations = await _repository.ListAllocationsAsync(null, null, ct);
         var ours = new List<MercuryExpectedEntry>();
         foreach (var link in links)
         {
-            var entry = await accounting.CurrentStockEntryAsync(link.StockEntryGuid, ct);
+            var entry = await _repository.CurrentStockEntryAsync(link.StockEntryGuid, ct);
             // Linked entries that are gone, or that sit at a site outside the configured ones, are
             // left out, so sites not being fetched produce no expected entries.
             if (entry is null || !settings.EnterpriseGuids.Contains(entry.EnterpriseGuid, StringComparer.OrdinalIgnoreCase))
                 continue;
-            var hasAllocations = allocations.Any(a => a.StockEntryGuid.Equals(entry.StockEntryGuid, StringComparison.OrdinalIgnoreCase));
+            var hasAllocations = allocations.Any(a => a.MercuryStockEntryGuid.Equals(entry.StockEntryGuid, StringComparison.OrdinalIgnoreCase));
             ours.Add(new MercuryExpectedEntry(
                 entry.StockEntryGuid,
                 entry.StockEntryUuid,
-                entry.Status == MercuryStockEntryStatus.Available ? entry.Quantity : 0,
+                entry.Status == MercuryStockEntryStatus.Active ? entry.Quantity : 0,
                 entry.Unit,
                 link.LotId,
                 hasAllocations));
@@ -162,7 +161,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             links.Select(l => l.StockEntryGuid).ToHashSet(StringComparer.OrdinalIgnoreCase));
 
         var run = await FinishAsync(new MercuryReconciliationRun(
-            runGuid, clock.UtcNow, actor, items), ct);
+            runGuid, _clock.UtcNow, actor, items), ct);
         await AuditAsync("mercury.reconciliation",
             new
             {
@@ -171,6 +170,13 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 byState = items.GroupBy(i => i.State.ToString())
                     .ToDictionary(g => g.Key, g => g.Count())
             });
+        return run;
+    }
+
+    /// <summary>Every run, started or not, is kept in the reconciliation history.</summary>
+    private async Task<MercuryReconciliationRun> FinishAsync(MercuryReconciliationRun run, CancellationToken ct)
+    {
+        await _repository.InsertReconciliationAsync(run, ct);
         return run;
     }
 }

@@ -1,4 +1,3 @@
-using ZennoZo.Application.Common;
 using ZennoZo.Application.External;
 using ZennoZo.Application.Regulation;
 using ZennoZo.Domain.Catalog;
@@ -12,10 +11,13 @@ namespace ZennoZo.Application.Mercury;
 
 public sealed partial class MercuryService : IExternalOperationSource, IMercuryResultSink
 {
+    /// <summary>Consignment key of a disposition's allocations and operation subject.</summary>
+    private const string DispositionConsignment = "disposition";
+
     // Ручное списание или продажа: план регуляторных действий, подбор остатков
     // Меркурия и заморозка заявки инвентаризации.
-    public async Task<DispositionResult> RecordDispositionAsync(Guid productId, MercuryDispositionKind kind,
-        decimal quantity, string reason, string actor, CancellationToken ct, string? stockEntryGuid = null)
+    public async Task<DispositionResult> RecordDispositionAsync(MercuryDispositionKind kind, Guid productId,
+        decimal quantity, string? reason, string? stockEntryGuid, string actor, CancellationToken ct = default)
     {
         // Zero or negative quantities are rejected before anything is stored.
         if (quantity <= 0)
@@ -26,32 +28,32 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         {
             throw new DomainException("mercury.reason_required", "Укажите причину списания.");
         }
-        var products = await bqi.ListAsync(ct);
+        var products = await _products.ListAsync(ct);
         var product = products.FirstOrDefault(item => item.Id == productId) ?? throw new DomainException("mercury.product_not_found", "Товар не найден.");
-        var settings = bqb.Current;
+        var settings = _settings.Current;
         var enterprise = settings.EnterpriseFor(null);
-        var now = bqo.UtcNow;
+        var now = _clock.UtcNow;
         var disposition = new MercuryDisposition(Guid.NewGuid(), kind, product.Id, product.Name, quantity, product.Unit,
             reason.Trim(), null, stockEntryGuid, now, actor, now);
         // The disposition is stored before planning, so every later early return still leaves it
         // recorded.
-        await bqc.InsertDispositionAsync(disposition, ct);
-        var classifier = await bql.ResolveAsync(product, RegulatedOperation.Disposal, now, ct);
+        await _repository.InsertDispositionAsync(disposition, ct);
+        var classifier = await _regulation.ResolveAsync(product, RegulatedOperation.Inventory, now, ct);
         // Chestny Znak mode is forced to No when the classifier does not require it, whatever mode
         // it reports.
         var line = new PlanningLine(1, product.Id, product.Name, product.Gtin,
-            classifier.ChestnyZnakRequired ? classifier.ChestnyZnakMode : ChestnyZnakMode.No, classifier.ChestnyZnakGroup,
+            classifier.ChestnyZnakRequired ? classifier.ChestnyZnakMode : ChestnyZnakMode.None, classifier.ChestnyZnakGroup,
             classifier.MercuryRequired, classifier.EtrnRequired, quantity, Array.Empty<string>(), classifier.Reason);
-        var situation = new WarehouseEvent(kind == MercuryDispositionKind.Sale ? WarehouseEventType.Sale : WarehouseEventType.Disposal,
+        var situation = new WarehouseEvent(kind == MercuryDispositionKind.RetailSale ? WarehouseEventType.RetailSale : WarehouseEventType.WriteOff,
             "MERCURY_DISPOSITION", disposition.Id, KindTitle(kind), now, new[] { OurRole.Sender },
-            TransportMode.WarehouseMove, new List<PlanningConsignment>
+            TransportMode.None, new List<PlanningConsignment>
             {
-                new("warehouse", kind == MercuryDispositionKind.Sale ? "конечный потребитель (без получателя)" : "наш склад", null,
-                    BusinessTransaction.Transfer,
-                    kind == MercuryDispositionKind.Sale ? "розничная продажа: получателя нет" : "списание: получателя нет",
+                new("warehouse", kind == MercuryDispositionKind.RetailSale ? "конечный потребитель (без получателя)" : "наш склад", null,
+                    BusinessTransaction.InternalTransfer,
+                    kind == MercuryDispositionKind.RetailSale ? "розничная продажа: получателя нет" : "списание: получателя нет",
                     new[] { line }),
             }, null);
-        var (planned, _) = await bqk.PlanAsync(situation, actor, ct);
+        var (planned, _) = await _planning.PlanAsync(situation, actor, ct);
         await AuditAsync("mercury.disposition.recorded", new { disposition.Id, Kind = kind.ToString(), product.Name, quantity, reason, actor, planned.Summary });
         // Returns with no operation when planning asks nothing of Mercury; the audit entry above
         // is already written.
@@ -65,7 +67,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         {
             return new DispositionResult(disposition, planned.Summary, null, Array.Empty<MercuryAllocation>(), "Не настроена площадка Меркурия.");
         }
-        var candidates = await CandidatesAsync(new HashSet<Guid> { product.Id }, enterprise.Guid, disposition.Id, "disposition", ct);
+        var candidates = await CandidatesAsync(new HashSet<Guid> { product.Id }, enterprise.Guid, disposition.Id, DispositionConsignment, ct);
         var demands = new[] { new MercuryDemand(1, product.Id, quantity, product.Unit, null, null) };
         // A chosen stock entry forces manual allocation; otherwise the site policy is used, and a
         // configured Manual policy becomes null because no entry was picked.
@@ -81,7 +83,9 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             return new DispositionResult(disposition, planned.Summary, null, Array.Empty<MercuryAllocation>(),
                 string.Join(" ", allocationResult.Problems));
         }
-        var allocations = allocationResult.Portions.Select(portion => MercuryRepository.AllocationFrom(disposition.Id, portion)).ToList();
+        var allocations = allocationResult.Portions.Select(p => new MercuryAllocation(Guid.NewGuid(), disposition.Id, DispositionConsignment,
+            p.LineNo, p.ProductId, p.Source.Lot.Id, p.Source.Entry.StockEntryGuid, p.Source.Entry.StockEntryUuid,
+            p.Quantity, p.Source.Entry.Unit, allocationResult.Policy, now, actor, p.Source.ExpiryDate)).ToList();
         var operationId = Guid.NewGuid();
         // The prefix "SS-INV-" plus 32 hex digits is 39 characters, so the slice keeps only the
         // first 32, leaving 25 hex digits of the operation id.
@@ -90,18 +94,20 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             allocationResult.Portions.Select(p => new MercuryInventoryEntry(p.Source.Entry.StockEntryGuid, p.Source.Entry.StockEntryUuid,
                 Math.Max(0m, p.Source.Entry.Quantity - p.Quantity))).ToList(),
             ReasonText(kind, reason), reason.Trim());
-        var meta = new MercuryOperationMeta(MercuryApplicationKind.Inventory, conversationId, enterprise.Guid, null, null,
+        var meta = new MercuryOperationMeta(MercuryApplicationKind.ResolveDiscrepancy, conversationId, enterprise.Guid, null, null,
             allocations.Select(a => new MercuryOperationSource(a.MercuryStockEntryGuid, a.MercuryStockEntryUuid, a.AllocatedQuantity, a.ZennoZoLotId)).ToList(),
             null, null, disposition.Id, KindTitle(kind), null);
         // Freezing the operation and attaching the allocations share one transaction, so a failure
         // leaves no frozen operation without its allocations.
-        var frozenResult = await bqm.InTransactionAsync<RegulatoryResult<FrozenOperation>>(async () =>
+        var frozenResult = await _uow.InTransactionAsync<RegulatoryResult<FrozenOperation>>(async () =>
         {
-            // A sale passes no work kind, a write-off passes Disposal.
-            var operation = await bqm.FreezeAsync(WorkKey.Disposition(kind == MercuryDispositionKind.Sale ? (WorkKind?)null : WorkKind.Disposal),
-                OperationKinds.Mercury, disposition.Id, designation: MercuryOperationMeta.Serialize(meta), actor: actor, ct: ct);
-            await bqc.AttachAllocationsAsync(operation.Id, allocations, ct);
-            return new FrozenOperation(operation, request);
+            var frozen = await _coordinator.FreezeAsync(_handler, new MercuryOperationInput(operationId, disposition.Id,
+                OperationKind.MercuryInventory, null, DispositionConsignment, VetIsApplicationXml.Build(request), meta, now,
+                new { disposition.Id, Kind = kind.ToString(), product.Name, quantity }), actor, ct);
+            if (!frozen.Succeeded) return frozen;
+            await _repository.InsertAllocationsAsync(allocations, ct);
+            await _repository.SetAllocationOperationAsync(disposition.Id, DispositionConsignment, frozen.Value!.Operation.Id, ct);
+            return frozen;
         }, ct);
         // A failed freeze is not thrown; its message is returned while the disposition record
         // stays saved.

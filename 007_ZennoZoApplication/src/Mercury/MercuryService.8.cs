@@ -11,18 +11,18 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
 {
     /// <summary>
     /// Builds one state per Mercury stop in plan order, or an empty list when there is no plan.
-    /// Branch priority per stop: withdrawn, then active withdrawals, then recorded operation, then
+    /// Branch priority per stop: needs configuration, then active withdrawals, then recorded operation, then
     /// outbound plan.
     /// </summary>
     public async Task<IReadOnlyList<StopState>> StopStatesAsync(
-        MercuryShipmentSnapshot snapshot, StoredRegulatoryPlan? plan, CancellationToken ct)
+        MercuryShipmentSnapshot snapshot, StoredRegulatoryPlan? plan, CancellationToken ct = default)
     {
         var states = new List<StopState>();
         var issued = await IssuedDocumentsAsync(snapshot, ct);
 
-        // Blocked actions and actions without a consignment never produce a state.
+        // Actions not required and actions without a consignment never produce a state.
         var planned = (plan?.Actions ?? [])
-            .Where(a => a.System == ExternalSystem.Mercury && a.Outcome != PlannedActionOutcome.Blocked && a.Consignment is not null);
+            .Where(a => a.System == ExternalSystem.Mercury && a.Outcome != PlannedActionOutcome.NotRequired && a.Consignment is not null);
 
         foreach (var action in planned)
         {
@@ -31,22 +31,22 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             // A consignment key that yields no stop number falls back to the default number, and
             // the customer name then falls back to the consignment itself.
             var number = MercuryOutboundKeys.Stop(consignment).GetValueOrDefault();
-            var customer = snapshot.Facts.Stops.FirstOrDefault(s => s.Number == number)?.Destination.Name ?? consignment;
+            var customer = snapshot.Facts.Stops.FirstOrDefault(s => s.Sequence == number)?.Destination.Name ?? consignment;
 
-            // Withdrawn actions report Pending with the plan's reason and no documents, without
+            // Actions that need configuration report Pending with the plan's reason and no documents, without
             // consulting issued documents or operations.
-            if (action.Outcome == PlannedActionOutcome.Withdrawn)
+            if (action.Outcome == PlannedActionOutcome.NeedsConfiguration)
             {
                 states.Add(new StopState(number, consignment, subject, customer,
-                    ExternalActionState.Pending, action.Reason, [], Execution: null));
+                    ExternalActionState.Pending, action.Reason, [], OperationId: null, Annulled: false));
                 continue;
             }
 
-            var documents = issued.Where(d => d.Subject == subject).ToList();
+            var documents = issued.Where(d => d.Consignment == subject).ToList();
             var withdrawals = new List<OperationExecution>();
             foreach (var document in documents)
                 if (await WithdrawalOfAsync(snapshot.ShipmentId, document.Uuid, ct) is { } withdrawal
-                    && withdrawal.Step(ExternalSystem.Mercury).Status != ExternalStepStatus.Cancelled)
+                    && withdrawal.Step(ExternalSystem.Mercury).Status != ExternalStepStatus.Skipped)
                     withdrawals.Add(withdrawal);
 
             if (withdrawals.Count > 0)
@@ -54,34 +54,34 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 // Done requires a live withdrawal for every issued document, all finished. For
                 // example, 2 documents with 1 done withdrawal is not done.
                 var allDone = withdrawals.Count == documents.Count
-                    && withdrawals.All(w => w.Step(ExternalSystem.Mercury).Status == ExternalStepStatus.Done);
+                    && withdrawals.All(w => w.Step(ExternalSystem.Mercury).Status == ExternalStepStatus.Succeeded);
                 var failed = withdrawals.Select(w => w.Step(ExternalSystem.Mercury))
-                    .FirstOrDefault(x => x.Status != ExternalStepStatus.Done);
+                    .FirstOrDefault(x => x.Status != ExternalStepStatus.Succeeded);
                 states.Add(new StopState(number, consignment, subject, customer,
-                    allDone ? ExternalActionState.Done : failed is null ? ExternalActionState.Failed
+                    allDone ? ExternalActionState.Succeeded : failed is null ? ExternalActionState.FailedRetryable
                         : ExternalActionStates.From(failed),
                     allDone ? "эВСД аннулирован" : "идёт аннулирование эВСД" + (failed?.LastError is { } lastError ? ": " + lastError : ""),
-                    documents, Execution: null, Withdrawing: true));
+                    documents, OperationId: null, Annulled: true));
                 continue;
             }
 
-            var projection = await operations.FindByTaskAsync(snapshot.ShipmentId,
-                OperationKind.MercuryTransportWaybill, subject, ct);
+            var projection = await _operations.FindByTaskAsync(snapshot.ShipmentId,
+                OperationKind.MercuryOutgoingVsd, subject, ct);
             if (projection is not null)
             {
                 var step = projection.Step(ExternalSystem.Mercury);
                 states.Add(new StopState(number, consignment, subject, customer, ExternalActionStates.From(step), step.LastError,
-                    documents, projection.Id));
+                    documents, projection.Id, false));
             }
             else
             {
-                var outbound = await store.FindOutboundPlanAsync(snapshot.ShipmentId, subject, ct);
+                var outbound = await _repository.FindOutboundPlanAsync(snapshot.ShipmentId, subject, ct);
                 // A missing plan or a missing plan state counts as waiting, the same as an
                 // explicit manual wait.
                 var waiting = outbound?.State is null or "WAITING_FOR_MANUAL";
                 states.Add(new StopState(number, consignment, subject, customer,
-                    waiting ? ExternalActionState.Waiting : ExternalActionState.Pending,
-                    outbound?.Note ?? "ждёт подбора записей складского журнала и оформления", documents, Execution: null));
+                    waiting ? ExternalActionState.Planned : ExternalActionState.Pending,
+                    outbound?.Note ?? "ждёт подбора записей складского журнала и оформления", documents, OperationId: null, Annulled: false));
             }
         }
         return states;

@@ -20,7 +20,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     /// <summary>Строки Меркурия, которые по плану ещё нужно оформить для этой партии.</summary>
     private static IReadOnlyList<int> MercuryLinesOf(StoredRegulatoryPlan? ready, string consignment)
         => ready?.Actions
-               .Where(a => a.System == ExternalSystem.Mercury && a.Outcome == PlannedActionOutcome.Todo
+               .Where(a => a.System == ExternalSystem.Mercury && a.Outcome == PlannedActionOutcome.Required
                            && a.Consignment == consignment)
                .SelectMany(a => a.Lines)
                .Distinct()
@@ -31,9 +31,9 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     public async Task<IReadOnlyList<OperationExecution>> OutgoingOperationsAsync(
         MercuryShipmentSnapshot snapshot, CancellationToken ct = default)
     {
-        var ops = await bqf.ListByTaskAsync(snapshot.ShipmentId, ct);
+        var ops = await _operations.ListByTaskAsync(snapshot.ShipmentId, ct);
         // A null subject is read as "". Requests from other revisions are left out.
-        return ops.Where(o => o.Kind == OperationKind.MercuryOutgoing
+        return ops.Where(o => o.Kind == OperationKind.MercuryOutgoingVsd
                               && MercuryOutboundKeys.Revision(o.Subject ?? "") == snapshot.Revision).ToList();
     }
 
@@ -41,7 +41,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     public async Task<IReadOnlyList<MercuryOutgoingDocument>> IssuedDocumentsAsync(
         MercuryShipmentSnapshot snapshot, CancellationToken ct = default)
     {
-        var docs = await bqc.ListOutgoingAsync(snapshot.ShipmentId, ct);
+        var docs = await _repository.ListOutgoingAsync(snapshot.ShipmentId, ct);
         // Documents are matched to the revision through their consignment key.
         return docs.Where(d => MercuryOutboundKeys.Revision(d.Consignment) == snapshot.Revision).ToList();
     }
@@ -49,7 +49,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     /// <summary>Заявка аннулирования по этому эВСД или null.</summary>
     private async Task<OperationExecution?> WithdrawalOfAsync(
         Guid shipmentId, string vsdUuid, CancellationToken ct)
-        => await bqf.FindByTaskAsync(shipmentId, OperationKind.MercuryWithdraw, "withdraw-" + vsdUuid, ct);
+        => await _operations.FindByTaskAsync(shipmentId, OperationKind.MercuryWithdrawVsd, "withdraw-" + vsdUuid, ct);
 
     /// <summary>Есть ли заявка отзыва, ещё не ставшая документом (не подтверждённый отказ) — пересобирать нельзя.</summary>
     private async Task<bool> AnnulmentRequestedAsync(MercuryShipmentSnapshot snapshot, CancellationToken ct)
@@ -59,7 +59,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             var withdrawal = await WithdrawalOfAsync(snapshot.ShipmentId, doc.Uuid, ct);
             // A withdrawal request with any Mercury status except NoSuchTransaction counts as
             // requested and blocks rebuilding, including one that is already confirmed.
-            if (withdrawal is not null && withdrawal.Step(ExternalSystem.Mercury).Status != ExternalStepStatus.NoSuchTransaction)
+            if (withdrawal is not null && withdrawal.Step(ExternalSystem.Mercury).Status != ExternalStepStatus.Skipped)
                 return true;
         }
         return false;
@@ -71,8 +71,8 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         var s = o.Step(ExternalSystem.Mercury).Status;
         // These three statuses mean a request may still produce a document in Mercury. Rebuild,
         // change and annulment are refused while any of them holds.
-        return s is ExternalStepStatus.InProgress
-            or ExternalStepStatus.NoTransactionId or ExternalStepStatus.TransactionUnknown;
+        return s is ExternalStepStatus.Submitted
+            or ExternalStepStatus.Running or ExternalStepStatus.Uncertain;
     }
 
     private static string StopLabel(MercuryShipmentSnapshot snapshot, string subject)
@@ -103,13 +103,12 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     /// </summary>
     public async Task<DispatchReadiness> DispatchReadinessAsync(Shipment shipment, CancellationToken ct = default)
     {
-        // Readiness is checked only for a shipment in Loading that is not being cancelled. Every
+        // Readiness is checked only for a shipment that is Loaded and is not being cancelled. Every
         // other state passes.
-        if (shipment.Status != OutboundStatus.Loading || shipment.IsCancelling)
+        if (shipment.Status != OutboundStatus.Loaded || shipment.IsCancelling)
             return DispatchReadiness.Yes;
-        // requireComplete is false here, so an incomplete load still reports its state instead of
-        // failing.
-        var ready = await FreezeReadyAsync(shipment, SystemActor, requireComplete: false, ct);
+        // force is false here, so a trip whose eVSD were annulled is not refrozen unchanged.
+        var ready = await FreezeReadyAsync(shipment, SystemActor, force: false, ct);
         if (!ready.HasMercuryLines)
             return DispatchReadiness.Yes;   // меркурьевского товара в рейсе нет — отправка без Меркурия
         var snapshot = ready.Snapshot;
@@ -127,7 +126,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 "Нельзя отправить машину: сведения для Меркурия зафиксированы, но эВСД ещё не запланирован. "
                 + "Повторите через минуту.");
         // груз разошёлся со сведениями — отправку не пускаем
-        var factsDifferences = MercuryShipmentFacts.Differences(snapshot.Facts, shipment.ReadyFacts(bqo.UtcNow),
+        var factsDifferences = MercuryShipmentFacts.Differences(snapshot.Facts, shipment.ReadyFacts(_clock.UtcNow),
             MercuryLines(ready2));
         if (factsDifferences.Count > 0)
             return new DispatchReadiness(false, FactsChangedCode,
@@ -136,7 +135,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 + ". Верните груз как был или пересоберите сведения на странице «Меркурий».");
         // A stop that is Done but annulled still blocks dispatch, the same as one that is not
         // done.
-        var states = (await StopStatesAsync(snapshot, ready2, ct)).Where(x => x.State != ExternalActionState.Done || x.Annulled).ToList();
+        var states = (await StopStatesAsync(snapshot, ready2, ct)).Where(x => x.State != ExternalActionState.Succeeded || x.Annulled).ToList();
         if (states.Count == 0)
             return DispatchReadiness.Yes;   // все точки оформлены — машина к отправке готова
         // Licensing is reported before configuration. Only one of the two notes is added.
@@ -154,14 +153,14 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // appended.
         var text = x.Annulled ? "эВСД аннулируется / аннулирован" : x.State switch
         {
-            ExternalActionState.Scheduled or ExternalActionState.Waiting => "ещё не оформлен",
-            ExternalActionState.Prepared => "заявка в очереди на отправку",
-            ExternalActionState.Running or ExternalActionState.SendingApplication => "заявка обрабатывается в Меркурии",
-            ExternalActionState.Unknown => "результат заявки неизвестен — проверяем в Меркурии, повторно не отправляем",
-            ExternalActionState.BackoffWait => "Меркурий недоступен — отправим снова",
+            ExternalActionState.Planned => "ещё не оформлен",
+            ExternalActionState.Pending => "заявка в очереди на отправку",
+            ExternalActionState.Processing or ExternalActionState.Submitted => "заявка обрабатывается в Меркурии",
+            ExternalActionState.Uncertain => "результат заявки неизвестен — проверяем в Меркурии, повторно не отправляем",
+            ExternalActionState.FailedRetryable => "Меркурий недоступен — отправим снова",
             ExternalActionState.Rejected => "Меркурий отклонил заявку",
             ExternalActionState.NeedsConfiguration => "нужна настройка или решение человека",
-            ExternalActionState.CredentialsRejected => "Меркурий не принял ключ или пароль",
+            ExternalActionState.CredentialInvalid => "Меркурий не принял ключ или пароль",
             ExternalActionState.Forbidden => "у пользователя ВетИС нет прав",
             _ => "ещё не оформлен",
         };
@@ -197,7 +196,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         var allOps = await OutgoingOperationsAsync(snapshot, ct);
         // An issued document is checked before in-flight requests, so the issued error wins when
         // both exist.
-        var issued = allOps.Where(o => o.Step(ExternalSystem.Mercury).Status == ExternalStepStatus.Confirmed).ToList();
+        var issued = allOps.Where(o => o.Step(ExternalSystem.Mercury).Status == ExternalStepStatus.Succeeded).ToList();
         if (issued.Count > 0)
         {
             var docs = await IssuedDocumentsAsync(snapshot, ct);
@@ -229,18 +228,18 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // не дошедшие до эВСД заявки отзываем — отозванное не уходит в Меркурий
         foreach (var op in await OutgoingOperationsAsync(snapshot, ct))
             if (op.Step(ExternalSystem.Mercury) is { NeedsRun: true } or { NeedsCredentials: true })
-                await bqd.WithdrawAsync(op.Id,
+                await _coordinator.WithdrawAsync(op.Id,
                     "Сведения для Меркурия пересобраны: " + reason, actor, ct);
         // внутренняя привязка к вывозу становится бессмысленной — всё пойдёт заново
-        var allocations = await bqc.ListAllocationsAsync(snapshot.ShipmentId, null, ct);
+        var allocations = await _repository.ListAllocationsAsync(snapshot.ShipmentId, null, ct);
         // Only allocations of this revision are deleted. Distinct makes one delete call per
         // consignment.
         foreach (var consignment in allocations.Where(a => MercuryOutboundKeys.Revision(a.Consignment) == snapshot.Revision)
                      .Select(a => a.Consignment).Distinct())
-            await bqc.DeleteUnfrozenAllocationsAsync(snapshot.ShipmentId, consignment, ct);
+            await _repository.DeleteUnfrozenAllocationsAsync(snapshot.ShipmentId, consignment, ct);
         // The snapshot is discarded last, after its requests are withdrawn and its allocations
         // removed.
-        await bqc.DiscardSnapshotAsync(snapshot.ShipmentId, snapshot.Revision, bqo.UtcNow, actor, kind, reason, ct);
+        await _repository.DiscardSnapshotAsync(snapshot.ShipmentId, snapshot.Revision, _clock.UtcNow, actor, kind, reason, ct);
         await AuditAsync("mercury.outgoing.snapshot-discarded",
             new { shipment = snapshot.Facts.Number, revision = snapshot.Revision, kind, reason, actor });
     }
@@ -256,20 +255,20 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // stored.
         if (string.IsNullOrWhiteSpace(reason))
             throw new DomainException("mercury.reason_required", "Укажите причину.");
-        var shipment = await bqh.FindAsync(shipmentId, ct)
+        var shipment = await _shipments.FindAsync(shipmentId, ct)
             ?? throw new DomainException("shipment.not_found", "Рейс не найден.");
-        // The same status rule as the dispatch check applies: Loading and not cancelling.
-        if (shipment.Status != OutboundStatus.Loading || shipment.IsCancelling)
+        // The same status rule as the dispatch check applies: Loaded and not cancelling.
+        if (shipment.Status != OutboundStatus.Loaded || shipment.IsCancelling)
             throw new DomainException("mercury.not_ready", "Пересобрать можно только полностью погруженный и ещё не отправленный рейс.");
         // Lock and discard share one transaction. The new revision is frozen only after it
         // completes, outside it.
-        await bqm.InTransactionAsync(async () =>
+        await _uow.InTransactionAsync(async () =>
         {
             await LockOrDiscardAsync(shipment, "Пересобрать сведения", actor, "REBUILT", reason.Trim(), ct);
             return true;
         }, ct);
-        // Unlike the dispatch check, rebuilding asks for a complete freeze.
-        var ready = await FreezeReadyAsync(shipment, actor, requireComplete: true, ct);
+        // Unlike the dispatch check, rebuilding freezes even an unchanged annulled trip.
+        var ready = await FreezeReadyAsync(shipment, actor, force: true, ct);
         await AuditAsync("mercury.outgoing.rebuilt", new { shipment = shipment.Number, actor, reason = reason.Trim(), revision = ready.Snapshot?.Revision });
         return ready.Snapshot!;
     }
@@ -283,11 +282,11 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     {
         if (string.IsNullOrWhiteSpace(reason))
             throw new DomainException("mercury.reason_required", "Укажите причину аннулирования.");
-        var shipment = await bqh.FindAsync(shipmentId, ct)
+        var shipment = await _shipments.FindAsync(shipmentId, ct)
             ?? throw new DomainException("shipment.not_found", "Рейс не найден.");
         // Annulment is refused only after Dispatched or Delivered. Other statuses, including
-        // Loading, are allowed.
-        if (shipment.Status is OutboundStatus.Dispatched or OutboundStatus.Delivered)
+        // Loaded, are allowed.
+        if (shipment.Status is OutboundStatus.Shipped or OutboundStatus.Delivered)
             throw new DomainException("mercury.annul_after_dispatch",
                 "Машина уже отправлена: эВСД сопровождает груз. Аннулирование после отправки здесь не делается (возврат — отдельный процесс).");
         var snapshot = await CurrentSnapshotAsync(shipmentId, ct)
@@ -308,18 +307,18 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         if (!Configured || !Licensed)
             throw new DomainException("mercury.not_configured",
                 "Меркурий не подключён (или не входит в лицензию) — аннулировать эВСД нельзя.");
-        var settings = bqb.Current;
+        var settings = _settings.Current;
         // When the warehouse location has no enterprise, the first configured enterprise is used.
         // First() throws if that list is empty.
         var enterprise = settings.EnterpriseFor(shipment.WarehouseLocationId)?.Guid ?? settings.EnterpriseGuids.First();
         var planned = 0;
-        await bqm.InTransactionAsync(async () =>
+        await _uow.InTransactionAsync(async () =>
         {
             // Requests that have not run yet are withdrawn in the same transaction that queues the
             // annulments, so they are not sent alongside them.
             foreach (var op in ops.Where(o => o.Step(ExternalSystem.Mercury).NeedsRun
                                               || o.Step(ExternalSystem.Mercury).NeedsCredentials))
-                await bqd.WithdrawAsync(op.Id, "эВСД рейса аннулируются: " + reason.Trim(), actor, ct);
+                await _coordinator.WithdrawAsync(op.Id, "эВСД рейса аннулируются: " + reason.Trim(), actor, ct);
             foreach (var doc in docs)
             {
                 var operationId = Guid.NewGuid();
@@ -327,19 +326,19 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 // the prefix and the first 26 digits of the operation id.
                 var requestId = $"SS-WD-{operationId:N}"[..32];
                 var request = new MercuryWithdrawRequest(requestId, settings.InitiatorLogin ?? "", doc.Uuid,
-                    reason.Trim(), bqo.UtcNow);
+                    reason.Trim(), _clock.UtcNow);
                 IReadOnlyList<MercuryOperationSource>? sources = null;
                 // A source is passed only when the document names a source stock entry, with the
                 // document's volume.
                 if (doc.SourceStockEntryGuid is { } source)
                     sources = [new MercuryOperationSource(source, "", doc.Volume, Guid.Empty)];
-                var meta = new MercuryOperationMeta(MercuryApplicationKind.Withdraw, requestId, enterprise, doc.Uuid,
+                var meta = new MercuryOperationMeta(MercuryApplicationKind.WithdrawVetDocument, requestId, enterprise, doc.Uuid,
                     null, sources, null, null, null,
                     "аннулирование эВСД № " + (doc.Number ?? MercuryAllocator.Short(doc.Uuid)) + ": " + reason.Trim(),
                     snapshot.Facts.Number);
-                var frozen = await bqd.FreezeAsync<MercuryOperationInput>(bqe, new MercuryOperationInput(
-                    operationId, shipmentId, OperationKind.MercuryWithdraw, doc.OperationId, "withdraw-" + doc.Uuid,
-                    VetIsApplicationXml.Build(request), meta, bqo.UtcNow,
+                var frozen = await _coordinator.FreezeAsync<MercuryOperationInput>(_handler, new MercuryOperationInput(
+                    operationId, shipmentId, OperationKind.MercuryWithdrawVsd, doc.OperationId, "withdraw-" + doc.Uuid,
+                    VetIsApplicationXml.Build(request), meta, _clock.UtcNow,
                     new { shipment = shipment.Number, vsd = doc.Uuid, reason }), actor, ct);
                 // A call for a document that already has a withdrawal request returns Created
                 // false and is not counted, so a repeat call can return 0.
@@ -359,7 +358,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     public static string KindTitle(MercuryDispositionKind k) => k switch
     {
         MercuryDispositionKind.RetailSale => "Розничная продажа конечному потребителю",
-        MercuryDispositionKind.Utilisation => "Утилизация / порча",
+        MercuryDispositionKind.Disposal => "Утилизация / порча",
         _ => "Недостача / потеря",
     };
 
@@ -367,7 +366,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     public static string ReasonText(MercuryDispositionKind k, string reason) => k switch
     {
         MercuryDispositionKind.RetailSale => "Реализация конечному потребителю",
-        MercuryDispositionKind.Utilisation => "Утилизация: " + reason.Trim(),
+        MercuryDispositionKind.Disposal => "Утилизация: " + reason.Trim(),
         _ => "Недостача: " + reason.Trim(),
     };
 
@@ -381,6 +380,6 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // as they are.
         if (e.Quantity > 0 || e.Status != MercuryStockEntryStatus.Active)
             return e;
-        return e with { Status = MercuryStockEntryStatus.Exhausted };
+        return e with { Status = MercuryStockEntryStatus.Consumed };
     }
 }

@@ -6,6 +6,7 @@ using ZennoZo.Application.Regulation.Planning;
 using ZennoZo.Domain.Mercury;
 using ZennoZo.Domain.Regulation.Planning;
 using ZennoZo.Domain.Sync;
+using ZennoZo.Domain.Tasks;
 using ZennoZo.Licensing;
 
 namespace ZennoZo.Application.Mercury;
@@ -207,12 +208,12 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                     // stands behind the record.
                     if (vsd.Status == MercuryVetDocumentStatus.Utilized
                         && existing.MatchState
-                        is not IncomingVsdMatchState.Processed
+                        is not IncomingVsdMatchState.Extinguished
                         && existing.OperationId is null)
                         await _repository.UpdateIncomingAsync(existing with
                         {
                             Document = vsd,
-                            MatchState = IncomingVsdMatchState.Processed,
+                            MatchState = IncomingVsdMatchState.Extinguished,
                             Problems = new[]
                             {
                                 "Погашен в Меркурии не через СкладСкан."
@@ -250,21 +251,93 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // Only the first 500 current plans are considered.
         foreach (var plan in await _plans.ListCurrentAsync(500, ct))
         {
-            if (plan.EventType is not (WarehouseEventType.Receive
-                or WarehouseEventType.Return)) continue;
+            if (plan.EventType is not (WarehouseEventType.ReceiptAccepted
+                or WarehouseEventType.ReturnReceived)) continue;
             // The set collapses line numbers that several planned Mercury actions share.
             var lines = plan.Actions
                 .Where(a => a.System == ExternalSystem.Mercury
-                    && a.Outcome == PlannedActionOutcome.Planned)
+                    && a.Outcome == PlannedActionOutcome.Required)
                 .SelectMany(a => a.Lines).ToHashSet();
             if (lines.Count == 0) continue;
             // A plan whose task no longer exists yields no context.
             if (await _tasks.FindByIdAsync(plan.SubjectId, ct) is not { } task)
                 continue;
-            if (await ContextAsync(task, lines, links, incoming, ct) is { } context)
+            if (await BuildReceiptContextAsync(lines, task, null, incoming, links, ct) is { } context)
                 result.Add(context);
         }
         return result;
+    }
+
+    /// <summary>
+    /// Incoming VSDs nobody has decided on are checked against the accepted receipts that wait
+    /// for Merkuriy; returns how many matched. A VSD that fits no receipt but comes from the
+    /// supplier of one is left to a person with the problems found.
+    /// </summary>
+    public async Task<int> MatchIncomingAsync(CancellationToken ct = default)
+    {
+        var incoming = (await _repository.ListIncomingAsync(null, ct)).ToList();
+        var waiting = incoming.Where(d => d.OperationId is null
+            && d.MatchState is IncomingVsdMatchState.Unmatched or IncomingVsdMatchState.NeedsReview).ToList();
+        if (waiting.Count == 0) return 0;
+        var links = (await _repository.ListProductLinksAsync(ct)).ToDictionary(l => l.ProductId);
+        var receipts = new List<(WarehouseTask Task, IReadOnlySet<int> Lines)>();
+        foreach (var plan in await _plans.ListCurrentAsync(500, ct))
+        {
+            if (plan.EventType is not (WarehouseEventType.ReceiptAccepted
+                or WarehouseEventType.ReturnReceived)) continue;
+            var lines = plan.Actions
+                .Where(a => a.System == ExternalSystem.Mercury
+                    && a.Outcome == PlannedActionOutcome.Required)
+                .SelectMany(a => a.Lines).ToHashSet();
+            if (lines.Count > 0 && await _tasks.FindByIdAsync(plan.SubjectId, ct) is { } task)
+                receipts.Add((task, lines));
+        }
+
+        var matched = 0;
+        foreach (var doc in waiting)
+        {
+            (MercuryReceiptContext Context, IncomingVsdValidation Check)? found = null;
+            foreach (var (task, lines) in receipts)
+            {
+                // VSDs already given to this receipt claim their part of its lines.
+                var claimed = incoming.Where(d => d.TaskId == task.Id && d.MatchState is
+                    IncomingVsdMatchState.Matched or IncomingVsdMatchState.ConfirmedByPerson
+                    or IncomingVsdMatchState.Extinguished).ToList();
+                if (await BuildReceiptContextAsync(lines, task, doc.Id, claimed, links, ct) is not { } context)
+                    continue;
+                var check = IncomingVsdValidator.Validate(doc.Document, context);
+                if (check.State == IncomingVsdMatchState.Matched)
+                {
+                    found = (context, check);
+                    break;
+                }
+                if (found is null && !string.IsNullOrWhiteSpace(context.SupplierInn)
+                    && string.Equals(doc.Document.Consignor.Inn?.Trim(), context.SupplierInn.Trim()))
+                    found = (context, check);
+            }
+            if (found is not { } f) continue;
+
+            var ok = f.Check.State == IncomingVsdMatchState.Matched;
+            var updated = doc with
+            {
+                TaskId = f.Context.TaskId,
+                LineNo = f.Check.LineNo,
+                MatchState = ok ? IncomingVsdMatchState.Matched : IncomingVsdMatchState.NeedsReview,
+                Problems = f.Check.Problems,
+                MatchedBy = ok ? SystemActor : null,
+                AcceptedVolume = ok ? f.Check.AcceptedVolume : null,
+                UpdatedAt = _clock.UtcNow
+            };
+            await _repository.UpdateIncomingAsync(updated, ct);
+            incoming[incoming.IndexOf(doc)] = updated;
+            if (!ok) continue;
+            matched++;
+            await AuditAsync("mercury.incoming.matched", new
+            {
+                doc.Document.Uuid, Task = f.Context.Number, f.Check.LineNo, Checks = f.Check.Checks
+            });
+        }
+        return matched;
     }
 
     /// <summary>Matched incoming VSDs become frozen extinguishing operations.</summary>
@@ -281,11 +354,11 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             // A Matched document always freezes. A Confirmed one freezes only when AutoExtinguish
             // is on. Any other state waits.
             if (doc.MatchState != IncomingVsdMatchState.Matched
-                && (doc.MatchState != IncomingVsdMatchState.Confirmed
+                && (doc.MatchState != IncomingVsdMatchState.ConfirmedByPerson
                     || !settings.AutoExtinguish)) continue;
             var task = await _tasks.FindByIdAsync(taskId, ct);
             var intake = await _operations.FindByTaskAsync(taskId,
-                OperationKind.Receive, ct);
+                OperationKind.ReceiptAcceptance, ct);
             // Without the task or its receive operation the document stays unfrozen and is tried
             // again next round.
             if (task is null || intake is null) continue;
@@ -308,14 +381,14 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 vsd.Unit, vsd.UnitGuid,
                 vsd.WaybillNumber, vsd.WaybillDate, false);
             var meta = new MercuryOperationMeta(
-                MercuryApplicationKind.IncomingConsignment, batchId,
+                MercuryApplicationKind.ProcessIncomingConsignment, batchId,
                 vsd.Consignee.EnterpriseGuid ?? settings.EnterpriseGuids.First(),
                 vsd.Uuid, doc.Id, null, null, null, null,
                 "гашение эВСД " + (vsd.Number ?? vsd.Uuid[..8]), null);
 
             var freeze = await _coordinator.FreezeAsync<MercuryOperationInput>(
                 _handler, new MercuryOperationInput(operationId, taskId,
-                    OperationKind.MercuryIncoming, intake.Id,
+                    OperationKind.MercuryIncomingVsd, intake.Id,
                     "vsd-" + vsd.Uuid, VetIsApplicationXml.Build(request), meta,
                     _clock.UtcNow,
                     new { Task = task.Number, LineNo = lineNo, vsd.Uuid }),
@@ -355,7 +428,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     public async Task<StoredRegulatoryPlan?> ReadyPlanAsync(
         Guid shipmentId, CancellationToken ct = default)
         => (await _plans.ListCurrentBySubjectAsync(shipmentId, ct))
-            .FirstOrDefault(p => p.EventType == WarehouseEventType.ReadyToDispatch);
+            .FirstOrDefault(p => p.EventType == WarehouseEventType.ShipmentReadyToDispatch);
 
     public static IReadOnlyList<(int, int)> MercuryLines(StoredRegulatoryPlan? plan)
     {
@@ -364,7 +437,19 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         if (plan is null) return Array.Empty<(int, int)>();
         return MercuryLines(plan.Actions
             .Where(a => a.System == ExternalSystem.Mercury
-                && a.Outcome != PlannedActionOutcome.Skipped)
+                && a.Outcome != PlannedActionOutcome.NotRequired)
             .Select(a => (a.Consignment, a.Lines)));
     }
+
+    /// <summary>
+    /// (stop, line) pairs of the Merkuriy actions: the stop comes from the consignment key
+    /// ("stop-3" gives 3); an action without a stop key gives no pairs.
+    /// </summary>
+    public static IReadOnlyList<(int Stop, int Line)> MercuryLines(
+        IEnumerable<(string? Consignment, IReadOnlyList<int> Lines)> actions)
+        => actions
+            .Where(a => a.Consignment is not null && MercuryOutboundKeys.Stop(a.Consignment) is not null)
+            .SelectMany(a => a.Lines.Select(line => (MercuryOutboundKeys.Stop(a.Consignment!)!.Value, line)))
+            .Distinct()
+            .ToList();
 }
