@@ -339,7 +339,7 @@ public sealed class EdoService : IExternalOperationSource
             // unconfirmed acceptance are passed over quietly.
             if ((await _operations.ListByTaskAsync(taskId, ct)).Any(o => o.Kind == OperationKind.EdoBuyerTitle))
                 continue;
-            if (await _operations.FindByTaskAsync(taskId, OperationKind.Acceptance, ct) is null)
+            if (await _operations.FindByTaskAsync(taskId, OperationKind.ReceiptAcceptance, ct) is null)
                 continue;
 
             try
@@ -490,7 +490,7 @@ public sealed class EdoService : IExternalOperationSource
         // A null taskId clears the match without a task lookup. A task that is not a receipt or a
         // return is reported as not found.
         if (taskId is { } t
-            && await _tasks.FindByIdAsync(t, ct) is not { Type: WarehouseTaskType.Receipt or WarehouseTaskType.Return })
+            && await _tasks.FindByIdAsync(t, ct) is not { Type: WarehouseTaskType.Receiving or WarehouseTaskType.ReturnCustomer })
             throw new DomainException("edo.task_not_found", "Приёмка не найдена.");
 
         await _repo.SetMatchAsync(doc.Id, taskId, actor,
@@ -542,14 +542,14 @@ public sealed class EdoService : IExternalOperationSource
         DateTimeOffset horizon = _clock.UtcNow.AddDays(-2 * Math.Max(1, _options().IncomingLookbackDays));
         foreach (OperationExecution o in await _operations.ListAsync(1000, ct))
         {
-            if (o.Kind == OperationKind.Acceptance && o.CreatedAt >= horizon && !all.ContainsKey(o.TaskId)
+            if (o.Kind == OperationKind.ReceiptAcceptance && o.CreatedAt >= horizon && !all.ContainsKey(o.TaskId)
                 && await _tasks.FindByIdAsync(o.TaskId, ct) is { } found)
                 all[found.Id] = found;
         }
 
         foreach (WarehouseTask task in all.Values)
         {
-            if (task.Type is not (WarehouseTaskType.Receipt or WarehouseTaskType.Return)
+            if (task.Type is not (WarehouseTaskType.Receiving or WarehouseTaskType.ReturnCustomer)
                 || matched.Contains(task.Id)
                 || task.Status == WarehouseTaskStatus.Cancelled)
                 continue;
@@ -600,7 +600,7 @@ public sealed class EdoService : IExternalOperationSource
         // Only the first document the repository returns for the task is used.
         EdoInboxDocument inbox = (await _repo.ListAsync(taskId, 10, ct)).FirstOrDefault()
             ?? throw new DomainException("edo.no_incoming_upd", "К приёмке не сопоставлен входящий УПД поставщика.");
-        OperationExecution acceptance = await _operations.FindByTaskAsync(taskId, OperationKind.Acceptance, ct)
+        OperationExecution acceptance = await _operations.FindByTaskAsync(taskId, OperationKind.ReceiptAcceptance, ct)
             ?? throw new DomainException("edo.not_confirmed", "Приёмка ещё не подтверждена физически: титул покупателя строится из её итога.");
 
         // The checks above run first. Then an existing buyer title is returned with Created false
@@ -611,14 +611,14 @@ public sealed class EdoService : IExternalOperationSource
             return new FrozenOperation(existing, false);
 
         UpdParty seller = inbox.Document.Seller;
-        WarehouseEventType eventType = receipt.Type == WarehouseTaskType.Return
-            ? WarehouseEventType.ReturnReceipt
-            : WarehouseEventType.Receipt;
+        WarehouseEventType eventType = receipt.Type == WarehouseTaskType.ReturnCustomer
+            ? WarehouseEventType.ReturnReceived
+            : WarehouseEventType.ReceiptAccepted;
         // A null receipt event is treated as an unconfirmed acceptance.
         WarehouseEvent receiptEvent = await _planner.ReceiptEventAsync(receipt, eventType,
                 new SupplierFacts(
                     new PlanningParty(seller.Name, seller.Inn, null, null),
-                    BusinessTransaction.Purchase,
+                    BusinessTransaction.Domestic,
                     "входящий УПД № " + inbox.Document.Number + " (ЭДО)"),
                 ct)
             ?? throw new DomainException("edo.not_confirmed", "Приёмка ещё не подтверждена физически.");
@@ -640,9 +640,9 @@ public sealed class EdoService : IExternalOperationSource
         // The signer is resolved before anything is built, so a missing signer fails before a
         // freeze is attempted.
         UpdPerson signer = Signer(settings);
-        // Accepted quantities and codes come from the payload of the acceptance's ChestnyZnak
-        // step, not from the task.
-        FrozenAcceptanceFacts facts = FrozenAcceptanceFacts.Parse(acceptance.Step(ExternalSystem.ChestnyZnak).Payload);
+        // Accepted quantities and codes come from the payload of the acceptance's 1С step (the
+        // frozen acceptance facts), not from the task.
+        FrozenAcceptanceFacts facts = FrozenAcceptanceFacts.Parse(acceptance.Step(ExternalSystem.OneC).Payload);
         // A DAMAGED code also stays in the first list, because only REJECTED codes are left out of
         // it. A damaged code therefore counts both as received and as damaged.
         List<ReceivedLine> received = facts.Lines.Select(l => new ReceivedLine(
@@ -736,7 +736,7 @@ public sealed class EdoService : IExternalOperationSource
         // The shipment is planned first so that a current plan exists to read.
         await _planner.EnsurePlannedForShipmentAsync(shipmentId, ct);
         StoredRegulatoryPlan? plan = (await _plans.ListCurrentBySubjectAsync(shipmentId, ct))
-            .FirstOrDefault(p => p.EventType == WarehouseEventType.Shipment);
+            .FirstOrDefault(p => p.EventType == WarehouseEventType.ShipmentDispatched);
         if (plan?.Actions.FirstOrDefault(a => a.System == ExternalSystem.Edo && a.Outcome == PlannedActionOutcome.Required
                 && a.Operation == SellerTitleOperation && a.Consignment == subject) is null)
         {

@@ -54,7 +54,7 @@ public sealed class EdoTitleOperation : IExternalOperationHandler<EdoTitleInput>
             var o = _options();
             return new ExternalOperationTiming(
                 UncertainLookupDelay: TimeSpan.FromSeconds(Math.Max(0, o.UncertainLookupDelaySeconds)),
-                WaitingRetryDelay: TimeSpan.FromSeconds(Math.Max(1, o.WaitingForSignatureRetrySeconds)),
+                WaitingForSignatureRetry: TimeSpan.FromSeconds(Math.Max(1, o.WaitingForSignatureRetrySeconds)),
                 RetryBase: TimeSpan.FromSeconds(Math.Max(1, o.RetryBaseSeconds)),
                 RetryMax: TimeSpan.FromSeconds(Math.Max(1, o.RetryMaxSeconds)),
                 PollBase: TimeSpan.FromSeconds(Math.Max(0, o.PollBaseSeconds)),
@@ -136,7 +136,7 @@ public sealed class EdoTitleOperation : IExternalOperationHandler<EdoTitleInput>
                 "ЭДО: не выбран сертификат подписи («Настройка → ЭДО»).") { System = Actor };
         // Подпись отсоединённая: титул отправляется открытым.
         return SignatureRequirement.Cms(settings.NormalizedThumbprint, purpose,
-            detachedDataToSign: true, content: content);
+            detached: true, content: content);
     }
 
     public async Task<RegulatoryResult<ExternalSubmission>> SubmitAsync(
@@ -149,7 +149,7 @@ public sealed class EdoTitleOperation : IExternalOperationHandler<EdoTitleInput>
         var meta = Meta(request);
         var result = await _adapter.SendTitleAsync(new EdoSendTitleRequest(
             DocflowId: meta.IsBuyer ? meta.DocflowId : null,
-            InvoiceReference: signed.Reference ?? signed.FileName ?? "",
+            Reference: signed.Reference ?? signed.FileName ?? "",
             FileName: signed.FileName ?? request.FileName ?? "title.xml",
             Content: signed.Content, Signature: signed.Signature,
             RecipientInn: meta.RecipientInn, RecipientKpp: meta.RecipientKpp,
@@ -157,7 +157,7 @@ public sealed class EdoTitleOperation : IExternalOperationHandler<EdoTitleInput>
         if (!result.Succeeded) return result.Error!;
         return new ExternalSubmission(result.Value!.DocflowId,
             // Сразу принято — терминал уже известен без отдельного опроса.
-            Completed: result.Value!.Status == EdoDocflowStatus.Completed);
+            Settled: result.Value!.Status == EdoDocflowStatus.Completed);
     }
 
     /// <summary>

@@ -4,8 +4,8 @@ namespace ZennoZo.Application.Edo;
 
 /// <summary>Запрос отправки титула УПД.</summary>
 public sealed record EdoSendTitleRequest(
-    /// <summary>Идентификатор документооборота.</summary>
-    string DocflowId,
+    /// <summary>Идентификатор документооборота; у титула продавца его ещё нет.</summary>
+    string? DocflowId,
     string Reference,
     string FileName,
     /// <summary>Содержимое XML.</summary>

@@ -91,8 +91,8 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
         {
             // Титул 3 — входящая ЭТрН грузоотправителя, не наша: до её прихода
             // заводить нечего, действие ждёт.
-            return kind == EtrnTitleKind.Title3 && settings.Current.HasProvider
-                ? (ExternalActionState.PendingLocal, "Ждёт входящую ЭТрН от грузоотправителя и её привязку к приёмке («ЭТрН» → «Входящие»).")
+            return kind == EtrnTitleKind.T3 && settings.Current.HasProvider
+                ? (ExternalActionState.Pending, "Ждёт входящую ЭТрН от грузоотправителя и её привязку к приёмке («ЭТрН» → «Входящие»).")
                 : null;
         }
 
@@ -126,7 +126,7 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
         // A cancelled document is reported as cancelled before its titles are examined.
         if (doc.Stage == EtrnDocumentStage.Cancelled)
         {
-            return (ExternalActionState.Cancelled, $"{doc.Number}: аннулирована");
+            return (ExternalActionState.NotRequired, $"{doc.Number}: аннулирована");
         }
 
         var role = EtrnStateMachine.RoleOf(kind);
@@ -135,14 +135,14 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
         {
             if (!doc.Holds(role))
             {
-                return (ExternalActionState.Blocked, $"{doc.Number}: в «Настройка → ЭТрН» у СкладСкана нет роли {role} — титул {kind} не формируется.");
+                return (ExternalActionState.NeedsConfiguration, $"{doc.Number}: в «Настройка → ЭТрН» у СкладСкана нет роли {role} — титул {kind} не формируется.");
             }
 
-            if (kind == EtrnTitleKind.Title1)
+            if (kind == EtrnTitleKind.T1)
             {
                 var missing = doc.Draft.MissingForTitle1();
                 return (
-                    ExternalActionState.PendingLocal,
+                    ExternalActionState.Pending,
                     missing.Count > 0
                         ? $"{doc.Number}: для титула 1 не хватает: {string.Join(", ", missing)}"
                         : $"{doc.Number}: титул 1 ещё не сформирован (подписант в «Настройка → ЭТрН»)");
@@ -150,17 +150,17 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
 
             // A later title cannot start after the document was rejected, so this is shown as a
             // conflict instead of waiting.
-            if (doc.Stage == EtrnDocumentStage.Rejected)
+            if (doc.Stage == EtrnDocumentStage.Refused)
             {
-                return (ExternalActionState.Conflict, $"{doc.Number}: предыдущий титул отклонён");
+                return (ExternalActionState.Rejected, $"{doc.Number}: предыдущий титул отклонён");
             }
 
             var prereq = await service.NextTitleNeedsAsync(doc, ct);
             // The missing items are shown only when the service's next title is this one;
             // otherwise the action is waiting for the previous title.
-            return prereq is { Kind: var wanted } p && wanted == kind && p.Needs.Count > 0
-                ? (ExternalActionState.PendingLocal, $"{doc.Number}: для титула {kind} не хватает: {string.Join("; ", p.Needs)}")
-                : (ExternalActionState.PendingLocal, $"{doc.Number}: ждёт титул {EtrnStateMachine.Previous(kind)}");
+            return prereq is { Kind: var wanted } p && wanted == kind && p.Missing.Count > 0
+                ? (ExternalActionState.Pending, $"{doc.Number}: для титула {kind} не хватает: {string.Join("; ", p.Missing)}")
+                : (ExternalActionState.Pending, $"{doc.Number}: ждёт титул {EtrnStateMachine.Previous(kind)}");
         }
 
         // Text for non-draft states: the last error takes priority over the provider status, and
@@ -169,48 +169,44 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
         var where = $"{doc.Number}: {kind}{(title.LastError is null ? (title.ProviderStatus is null ? "" : $" ({title.ProviderStatus})") : $": {title.LastError}")}";
         return title.Status switch
         {
-            EtrnTitleStatus.Draft when !adapter.IsConfigured =>
-                (ExternalActionState.Manual, $"{doc.Number}: оператор ЭТрН не подключён"),
-            EtrnTitleStatus.Draft =>
-                (ExternalActionState.PendingLocal, $"{doc.Number}: титул {kind} сформирован, ждёт «Отправить»"),
-            EtrnTitleStatus.Building or EtrnTitleStatus.Pending => (ExternalActionState.InProgress, where),
-            EtrnTitleStatus.Accepted => (ExternalActionState.WaitingCallback, where),
-            EtrnTitleStatus.Rejected => (ExternalActionState.Failed, where),
-            EtrnTitleStatus.Superseded => (ExternalActionState.Completed, where),
-            EtrnTitleStatus.Failed when title.LastError?.StartsWith("FORBIDDEN:", StringComparison.Ordinal) == true =>
-                (ExternalActionState.PermissionDenied, where),
-            EtrnTitleStatus.Failed => (ExternalActionState.Conflict, where),
-            EtrnTitleStatus.StaleHash => (ExternalActionState.StaleData, where),
-            EtrnTitleStatus.SignatureFailed
+            EtrnTitleStatus.Prepared when !adapter.IsConfigured =>
+                (ExternalActionState.WaitingForProvider, $"{doc.Number}: оператор ЭТрН не подключён"),
+            EtrnTitleStatus.Prepared =>
+                (ExternalActionState.Pending, $"{doc.Number}: титул {kind} сформирован, ждёт «Отправить»"),
+            EtrnTitleStatus.Queued or EtrnTitleStatus.Signed => (ExternalActionState.Processing, where),
+            EtrnTitleStatus.WaitingForSignature => (ExternalActionState.WaitingForSignature, where),
+            EtrnTitleStatus.Submitted or EtrnTitleStatus.Processing => (ExternalActionState.Submitted, where),
+            EtrnTitleStatus.Uncertain => (ExternalActionState.Uncertain, where),
+            EtrnTitleStatus.Rejected => (ExternalActionState.Rejected, where),
+            EtrnTitleStatus.Succeeded => (ExternalActionState.Succeeded, where),
+            EtrnTitleStatus.AuthRequired => (ExternalActionState.AuthRequired, where),
+            EtrnTitleStatus.FailedRetryable when title.LastError?.StartsWith("FORBIDDEN:", StringComparison.Ordinal) == true =>
+                (ExternalActionState.Forbidden, where),
+            EtrnTitleStatus.FailedRetryable
                 when SignatureCodes.IsCertificateInvalid(title.LastError?.Split(':')[0]) =>
-                (ExternalActionState.CertificateExpired, where),
-            EtrnTitleStatus.SignatureFailed => (ExternalActionState.SignatureFailed, where),
-            EtrnTitleStatus.Unsupported => (ExternalActionState.Unsupported, where),
-            EtrnTitleStatus.RateLimited => (ExternalActionState.RateLimited, where),
-            _ => (ExternalActionState.PendingLocal, where),
+                (ExternalActionState.CredentialInvalid, where),
+            EtrnTitleStatus.FailedRetryable => (ExternalActionState.FailedRetryable, where),
+            _ => (ExternalActionState.Pending, where),
         };
     }
 
     /// <summary>
     /// Lower means worse: this order decides which state an action with several documents shows.
-    /// States not listed rank 11, below Completed, so they are only shown when nothing else is
+    /// States not listed rank 11, below Succeeded, so they are only shown when nothing else is
     /// present.
     /// </summary>
     private static int Severity(ExternalActionState s) => s switch
     {
-        ExternalActionState.Conflict or ExternalActionState.PermissionDenied
-            or ExternalActionState.CertificateExpired or ExternalActionState.SignatureFailed
-            or ExternalActionState.InvalidCredentials => 0,
-        ExternalActionState.RateLimited => 1,
-        ExternalActionState.Blocked => 2,
-        ExternalActionState.Unsupported => 3,
-        ExternalActionState.Failed => 4,
-        ExternalActionState.Manual => 5,
-        ExternalActionState.PendingLocal => 6,
-        ExternalActionState.InProgress => 7,
-        ExternalActionState.WaitingCallback => 8,
-        ExternalActionState.StaleData => 9,
-        ExternalActionState.Completed => 10,
+        ExternalActionState.Rejected or ExternalActionState.Forbidden
+            or ExternalActionState.CredentialInvalid or ExternalActionState.AuthRequired => 0,
+        ExternalActionState.FailedRetryable => 1,
+        ExternalActionState.NeedsConfiguration => 2,
+        ExternalActionState.WaitingForProvider => 5,
+        ExternalActionState.Pending => 6,
+        ExternalActionState.Processing or ExternalActionState.WaitingForSignature
+            or ExternalActionState.Uncertain => 7,
+        ExternalActionState.Submitted => 8,
+        ExternalActionState.Succeeded => 10,
         _ => 11,
     };
 
@@ -227,7 +223,7 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
         {
             // К приёмке — только титул 3, и только входящий (его заводит
             // грузоотправитель); свои титулы к приёмке не привязываются.
-            IReadOnlyList<EtrnDocument> result = kind == EtrnTitleKind.Title3
+            IReadOnlyList<EtrnDocument> result = kind == EtrnTitleKind.T3
                 ? await repository.ListByReceiptAsync(plan.SubjectId, ct) : Array.Empty<EtrnDocument>();
             return result;
         }
@@ -244,7 +240,7 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
             .ToList();
 
         // Своих документов ещё нет — черновики заводятся, когда до них дошла очередь.
-        if (opened.Count == 0 && create && kind is EtrnTitleKind.Title1 or EtrnTitleKind.Title2 or EtrnTitleKind.Title4)
+        if (opened.Count == 0 && create && kind is EtrnTitleKind.T1 or EtrnTitleKind.T2 or EtrnTitleKind.T4)
         {
             // The drafts returned are used directly as the linked documents, so the action is
             // linked in the same pass without reading them again.
@@ -256,8 +252,8 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
 
     private static EtrnTitleKind? TitleOf(StoredPlannedAction action)
     {
-        return action.System == ExternalSystem.CargoEtrn &&
-               action.Outcome == Domain.Regulation.Planning.PlannedActionOutcome.External &&
+        return action.System == ExternalSystem.Etrn &&
+               action.Outcome == Domain.Regulation.Planning.PlannedActionOutcome.Required &&
                Enum.TryParse<EtrnTitleKind>(action.Operation, ignoreCase: true, out var kind) &&
                Enum.IsDefined(kind)
             ? kind

@@ -37,10 +37,10 @@ public sealed class EtrnReceiptSource : IEtrnReceiptSource
             return (null, new[] { $"приёмка {taskId} не найдена" });
         }
 
-        var operation = await operations.FindByTaskAsync(taskId, OperationKind.Acceptance, ct)
+        var operation = await operations.FindByTaskAsync(taskId, OperationKind.ReceiptAcceptance, ct)
             .ConfigureAwait(false);
         var frozenFacts = operation?.Steps
-            .FirstOrDefault(s => s.System == ExternalSystem.AcceptanceFacts)?.Payload;
+            .FirstOrDefault(s => s.System == ExternalSystem.OneC)?.Payload;
         // Without frozen facts the acceptance is not completed, so nothing is read from live task
         // data.
         if (frozenFacts is null)

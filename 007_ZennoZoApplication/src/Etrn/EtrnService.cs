@@ -369,7 +369,7 @@ public sealed class EtrnService : IExternalOperationSource
         var precedingReference = EtrnTitleReference.From(precedingXml, precedingSignature);
         // The preceding title must be accepted and carry both file and signature; an accepted
         // title without them has a reference of null.
-        if (preceding is not { Status: EtrnTitleStatus.Accepted })
+        if (preceding is not { Status: EtrnTitleStatus.Succeeded })
         {
             missing.Add($"титул {EtrnStateMachine.Previous(kind)} ещё не принят");
         }
@@ -443,7 +443,7 @@ public sealed class EtrnService : IExternalOperationSource
         var s = settings.Current;
         // Incoming notes are fetched only when we act as recipient. Every failure here and below
         // is skipped silently, without an audit entry.
-        if (!s.HasProvider || !adapter.IsConfigured || !s.Roles.Contains(EtrnRole.Recipient))
+        if (!s.HasProvider || !adapter.IsConfigured || !s.Roles.Contains(EtrnRole.Consignee))
         {
             return [];
         }
@@ -568,7 +568,7 @@ public sealed class EtrnService : IExternalOperationSource
 
         // Only our own titles that have left Prepared and have XML get an operation. The list is
         // copied because the loop awaits.
-        foreach (var title in doc.Titles.Where(t => t.Origin == EtrnTitleOrigin.Built && t.Status != EtrnTitleStatus.Prepared && t.Xml is not null).ToList())
+        foreach (var title in doc.Titles.Where(t => t.Origin == EtrnTitleOrigin.Ours && t.Status != EtrnTitleStatus.Prepared && t.Xml is not null).ToList())
         {
             if (await OperationOfAsync(doc, title.Kind, ct) is not null)
             {
@@ -583,7 +583,7 @@ public sealed class EtrnService : IExternalOperationSource
                         (title.Signature is not null || settings.Current.LocalSigning);
             var payload = new EtrnTitleInput(doc, title.Kind, preceding?.Id, clock.UtcNow, local);
             // Титул, ждущий отправки, ставится в очередь заново; остальные переносятся с их сохранённым состоянием.
-            var frozen = title.Status is EtrnTitleStatus.Queued or EtrnTitleStatus.WaitingSignature;
+            var frozen = title.Status is EtrnTitleStatus.Queued or EtrnTitleStatus.WaitingForSignature;
             var result = frozen
                 ? await coordinator.FreezeAsync(Handler, payload, EtrnPlannerActor, ct)
                 : await coordinator.AdoptAsync(Handler, payload, Adoption(doc, title), EtrnPlannerActor, ct);
@@ -599,7 +599,7 @@ public sealed class EtrnService : IExternalOperationSource
             if (local && title.Signature is { Length: > 0 } sig)
             {
                 // Локальная подпись прикладывается к шагу оператора один раз.
-                await operations.AttachOnceAsync(operation.Id, ExternalSystem.Operator, "signature",
+                await operations.AttachOnceAsync(operation.Id, ExternalSystem.Etrn, ExternalOperationCoordinator.SignatureAttachment,
                     Convert.ToBase64String(sig), ct);
             }
         }
@@ -622,22 +622,22 @@ public sealed class EtrnService : IExternalOperationSource
         return title.Status switch
         {
             // Титул подписан, ответа оператора нет — сначала сверка у оператора.
-            EtrnTitleStatus.Signed => new ExternalAdoption(ExternalStepStatus.NeedsReview, reference, interrupted,
+            EtrnTitleStatus.Signed => new ExternalAdoption(ExternalStepStatus.Uncertain, reference, interrupted,
                 startedAt, finishedAt, null, null, false, null),
-            EtrnTitleStatus.Sending or EtrnTitleStatus.Processing => reference is not null
-                ? new ExternalAdoption(ExternalStepStatus.WaitingForStatus, reference, null, startedAt, finishedAt, null, null, false,
+            EtrnTitleStatus.Submitted or EtrnTitleStatus.Processing => reference is not null
+                ? new ExternalAdoption(ExternalStepStatus.Submitted, reference, null, startedAt, finishedAt, null, null, false,
                     title.Status == EtrnTitleStatus.Processing ? title.ProviderStatus ?? "Processing" : null)
-                : new ExternalAdoption(ExternalStepStatus.NeedsReview, null, interrupted,
+                : new ExternalAdoption(ExternalStepStatus.Uncertain, null, interrupted,
                     startedAt, finishedAt, null, null, false, null),
-            EtrnTitleStatus.Accepted => new ExternalAdoption(ExternalStepStatus.Succeeded, reference, null,
+            EtrnTitleStatus.Succeeded => new ExternalAdoption(ExternalStepStatus.Succeeded, reference, null,
                 startedAt, finishedAt, null, null, false, title.ProviderStatus),
-            EtrnTitleStatus.Rejected => new ExternalAdoption(ExternalStepStatus.Failed, reference, title.LastError,
+            EtrnTitleStatus.Rejected => new ExternalAdoption(ExternalStepStatus.Rejected, reference, title.LastError,
                 startedAt, finishedAt, null, null, false, title.ProviderStatus),
-            EtrnTitleStatus.RetryScheduled => new ExternalAdoption(ExternalStepStatus.Retrying, reference, title.LastError,
+            EtrnTitleStatus.FailedRetryable => new ExternalAdoption(ExternalStepStatus.Failed, reference, title.LastError,
                 startedAt, finishedAt, null, title.NextAttemptAt, false, null),
-            EtrnTitleStatus.Uncertain => new ExternalAdoption(ExternalStepStatus.NeedsReview, reference, title.LastError,
+            EtrnTitleStatus.Uncertain => new ExternalAdoption(ExternalStepStatus.Uncertain, reference, title.LastError,
                 startedAt, finishedAt, null, null, title.NextAttemptAt is null, null),
-            _ => new ExternalAdoption(ExternalStepStatus.NotStarted, null, null, null, null, null, null, false, null)
+            _ => new ExternalAdoption(ExternalStepStatus.Pending, null, null, null, null, null, null, false, null)
         };
     }
 
@@ -653,8 +653,8 @@ public sealed class EtrnService : IExternalOperationSource
         var changed = false;
         var notes = new List<EtrnAuditNote>();
         // Prepared titles have no operation, and Accepted ones are final, so both are skipped.
-        foreach (var title in doc.Titles.Where(t => t.Origin == EtrnTitleOrigin.Built &&
-                                                    t.Status is not (EtrnTitleStatus.Prepared or EtrnTitleStatus.Accepted)).ToList())
+        foreach (var title in doc.Titles.Where(t => t.Origin == EtrnTitleOrigin.Ours &&
+                                                    t.Status is not (EtrnTitleStatus.Prepared or EtrnTitleStatus.Succeeded)).ToList())
         {
             if (await OperationOfAsync(doc, title.Kind, ct) is not { } operation)
             {
@@ -699,8 +699,8 @@ public sealed class EtrnService : IExternalOperationSource
         await SyncTitlesAsync(doc, ct);
         // The last built title counts, so after a rejected T2 and a newer prepared T3, T3 is
         // taken.
-        var title = doc.Titles.LastOrDefault(t => t.Origin == EtrnTitleOrigin.Built &&
-                                                  t.Status is EtrnTitleStatus.Prepared or EtrnTitleStatus.Rejected or EtrnTitleStatus.Error)
+        var title = doc.Titles.LastOrDefault(t => t.Origin == EtrnTitleOrigin.Ours &&
+                                                  t.Status is EtrnTitleStatus.Prepared or EtrnTitleStatus.Rejected or EtrnTitleStatus.AuthRequired)
                     ?? throw new DomainException("etrn.nothing_to_submit",
                         $"{doc.Number}: нет подготовленного титула для отправки.");
 
@@ -712,8 +712,8 @@ public sealed class EtrnService : IExternalOperationSource
         if (await OperationOfAsync(doc, title.Kind, ct) is { } operation)
         {
             // A stopped operation would not be run by ProcessOneAsync, so it is requeued first.
-            if (operation.Step(ExternalSystem.Operator).Status is ExternalStepStatus.Failed or ExternalStepStatus.Paused
-                or ExternalStepStatus.Exhausted or ExternalStepStatus.Withdrawn)
+            if (operation.Step(ExternalSystem.Etrn).Status is ExternalStepStatus.Failed or ExternalStepStatus.Rejected
+                or ExternalStepStatus.AuthRequired or ExternalStepStatus.Forbidden or ExternalStepStatus.CredentialInvalid)
             {
                 // Остановленную операцию — заново в очередь.
                 await coordinator.RetryAsync(operation.Id, actor, ct);
@@ -853,8 +853,8 @@ public sealed class EtrnService : IExternalOperationSource
         var now = clock.UtcNow;
         // Пока какой-то титул в пути к оператору или в неопределённости, состояние документа не запрашивается.
         if (doc.ProviderDocumentId is not null
-            && doc.Stage is EtrnDocumentStage.Travel or EtrnDocumentStage.AtReceiver or EtrnDocumentStage.Received or EtrnDocumentStage.CancelRequested
-            && doc.Titles.All(t => t.Status is not (EtrnTitleStatus.Sending or EtrnTitleStatus.Processing or EtrnTitleStatus.Uncertain)))
+            && doc.Stage is EtrnDocumentStage.AcceptedByCarrier or EtrnDocumentStage.ReceivedByConsignee or EtrnDocumentStage.CancelRequested
+            && doc.Titles.All(t => t.Status is not (EtrnTitleStatus.Submitted or EtrnTitleStatus.Processing or EtrnTitleStatus.Uncertain)))
         {
             // No scheduled check means check now; force ignores the schedule.
             if (force || (doc.NextCheckAt is null || doc.NextCheckAt <= now))
@@ -887,15 +887,15 @@ public sealed class EtrnService : IExternalOperationSource
         }
 
         await SyncTitlesAsync(doc, ct);
-        foreach (var title in doc.Titles.Where(t => t.Origin == EtrnTitleOrigin.Built).ToList())
+        foreach (var title in doc.Titles.Where(t => t.Origin == EtrnTitleOrigin.Ours).ToList())
         {
             if (await OperationOfAsync(doc, title.Kind, ct) is not { } operation)
             {
                 continue;
             }
 
-            var status = operation.Step(ExternalSystem.Operator).Status;
-            if (status is ExternalStepStatus.WaitingForStatus or ExternalStepStatus.NeedsReview)
+            var status = operation.Step(ExternalSystem.Etrn).Status;
+            if (status is ExternalStepStatus.Submitted or ExternalStepStatus.Uncertain)
             {
                 await coordinator.ProcessOneAsync(operation.Id, true, ct);
             }
@@ -922,7 +922,7 @@ public sealed class EtrnService : IExternalOperationSource
                 {
                     doc.CancelConfirmed(now, remote.ProviderStatus);
                 }
-                else if (remote.Status is EtrnRemoteDocumentStatus.Active or EtrnRemoteDocumentStatus.Completed)
+                else if (remote.Status is EtrnRemoteDocumentStatus.InProgress or EtrnRemoteDocumentStatus.Completed)
                 {
                     doc.CancelRefused(now, remote.Message ?? remote.ProviderStatus ?? "Оператор не аннулировал документ");
                 }
@@ -1012,10 +1012,10 @@ public sealed class EtrnService : IExternalOperationSource
         await SyncTitlesAsync(doc, ct);
         // Cancellation is refused while any of our titles is running, waiting for status or under
         // review at the operator.
-        foreach (var title in doc.Titles.Where(t => t.Origin == EtrnTitleOrigin.Built))
+        foreach (var title in doc.Titles.Where(t => t.Origin == EtrnTitleOrigin.Ours))
         {
             if (await OperationOfAsync(doc, title.Kind, ct) is { } operation
-                && operation.Step(ExternalSystem.Operator).Status is ExternalStepStatus.Running or ExternalStepStatus.WaitingForStatus or ExternalStepStatus.NeedsReview)
+                && operation.Step(ExternalSystem.Etrn).Status is ExternalStepStatus.Running or ExternalStepStatus.Submitted or ExternalStepStatus.Uncertain)
             {
                 throw new DomainException("etrn.cancel_in_flight",
                     $"{doc.Number}: титул {title.Kind} сейчас у оператора или отправляется — дождитесь ответа.");
@@ -1060,11 +1060,11 @@ public sealed class EtrnService : IExternalOperationSource
     /// <summary>Отзывает из очереди неотправленные титулы аннулированной накладной.</summary>
     private async Task WithdrawUnsentAsync(EtrnDocument doc, string actor, CancellationToken ct)
     {
-        foreach (var title in doc.Titles.Where(t => t.Origin == EtrnTitleOrigin.Built))
+        foreach (var title in doc.Titles.Where(t => t.Origin == EtrnTitleOrigin.Ours))
         {
             // Only operations that would still run are withdrawn; one that can no longer be
             // withdrawn is left as it is.
-            if (await OperationOfAsync(doc, title.Kind, ct) is { } operation && operation.Step(ExternalSystem.Operator).NeedsRun)
+            if (await OperationOfAsync(doc, title.Kind, ct) is { } operation && operation.Step(ExternalSystem.Etrn).NeedsRun)
             {
                 try
                 {

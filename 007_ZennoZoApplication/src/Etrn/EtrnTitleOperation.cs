@@ -55,7 +55,7 @@ public sealed class EtrnTitleOperation(
     /// it.
     /// </summary>
     public bool Owns(OperationExecution operation) =>
-        operation.Kind == OperationKind.RegulatorySubmission &&
+        operation.Kind == OperationKind.EtrnTitle &&
         FrozenEnvelope.IsOf(operation.Steps.FirstOrDefault(s => s.System == ExternalSystem.Etrn)?.Payload, HandlerKey);
 
     public bool CanSend => settings.Current.HasProvider && adapter.IsConfigured;
@@ -106,20 +106,20 @@ public sealed class EtrnTitleOperation(
         var title = doc.Title(kind);
         // Only titles produced here with XML present are ours to sign. A counterparty's title or
         // one without XML is refused before any network call.
-        if (title is not { Origin: EtrnTitleOrigin.ThisReceiver, Xml: not null })
+        if (title is not { Origin: EtrnTitleOrigin.Ours, Xml: not null })
             return Refused("ETRN_NOT_OURS",
                 $"{doc.Number}: титул {kind} не сформирован СкладСканом (или его подписывает контрагент) — не подписывается и не отправляется.");
 
         // Titles follow the state machine's order. Each one waits until its predecessor is
-        // Accepted, not merely sent; the first title has no predecessor and skips this check.
+        // Succeeded, not merely sent; the first title has no predecessor and skips this check.
         if (EtrnStateMachine.Previous(kind) is { } before &&
-            doc.Title(before) is not { Status: EtrnTitleStatus.Accepted })
+            doc.Title(before) is not { Status: EtrnTitleStatus.Succeeded })
             return Refused("ETRN_TITLE_ORDER",
                 $"{doc.Number}: титул {kind} отправляется только после того, как {before} принят.");
 
-        // Every title except Driver refers to an existing operator document. Driver is the one
-        // that creates the document, so it is exempt.
-        if (kind != EtrnTitleKind.Driver && doc.ProviderDocumentId is null)
+        // Every title except T1 refers to an existing operator document. T1 is the one that
+        // creates the document, so it is exempt.
+        if (kind != EtrnTitleKind.T1 && doc.ProviderDocumentId is null)
             return Refused("ETRN_NO_DOCUMENT",
                 $"{doc.Number}: у оператора нет накладной, к которой относится титул {kind}.");
 
@@ -135,12 +135,12 @@ public sealed class EtrnTitleOperation(
         var kind = input.Kind;
         var title = doc.Title(kind);
         // именно «свой» титул: чужой и без XML не отправляется
-        if (title is not { Origin: EtrnTitleOrigin.ThisReceiver, Xml: { } xml })
+        if (title is not { Origin: EtrnTitleOrigin.Ours, Xml: { } xml })
             return Refused("ETRN_NOT_OURS", $"{doc.Number}: титул {kind} не сформирован СкладСканом.");
 
-        // NotRequested means the title was never queued for sending; planning it anyway would send
+        // Prepared means the title was never queued for sending; planning it anyway would send
         // a title nobody asked for.
-        if (title.Status == EtrnTitleStatus.NotRequested)
+        if (title.Status == EtrnTitleStatus.Prepared)
             return Refused("ETRN_NOT_REQUESTED", $"{doc.Number}: титул {kind} ещё не поставлен в отправку.");
         // Build checks its own preconditions first and then repeats the full Gate. Gate runs again
         // at sign and submit time, because the document can change while the operation waits.
@@ -148,7 +148,7 @@ public sealed class EtrnTitleOperation(
 
         var meta = new EtrnTitleMeta(
             doc.Id, doc.Number, kind, EtrnStateMachine.RoleOf(kind), title.FileName, title.XmlSha256,
-            kind == EtrnTitleKind.Driver ? null : doc.ProviderDocumentId,
+            kind == EtrnTitleKind.T1 ? null : doc.ProviderDocumentId,
             doc.Draft.Date,
             doc.Draft.Shipper.ParticipantId, doc.Draft.Consignee.ParticipantId, doc.Draft.Carrier?.ParticipantId,
             input.LocalSigning);
@@ -163,7 +163,7 @@ public sealed class EtrnTitleOperation(
             return Refused("INTEGRITY", $"{doc.Number}: титул {kind} не совпадает со своим SHA-256 — не планируется.");
 
         return new BuiltOperation(
-            Guid.NewGuid(), doc.Id, OperationKind.RegulatorySubmission, input.ParentOperationId,
+            Guid.NewGuid(), doc.Id, OperationKind.EtrnTitle, input.ParentOperationId,
             kind.ToString(), envelope.Serialize(),
             new { Number = doc.Number, Kind = kind.ToString(), Role = meta.Role.ToString(), title.FileName, title.XmlSha256 });
     }
@@ -214,7 +214,7 @@ public sealed class EtrnTitleOperation(
                 "Не выбран сертификат подписи (отпечаток) в «Настройка → ЭТрН».") { System = Actor };
 
         return SignatureRequirement.Cms(thumbprint,
-            $"ЭТрН: титул {meta.Kind} накладной № {meta.Number}", attached: true, provider);
+            $"ЭТрН: титул {meta.Kind} накладной № {meta.Number}", detached: true, provider);
     }
 
     public async Task<RegulatoryResult<ExternalSubmission>> SubmitAsync(
@@ -236,7 +236,7 @@ public sealed class EtrnTitleOperation(
 
         // No document id means this is the first title, so the whole waybill is created in one
         // request. Later titles must never reach this branch, which Gate enforces by refusing a
-        // non-Driver title without ProviderDocumentId.
+        // title other than T1 without ProviderDocumentId.
         if (providerDocumentId is null)
         {
             // первый титул — это накладная целиком, она заводится у оператора одним запросом
@@ -244,7 +244,7 @@ public sealed class EtrnTitleOperation(
                 meta.DocumentId, meta.Number, meta.Date, meta.FileName, request.Body,
                 meta.ConsigneeParticipantId, meta.CarrierParticipantId,
                 // подпись уходит вместе с документом, если титул подписан на месте
-                SignerSignature: signed?.Signature,
+                DetachedSignature: signed?.Signature,
                 ShipperParticipantId: meta.ShipperParticipantId), ct);
             if (!created.Succeeded) return created.Error!;
 

@@ -32,8 +32,8 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
         // Локальная подпись: если вложение с подписью уже сохранено,
         // титул получает её.
         if (title.Signature == null && meta.LocalSigning &&
-            title.Status is EtrnTitleStatus.Prepared or EtrnTitleStatus.WaitingForSignature
-                or EtrnTitleStatus.PendingRetry or EtrnTitleStatus.Error)
+            title.Status is EtrnTitleStatus.Queued or EtrnTitleStatus.WaitingForSignature
+                or EtrnTitleStatus.FailedRetryable or EtrnTitleStatus.AuthRequired)
         {
             var raw = await operations.FindAttachmentAsync(operation.Id, ExternalSystem.Etrn, "signature", ct);
             if (raw != null)
@@ -50,10 +50,10 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
 
         switch (step.Status)
         {
-            case ExternalStepStatus.Queued:
+            case ExternalStepStatus.Pending:
                 // A queued step after a rejection or error means a new submission was requested,
                 // so the title goes back to submission.
-                if (title.Status is EtrnTitleStatus.Rejected or EtrnTitleStatus.Error)
+                if (title.Status is EtrnTitleStatus.Rejected or EtrnTitleStatus.AuthRequired)
                 {
                     doc.RequestSubmit(kind, provider, "СкладСкан", now);
                     changed = true;
@@ -61,20 +61,20 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
                 }
                 // Only a title confirmed absent at the operator is resent. The note records that
                 // the same XML bytes go out again.
-                if (title.Status != EtrnTitleStatus.AbsentAtOperator) break;
+                if (title.Status != EtrnTitleStatus.Uncertain) break;
                 doc.AbsentAtOperator(kind, provider, now, now);
                 notes.Add(new EtrnAuditNote(provider, "lookup_absent",
                     $"{doc.Number}: {(kind)} у оператора нет — повтор с теми же байтами (XML SHA-256 {title.XmlSha256})"));
                 changed = true;
                 break;
-            case ExternalStepStatus.Blocked:
-            case ExternalStepStatus.Cancelled:
+            case ExternalStepStatus.AuthRequired:
+            case ExternalStepStatus.CredentialInvalid:
                 // The same error already on an errored title is a no-op, which keeps repeated
                 // engine reads from rewriting the document.
-                if (title.Status == EtrnTitleStatus.Error && title.LastError == step.LastError) break;
+                if (title.Status == EtrnTitleStatus.AuthRequired && title.LastError == step.LastError) break;
                 // Only the first move into Error gets an audit note. A changed error text updates
                 // the title silently.
-                if (title.Status != EtrnTitleStatus.Error)
+                if (title.Status != EtrnTitleStatus.AuthRequired)
                     notes.Add(new EtrnAuditNote(provider, "title_auth_required", $"{doc.Number}: {(kind)}: {step.LastError}"));
                 doc.AuthRequired(kind, step.LastError ?? "Нужен вход: проверьте ключ API оператора", now,
                     title.Attempts < step.Attempts);
@@ -88,9 +88,9 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
                 changed = true;
                 break;
             case ExternalStepStatus.WaitingForSignature:
-                // Move into waiting only from Prepared or PendingRetry, or refresh it when the
+                // Move into waiting only from Queued or FailedRetryable, or refresh it when the
                 // signer's message changed. The note is written only on entry.
-                if (title.Status is EtrnTitleStatus.Prepared or EtrnTitleStatus.PendingRetry ||
+                if (title.Status is EtrnTitleStatus.Queued or EtrnTitleStatus.FailedRetryable ||
                     (title.Status == EtrnTitleStatus.WaitingForSignature && title.LastError != step.LastError))
                 {
                     if (title.Status != EtrnTitleStatus.WaitingForSignature)
@@ -101,12 +101,12 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
                     changed = true;
                 }
                 break;
-            case ExternalStepStatus.Processing:
+            case ExternalStepStatus.Submitted:
                 // Record the operator reference first, so a title that was never marked sent is
                 // submitted before its provider status is compared.
                 ApplyReference(ref changed);
                 var processing = step.ProviderStatus;
-                if (processing is not null && (title.Status == EtrnTitleStatus.Sent ||
+                if (processing is not null && (title.Status == EtrnTitleStatus.Submitted ||
                     (title.Status == EtrnTitleStatus.Processing && title.ProviderStatus != processing)))
                 {
                     // Update only when the operator reported a status, and either the title is
@@ -116,7 +116,7 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
                 }
                 break;
             case ExternalStepStatus.Succeeded:
-                if (title.Status == EtrnTitleStatus.Accepted) break;
+                if (title.Status == EtrnTitleStatus.Succeeded) break;
                 ApplyReference(ref changed);
                 doc.Succeeded(kind, step.ProviderStatus, now);
                 notes.Add(new EtrnAuditNote(provider, "title_accepted",
@@ -144,7 +144,7 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
                     delayFailed = failedReplayAt;
                 // The same retry time with no new attempt means nothing changed, so no duplicate
                 // note is written.
-                if (title.Status == EtrnTitleStatus.PendingRetry &&
+                if (title.Status == EtrnTitleStatus.FailedRetryable &&
                     title.NextAttemptAt == delayFailed && title.Attempts >= step.Attempts) break;
                 doc.FailedRetryable(kind, step.LastError ?? "", now, delayFailed,
                     title.Attempts < step.Attempts);
@@ -160,10 +160,10 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
 
                 // A title already sent or processing is first moved to retryable with no counted
                 // attempt. It is then marked uncertain below.
-                if (title.Status is EtrnTitleStatus.Sent or EtrnTitleStatus.Processing)
+                if (title.Status is EtrnTitleStatus.Submitted or EtrnTitleStatus.Processing)
                     doc.FailedRetryable(kind, step.LastError ?? "", now, now, false);
 
-                if (title.Status != EtrnTitleStatus.AbsentAtOperator)
+                if (title.Status != EtrnTitleStatus.Uncertain)
                 {
                     doc.Uncertain(kind, "Неизвестно, дошёл ли титул до оператора: сначала проверка у оператора, без повтора. " + step.LastError,
                         now, nextAttemptUncertain);
@@ -191,10 +191,10 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
         {
             // A title already sent, processing or accepted has its reference applied already.
             // Without a reference there is nothing to parse.
-            if (title.Status is EtrnTitleStatus.Sent or EtrnTitleStatus.Processing or EtrnTitleStatus.Accepted ||
+            if (title.Status is EtrnTitleStatus.Submitted or EtrnTitleStatus.Processing or EtrnTitleStatus.Succeeded ||
                 step.ExternalReference is null) return;
             var (providerDocument, providerTitle) = EtrnOperationReference.Parse(step.ExternalReference);
-            if (title.Status == EtrnTitleStatus.AbsentAtOperator)
+            if (title.Status == EtrnTitleStatus.Uncertain)
             {
                 // A lookup that finds the title means the first send arrived, so it is recorded as
                 // found and no resend happens.

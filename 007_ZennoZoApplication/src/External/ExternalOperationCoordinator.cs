@@ -75,12 +75,11 @@ public sealed class ExternalOperationCoordinator(
     /// <summary>The module a source is sold under — <c>null</c> for the unlicensed external systems.</summary>
     public static LicenseFeature? LicensedFeature(ExternalSystem system) => system switch
     {
-        ExternalSystem.EphoenixFns       => LicenseFeature.RegulatoryReceipts,
-        ExternalSystem.KontursFerma      => LicenseFeature.RegulatoryForisDocuments,
-        ExternalSystem.KontursCrpt       => LicenseFeature.RegulatoryEdi,
-        ExternalSystem.KontursFederal    => LicenseFeature.RegulatoryFederalReports,
-        ExternalSystem.KontursMarketplace => LicenseFeature.RegulatoryMarketplace,
-        _                                => null,
+        ExternalSystem.ChestnyZnak => LicenseFeature.ChestnyZnak,
+        ExternalSystem.Edo         => LicenseFeature.Edo,
+        ExternalSystem.Etrn        => LicenseFeature.Etrn,
+        ExternalSystem.Mercury     => LicenseFeature.Mercury,
+        _                          => null,
     };
 
     /// <summary>The registered handlers, in priority order — for sections of the screen that walk families.</summary>
@@ -149,7 +148,7 @@ public sealed class ExternalOperationCoordinator(
     {
         int recovered = 0;
         foreach (var (op, h) in await OwnedUnfinishedAsync(handlerKey, ct))
-            if (op.Step(h.System).Status == ExternalStepStatus.Sending)
+            if (op.Step(h.System).Status == ExternalStepStatus.Running)
             {
                 op.StepUncertain(h.System, "Прервано: Агент остановился во время отправки — сначала проверим, дошёл ли документ", clock.UtcNow);
                 await operations.SaveAsync(op, ct);
@@ -211,8 +210,8 @@ public sealed class ExternalOperationCoordinator(
     {
         switch (op.Step(handler.System).Status)
         {
-            case ExternalStepStatus.NotSubmitted:
-            case ExternalStepStatus.SubmitFailed:
+            case ExternalStepStatus.Pending:
+            case ExternalStepStatus.Failed:
             case ExternalStepStatus.WaitingForSignature:
                 // The gate is consulted before anything is signed: a held operation never signs, and an
                 // unlicensed operation is *parked* — not failed.
@@ -225,9 +224,9 @@ public sealed class ExternalOperationCoordinator(
                 // it.
                 if (held?.Contains(op.Id) == true) return false;
                 return handler.CanSend && await SubmitIfDueAsync(handler, op.Id, ct);
-            case ExternalStepStatus.UncertainAwaitingLookup:
+            case ExternalStepStatus.Uncertain:
                 return handler.CanTrack && await LookUpIfDueAsync(handler, op.Id, force, ct);
-            case ExternalStepStatus.Processing:
+            case ExternalStepStatus.Submitted:
                 return handler.CanTrack && await PollIfDueAsync(handler, op.Id, force, ct);
             default:
                 return false;
@@ -523,9 +522,9 @@ public sealed class ExternalOperationCoordinator(
         IExternalOperationHandler<TInput> handler, TInput input, ExternalAdoption adoption, string actor,
         CancellationToken ct = default)
     {
-        // Sending and Submitted describe an in-flight request in this process, so an adopted
-        // operation cannot start in either.
-        if (adoption.Status is ExternalStepStatus.Sending or ExternalStepStatus.Submitted)
+        // Running describes an in-flight request in this process, so an adopted operation cannot
+        // start in it.
+        if (adoption.Status is ExternalStepStatus.Running)
             throw new ArgumentException($"An operation is not adopted as {adoption.Status}.", nameof(adoption));
 
         var built = handler.Build(input);
@@ -538,7 +537,7 @@ public sealed class ExternalOperationCoordinator(
         // Statuses that mean nothing was sent adopt with an empty attempt history; any other
         // status gets one synthetic attempt, with missing start and finish times falling back to
         // each other and then to now.
-        var attempts = adoption.Status is ExternalStepStatus.NotSubmitted or ExternalStepStatus.WaitingForSignature
+        var attempts = adoption.Status is ExternalStepStatus.Pending or ExternalStepStatus.WaitingForSignature
             ? new List<StepAttempt>()
             : new List<StepAttempt>
             {
@@ -546,9 +545,9 @@ public sealed class ExternalOperationCoordinator(
                     adoption.Status, adoption.LastError, adoption.ExternalReference),
             };
         var step = new ExternalStep(handler.System, $"{b.OperationId:N}:{handler.System}", b.Payload,
-            adoption.Status == ExternalStepStatus.WaitingForSignature ? ExternalStepStatus.NotSubmitted : adoption.Status,
+            adoption.Status == ExternalStepStatus.WaitingForSignature ? ExternalStepStatus.Pending : adoption.Status,
             adoption.LastError, adoption.ExternalReference, null, attempts, adoption.NotBefore,
-            adoption.Status == ExternalStepStatus.UncertainAwaitingLookup && adoption.AwaitsPerson,
+            adoption.Status == ExternalStepStatus.Uncertain && adoption.AwaitsPerson,
             adoption.ProviderStatus, null);
         var op = new OperationExecution(b.OperationId, b.SubjectId, now, [step], b.Kind, b.ParentId, 0, b.Subject);
 
@@ -603,7 +602,7 @@ public sealed class ExternalOperationCoordinator(
             if (step is null || !step.NeedsRun) return null;
             // Example: after the third failure the step waits timing.RetryDelay(3) from the last
             // attempt before the next send is claimed.
-            if (step.Status == ExternalStepStatus.SubmitFailed && step.LastAttemptAt is { } failedAt
+            if (step.Status == ExternalStepStatus.Failed && step.LastAttemptAt is { } failedAt
                 && clock.UtcNow - failedAt < timing.RetryDelay(step.Attempts))
                 return null;
             if (step.Status == ExternalStepStatus.WaitingForSignature && step.LastAttemptAt is { } askedAt
@@ -758,7 +757,7 @@ public sealed class ExternalOperationCoordinator(
         var system = handler.System;
         var op = await operations.FindAsync(operationId, ct);
         var step = op?.Steps.FirstOrDefault(s => s.System == system);
-        if (step is null || step.Status != ExternalStepStatus.UncertainAwaitingLookup) return false;
+        if (step is null || step.Status != ExternalStepStatus.Uncertain) return false;
         // Unless forced, a step marked for a person is never looked up automatically, and other
         // lookups wait UncertainLookupDelay after the last attempt.
         if (!force && (step.AwaitsPerson
@@ -811,7 +810,7 @@ public sealed class ExternalOperationCoordinator(
         var system = handler.System;
         var op = await operations.FindAsync(operationId, ct);
         var step = op?.Steps.FirstOrDefault(s => s.System == system);
-        if (step is null || step.Status != ExternalStepStatus.Processing || step.ExternalReference is not { } reference)
+        if (step is null || step.Status != ExternalStepStatus.Submitted || step.ExternalReference is not { } reference)
             return false;
 
         var polls = _polls.TryGetValue(operationId, out var seen) ? seen : (Polls: 0, Last: DateTimeOffset.MinValue);
@@ -850,11 +849,11 @@ public sealed class ExternalOperationCoordinator(
                     "status", new { reference, providerStatus = s.ProviderStatus, state = "rejected", errors = s.ErrorList }, ct);
                 break;
             case ExternalPollState.FailedRetryable:
-                // A retryable technical failure moves the step back to SubmitFailed, so the next
-                // pass re-sends it.
+                // A retryable technical failure moves the step back to Failed, so the next pass
+                // re-sends it.
                 _polls.TryRemove(operationId, out _);
                 await RecordAsync(handler, operationId,
-                    o => o.StepSettled(system, ExternalStepStatus.SubmitFailed,
+                    o => o.StepSettled(system, ExternalStepStatus.Failed,
                         s.Note ?? $"Техническая ошибка ({s.ProviderStatus}): {errors ?? "без пояснений"} — будет отправлен снова",
                         clock.UtcNow, s.ProviderStatus),
                     "status", new { reference, providerStatus = s.ProviderStatus, state = "technical-error", errors = s.ErrorList }, ct);

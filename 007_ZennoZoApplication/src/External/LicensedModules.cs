@@ -11,7 +11,7 @@ public static class LicensedModules
 {
     /// <summary>Нормативные модули лицензии.</summary>
     public static readonly IReadOnlyList<LicenseFeature> Regulatory =
-        [LicenseFeature.Zptmc, LicenseFeature.Zpk, LicenseFeature.Vsd, LicenseFeature.Etrn];
+        [LicenseFeature.ChestnyZnak, LicenseFeature.Edo, LicenseFeature.Mercury, LicenseFeature.Etrn];
 
     /// <summary>
     /// Gives the external system a regulatory module exchanges with. Returns null for any feature
@@ -19,10 +19,10 @@ public static class LicensedModules
     /// </summary>
     public static ExternalSystem? SystemOf(LicenseFeature f) => f switch
     {
-        LicenseFeature.Zptmc => ExternalSystem.Chestniy,
-        LicenseFeature.Zpk   => ExternalSystem.Garant,
-        LicenseFeature.Etrn  => ExternalSystem.Etrn,
-        LicenseFeature.Vsd   => ExternalSystem.Mercury,
+        LicenseFeature.ChestnyZnak => ExternalSystem.ChestnyZnak,
+        LicenseFeature.Edo         => ExternalSystem.Edo,
+        LicenseFeature.Etrn        => ExternalSystem.Etrn,
+        LicenseFeature.Mercury     => ExternalSystem.Mercury,
         _ => null,
     };
 }

@@ -24,7 +24,7 @@ public sealed class ChestnyZnakOperation :
 
     public string AuditTopic(OperationExecution operation) =>
         "regulatory.chestny-znak."
-        + (operation.Kind == OperationKind.Acceptance ? "acceptance" : operation.Kind.ToString().ToLowerInvariant());
+        + (operation.Kind == OperationKind.ChestnyZnakAcceptance ? "acceptance" : operation.Kind.ToString().ToLowerInvariant());
 
     public bool Owns(OperationExecution operation)
     {
@@ -50,11 +50,11 @@ public sealed class ChestnyZnakOperation :
             // retry to at least one second so polling never runs in a tight loop.
             return new ExternalOperationTiming(
                 UncertainLookupDelay: TimeSpan.FromSeconds(Math.Max(0, s.UncertainLookupDelaySeconds)),
-                PollingRetryDelay: TimeSpan.FromSeconds(Math.Max(1, s.WaitingForSignatureRetrySeconds)),
-                TechnicalRetryDelay: TimeSpan.FromSeconds(30),
-                PollingDeadlineAfter: TimeSpan.FromMinutes(15),
-                UncertainDeadlineAfter: TimeSpan.Zero,
-                CancellationDeadlineAfter: TimeSpan.Zero);
+                WaitingForSignatureRetry: TimeSpan.FromSeconds(Math.Max(1, s.WaitingForSignatureRetrySeconds)),
+                RetryBase: TimeSpan.FromSeconds(30),
+                RetryMax: TimeSpan.FromMinutes(15),
+                PollBase: TimeSpan.Zero,
+                PollMax: TimeSpan.Zero);
         }
     }
 
@@ -71,7 +71,7 @@ public sealed class ChestnyZnakOperation :
         return new BuiltOperation(
             input.OperationId,
             input.TaskId,
-            OperationKind.Acceptance,
+            OperationKind.ChestnyZnakAcceptance,
             input.ParentOperationId,
             input.ProductGroup,
             JsonSerializer.Serialize(frozen, ChestnyZnakAcceptanceService.JsonOptions),
@@ -97,7 +97,7 @@ public sealed class ChestnyZnakOperation :
         CancellationToken ct)
     {
         var provider = Frozen(request).ToDocument();
-        return Task.FromResult(
+        return Task.FromResult<RegulatoryResult<SignatureRequirement>>(
             SignatureRequirement.Delegated(
                 "Честный ЗНАК: " + provider.DocumentType,
                 (content, token) => _chestnyZnak.SignDocumentAsync(provider with { Body = content }, token)));
@@ -112,7 +112,7 @@ public sealed class ChestnyZnakOperation :
         var result = await _chestnyZnak.SubmitPreparedAsync(
             Frozen(request).ToDocument(), signed?.Signature ?? [], operation.Id, ct);
         return result.Succeeded
-            ? new ExternalSubmission(result.Value!.OperationId, AlreadyTracked: false)
+            ? new ExternalSubmission(result.Value!.OperationId, Settled: false)
             : result.Error!;
     }
 
@@ -152,11 +152,11 @@ public sealed class ChestnyZnakOperation :
             RegulatoryOperationState.Completed => new ExternalPollResult(
                 ExternalPollState.Succeeded, status.ProviderStatus),
             RegulatoryOperationState.Rejected or RegulatoryOperationState.Cancelled => new ExternalPollResult(
-                ExternalPollState.Rejected, status.ProviderStatus, Details: status.Errors,
-                Message: $"Честный ЗНАК отклонил документ ({status.ProviderStatus}): {errorText}"),
+                ExternalPollState.Rejected, status.ProviderStatus, Errors: status.Errors,
+                Note: $"Честный ЗНАК отклонил документ ({status.ProviderStatus}): {errorText}"),
             RegulatoryOperationState.TechnicalError => new ExternalPollResult(
-                ExternalPollState.FailedRetryable, status.ProviderStatus, Details: status.Errors,
-                Message: $"Техническая ошибка Честного ЗНАКа ({status.ProviderStatus}): {errorText} — будет отправлен снова"),
+                ExternalPollState.FailedRetryable, status.ProviderStatus, Errors: status.Errors,
+                Note: $"Техническая ошибка Честного ЗНАКа ({status.ProviderStatus}): {errorText} — будет отправлен снова"),
             _ => new ExternalPollResult(ExternalPollState.Processing, status.ProviderStatus)
         };
     }

@@ -315,23 +315,23 @@ public sealed class ChestnyZnakProfileSync
                 fromCache);
         }
 
-        // Group and Transport packages give Cumulative. Every other kind, Unknown included, gives
+        // Group and Transport packages give Aggregate. Every other kind, Unknown included, gives
         // Individual.
         var mode = check.PackageKind == MarkingPackageKind.Group
                 || check.PackageKind == MarkingPackageKind.Transport
-            ? ChestnyZnakMode.Cumulative
+            ? ChestnyZnakMode.Aggregate
             : ChestnyZnakMode.Individual;
 
         var spec = new RegulatoryProfileSpec(
             ProductId: productId,
             Gtin: gtin14,
-            From: null,
-            Until: null,
-            MarkedGoodsRequired: true,
-            ProductGroup: check.ProductGroup,
+            ValidFrom: null,
+            ValidTo: null,
+            ChestnyZnakRequired: true,
+            ChestnyZnakGroup: check.ProductGroup,
             ChestnyZnakMode: mode,
-            RequiresVeterinaryDocuments: product?.RequiresVeterinaryDocuments ?? false,
-            SelectionPurchaseForbidden: false);
+            MercuryRequired: product?.RequiresVeterinaryDocuments ?? false,
+            EtrnRequired: false);
 
         // Unchanged is reported only when exactly one current profile matches. With two or more,
         // all of them are superseded by the single new one.
@@ -377,11 +377,11 @@ public sealed class ChestnyZnakProfileSync
             return true;
         }, ct);
 
-        // Created when no profile of this source existed, Updated when earlier ones were
+        // Created when no profile of this source existed, Superseded when earlier ones were
         // superseded.
         return new ChestnyZnakRefreshOutcome(
             gtin14, productId,
-            current.Count == 0 ? ChestnyZnakRefreshStatus.Created : ChestnyZnakRefreshStatus.Updated,
+            current.Count == 0 ? ChestnyZnakRefreshStatus.Created : ChestnyZnakRefreshStatus.Superseded,
             current.Count == 0
                 ? "Записано правило по данным Честного ЗНАКа."
                 : "Данные Честного ЗНАКа изменились: прежнее правило сохранено в истории.",

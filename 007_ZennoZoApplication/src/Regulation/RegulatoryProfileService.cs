@@ -117,18 +117,18 @@ public sealed class RegulatoryProfileService
             ValidTo: null,
             ChestnyZnakRequired: product.IsMarked,
             ChestnyZnakGroup: product.MarkingCategory,
-            ChestnyZnakMode: product.IsMarked ? ChestnyZnakMode.full : ChestnyZnakMode.off,
+            ChestnyZnakMode: product.IsMarked ? ChestnyZnakMode.Individual : ChestnyZnakMode.None,
             MercuryRequired: product.RequiresVeterinaryDocuments,
             EtrnRequired: false,
             Operations: null,
-            Reason: null);
+            Note: null);
 
         // Only the product id is passed, so profiles matched solely by GTIN are not considered;
         // the filter below also keeps only this product's 1С profiles, leaving manual ones
         // untouched.
         var candidates = await _profiles.FindCandidatesAsync(product.Id, null, ct);
         var current = candidates
-            .Where(p => p.Source == ProfileSource.Option1C && p.ProductId == product.Id)
+            .Where(p => p.Source == ProfileSource.OneC && p.ProductId == product.Id)
             .ToList();
 
         // A single 1С profile that already says the same as the spec is returned as is, so
@@ -144,7 +144,7 @@ public sealed class RegulatoryProfileService
             return null;
 
         var now = _clock.UtcNow;
-        var next = RegulatoryProfile.Create(Guid.NewGuid(), spec, ProfileSource.Option1C, now,
+        var next = RegulatoryProfile.Create(Guid.NewGuid(), spec, ProfileSource.OneC, now,
             new ProfileProvenance(OneCActor, null, false));
 
         // Superseding the old 1С profiles and saving the new one share one transaction, so a

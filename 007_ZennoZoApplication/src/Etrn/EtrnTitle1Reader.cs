@@ -1,0 +1,78 @@
+using System.Globalization;
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
+using ZennoZo.Domain.Etrn;
+
+namespace ZennoZo.Application.Etrn;
+
+/// <summary>
+/// Читает из входящего титула 1 ЭТрН (формат ФНС) то, из чего заводится входящая накладная:
+/// номер и дату, грузоотправителя, грузополучателя, перевозчика и адрес доставки.
+/// </summary>
+public static class EtrnTitle1Reader
+{
+    static EtrnTitle1Reader() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
+    /// <summary>Сведения титула 1.</summary>
+    public sealed record Title1(
+        string? FileId,
+        string? Number,
+        DateOnly? Date,
+        EtrnParty Shipper,
+        EtrnParty Consignee,
+        EtrnParty? Carrier,
+        string? DeliveryAddress);
+
+    /// <summary>Разбирает титул; нечитаемый XML или титул без сторон даёт <c>null</c>.</summary>
+    public static Title1? Read(byte[] xml)
+    {
+        try
+        {
+            using var stream = new MemoryStream(xml);
+            using var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit });
+            var root = XDocument.Load(reader).Root;
+            var content = root?.Element("Документ")?.Element("СодИнфГО");
+            if (root is null || content is null) return null;
+
+            var shipper = Party(content.Element("СвГО")?.Element("РекИдентГО"));
+            var consigneeInfo = content.Element("СвГП");
+            var consignee = Party(consigneeInfo?.Element("РекИдентГП"));
+            if (shipper is null || consignee is null) return null;
+
+            var date = DateOnly.TryParseExact((string?)content.Attribute("ДатаТрН"), "dd.MM.yyyy",
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : (DateOnly?)null;
+            var address = (string?)consigneeInfo?.Element("АдресДостГр")?.Element("АдресИнф")?.Attribute("АдрТекст");
+            return new Title1(
+                (string?)root.Attribute("ИдФайл"),
+                (string?)content.Attribute("НомерТрН"),
+                date,
+                shipper,
+                consignee,
+                Party(content.Element("СвПер")),
+                string.IsNullOrWhiteSpace(address) ? null : address);
+        }
+        catch (XmlException)
+        {
+            return null;
+        }
+    }
+
+    private static EtrnParty? Party(XElement? participant)
+    {
+        var id = participant?.Element("ИдСв");
+        if (id is null) return null;
+        var address = (string?)participant!.Element("Адрес")?.Element("АдрИнф")?.Attribute("АдрТекст");
+        if (id.Element("СвЮЛУч") is { } org)
+            return new EtrnParty((string?)org.Attribute("НаимОрг") ?? "", (string?)org.Attribute("ИННЮЛ"),
+                (string?)org.Attribute("КПП"), address);
+        if (id.Element("СвИП") is { } ip)
+        {
+            var fio = ip.Element("ФИО");
+            var name = string.Join(' ', new[] { "Фамилия", "Имя", "Отчество" }
+                .Select(a => (string?)fio?.Attribute(a)).Where(p => !string.IsNullOrWhiteSpace(p)));
+            return new EtrnParty("ИП " + name, (string?)ip.Attribute("ИННФЛ"), null, address);
+        }
+        return null;
+    }
+}
