@@ -6,6 +6,6 @@ public sealed record MercuryApplicationRecord(
     Guid OperationId,
     string Kind,
     string Status,
-    string Result,
-    string Errors,
+    string? Result,
+    string? Errors,
     DateTimeOffset RecordedAt);
