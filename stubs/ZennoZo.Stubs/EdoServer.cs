@@ -79,7 +79,7 @@ public static class EdoServer
         });
         group.MapPost("/api/v2/auth/refresh", async (HttpContext ctx) =>
         {
-            var refresh = (await JsonNode.ParseAsync(ctx.Request.Body))?.GetValue<string>() ?? "";
+            var refresh = (await Body(ctx)) is JsonValue v && v.TryGetValue<string>(out var r) ? r : "";
             return st.Refresh.TryRemove(refresh, out _) ? Tokens(st) : Error(401, "InvalidRefreshToken", "Токен обновления не найден.");
         });
 
@@ -143,7 +143,7 @@ public static class EdoServer
         // — the buyer title: drafted by the operator from the answer, then signed by the buyer —
         group.MapMethods("/api/v3/docflows/{id}", ["PATCH"], async (HttpContext ctx, string id) =>
         {
-            var body = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject;
+            var body = await Body(ctx) as JsonObject;
             return Call(st, ctx, me => WithDocflow(st, me, id, d =>
             {
                 if (d.To != S(me, "globalId")) return Error(403, "Forbidden", "Ответ формирует только получатель.");
@@ -237,7 +237,7 @@ public static class EdoServer
         // — rejection by the recipient, cancellation asked by either side —
         group.MapPut("/api/v1/docflows/{id}/actions/rejection", async (HttpContext ctx, string id) =>
         {
-            var message = S(await JsonNode.ParseAsync(ctx.Request.Body), "message");
+            var message = S(await Body(ctx), "message");
             return Call(st, ctx, me => WithDocflow(st, me, id, d =>
             {
                 if (d.To != S(me, "globalId")) return Error(403, "Forbidden", "Отказать может только получатель.");
@@ -249,7 +249,7 @@ public static class EdoServer
         });
         group.MapPut("/api/v1/docflows/{id}/actions/cancellation/request", async (HttpContext ctx, string id) =>
         {
-            var message = S(await JsonNode.ParseAsync(ctx.Request.Body), "message");
+            var message = S(await Body(ctx), "message");
             return Call(st, ctx, me => WithDocflow(st, me, id, d =>
             {
                 if (d.Status is "Rejected" or "Revoked" or "Cancelled" or "FailedToSend" or "WaitingCancellationResponse")
@@ -435,6 +435,12 @@ public static class EdoServer
             return null;
         }
         catch (CryptographicException e) { return e.Message; }
+    }
+
+    private static async Task<JsonNode?> Body(HttpContext ctx)
+    {
+        try { return await JsonNode.ParseAsync(ctx.Request.Body); }
+        catch (JsonException) { return null; }
     }
 
     private static async Task<byte[]?> Bytes(IFormFile? file)
