@@ -5,6 +5,6 @@ namespace ZennoZo.Application.Mercury;
 /// </summary>
 public interface IMercurySecretProtector
 {
-    string Protect(string secret);
-    string Unprotect(string stored);
+    string? Protect(string secret);
+    string? Unprotect(string? stored);
 }
