@@ -18,13 +18,13 @@ public sealed class SqliteAgentSetupRepository : IAgentSetupRepository
 
     public SqliteAgentSetupRepository(SqliteDatabase db) => _db = db;
 
-    public async Task<StoredAgentSetup?> GetAsync(CancellationToken ct = default)
+    public async Task<StoredAgentSetup> GetAsync(CancellationToken ct = default)
     {
         await using var lease = await _db.LeaseAsync(ct);
         await using var command = lease.Command("SELECT Settings, UpdatedAt, UpdatedBy FROM AgentSetup WHERE Id = 1;");
         await using var r = await command.ExecuteReaderAsync(ct);
-        // No row means setup was never saved, so callers get null rather than a default document.
-        if (!await r.ReadAsync(ct)) return null;
+        // No row means setup was never saved: callers get the default document.
+        if (!await r.ReadAsync(ct)) return new StoredAgentSetup(new AgentSetupDocument(), DateTimeOffset.MinValue, "");
 
         AgentSetupDocument document;
         try { document = JsonSerializer.Deserialize<AgentSetupDocument>(r.GetString(0), Json) ?? new AgentSetupDocument(); }

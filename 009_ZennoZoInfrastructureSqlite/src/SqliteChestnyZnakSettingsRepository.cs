@@ -15,16 +15,16 @@ public sealed class SqliteChestnyZnakSettingsRepository : IChestnyZnakSettingsRe
     public SqliteChestnyZnakSettingsRepository(SqliteDatabase db) => this.db = db;
 
     /// <summary>
-    /// Returns null until the first save, since the table holds at most the single row with Id = 1.
+    /// Returns empty settings (nothing over the file's) until the first save, since the table holds at most the single row with Id = 1.
     /// </summary>
-    public async Task<StoredChestnyZnakSettings?> GetAsync(CancellationToken ct = default)
+    public async Task<StoredChestnyZnakSettings> GetAsync(CancellationToken ct = default)
     {
         await using var lease = await db.LeaseAsync(ct);
         await using var select = lease.Command(
             "SELECT Enabled, Environment, Inn, CertificateThumbprint, SignerMode, ProductGroups, UpdatedAt, UpdatedBy, BaseUrl " +
             "FROM ChestnyZnakSettings WHERE Id = 1;");
         await using var r = await select.ExecuteReaderAsync(ct);
-        if (!await r.ReadAsync(ct)) return null;
+        if (!await r.ReadAsync(ct)) return new StoredChestnyZnakSettings(null, "", null, null, "", [], DateTimeOffset.MinValue, "");
 
         // A null column and a value that is not a valid JSON string array both give null groups,
         // so a damaged value reads as unset instead of failing the whole load.

@@ -53,7 +53,7 @@ public sealed class SqliteEdoSettingsStore : IEdoSettingsStore
         return loaded;
     }
 
-    public Task SaveAsync(EdoSettings settings, string? actor, CancellationToken ct = default)
+    public Task SaveAsync(EdoSettings settings, string actor, CancellationToken ct = default)
     {
         return _db.InTransactionAsync(async () =>
         {
@@ -66,7 +66,7 @@ public sealed class SqliteEdoSettingsStore : IEdoSettingsStore
 ON CONFLICT (Id) DO UPDATE SET Settings = excluded.Settings, UpdatedAt = excluded.UpdatedAt, UpdatedBy = excluded.UpdatedBy;");
             cmd.Parameters.AddWithValue("$s", JsonSerializer.Serialize(settings, Json));
             cmd.Parameters.AddWithValue("$at", SqliteDatabase.ToDb(settings.UpdatedAt!.Value));
-            cmd.Parameters.AddWithValue("$by", (object?)actor ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("$by", actor);
             await cmd.ExecuteNonQueryAsync(ct);
             // A clone is cached so later edits to the caller's object don't change the cached
             // settings.

@@ -206,10 +206,25 @@ public sealed class SqliteStockRepository : IStockRepository
                 Dec(reader, 3), GuidOrNull(reader, 4), StateOrNull(reader, 5),
                 GuidOrNull(reader, 6), StateOrNull(reader, 7),
                 SqliteDatabase.ReadDate(reader, 19)!.Value, reader.GetString(17),
-                Lot: SqliteDatabase.ReadString(reader, 8), ExpiryDate: DateOrNull(reader, 9), AggregateId: SqliteDatabase.ReadString(reader, 10), MarkedCode: SqliteDatabase.ReadString(reader, 11), TaskId: GuidOrNull(reader, 12),
-                PutAwayTaskId: GuidOrNull(reader, 13), ReservationId: GuidOrNull(reader, 14), SuggestedLocationId: GuidOrNull(reader, 15), DeviceId: GuidOrNull(reader, 16), Reason: SqliteDatabase.ReadString(reader, 18), VehicleId: SqliteDatabase.ReadString(reader, 20), Destination: SqliteDatabase.ReadString(reader, 21),
-                ProductionDate: DateOrNull(reader, 22)));
+                lot: SqliteDatabase.ReadString(reader, 8), expiryDate: DateOrNull(reader, 9), aggregateId: SqliteDatabase.ReadString(reader, 10), markedCode: SqliteDatabase.ReadString(reader, 11), taskId: GuidOrNull(reader, 12),
+                putAwayTaskId: GuidOrNull(reader, 13), reservationId: GuidOrNull(reader, 14), suggestedLocationId: GuidOrNull(reader, 15), deviceId: GuidOrNull(reader, 16), reason: SqliteDatabase.ReadString(reader, 18), vehicleId: SqliteDatabase.ReadString(reader, 20), destination: SqliteDatabase.ReadString(reader, 21),
+                productionDate: DateOrNull(reader, 22), markedCodes: await MarkedCodesAsync(command, reader.GetString(0), ct)));
         return result;
+    }
+
+    /// <summary>
+    /// The codes a movement covered, from its MovementMarkedUnits rows; null when it wrote none.
+    /// </summary>
+    private static async Task<IReadOnlyList<string>?> MarkedCodesAsync(SqliteCommand movements, string movementId, CancellationToken ct)
+    {
+        await using var command = movements.Connection!.CreateCommand();
+        command.Transaction = movements.Transaction;
+        command.CommandText = "SELECT CodeIdentity FROM MovementMarkedUnits WHERE MovementId = $m ORDER BY rowid;";
+        command.Parameters.AddWithValue("$m", movementId);
+        var codes = new List<string>();
+        await using var reader = await command.ExecuteReaderAsync(ct);
+        while (await reader.ReadAsync(ct)) codes.Add(reader.GetString(0));
+        return codes.Count == 0 ? null : codes;
     }
 
     private static async Task<IReadOnlyList<MarkedUnit>> ReadUnitsAsync(SqliteCommand command, CancellationToken ct)

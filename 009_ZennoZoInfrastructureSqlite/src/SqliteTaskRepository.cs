@@ -5,7 +5,6 @@ using ZennoZo.Application.Abstractions;
 using ZennoZo.Domain.Common;
 using ZennoZo.Domain.Scanning;
 using ZennoZo.Domain.Tasks;
-using ZennoZo.Domain.ValueObjects;
 
 namespace ZennoZo.Infrastructure.Sqlite;
 
