@@ -176,7 +176,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         {
             checks.Add(new DiagnosticCheck("certificate", "Сертификат найден", false, exception.Message));
             CloseChainAt("settings", "подпись недоступна");
-            return Result(false, TrueApiClient.Error(RegulatoryErrorKind.Certificate,
+            return Result(false, TrueApiClient.Error(RegulatoryErrorKind.NotConfigured,
                 "CERTIFICATE_STORE", exception.Message));
         }
 
@@ -287,10 +287,10 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         // to the result in every case; Result substitutes an empty list only when null is passed.
         var error = registered
             ? (missing.Count > 0
-                ? TrueApiClient.Error(RegulatoryErrorKind.Configuration, "PRODUCT_GROUPS_UNAVAILABLE",
+                ? TrueApiClient.Error(RegulatoryErrorKind.NotConfigured, "PRODUCT_GROUPS_UNAVAILABLE",
                     "Товарные группы не подключены у участника: " + string.Join(", ", missing) + ".")
                 : null)
-            : TrueApiClient.Error(RegulatoryErrorKind.Configuration, "PARTICIPANT_NOT_REGISTERED",
+            : TrueApiClient.Error(RegulatoryErrorKind.NotConfigured, "PARTICIPANT_NOT_REGISTERED",
                 $"Участник с ИНН {inn} не зарегистрирован в ГИС МТ (статус: {status ?? "не найден"}).");
 
         return Result(error is null, error, Capabilities);
@@ -318,20 +318,20 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         string Detail(string key) => report.Checks.First(c => c.Key == key).Detail ?? "";
 
         if (failed.Contains("tray-signer"))
-            return TrueApiClient.Error(RegulatoryErrorKind.Transient, "WAITING_FOR_SIGNATURE", Detail("tray-signer"));
+            return TrueApiClient.Error(RegulatoryErrorKind.Unavailable, "WAITING_FOR_SIGNATURE", Detail("tray-signer"));
         if (failed.Contains("certificate"))
-            return TrueApiClient.Error(RegulatoryErrorKind.Certificate, "CERTIFICATE_NOT_FOUND", Detail("certificate"));
+            return TrueApiClient.Error(RegulatoryErrorKind.NotConfigured, "CERTIFICATE_NOT_FOUND", Detail("certificate"));
         if (failed.Contains("cryptopro"))
-            return TrueApiClient.Error(RegulatoryErrorKind.Certificate, "CSP_NOT_INSTALLED", Detail("cryptopro"));
+            return TrueApiClient.Error(RegulatoryErrorKind.NotConfigured, "CSP_NOT_INSTALLED", Detail("cryptopro"));
         if (failed.Contains("certificate-valid"))
-            return TrueApiClient.Error(RegulatoryErrorKind.Authentication, "CERTIFICATE_EXPIRED", Detail("certificate-valid"));
+            return TrueApiClient.Error(RegulatoryErrorKind.Unauthorized, "CERTIFICATE_EXPIRED", Detail("certificate-valid"));
         if (failed.Contains("algorithm"))
-            return TrueApiClient.Error(RegulatoryErrorKind.Certificate, "ALGORITHM_UNSUPPORTED", Detail("algorithm"));
+            return TrueApiClient.Error(RegulatoryErrorKind.NotConfigured, "ALGORITHM_UNSUPPORTED", Detail("algorithm"));
         // A missing key or token is treated as Transient, like waiting for a signature, because
         // the user can insert the token and retry. The [TOKEN_NOT_PRESENT] prefix marks it in the
         // message.
         if (failed.Contains("private-key") || failed.Contains("token"))
-            return TrueApiClient.Error(RegulatoryErrorKind.Transient, "WAITING_FOR_SIGNATURE",
+            return TrueApiClient.Error(RegulatoryErrorKind.Unavailable, "WAITING_FOR_SIGNATURE",
                 "[TOKEN_NOT_PRESENT] " + (failed.Contains("private-key") ? Detail("private-key") : Detail("token")));
         return null;
     }
@@ -372,7 +372,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         if (notReady is not null) return notReady;
         // An empty list or any blank code fails the whole request. No partial batch is sent.
         if (codes.Count == 0 || codes.Any(string.IsNullOrWhiteSpace))
-            return TrueApiClient.Error(RegulatoryErrorKind.Configuration, "INVALID_CODE", "A code is empty.");
+            return TrueApiClient.Error(RegulatoryErrorKind.Refused, "INVALID_CODE", "A code is empty.");
 
         // Ответ сверяется по нормализованному коду, а в результат возвращается исходный.
         var requested = codes.Select(c => (Input: c, Key: TrueApiMapping.NormalizeCode(c))).ToList();
@@ -398,7 +398,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
             }
             catch (JsonException)
             {
-                return TrueApiClient.Error(RegulatoryErrorKind.Transient, "INVALID_RESPONSE",
+                return TrueApiClient.Error(RegulatoryErrorKind.Unavailable, "INVALID_RESPONSE",
                     "cises/info returned an unexpected answer.");
             }
         }
@@ -418,7 +418,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
 
         var gtin14 = TrueApiMapping.NormalizeGtin(gtin);
         if (gtin14 is null)
-            return TrueApiClient.Error(RegulatoryErrorKind.Configuration, "INVALID_GTIN", "'" + gtin + "' is not a GTIN.");
+            return TrueApiClient.Error(RegulatoryErrorKind.Refused, "INVALID_GTIN", "'" + gtin + "' is not a GTIN.");
 
         var response = await _api.SendAsync(new TrueApiCall(
             "product.info", HttpMethod.Post, ProductInfoPath,
@@ -433,7 +433,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         }
         catch (JsonException)
         {
-            return TrueApiClient.Error(RegulatoryErrorKind.Transient, "INVALID_RESPONSE",
+            return TrueApiClient.Error(RegulatoryErrorKind.Unavailable, "INVALID_RESPONSE",
                 "product/info returned an unexpected answer.");
         }
     }
@@ -458,15 +458,15 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         var notReady = NotReady();
         if (notReady is not null) return notReady;
         if (!_builders.TryGetValue(request.Kind, out var builder))
-            return TrueApiClient.Error(RegulatoryErrorKind.Configuration, "OPERATION_NOT_SUPPORTED",
+            return TrueApiClient.Error(RegulatoryErrorKind.Refused, "OPERATION_NOT_SUPPORTED",
                 $"Submitting {request.Kind} to Честный ЗНАК is not implemented yet.");
         if (string.IsNullOrWhiteSpace(request.ProductGroup))
-            return TrueApiClient.Error(RegulatoryErrorKind.Configuration,
+            return TrueApiClient.Error(RegulatoryErrorKind.Refused,
                 "PRODUCT_GROUP_REQUIRED", "The product group (pg) is required.");
         try
         {
             // Builders report bad input through ChestnyZnakDocumentException. It becomes a
-            // Configuration error with the builder's own code.
+            // Refused error with the builder's own code.
             var document = builder.Build(request, _options());
             return new PreparedRegulatoryDocument(
                 request.Kind, request.ProductGroup.Trim(), document.Type, document.Format, document.Body,
@@ -474,7 +474,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         }
         catch (ChestnyZnakDocumentException exception)
         {
-            return TrueApiClient.Error(RegulatoryErrorKind.Configuration, exception.Code, exception.Message);
+            return TrueApiClient.Error(RegulatoryErrorKind.Refused, exception.Code, exception.Message);
         }
     }
 
@@ -520,7 +520,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         var notReady = NotReady();
         if (notReady is not null) return notReady;
         if (signature.Length == 0)
-            return TrueApiClient.Error(RegulatoryErrorKind.Configuration, "SIGNATURE_REQUIRED",
+            return TrueApiClient.Error(RegulatoryErrorKind.Refused, "SIGNATURE_REQUIRED",
                 "The document has no signature.");
 
         // The token is obtained before the create call, so an expired session fails here, before
@@ -553,7 +553,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
             // the caller to check the operation status or call FindSubmittedAsync before
             // resubmitting, since a blind retry can create a duplicate. RATE_LIMITED is left out
             // because that answer means the request was refused.
-            if (error.Kind == RegulatoryErrorKind.Transient && error.Code != "RATE_LIMITED")
+            if (error.Kind == RegulatoryErrorKind.Unavailable && error.Code != "RATE_LIMITED")
             {
                 error = error with
                 {
@@ -571,7 +571,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         // The error is therefore Transient and marked as possibly applied, like a transport
         // failure.
         if (id.Length == 0)
-            return TrueApiClient.Error(RegulatoryErrorKind.Transient, "INVALID_RESPONSE",
+            return TrueApiClient.Error(RegulatoryErrorKind.Unavailable, "INVALID_RESPONSE",
                 "documents/create returned no document id.") with
             { MayHaveBeenApplied = true };
 
@@ -591,7 +591,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
                    ?? (_builders.TryGetValue(lookup.Kind, out var builder) ? builder.DocumentType : null);
         if (type is null || string.IsNullOrWhiteSpace(lookup.RelatedDocumentId)
             || string.IsNullOrWhiteSpace(lookup.ProductGroup))
-            return TrueApiClient.Error(RegulatoryErrorKind.Configuration, "LOOKUP_NOT_POSSIBLE",
+            return TrueApiClient.Error(RegulatoryErrorKind.Refused, "LOOKUP_NOT_POSSIBLE",
                 "A lookup needs the document type, the product group and the related document id.");
 
         var inn = _options().Inn.Trim();
@@ -612,7 +612,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         }
         catch (JsonException)
         {
-            return TrueApiClient.Error(RegulatoryErrorKind.Transient, "INVALID_RESPONSE",
+            return TrueApiClient.Error(RegulatoryErrorKind.Unavailable, "INVALID_RESPONSE",
                 "doc/list returned an unexpected answer.");
         }
     }
@@ -624,7 +624,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         var notReady = NotReady();
         if (notReady is not null) return notReady;
         if (string.IsNullOrWhiteSpace(operationId))
-            return TrueApiClient.Error(RegulatoryErrorKind.Configuration, "INVALID_OPERATION_ID",
+            return TrueApiClient.Error(RegulatoryErrorKind.Refused, "INVALID_OPERATION_ID",
                 "The operation id is empty.");
 
         var path = string.Format(DocumentInfoPath, Uri.EscapeDataString(operationId.Trim()));
@@ -642,11 +642,11 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
             // operation.
             return TrueApiMapping.DocumentInfo(operationId, response.Value.Body) is { } status
                 ? (RegulatoryResult<RegulatoryOperationStatus>)status
-                : TrueApiClient.Error(RegulatoryErrorKind.Transient, "INVALID_RESPONSE", "doc/info returned no document.");
+                : TrueApiClient.Error(RegulatoryErrorKind.Unavailable, "INVALID_RESPONSE", "doc/info returned no document.");
         }
         catch (JsonException)
         {
-            return TrueApiClient.Error(RegulatoryErrorKind.Transient, "INVALID_RESPONSE",
+            return TrueApiClient.Error(RegulatoryErrorKind.Unavailable, "INVALID_RESPONSE",
                 "doc/info returned an unexpected answer.");
         }
     }

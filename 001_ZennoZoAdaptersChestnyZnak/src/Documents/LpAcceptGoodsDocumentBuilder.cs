@@ -15,7 +15,7 @@ public sealed partial class LpAcceptGoodsDocumentBuilder : IChestnyZnakDocumentB
 {
     public const string Type = "LP_ACCEPT_GOODS";
     public const string Format = "MANUAL";
-    public RegulatoryOperationKind Kind => RegulatoryOperationKind.ConfirmReceipt;
+    public RegulatoryOperationKind Kind => RegulatoryOperationKind.Acceptance;
     public string DocumentType => Type;
 
     private static readonly string[] TurnoverTypes = ["SELLING", "COMMISSION", "AGENT"];

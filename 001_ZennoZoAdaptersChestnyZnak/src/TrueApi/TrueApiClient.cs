@@ -245,7 +245,7 @@ internal sealed partial class TrueApiClient
                 operation = call.Operation, method = call.Method.Method, path = call.Path,
                 attempt, ms = watch.ElapsedMilliseconds, outcome = "timeout", summary = call.Summary,
             }, ct);
-            return Error(RegulatoryErrorKind.ProviderUnavailable, "TIMEOUT", $"Честный ЗНАК did not answer within {o.TimeoutSeconds} s.");
+            return Error(RegulatoryErrorKind.Unavailable, "TIMEOUT", $"Честный ЗНАК did not answer within {o.TimeoutSeconds} s.");
         }
         catch (HttpRequestException ex)
         {
@@ -255,7 +255,7 @@ internal sealed partial class TrueApiClient
                 attempt, ms = watch.ElapsedMilliseconds, outcome = "network-error",
                 summary = call.Summary, providerMessage = Truncate(ex.Message),
             }, ct);
-            return Error(RegulatoryErrorKind.ProviderUnavailable, "NETWORK", "Честный ЗНАК could not be reached.", ex.Message);
+            return Error(RegulatoryErrorKind.Unavailable, "NETWORK", "Честный ЗНАК could not be reached.", ex.Message);
         }
     }
 
@@ -267,22 +267,22 @@ internal sealed partial class TrueApiClient
         return response.Status switch
         {
             400 => authentication
-                ? Error(RegulatoryErrorKind.AuthRequired, "SIGN_IN_REJECTED", "Честный ЗНАК rejected the sign-in (signature, certificate, ИНН or user rights).", message)
-                : Error(RegulatoryErrorKind.Rejected, "REJECTED", "Честный ЗНАК refused the request (HTTP 400).", message),
+                ? Error(RegulatoryErrorKind.Unauthorized, "SIGN_IN_REJECTED", "Честный ЗНАК rejected the sign-in (signature, certificate, ИНН or user rights).", message)
+                : Error(RegulatoryErrorKind.Refused, "REJECTED", "Честный ЗНАК refused the request (HTTP 400).", message),
             401 => RegulatoryError.AuthRequired(System,
                 "Нужен вход: Честный ЗНАК не принял токен и после повторного входа — проверьте сертификат, ИНН и права пользователя в «Настройка → Честный ЗНАК».",
                 message),
             403 => authentication
-                ? Error(RegulatoryErrorKind.AuthRequired, "SIGN_IN_REJECTED", "Честный ЗНАК rejected the sign-in (signature, certificate, ИНН or user rights).", message)
+                ? Error(RegulatoryErrorKind.Unauthorized, "SIGN_IN_REJECTED", "Честный ЗНАК rejected the sign-in (signature, certificate, ИНН or user rights).", message)
                 : RegulatoryError.Forbidden(System,
                     "Нет прав у пользователя Честного ЗНАКа: нет договора по товарной группе или роль пользователя этого не разрешает. Повтор не поможет, пока права не выданы.",
                     message),
-            404 => Error(RegulatoryErrorKind.Rejected, "NOT_FOUND", "Честный ЗНАК has no such object.", message),
-            405 or 406 or 407 or 402 => Error(RegulatoryErrorKind.Rejected, "REJECTED", $"Честный ЗНАК refused the request (HTTP {response.Status}).", message),
-            408 => Error(RegulatoryErrorKind.ProviderUnavailable, "TIMEOUT", "Честный ЗНАК timed out.", message),
-            429 => Error(RegulatoryErrorKind.ProviderUnavailable, "RATE_LIMITED", "Too many requests to Честный ЗНАК; slowed down.", message),
-            >= 500 => Error(RegulatoryErrorKind.ProviderUnavailable, "PROVIDER_ERROR", $"Честный ЗНАК failed internally (HTTP {response.Status}).", message),
-            _ => Error(RegulatoryErrorKind.Rejected, "REJECTED", $"Честный ЗНАК refused the request (HTTP {response.Status}).", message),
+            404 => Error(RegulatoryErrorKind.Refused, "NOT_FOUND", "Честный ЗНАК has no such object.", message),
+            405 or 406 or 407 or 402 => Error(RegulatoryErrorKind.Refused, "REJECTED", $"Честный ЗНАК refused the request (HTTP {response.Status}).", message),
+            408 => Error(RegulatoryErrorKind.Unavailable, "TIMEOUT", "Честный ЗНАК timed out.", message),
+            429 => Error(RegulatoryErrorKind.Unavailable, "RATE_LIMITED", "Too many requests to Честный ЗНАК; slowed down.", message),
+            >= 500 => Error(RegulatoryErrorKind.Unavailable, "PROVIDER_ERROR", $"Честный ЗНАК failed internally (HTTP {response.Status}).", message),
+            _ => Error(RegulatoryErrorKind.Refused, "REJECTED", $"Честный ЗНАК refused the request (HTTP {response.Status}).", message),
         };
     }
 

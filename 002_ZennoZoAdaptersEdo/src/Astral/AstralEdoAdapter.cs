@@ -240,7 +240,7 @@ public sealed class AstralEdoAdapter(
         var j = Json(r.Value!.Text);
         var documentId = Str(j, "primaryDocumentId");
         if (string.IsNullOrWhiteSpace(documentId))
-            return Error(RegulatoryErrorKind.Semantic, "ASTRAL_NO_DOCUMENT",
+            return Error(RegulatoryErrorKind.Refused, "ASTRAL_NO_DOCUMENT",
                 "Астрал не вернул первичный документ документооборота.");
 
         var file = await SendAsync("document.download", HttpMethod.Get,
@@ -325,7 +325,7 @@ public sealed class AstralEdoAdapter(
         if (!r.Succeeded) return r.Error!;
         // A success with an empty body counts as transient, because no file exists yet to sign.
         if (r.Value!.Bytes.Length == 0)
-            return Error(RegulatoryErrorKind.Transient, "ASTRAL_EMPTY_TITLE",
+            return Error(RegulatoryErrorKind.Unavailable, "ASTRAL_EMPTY_TITLE",
                 "Астрал не вернул файл титула покупателя.");
 
         var fileName = r.Value.FileName ?? request.FileName;
@@ -334,7 +334,7 @@ public sealed class AstralEdoAdapter(
     }
 
     public Task<RegulatoryResult<byte[]>> SignTitleAsync(EdoPreparedTitle title, CancellationToken ct = default)
-        => Task.FromResult<RegulatoryResult<byte[]>>(Error(RegulatoryErrorKind.Validation,
+        => Task.FromResult<RegulatoryResult<byte[]>>(Error(RegulatoryErrorKind.Refused,
             "ASTRAL_OPERATOR_SIGNATURE_UNSUPPORTED",
             "Подпись на стороне Астрал не подключена: выберите подпись КЭП на этом компьютере («Настройка → ЭДО»)."));
 
@@ -379,13 +379,13 @@ public sealed class AstralEdoAdapter(
         if (string.IsNullOrWhiteSpace(docflowId))
             // 201 без id/ошибки — НЕИЗВЕСТНО, применилось ли действие: не предлагаем
             // повторять (риск дубля), требуем сверку на сервере.
-            return Error(RegulatoryErrorKind.Transient, "ASTRAL_NO_DOCFLOW_ID",
+            return Error(RegulatoryErrorKind.Unavailable, "ASTRAL_NO_DOCFLOW_ID",
                 "Астрал принял документ, но не вернул идентификатор документооборота.",
                 Str(d, "description") ?? Short(r.Value.Text), mayHaveBeenApplied: true);
         // A docflow id can come back together with IsNotSent; that case is reported as a semantic
         // failure, not as success.
         if (Str(d, "sendStatus") == "IsNotSent")
-            return Error(RegulatoryErrorKind.Semantic, "ASTRAL_NOT_SENT",
+            return Error(RegulatoryErrorKind.Refused, "ASTRAL_NOT_SENT",
                 "Астрал не отправил документ.", Str(d, "description"));
         // Без docflowStatus документооборот считается созданным.
         var status = Str(d, "docflowStatus");
@@ -542,7 +542,7 @@ public sealed class AstralEdoAdapter(
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            var error = Error(RegulatoryErrorKind.Transient, "ASTRAL_EDO_UNAVAILABLE",
+            var error = Error(RegulatoryErrorKind.Unavailable, "ASTRAL_EDO_UNAVAILABLE",
                 "Астрал.ЭДО сейчас недоступен. Пакет сохранён и будет отправлен позже.", ex.Message,
                 mayHaveBeenApplied: Started());
             await AuditAsync(operation, method, path, null, sw.ElapsedMilliseconds, error.Code);
@@ -578,16 +578,16 @@ public sealed class AstralEdoAdapter(
             403 => RegulatoryError.Forbidden("edo",
                 "Нет прав у пользователя/ключа Астрал.ЭДО (абонент или права пользователя). " +
                 "Повтор не поможет, пока права не выданы.", detail),
-            409 => Error(RegulatoryErrorKind.Semantic, "ASTRAL_CONFLICT",
+            409 => Error(RegulatoryErrorKind.Refused, "ASTRAL_CONFLICT",
                 "Астрал.ЭДО: конфликт (действие уже выполнено или документ уже есть).", detail,
                 mayHaveBeenApplied: !idempotent),
-            429 => Error(RegulatoryErrorKind.Transient, "ASTRAL_RATE_LIMIT",
+            429 => Error(RegulatoryErrorKind.Unavailable, "ASTRAL_RATE_LIMIT",
                 "Астрал.ЭДО: слишком много запросов, повтор позже.", detail),
-            >= 500 => Error(RegulatoryErrorKind.Transient, $"ASTRAL_{(int)status}",
+            >= 500 => Error(RegulatoryErrorKind.Unavailable, $"ASTRAL_{(int)status}",
                 "Астрал.ЭДО временно недоступен.", detail, mayHaveBeenApplied: !idempotent),
-            404 => Error(RegulatoryErrorKind.Semantic, "ASTRAL_NOT_FOUND",
+            404 => Error(RegulatoryErrorKind.Refused, "ASTRAL_NOT_FOUND",
                 "Астрал.ЭДО: не найдено.", detail),
-            _ => Error(RegulatoryErrorKind.Semantic, code is null ? $"ASTRAL_{(int)status}" : $"ASTRAL_{code}",
+            _ => Error(RegulatoryErrorKind.Refused, code is null ? $"ASTRAL_{(int)status}" : $"ASTRAL_{code}",
                 "Астрал.ЭДО отклонил запрос.", detail)
         };
     }
@@ -622,7 +622,7 @@ public sealed class AstralEdoAdapter(
             if (!challenge.Succeeded) return challenge.Error!;
             var provider = signer();
             if (provider is null)
-                return Error(RegulatoryErrorKind.Transient, "WAITING_FOR_SIGNATURE",
+                return Error(RegulatoryErrorKind.Unavailable, "WAITING_FOR_SIGNATURE",
                     "[SIGNER_UNAVAILABLE] Нет подписывающего модуля для входа в Астрал.");
             SignatureResult cms;
             using (SigningPurpose.Use("Астрал.ЭДО: вход по сертификату"))
@@ -651,7 +651,7 @@ public sealed class AstralEdoAdapter(
         var j = Json(r.Value!);
         var access = Str(j, "accessToken");
         if (string.IsNullOrWhiteSpace(access))
-            return Error(RegulatoryErrorKind.Auth, "ASTRAL_NO_TOKEN", "Астрал не выдал токен доступа.");
+            return Error(RegulatoryErrorKind.Unauthorized, "ASTRAL_NO_TOKEN", "Астрал не выдал токен доступа.");
         // With no validBefore the token is kept for five minutes; because of the one-minute margin
         // it is reused for about four.
         _tokens = (access, Str(j, "refreshToken") ?? "", Date(j, "validBefore") ?? clock.UtcNow.AddMinutes(5));
@@ -679,7 +679,7 @@ public sealed class AstralEdoAdapter(
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            return Error(RegulatoryErrorKind.Transient, "ASTRAL_EDO_UNAVAILABLE",
+            return Error(RegulatoryErrorKind.Unavailable, "ASTRAL_EDO_UNAVAILABLE",
                 "Астрал.ЭДО сейчас недоступен. Пакет сохранён и будет отправлен позже.", ex.Message);
         }
     }

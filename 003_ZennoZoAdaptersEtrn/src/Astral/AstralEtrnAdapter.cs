@@ -166,7 +166,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
         if (signature is null || signature.Length == 0)
         {
             // Без откреплённой подписи отправить нельзя: подпись на стороне оператора не подключена.
-            return AstralPlatformClient.Error(RegulatoryErrorKind.NotSupported, "NOT_SUPPORTED",
+            return AstralPlatformClient.Error(RegulatoryErrorKind.Refused, "NOT_SUPPORTED",
                 "Астрал: титул отправляется с откреплённой подписью; подпись на стороне оператора не подключена.");
         }
         // Recipients with blank ids are dropped inside SendTitleAsync, so an unset carrier or
@@ -188,7 +188,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
         // T1 is sent only by CreateTransportDocumentAsync; here it is refused.
         if (title.Kind == EtrnTitleKind.T1)
         {
-            return AstralPlatformClient.Error(RegulatoryErrorKind.NotSupported, "ASTRAL_T1_VIA_CREATE",
+            return AstralPlatformClient.Error(RegulatoryErrorKind.Refused, "ASTRAL_T1_VIA_CREATE",
                 "Титул 1 отправляется при создании документа.");
         }
         // Донести входящий предыдущего титула, надёжнее чем ждать фоновый опрос.
@@ -217,7 +217,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
         // the previous title arrives in the journal.
         if (parent is null)
         {
-            return AstralPlatformClient.Error(RegulatoryErrorKind.TemporarilyUnavailable, "ASTRAL_NO_INCOMING",
+            return AstralPlatformClient.Error(RegulatoryErrorKind.Unavailable, "ASTRAL_NO_INCOMING",
                 $"Астрал: входящий титул для ответа ({title.Kind}) ещё не получен.");
         }
         // Получатель ответа — отправитель входящего титула.
@@ -250,7 +250,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
                 lookup.ProviderDocumentId ?? outbound.Parent, outbound.Parent,
                 $"{outbound.Code} ({outbound.Id})");
         }
-        return new EtrnLookupResult(EtrnLookupOutcome.NotFound, null, null,
+        return new EtrnLookupResult(EtrnLookupOutcome.Unknown, null, null,
             "Астрал не даёт поиска отправленного титула по файлу, а ответов с этим файлом в событиях нет — проверьте в кабинете Астрал.");
     }
 
@@ -311,7 +311,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
     {
         // Подпись на стороне оператора не подключена, поэтому отказываем явно.
         return Task.FromResult(RegulatoryResult<EtrnTitleReceipt>.Fail(NotReady()
-            ?? AstralPlatformClient.Error(RegulatoryErrorKind.NotSupported, "NOT_SUPPORTED",
+            ?? AstralPlatformClient.Error(RegulatoryErrorKind.Refused, "NOT_SUPPORTED",
                 "Астрал: подпись на стороне оператора (DSS / Госключ) не подключена в СкладСкан.")));
     }
 
@@ -421,13 +421,13 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
         {
             var error = AstralPlatformClient.AsyncError(failure);
             titles[EtrnTitleKind.T1] = new EtrnRemoteTitle(EtrnTitleKind.T1,
-                error.Kind == RegulatoryErrorKind.NotSupported ? EtrnRemoteTitleStatus.Rejected : EtrnRemoteTitleStatus.Accepted,
+                error.Kind == RegulatoryErrorKind.Refused ? EtrnRemoteTitleStatus.Rejected : EtrnRemoteTitleStatus.Accepted,
                 null, error.Code, $"{error.Message} {error.ProviderMessage}".Trim(), failure.Created);
             lastRaw = error.Code;
             lastError = error.ProviderMessage ?? error.Message;
-            // Only a NotSupported error ends the document as Rejected; any other error leaves the
+            // Only a refused error ends the document as Rejected; any other error leaves the
             // overall status Unknown, so a later epd.docflow event can still move it to Sent.
-            overall = error.Kind == RegulatoryErrorKind.NotSupported
+            overall = error.Kind == RegulatoryErrorKind.Refused
                 ? EtrnRemoteDocumentStatus.Rejected : EtrnRemoteDocumentStatus.Unknown;
         }
         // The docflow event marks the document Sent only while no rejection has been recorded
@@ -475,7 +475,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
                 var kind = TitleOf(DocumentType(item)).Value;
                 var error = AstralPlatformClient.AsyncError(item);
                 titles[kind] = new EtrnRemoteTitle(kind,
-                    error.Kind == RegulatoryErrorKind.NotSupported ? EtrnRemoteTitleStatus.Rejected : EtrnRemoteTitleStatus.Accepted,
+                    error.Kind == RegulatoryErrorKind.Refused ? EtrnRemoteTitleStatus.Rejected : EtrnRemoteTitleStatus.Accepted,
                     null, error.Code, $"{error.Message} {error.ProviderMessage}".Trim(), item.Created);
             }
         }
@@ -571,7 +571,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
     {
         // Аннулирования ЭТрН в API нет.
         return Task.FromResult(RegulatoryResult<EtrnRemoteStatus>.Fail(NotReady() ?? AstralPlatformClient.Error(
-            RegulatoryErrorKind.NotSupported, "NOT_SUPPORTED",
+            RegulatoryErrorKind.Refused, "NOT_SUPPORTED",
             "Астрал: в API нет аннулирования ЭТрН. Используйте уведомление об уточнении (УОУ) / отказ в подписании или соглашение сторон.")));
     }
 

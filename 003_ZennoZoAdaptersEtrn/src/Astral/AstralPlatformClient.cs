@@ -167,7 +167,7 @@ internal sealed partial class AstralPlatformClient
         // The request itself succeeded, so the event may exist on the platform even without an id.
         // Publishing again could duplicate it.
         return id is null
-            ? Error(RegulatoryErrorKind.TransientUnavailable, "ASTRAL_NO_EVENT_ID",
+            ? Error(RegulatoryErrorKind.Unavailable, "ASTRAL_NO_EVENT_ID",
                 "Астрал принял событие, но не вернул его идентификатор.", Short(response.Value), mayHaveBeenApplied: true)
             : id;
     }
@@ -199,7 +199,7 @@ internal sealed partial class AstralPlatformClient
             // deadline 30 s ahead by the clock and a hard stop after 35 s elapsed. A value of 0 or
             // less counts as 1.
             if (_clock.UtcNow >= deadline || started.Elapsed > TimeSpan.FromSeconds(Math.Max(1, _options().ResponseWaitSeconds) + 5))
-                return Error(RegulatoryErrorKind.TransientUnavailable, "ASTRAL_NO_ANSWER",
+                return Error(RegulatoryErrorKind.Unavailable, "ASTRAL_NO_ANSWER",
                     $"Астрал не ответил на {code} вовремя.");
 
             var pumped = await PumpAsync(false, ct);
@@ -220,7 +220,7 @@ internal sealed partial class AstralPlatformClient
         // The event's own code decides the category. The provider code comes from data "code" and
         // falls back to the event code.
         return e.Code.StartsWith("server", StringComparison.OrdinalIgnoreCase)
-            ? Error(RegulatoryErrorKind.TransientUnavailable, "ASTRAL_" + code,
+            ? Error(RegulatoryErrorKind.Unavailable, "ASTRAL_" + code,
                 "Ошибка на стороне Астрал.", detail)
             : Classify(code, detail);
     }
@@ -240,7 +240,7 @@ internal sealed partial class AstralPlatformClient
             $"files?storage=standard&ttl={Math.Clamp(options.FileTtlSeconds, 60, 15552000)}", form, idempotent: true, ct);
         if (!response.Succeeded) return response.Error;
         var id = FirstId(response.Value);
-        return id ?? Error(RegulatoryErrorKind.TransientUnavailable, "ASTRAL_NO_FILE_ID",
+        return id ?? Error(RegulatoryErrorKind.Unavailable, "ASTRAL_NO_FILE_ID",
             "Астрал не вернул идентификатор файла.", Short(response.Value));
     }
 
@@ -296,7 +296,7 @@ internal sealed partial class AstralPlatformClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            var timeout = Error(RegulatoryErrorKind.TransientUnavailable, "ASTRAL_HTTP_TIMEOUT",
+            var timeout = Error(RegulatoryErrorKind.Unavailable, "ASTRAL_HTTP_TIMEOUT",
                 "Астрал не ответил: истёк таймаут запроса.", mayHaveBeenApplied: !idempotent && BodySent());
             await AuditAsync(operation, method, path, null, stopwatch.ElapsedMilliseconds, timeout.Code, ct);
             return timeout;
@@ -363,17 +363,17 @@ internal sealed partial class AstralPlatformClient
                 $"Нет прав у ключа API Астрал (X-API-Key) на это действие (HTTP 403{(astralCode is null ? "" : $", {astralCode}")}). Повтор не поможет, пока права не выданы.", detail);
 
         if (status == HttpStatusCode.TooManyRequests || (int)status >= 500)
-            return Error(RegulatoryErrorKind.TransientUnavailable, "ASTRAL_" + (astralCode ?? ((int)status).ToString()),
+            return Error(RegulatoryErrorKind.Unavailable, "ASTRAL_" + (astralCode ?? ((int)status).ToString()),
                 "Астрал временно недоступен.", detail);
 
         if (status == HttpStatusCode.Conflict)
-            return Error(RegulatoryErrorKind.Definitely, "ASTRAL_" + (astralCode ?? "409"),
+            return Error(RegulatoryErrorKind.Refused, "ASTRAL_" + (astralCode ?? "409"),
                 "Астрал: такой документ уже отправлен (повтор).", detail);
 
         // Other statuses fall back to the provider code mapping, so a code ending in "5009" is
         // transient even under a 4xx status.
         return astralCode is not null ? Classify(astralCode, detail)
-            : Error(RegulatoryErrorKind.Definitely, $"ASTRAL_{(int)status}", "Астрал отклонил запрос.", detail);
+            : Error(RegulatoryErrorKind.Refused, $"ASTRAL_{(int)status}", "Астрал отклонил запрос.", detail);
     }
 
     /// <summary>Ключ API не принят: требуется вход с подсказкой проверить ключ в настройках.</summary>
@@ -384,19 +384,19 @@ internal sealed partial class AstralPlatformClient
     internal static RegulatoryError Classify(string code, string? detail) => code switch
     {
         "api4019" => KeyNotAccepted(code, detail),
-        "epd40013" => Error(RegulatoryErrorKind.Definitely, "ASTRAL_SIGNATURE_INVALID",
+        "epd40013" => Error(RegulatoryErrorKind.Refused, "ASTRAL_SIGNATURE_INVALID",
             "Астрал: подпись не прошла проверку.", detail),
-        "epd4041" => Error(RegulatoryErrorKind.Definitely, "ASTRAL_SIGNER_NOT_FOUND",
+        "epd4041" => Error(RegulatoryErrorKind.Refused, "ASTRAL_SIGNER_NOT_FOUND",
             "Астрал: подписант или сертификат не найден.", detail),
-        "epd4061" => Error(RegulatoryErrorKind.Definitely, "ASTRAL_SIGNING_DECLINED", "Подписание отклонено.", detail),
-        "epd4081" => Error(RegulatoryErrorKind.Definitely, "ASTRAL_SIGNING_EXPIRED", "Срок подписания истёк.", detail),
-        "epd4221" => Error(RegulatoryErrorKind.Definitely, "ASTRAL_FORMAT_CHECK_FAILED",
+        "epd4061" => Error(RegulatoryErrorKind.Refused, "ASTRAL_SIGNING_DECLINED", "Подписание отклонено.", detail),
+        "epd4081" => Error(RegulatoryErrorKind.Refused, "ASTRAL_SIGNING_EXPIRED", "Срок подписания истёк.", detail),
+        "epd4221" => Error(RegulatoryErrorKind.Refused, "ASTRAL_FORMAT_CHECK_FAILED",
             "Документ не прошёл форматно-логический контроль (ФЛК).", detail),
-        "epd40021" or "epd40022" => Error(RegulatoryErrorKind.Definitely, "ASTRAL_PARENT_INVALID",
+        "epd40021" or "epd40022" => Error(RegulatoryErrorKind.Refused, "ASTRAL_PARENT_INVALID",
             "Астрал: нет или неверно указано родительское событие.", detail),
         var c when c.EndsWith("5009") =>
-            Error(RegulatoryErrorKind.TransientUnavailable, "ASTRAL_" + c, "Внутренняя ошибка Астрал.", detail),
-        var c => Error(RegulatoryErrorKind.Definitely, "ASTRAL_" + c, "Астрал отклонил запрос.", detail),
+            Error(RegulatoryErrorKind.Unavailable, "ASTRAL_" + c, "Внутренняя ошибка Астрал.", detail),
+        var c => Error(RegulatoryErrorKind.Refused, "ASTRAL_" + c, "Астрал отклонил запрос.", detail),
     };
 
     private static string? FirstId(string body)

@@ -246,7 +246,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
             if (Down is { } down) return Task.FromResult<RegulatoryResult<MercuryApplicationOutcome>>(down);
             if (!_applications.TryGetValue(applicationId, out var held))
                 return Task.FromResult<RegulatoryResult<MercuryApplicationOutcome>>(
-                    new RegulatoryError(RegulatoryErrorKind.Rejected, "APPLICATION_NOT_FOUND",
+                    new RegulatoryError(RegulatoryErrorKind.Refused, "APPLICATION_NOT_FOUND",
                         "Заявка не найдена (applicationNotFoundFault)") { System = System });
 
             // With ProcessingPolls = 1, the first poll answers Processing and the second returns

@@ -84,13 +84,13 @@ public static class RegulatoryAdminApi
                 // A fresh Guid per request serves as the idempotency key. Null code lists become
                 // empty arrays, and a missing AcceptanceDate falls back to the current UTC time.
                 var request = new RegulatoryDocumentRequest(
-                    Guid.NewGuid(), RegulatoryOperationKind.AcceptanceDocument,
+                    Guid.NewGuid(), RegulatoryOperationKind.Acceptance,
                     r.ProductGroup ?? "", r.AcceptedCodes ?? Array.Empty<string>(),
                     new RegulatoryParty(r.SenderInn, ""),
                     r.DocumentNumber, r.DocumentDate,
                     r.TurnoverType is { Length: > 0 } tt ? new Dictionary<string, string> { ["turnoverType"] = tt } : null,
-                    r.RejectedCodes ?? Array.Empty<string>(), SourceDocumentId: r.ShipmentDocumentId,
-                    SourceDocumentDate: r.TransferDate, AcceptanceDate: r.AcceptanceDate ?? DateTimeOffset.UtcNow);
+                    r.RejectedCodes ?? Array.Empty<string>(), RelatedDocumentId: r.ShipmentDocumentId,
+                    TransferDate: r.TransferDate, OccurredAt: r.AcceptanceDate ?? DateTimeOffset.UtcNow);
 
                 var prepared = cz.PrepareDocument(request);
                 if (!prepared.Succeeded) return ErrorResult(prepared.Error!);
@@ -129,7 +129,7 @@ public static class RegulatoryAdminApi
             async (string pg, string relatedDocId, DateTimeOffset? since, IChestnyZnakAdapter cz, CancellationToken ct) =>
             {
                 var result = await cz.FindSubmittedAsync(new RegulatoryDocumentLookup(
-                    RegulatoryOperationKind.AcceptanceDocument, pg ?? "", relatedDocId ?? "",
+                    RegulatoryOperationKind.Acceptance, pg ?? "", relatedDocId ?? "",
                     since ?? DateTimeOffset.UtcNow.AddDays(-7)), ct);
                 return result.Succeeded
                     ? Results.Ok(new { found = result.Value is not null, operation = result.Value })
@@ -138,14 +138,12 @@ public static class RegulatoryAdminApi
     }
 
     /// <summary>
-    /// Rejected maps to 502 because the upstream system refused the document; every unmapped kind,
+    /// Refused maps to 502 because the upstream system refused the document; every unmapped kind,
     /// such as NotConfigured, becomes 503.
     /// </summary>
     private static int StatusFor(RegulatoryErrorKind kind) => kind switch
     {
-        RegulatoryErrorKind.Conflict => StatusCodes.Status409Conflict,
-        RegulatoryErrorKind.Rejected => StatusCodes.Status502BadGateway,
-        RegulatoryErrorKind.InvalidRequest => StatusCodes.Status422UnprocessableEntity,
+        RegulatoryErrorKind.Refused => StatusCodes.Status502BadGateway,
         _ => StatusCodes.Status503ServiceUnavailable,
     };
 

@@ -82,6 +82,16 @@ public sealed record RegulatoryError(
         System = system
     };
 
+    /// <summary>
+    /// The service could not be reached or the answer was lost: Unavailable, so it is retried; the
+    /// caller sets MayHaveBeenApplied when the request may already have arrived.
+    /// </summary>
+    public static RegulatoryError NetworkFailure(string system, string? providerMessage = null) => new(
+        RegulatoryErrorKind.Unavailable, "NETWORK", "Нет связи с сервисом: запрос не дошёл или ответ потерян.", providerMessage)
+    {
+        System = system
+    };
+
     // Which integration produced the error.
     public string? System { get; init; }
 
