@@ -39,7 +39,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // recorded.
         await _repository.InsertDispositionAsync(disposition, ct);
         var classifier = await _regulation.ResolveAsync(product, RegulatedOperation.Inventory, now, ct);
-        // Chestny Znak mode is forced to No when the classifier does not require it, whatever mode
+        // Chestny Znak mode is forced to None when the classifier does not require it, whatever mode
         // it reports.
         var line = new PlanningLine(1, product.Id, product.Name, product.Gtin,
             classifier.ChestnyZnakRequired ? classifier.ChestnyZnakMode : ChestnyZnakMode.None, classifier.ChestnyZnakGroup,

@@ -57,7 +57,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         foreach (var doc in await IssuedDocumentsAsync(snapshot, ct))
         {
             var withdrawal = await WithdrawalOfAsync(snapshot.ShipmentId, doc.Uuid, ct);
-            // A withdrawal request with any Mercury status except NoSuchTransaction counts as
+            // A withdrawal request with any Mercury status except Skipped (withdrawn before sending) counts as
             // requested and blocks rebuilding, including one that is already confirmed.
             if (withdrawal is not null && withdrawal.Step(ExternalSystem.Mercury).Status != ExternalStepStatus.Skipped)
                 return true;
@@ -376,7 +376,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // The enterprise is filled from the request only when the entry has none.
         if (string.IsNullOrWhiteSpace(e.EnterpriseGuid))
             e = e with { EnterpriseGuid = meta.EnterpriseGuid };
-        // Only an Active entry with quantity 0 or below becomes Exhausted. Other statuses are kept
+        // Only an Active entry with quantity 0 or below becomes Consumed. Other statuses are kept
         // as they are.
         if (e.Quantity > 0 || e.Status != MercuryStockEntryStatus.Active)
             return e;

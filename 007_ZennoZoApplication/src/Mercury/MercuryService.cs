@@ -351,7 +351,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             // there is nothing to extinguish against.
             if (doc.OperationId is not null || doc.TaskId is not { } taskId
                 || doc.LineNo is not { } lineNo) continue;
-            // A Matched document always freezes. A Confirmed one freezes only when AutoExtinguish
+            // A Matched document always freezes. One confirmed by a person freezes only when AutoExtinguish
             // is on. Any other state waits.
             if (doc.MatchState != IncomingVsdMatchState.Matched
                 && (doc.MatchState != IncomingVsdMatchState.ConfirmedByPerson
