@@ -128,7 +128,7 @@ public static class EdoAdminApi
             var xml = await service.TitleXmlAsync(operationId, ct);
             return xml is null
                 ? NotFound()
-                : Results.File(xml.Value.Xml, "application/xml; charset=windows-1251", xml.Value.FileName);
+                : Results.File(xml.Value.Content, "application/xml; charset=windows-1251", xml.Value.FileName);
         });
 
         // Блок в карточке Задания 1С: планируем пакеты на это задание (приёмка + контрагент) и

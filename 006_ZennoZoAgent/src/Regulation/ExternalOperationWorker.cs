@@ -50,7 +50,7 @@ public sealed class ExternalOperationWorker : BackgroundService
         {
             // This runs once, before the first round, so interrupted documents are marked for
             // lookup before ProcessDueAsync can resend them.
-            var interrupted = await _coordinator.RecoverInterruptedAsync(cancellationToken: stoppingToken);
+            var interrupted = await _coordinator.RecoverInterruptedAsync(ct: stoppingToken);
             if (interrupted > 0)
                 _log.LogWarning("{Count} external document(s) were being sent when the Agent stopped; " +
                     "they will be looked up before any resend.", interrupted);
@@ -69,7 +69,7 @@ public sealed class ExternalOperationWorker : BackgroundService
                 foreach (var source in _sources)
                     await source.PrepareDueAsync(stoppingToken);
 
-                var sent = await _coordinator.ProcessDueAsync(cancellationToken: stoppingToken);
+                var sent = await _coordinator.ProcessDueAsync(ct: stoppingToken);
 
                 // Only a round that actually called out gets reported.
                 if (sent > 0)

@@ -875,7 +875,7 @@ public sealed class EdoService : IExternalOperationSource
         return new EdoSubjectView(shipmentId, "SHIPMENT", incoming, titles);
     }
 
-    public async Task<IReadOnlyList<EdoTitleView>> TitlesAsync(Guid? subjectId, CancellationToken ct = default)
+    public async Task<IReadOnlyList<EdoTitleView>> TitlesAsync(Guid? subjectId = null, CancellationToken ct = default)
     {
         // Without a subject, only the 500 operations the repository returns are scanned.
         IReadOnlyList<OperationExecution> all = subjectId is { } id
