@@ -406,7 +406,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         return RegulatoryResult<IReadOnlyList<MarkingCodeInfo>>.Ok(requested
             .Select(r => found.TryGetValue(r.Key, out var info)
                 ? info with { RequestedCode = r.Input, Code = info.Code ?? r.Key }
-                : new MarkingCodeInfo(r.Input, r.Key, MarkingCodeStatus.Unknown, Message: "No answer for this code"))
+                : new MarkingCodeInfo(r.Input, r.Key, MarkingCodeStatus.Unknown, ProviderMessage: "No answer for this code"))
             .ToList());
     }
 
@@ -499,7 +499,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
             await _api.AuditAsync(new
             {
                 Action = "documents.sign", Signer = _signer.Kind, document.DocumentType,
-                Result = signed.Outcome == SignatureOutcome.NeedsUserAction ? "waiting-for-signature" : "signing-failed",
+                Result = signed.Outcome == SignatureOutcome.WaitingForSignature ? "waiting-for-signature" : "signing-failed",
                 signed.Code
             }, ct);
             return error;

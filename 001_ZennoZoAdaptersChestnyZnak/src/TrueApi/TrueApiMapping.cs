@@ -55,11 +55,11 @@ internal static class TrueApiMapping
     {
         "EMITTED" => MarkingCodeStatus.Emitted,
         "APPLIED" => MarkingCodeStatus.Applied,
-        "INTRODUCED" => MarkingCodeStatus.InCirculation,
+        "INTRODUCED" => MarkingCodeStatus.Introduced,
         "WRITTEN_OFF" => MarkingCodeStatus.WrittenOff,
-        "RETIRED" or "WITHDRAWN" => MarkingCodeStatus.Withdrawn,
+        "RETIRED" or "WITHDRAWN" => MarkingCodeStatus.Retired,
         "DISAGGREGATION" or "DISAGGREGATED" => MarkingCodeStatus.Disaggregated,
-        "APPLIED_NOT_PAID" => MarkingCodeStatus.AppliedNotPaid,
+        "APPLIED_NOT_PAID" => MarkingCodeStatus.NotPaid,
         _ => MarkingCodeStatus.Unknown,
     };
 
@@ -79,11 +79,11 @@ internal static class TrueApiMapping
     /// </summary>
     public static RegulatoryOperationState DocumentState(string? status) => status?.ToUpperInvariant() switch
     {
-        "IN_PROGRESS" or "WAIT_FOR_CONTINUATION" => RegulatoryOperationState.Pending,
-        "CHECKED_OK" or "ACCEPTED" => RegulatoryOperationState.Accepted,
+        "IN_PROGRESS" or "WAIT_FOR_CONTINUATION" => RegulatoryOperationState.Processing,
+        "CHECKED_OK" or "ACCEPTED" => RegulatoryOperationState.Completed,
         "PARSE_ERROR" or "CHECKED_NOT_OK" => RegulatoryOperationState.Rejected,
-        "PROCESSING_ERROR" => RegulatoryOperationState.Failed,
-        "WAIT_ACCEPTANCE" or "WAIT_PARTICIPANT_REGISTRATION" => RegulatoryOperationState.WaitingForRecipient,
+        "PROCESSING_ERROR" => RegulatoryOperationState.TechnicalError,
+        "WAIT_ACCEPTANCE" or "WAIT_PARTICIPANT_REGISTRATION" => RegulatoryOperationState.AwaitingCounterparty,
         "CANCELLED" => RegulatoryOperationState.Cancelled,
         _ => RegulatoryOperationState.Unknown,
     };
@@ -151,9 +151,9 @@ internal static class TrueApiMapping
 
         // Статус не распознан, а ЧЗ прислал сообщение — сведения о коде неполны.
         if (info.Status == MarkingCodeStatus.Unknown && info.ProviderMessage != null)
-            problems.Add(CodeProblem.Incomplete);
+            problems.Add(CodeProblem.ProviderError);
 
-        if (expectation.RequireInCirculation && info.Status != MarkingCodeStatus.InCirculation)
+        if (expectation.RequireInCirculation && info.Status != MarkingCodeStatus.Introduced)
             problems.Add(CodeProblem.NotInCirculation);
 
         var ownerInn = expectation.OwnerInn;
@@ -237,8 +237,8 @@ internal static class TrueApiMapping
             DocumentState(status),
             errors,
             Date(TrueApiClient.Text(root, "receivedAt")),
-            Status: status,
-            Type: TrueApiClient.Text(root, "type"));
+            ProviderStatus: status,
+            ProviderDocumentType: TrueApiClient.Text(root, "type"));
     }
 
     /// <summary>The latest numbered operation of the given type related to the given document; null if there is none.</summary>

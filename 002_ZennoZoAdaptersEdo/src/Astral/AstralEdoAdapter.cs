@@ -351,7 +351,7 @@ public sealed class AstralEdoAdapter(
                 () => new MultipartFormDataContent(boundary) { File(request.Signature, "documentSign", request.FileName + ".sig", "application/octet-stream") },
                 false, ct);
             return r.Succeeded
-                ? RegulatoryResult<EdoSendReceipt>.Success(new EdoSendReceipt(request.DocflowId, request.Reference, EdoDocflowStatus.Signing))
+                ? RegulatoryResult<EdoSendReceipt>.Success(new EdoSendReceipt(request.DocflowId, request.Reference, EdoDocflowStatus.Answering))
                 : r.Error!;
         }
         // Creating a docflow is not idempotent either; callers can use FindOutgoingAsync to look
@@ -390,7 +390,7 @@ public sealed class AstralEdoAdapter(
         // Без docflowStatus документооборот считается созданным.
         var status = Str(d, "docflowStatus");
         return RegulatoryResult<EdoSendReceipt>.Success(
-            new EdoSendReceipt(docflowId, Str(d, "draftId"), status is null ? EdoDocflowStatus.Created : Map(status)));
+            new EdoSendReceipt(docflowId, Str(d, "draftId"), status is null ? EdoDocflowStatus.Sent : Map(status)));
     }
 
     public async Task<RegulatoryResult<EdoStatus>> GetStatusAsync(string docflowId, CancellationToken ct = default)
@@ -463,11 +463,11 @@ public sealed class AstralEdoAdapter(
     /// </summary>
     internal static EdoDocflowStatus Map(string? status) => status switch
     {
-        "Created" or "AwaitingOperatorConfirmation" or "WaitingReceiptConfirmation" => EdoDocflowStatus.Created,
+        "Created" or "AwaitingOperatorConfirmation" or "WaitingReceiptConfirmation" => EdoDocflowStatus.Sent,
         "AwaitingRecipientResponse" or "ResponseSignatureRequired" or "WaitingResponseSignature"
-            or "NeedToSignReceiptConfirmation" => EdoDocflowStatus.Awaiting,
-        "CreatingAnswerTitle" or "CreatingReceiptConfirmation" => EdoDocflowStatus.Signing,
-        "Completed" or "Signed" => EdoDocflowStatus.Delivered,
+            or "NeedToSignReceiptConfirmation" => EdoDocflowStatus.AwaitingAnswer,
+        "CreatingAnswerTitle" or "CreatingReceiptConfirmation" => EdoDocflowStatus.Answering,
+        "Completed" or "Signed" => EdoDocflowStatus.Completed,
         "Rejected" or "CreatingRejection" or "CreatingClarification" => EdoDocflowStatus.Rejected,
         "CancellationResponseRequired" or "CreatingCancellationProposal" or "WaitingCancellationResponse"
             or "CreatingCancellationAcceptance" => EdoDocflowStatus.CancellationRequested,

@@ -115,7 +115,7 @@ public sealed class FakeEdoAdapter
     }
 
     /// <summary>Смоделировать жизненный цикл: принять/отклонить/отменить (знает только оператор).
-    /// Закрытые статусы <see cref="EdoDocflowStatus.Disagreed"/> и
+    /// Закрытые статусы <see cref="EdoDocflowStatus.Rejected"/> и
     /// <see cref="EdoDocflowStatus.Cancelled"/> — терминальные.</summary>
     public void SetStatus(string docflowId, EdoDocflowStatus status, string? message = null)
     {
@@ -236,7 +236,7 @@ public sealed class FakeEdoAdapter
                 case null:
                     return Task.FromResult<RegulatoryResult<EdoPreparedTitle>>(Refused("EDO_NOT_FOUND",
                         "Документооборот " + request.DocflowId + " не найден."));
-                case { Status: EdoDocflowStatus.Disagreed or EdoDocflowStatus.Cancelled }:
+                case { Status: EdoDocflowStatus.Rejected or EdoDocflowStatus.Cancelled }:
                     return Task.FromResult<RegulatoryResult<EdoPreparedTitle>>(Refused("EDO_DOCFLOW_CLOSED",
                         $"Документооборот {input.Status}: ответ невозможен."));
             }
@@ -286,7 +286,7 @@ public sealed class FakeEdoAdapter
                         case { Answer: not null }:
                             return Task.FromResult<RegulatoryResult<EdoSendReceipt>>(Refused(
                                 "EDO_ALREADY_ANSWERED", "Титул покупателя уже отправлен в этот документооборот."));
-                        case { Status: EdoDocflowStatus.Disagreed or EdoDocflowStatus.Cancelled }:
+                        case { Status: EdoDocflowStatus.Rejected or EdoDocflowStatus.Cancelled }:
                             return Task.FromResult<RegulatoryResult<EdoSendReceipt>>(
                                 Refused("EDO_DOCFLOW_CLOSED", $"Документооборот {input.Status}."));
                     }
@@ -294,7 +294,7 @@ public sealed class FakeEdoAdapter
                     // Answer as proof that the docflow was already answered.
                     input.Answer = request.Content;
                     input.AnswerSignature = request.Signature;
-                    input.Status = EdoDocflowStatus.AnswerSent;
+                    input.Status = EdoDocflowStatus.Completed;
                     receipt = new EdoSendReceipt(input.Id, input.DocumentId, input.Status);
                     break;
                 }
@@ -351,17 +351,17 @@ public sealed class FakeEdoAdapter
             {
                 if (CounterpartyRejects)
                 {
-                    d.Status = EdoDocflowStatus.Disagreed;
+                    d.Status = EdoDocflowStatus.Rejected;
                     d.Message = "Количество не соответствует фактически полученному";
                 }
-                else d.Status = EdoDocflowStatus.AnswerSent;
+                else d.Status = EdoDocflowStatus.Completed;
             }
             // The last argument tells whether the counterparty side has answered. For incoming
             // docflows that means our answer was stored or we disagreed. For outgoing ones it
             // means the simulated counterparty reached AnswerSent or Disagreed.
             return Task.FromResult<RegulatoryResult<EdoStatus>>(new EdoStatus(d.Id, d.Status, d.Status.ToString(),
-                d.Message, d.Incoming ? d.Answer is not null || d.Status == EdoDocflowStatus.Disagreed
-                    : d.Status is EdoDocflowStatus.AnswerSent or EdoDocflowStatus.Disagreed));
+                d.Message, d.Incoming ? d.Answer is not null || d.Status == EdoDocflowStatus.Rejected
+                    : d.Status is EdoDocflowStatus.Completed or EdoDocflowStatus.Rejected));
         }
     }
 
@@ -395,7 +395,7 @@ public sealed class FakeEdoAdapter
                 return Task.FromResult<RegulatoryResult<EdoStatus>>(Refused("EDO_CANNOT_REJECT",
                     "Отклонить можно только входящий документ без ответа."));
             // Отклонение входящего = запрос разногласий: документооборот расходится.
-            d.Status = EdoDocflowStatus.Disagreed;
+            d.Status = EdoDocflowStatus.Rejected;
             d.Message = reason;
             return Task.FromResult<RegulatoryResult<EdoStatus>>(new EdoStatus(d.Id, d.Status,
                 d.Status.ToString(), reason, true));
