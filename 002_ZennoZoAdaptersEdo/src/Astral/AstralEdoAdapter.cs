@@ -148,7 +148,7 @@ public sealed class AstralEdoAdapter(
 
     public Task<RegulatoryResult<EdoOperatorCapabilities>> GetCapabilitiesAsync(CancellationToken ct = default)
         => Task.FromResult(IsConfigured
-            ? RegulatoryResult<EdoOperatorCapabilities>.Success(
+            ? RegulatoryResult<EdoOperatorCapabilities>.Ok(
                 new EdoOperatorCapabilities(Provider, Capabilities, "5.03",
                     "Титул покупателя формирует Астрал (PATCH /api/v3/docflows), мы подписываем его файл. " +
                     "Облачная подпись — не подключена."))
@@ -161,7 +161,7 @@ public sealed class AstralEdoAdapter(
         var r = await SendAsync("abonent", HttpMethod.Get, $"api/v1/abonents/{options().AbonentId}", null, true, ct);
         if (!r.Succeeded) return r.Error!;
         var j = Json(r.Value!.Text);
-        return RegulatoryResult<EdoOrganization>.Success(new EdoOrganization(
+        return RegulatoryResult<EdoOrganization>.Ok(new EdoOrganization(
             Str(j, "fullName") ?? Str(j, "shortName") ?? "",
             Str(j, "inn") ?? "",
             Str(j, "kpp"), Str(j, "globalId"), Str(j, "status")));
@@ -178,7 +178,7 @@ public sealed class AstralEdoAdapter(
         // Only the first global id is used; an INN with several ids resolves to whichever the
         // operator lists first.
         var first = list?.FirstOrDefault()?.ToString();
-        if (string.IsNullOrWhiteSpace(first)) return RegulatoryResult<EdoCounterparty?>.Success(null);
+        if (string.IsNullOrWhiteSpace(first)) return RegulatoryResult<EdoCounterparty?>.Ok(null);
 
         // Оператор и реквизиты — по контактам абонента.
         var connected = await SendAsync("counterparty.contacts", HttpMethod.Get,
@@ -188,7 +188,7 @@ public sealed class AstralEdoAdapter(
                 .FirstOrDefault(c => Str(c["counterparty"], "inn") == inn)
             : null;
         var cp = contact?["counterparty"];
-        return RegulatoryResult<EdoCounterparty?>.Success(new EdoCounterparty(
+        return RegulatoryResult<EdoCounterparty?>.Ok(new EdoCounterparty(
             Str(cp, "organizationName") ?? $"ИНН {inn}",
             inn,
             Str(cp, "kpp") ?? kpp,
@@ -230,7 +230,7 @@ public sealed class AstralEdoAdapter(
             // empty.
             if (list.Count < page) break;
         }
-        return RegulatoryResult<IReadOnlyList<EdoDocumentSummary>>.Success(result);
+        return RegulatoryResult<IReadOnlyList<EdoDocumentSummary>>.Ok(result);
     }
 
     public async Task<RegulatoryResult<EdoDocumentContent>> GetDocumentAsync(string docflowId, CancellationToken ct = default)
@@ -259,7 +259,7 @@ public sealed class AstralEdoAdapter(
         }
 
         var status = Str(j, "status");
-        return RegulatoryResult<EdoDocumentContent>.Success(new EdoDocumentContent(
+        return RegulatoryResult<EdoDocumentContent>.Ok(new EdoDocumentContent(
             docflowId, documentId, file.Value!.FileName ?? $"{documentId}.xml",
             file.Value.Bytes, signature, Map(status), status));
     }
@@ -271,7 +271,7 @@ public sealed class AstralEdoAdapter(
     public Task<RegulatoryResult<EdoPreparedTitle>> CreateSellerTitleAsync(EdoSellerTitleRequest request,
         CancellationToken ct = default)
         => Task.FromResult(IsConfigured
-            ? RegulatoryResult<EdoPreparedTitle>.Success(
+            ? RegulatoryResult<EdoPreparedTitle>.Ok(
                 new EdoPreparedTitle(request.FileName, request.FileName, request.Xml))
             : NotConfigured());
 
@@ -329,7 +329,7 @@ public sealed class AstralEdoAdapter(
                 "Астрал не вернул файл титула покупателя.");
 
         var fileName = r.Value.FileName ?? request.FileName;
-        return RegulatoryResult<EdoPreparedTitle>.Success(
+        return RegulatoryResult<EdoPreparedTitle>.Ok(
             new EdoPreparedTitle(Path.GetFileNameWithoutExtension(fileName), fileName, r.Value.Bytes));
     }
 
@@ -351,7 +351,7 @@ public sealed class AstralEdoAdapter(
                 () => new MultipartFormDataContent(boundary) { File(request.Signature, "documentSign", request.FileName + ".sig", "application/octet-stream") },
                 false, ct);
             return r.Succeeded
-                ? RegulatoryResult<EdoSendReceipt>.Success(new EdoSendReceipt(request.DocflowId, request.Reference, EdoDocflowStatus.Answering))
+                ? RegulatoryResult<EdoSendReceipt>.Ok(new EdoSendReceipt(request.DocflowId, request.Reference, EdoDocflowStatus.Answering))
                 : r.Error!;
         }
         // Creating a docflow is not idempotent either; callers can use FindOutgoingAsync to look
@@ -389,7 +389,7 @@ public sealed class AstralEdoAdapter(
                 "Астрал не отправил документ.", Str(d, "description"));
         // Без docflowStatus документооборот считается созданным.
         var status = Str(d, "docflowStatus");
-        return RegulatoryResult<EdoSendReceipt>.Success(
+        return RegulatoryResult<EdoSendReceipt>.Ok(
             new EdoSendReceipt(docflowId, Str(d, "draftId"), status is null ? EdoDocflowStatus.Sent : Map(status)));
     }
 
@@ -406,7 +406,7 @@ public sealed class AstralEdoAdapter(
         // post-reply states, even if Map puts those states in different groups.
         var replySigned = answer is not null || raw is "CreatingAnswerTitle" or "Signed" or "Completed"
                                               or "Rejected" or "CreatingRejection";
-        return RegulatoryResult<EdoStatus>.Success(new EdoStatus(
+        return RegulatoryResult<EdoStatus>.Ok(new EdoStatus(
             docflowId, status, raw,
             Str(answer, "clarificationRequestMessage") ?? Str(j, "sendingError"),
             replySigned));
@@ -427,7 +427,7 @@ public sealed class AstralEdoAdapter(
             .FirstOrDefault(d => (Str(d, "name") ?? "").Contains(lookup.DocumentNumber, StringComparison.OrdinalIgnoreCase)
                 && (lookup.RecipientInn is null || Str(d["counterparty"], "inn") == lookup.RecipientInn)
                 && (Date(d, "creationDate") is not { } created || created >= lookup.Since));
-        return RegulatoryResult<EdoSendReceipt?>.Success(doc is null
+        return RegulatoryResult<EdoSendReceipt?>.Ok(doc is null
             ? null
             : new EdoSendReceipt(Str(doc, "id")!, Str(doc, "primaryDocumentId"), Map(Str(doc, "status"))));
     }
@@ -453,7 +453,7 @@ public sealed class AstralEdoAdapter(
         // On success the status is the expected state after the action, not one read back from the
         // server; the reason text is returned as the message.
         return r.Succeeded
-            ? RegulatoryResult<EdoStatus>.Success(new EdoStatus(docflowId, after, after.ToString(), message, true))
+            ? RegulatoryResult<EdoStatus>.Ok(new EdoStatus(docflowId, after, after.ToString(), message, true))
             : r.Error!;
     }
 
@@ -536,7 +536,7 @@ public sealed class AstralEdoAdapter(
                 return Classify(response.StatusCode, text, idempotent);
             }
             await AuditAsync(operation, method, path, (int)response.StatusCode, sw.ElapsedMilliseconds, null);
-            return RegulatoryResult<Answer>.Success(new Answer(text, bytes,
+            return RegulatoryResult<Answer>.Ok(new Answer(text, bytes,
                 response.Content.Headers.ContentDisposition?.FileNameStar
                     ?? response.Content.Headers.ContentDisposition?.FileName?.Trim('"')));
         }
