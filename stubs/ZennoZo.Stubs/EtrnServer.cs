@@ -228,7 +228,7 @@ public static class EtrnServer
             {
                 ["ТекущийСтатус"] = step, ["ИдДокумента"] = documentId, ["Документооборот"] = flow.Id, ["ТипДокумента"] = type,
                 ["ИмяФайла"] = fileName, ["УИДТрН"] = step == "ПринятВГИС" ? flow.Uid : null
-            }, at += Step);
+            }, (at += Step) - Step);
         // The title reaches the other parties once the ГИС ЭПД has taken it.
         at += Step;
         foreach (var (party, _) in flow.Roles.Where(r => r.Key != me))
@@ -318,6 +318,8 @@ public static class EtrnServer
                     }, at);
             }
             flow.Status = flow.LastTitle switch { 1 => "ОжидаетОтгрузкиОтправителем", 2 => "ПринятКПеревозке", 3 => "ПринятГрузополучателем", _ => "Обработка" };
+            foreach (var party in flow.Roles.Keys)
+                Emit(st, party, "epd.docflow.status.info", null, new JsonObject { ["Документооборот"] = flow.Id, ["Статус"] = flow.Status, ["УИДТрН"] = flow.Uid }, at);
         }
         return st;
     }
