@@ -313,9 +313,9 @@ public sealed class OutboundService
     public Task<Shipment> ConfirmAllocationAsync(Guid shipmentId, CancellationToken ct = default) =>
         MutateAsync(shipmentId, (shipment, _) =>
         {
-            // Only an allocated shipment is confirmed. Any other status returns it untouched, so a
+            // Only a planned shipment is confirmed. Any other status returns it untouched, so a
             // repeated confirm neither fails nor needs a license.
-            if (shipment.Status != OutboundStatus.Allocated)
+            if (shipment.Status != OutboundStatus.Planned)
             {
                 return NoChange;
             }
@@ -675,11 +675,11 @@ public sealed class OutboundService
         List<Guid> stagings = list.Select(s => s.StagingLocationId).Append(staging).OfType<Guid>().Distinct().ToList();
 
         var picks = list.SelectMany(s => s.Picks).ToList();
-        // For every pick, and for every placement at every staging, both the picked and the
-        // quarantined staged keys are loaded. This means the stock a later step moves into is
-        // already present in the ledger.
+        // For every pick, the picked, quarantined and loaded staged keys are loaded, and for every
+        // placement at every staging the picked and quarantined ones. This means the stock a later
+        // step moves into or out of is already present in the ledger.
         IEnumerable<StockKey> ledgerKeys =
-            picks.SelectMany(p => new[] { p.StagedKey(StockState.Picked), p.StagedKey(StockState.Quarantine) })
+            picks.SelectMany(p => new[] { p.StagedKey(StockState.Picked), p.StagedKey(StockState.Quarantine), p.StagedKey(StockState.Loaded) })
                 .Concat(
                     placements.Values.SelectMany(p => stagings.SelectMany(st => new[] { p.Key.At(st, StockState.Picked), p.Key.At(st, StockState.Quarantine) })))
                 .Concat(returnTarget is Guid bin
