@@ -167,9 +167,9 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         SignatureTestReport signerReport;
         try
         {
-            // fromUserAction is false, so this probe reads the certificate store only. It must not
+            // includeTestSignature is false, so this probe reads the certificate store only. It must not
             // ask the user for a PIN or consume a signature.
-            signerReport = await _signer.TestAsync(options.NormalizedThumbprint, fromUserAction: false, ct);
+            signerReport = await _signer.TestAsync(options.NormalizedThumbprint, includeTestSignature: false, ct);
         }
         catch (Exception exception) when (exception is PlatformNotSupportedException or
                                            global::System.Security.Cryptography.CryptographicException)
@@ -209,9 +209,9 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
 
         // 2. Вход — принудительный; его шаги попадают в список проверок.
         var signInSteps = new List<DiagnosticCheck>();
-        // forceLogin makes the test prove that a fresh sign-in works, instead of reusing a cached
+        // forceNew makes the test prove that a fresh sign-in works, instead of reusing a cached
         // token that may be about to expire.
-        var token = await _api.GetTokenAsync(forceLogin: true, ct, signInSteps);
+        var token = await _api.GetTokenAsync(forceNew: true, ct, signInSteps);
         checks.AddRange(signInSteps);
         if (!token.Succeeded)
         {
@@ -228,7 +228,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         var inn = options.Inn.Trim();
         var participant = await _api.SendAsync(new TrueApiCall(
             "participants", HttpMethod.Get, ParticipantsPath + "?inns=" + Uri.EscapeDataString(inn),
-            AuthRequired: true, AllowRetryOnUnauthorized: true, FaultLabel: "connection test"), ct);
+            Authenticated: true, Idempotent: true, Summary: "connection test"), ct);
         if (!participant.Succeeded)
         {
             checks.Add(new DiagnosticCheck("participant", "Участник зарегистрирован", false,
@@ -386,9 +386,9 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
             var response = await _api.SendAsync(new TrueApiCall(
                 "cises.info", HttpMethod.Post, CisesInfoPath,
                 JsonSerializer.Serialize(batch),
-                AuthRequired: true, AllowRetryOnUnauthorized: true,
-                AllowedExtraStatuses: new HashSet<int> { 404 },
-                FaultLabel: $"{batch.Length} code(s)"), ct);
+                Authenticated: true, Idempotent: true,
+                AlsoAccept: new HashSet<int> { 404 },
+                Summary: $"{batch.Length} code(s)"), ct);
             if (!response.Succeeded) return response.Error;
 
             try
@@ -423,8 +423,8 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         var response = await _api.SendAsync(new TrueApiCall(
             "product.info", HttpMethod.Post, ProductInfoPath,
             JsonSerializer.Serialize(new { gtins = new[] { gtin14 } }),
-            AuthRequired: true, AllowRetryOnUnauthorized: true,
-            FaultLabel: gtin14), ct);
+            Authenticated: true, Idempotent: true,
+            Summary: gtin14), ct);
         if (!response.Succeeded) return response.Error;
 
         try
@@ -489,10 +489,10 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         // The SigningPurpose scope wraps only the signing call, so the signer can show the user
         // what is being signed.
         using (SigningPurpose.Use($"Честный ЗНАК: {document.DocumentType} ({document.ProductGroup})"))
-            signed = await _signer.SignCmsAsync(_options().NormalizedThumbprint, document.Body, fromUserAction: true, ct);
+            signed = await _signer.SignCmsAsync(_options().NormalizedThumbprint, document.Body, detached: true, ct);
 
         // Both the failure and the success are written to the audit before returning.
-        // NeedsUserAction is recorded apart from a hard failure.
+        // WaitingForSignature is recorded apart from a hard failure.
         var error = SignatureErrors.ToRegulatoryError(signed, System);
         if (error is not null)
         {
@@ -525,7 +525,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
 
         // The token is obtained before the create call, so an expired session fails here, before
         // anything is sent, and not during the non-retryable POST.
-        var token = await _api.GetTokenAsync(forceLogin: false, ct);
+        var token = await _api.GetTokenAsync(forceNew: false, ct);
         if (!token.Succeeded) return token.Error;
 
         var body = JsonSerializer.Serialize(new Dictionary<string, string>
@@ -539,8 +539,8 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         var create = await _api.SendAsync(new TrueApiCall(
                 "documents.create",
                 HttpMethod.Post, DocumentCreatePath + "?pg=" + Uri.EscapeDataString(document.ProductGroup), body,
-                AuthRequired: true, AllowRetryOnUnauthorized: false,
-                FaultLabel: document.DocumentType + " key=" + idempotencyKey
+                Authenticated: true, Idempotent: false,
+                Summary: document.DocumentType + " key=" + idempotencyKey
                     + " bytes=" + document.Body.Length), ct);
         if (!create.Succeeded)
         {
@@ -601,8 +601,8 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
                     + "&dateFrom=" + Uri.EscapeDataString(LpAcceptGoodsDocumentBuilder.Date(lookup.Since))
                     + "&order=DESC&limit=" + LookupLimit;
         var response = await _api.SendAsync(new TrueApiCall(
-            "doc.list", HttpMethod.Get, DocumentListPath + "?" + query, AuthRequired: true,
-            AllowRetryOnUnauthorized: true, FaultLabel: "lookup " + type + " related=" + lookup.RelatedDocumentId), ct);
+            "doc.list", HttpMethod.Get, DocumentListPath + "?" + query, Authenticated: true,
+            Idempotent: true, Summary: "lookup " + type + " related=" + lookup.RelatedDocumentId), ct);
         if (!response.Succeeded) return response.Error;
 
         try
@@ -632,8 +632,8 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
             path += "?pg=" + Uri.EscapeDataString(productGroup.Trim());
 
         var response = await _api.SendAsync(new TrueApiCall(
-            "doc.info", HttpMethod.Get, path, AuthRequired: true, AllowRetryOnUnauthorized: true,
-            FaultLabel: operationId), ct);
+            "doc.info", HttpMethod.Get, path, Authenticated: true, Idempotent: true,
+            Summary: operationId), ct);
         if (!response.Succeeded) return response.Error;
 
         try

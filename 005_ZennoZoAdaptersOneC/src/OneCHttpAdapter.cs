@@ -160,9 +160,9 @@ public abstract class OneCHttpAdapter : IZennoZo1CAdapter
         }
         catch (OneCUnavailableException e)
         {
-            // During a write, unavailability becomes a Failed result instead of an exception,
+            // During a write, unavailability becomes an Unavailable result instead of an exception,
             // unlike the read methods, which throw.
-            return new OneCSubmissionResult(WriteBackOutcome.Failed, Error: e.Message);
+            return new OneCSubmissionResult(WriteBackOutcome.Unavailable, Message: e.Message);
         }
 
         // Both the overall verdict and the specific feature must hold; Judge has already cleared
@@ -190,7 +190,7 @@ public abstract class OneCHttpAdapter : IZennoZo1CAdapter
         {
             // Without /capabilities the configuration name is unknown, so a fixed placeholder is
             // used.
-            var configuration = new OneCConfigurationInfo("Конфигурация (без пакета СкладСкан)");
+            var configuration = new OneCConfigurationInfo("Конфигурация (без пакета СкладСкан)", null, null, null);
             if (!response.IsSuccessStatusCode)
             {
                 return Judge(new OneCCapabilities(
@@ -202,10 +202,10 @@ public abstract class OneCHttpAdapter : IZennoZo1CAdapter
                     Source: OneCCapabilitiesSource.Legacy));
             }
 
-            // A successful /tasks is taken to mean the Standard edition with only the Stage6
+            // A successful /tasks is taken to mean the Generic edition with only the Stage6
             // features; Judge then rejects it if the profile targets another edition.
             return Judge(new OneCCapabilities(
-                Id, OneCEdition.Standard, configuration, Package: null, Platform: null,
+                Id, OneCEdition.Generic, configuration, Package: null, Platform: null,
                 Supported: true,
                 Reason: $"1С без /capabilities: HTTP-сервис этапа 6 в базовой конфигурации; обновите до пакета {Profile.Package}",
                 Features: OneCFeatures.Stage6,
@@ -275,7 +275,7 @@ public abstract class OneCHttpAdapter : IZennoZo1CAdapter
 
         return new OneCCapabilities(
             Id, OneCCompatibilityReport.ParseEdition(dto.Edition), configuration, package, Blank(dto.Platform),
-            supported, reason, features, dto.Missing ?? [], OneCCapabilitiesSource.Package);
+            supported, reason, features, dto.Missing ?? [], OneCCapabilitiesSource.Reported);
     }
 
     /// <summary>GET, проверенный и разобранный в список — общая часть чтения справочников. 501 на этом адресе —

@@ -22,7 +22,7 @@ internal static class TrueApiMapping
         // Known Data Matrix and SSCC forms are taken from the parser; only an unrecognized code
         // falls through to the raw-string handling below.
         var code = ScanCodeParser.Parse(raw);
-        if (code.Kind == CodeKind.DataMatrixIdentityKey && code.IdentityKey != null)
+        if (code.Kind == CodeKind.MarkingCode && code.IdentityKey != null)
             return code.IdentityKey;
 
         // An SSCC is sent with its AI 00 prefix restored, so "00" plus the parsed digits.
