@@ -46,7 +46,7 @@ public sealed class TraySignerTests : IDisposable
     [Fact]
     public async Task Signs_through_the_owners_tray_learns_the_owner_and_refuses_a_squatter_or_a_wrong_signature()
     {
-        var options = new SigningOptions { Stores = ["CurrentUser"], PipeName = _base };
+        var options = new SigningOptions { Stores = ["CurrentUser"], PipeName = _base, PipeConnectTimeoutMilliseconds = 10_000 };
         var local = new CryptoProLocalSignatureProvider(() => options, () => DateTimeOffset.UtcNow);
         string ownerPipe = SignerPipeNames.For(_base, Owner), squatterPipe = SignerPipeNames.For(_base, Squatter);
         Serve(ownerPipe, local);
