@@ -301,9 +301,9 @@ public sealed class AstralEdoAdapter(
                 ["disagreementAdditionalInfoList"] = new JsonArray(d.Discrepancies.Select((x, i) => (JsonNode)new JsonObject
                 {
                     // Ids are 1-based and follow list order: the first discrepancy is
-                    // "Расхождение1". Each note is cut to its first 2000 characters.
+                    // "Расхождение1". Each note is cut to its first 2000 characters; no note gives "".
                     ["id"] = $"Расхождение{i + 1}",
-                    ["value"] = x.Note.Length > 2000 ? x.Note[..2000] : x.Note
+                    ["value"] = x.Note is { Length: > 2000 } note ? note[..2000] : x.Note ?? ""
                 }).ToArray())
             },
             ["signers"] = new JsonArray(
@@ -412,7 +412,7 @@ public sealed class AstralEdoAdapter(
             replySigned));
     }
 
-    public async Task<RegulatoryResult<EdoSendReceipt?>> FindOutgoingAsync(EdoOutgoingLookup lookup,
+    public async Task<RegulatoryResult<EdoSendReceipt>> FindOutgoingAsync(EdoOutgoingLookup lookup,
         CancellationToken ct = default)
     {
         // Страховка идемпотентного повтора: исходящее по номеру документа и окну.
@@ -427,7 +427,7 @@ public sealed class AstralEdoAdapter(
             .FirstOrDefault(d => (Str(d, "name") ?? "").Contains(lookup.DocumentNumber, StringComparison.OrdinalIgnoreCase)
                 && (lookup.RecipientInn is null || Str(d["counterparty"], "inn") == lookup.RecipientInn)
                 && (Date(d, "creationDate") is not { } created || created >= lookup.Since));
-        return RegulatoryResult<EdoSendReceipt?>.Ok(doc is null
+        return RegulatoryResult<EdoSendReceipt>.Ok(doc is null
             ? null
             : new EdoSendReceipt(Str(doc, "id")!, Str(doc, "primaryDocumentId"), Map(Str(doc, "status"))));
     }

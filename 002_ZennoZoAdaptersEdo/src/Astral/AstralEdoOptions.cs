@@ -50,6 +50,9 @@ public sealed class AstralEdoOptions
     /// </summary>
     public int TimeoutSeconds { get; set; } = 30;
 
+    /// <summary>Таймаут запроса; не заданный (0 или меньше) — 30 секунд.</summary>
+    public TimeSpan ResolveTimeout() => TimeSpan.FromSeconds(TimeoutSeconds > 0 ? TimeoutSeconds : 30);
+
     /// <summary>Store-list page size.</summary>
     public int PageSize { get; set; } = 100;
 

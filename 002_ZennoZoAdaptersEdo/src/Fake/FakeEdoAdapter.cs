@@ -158,7 +158,7 @@ public sealed class FakeEdoAdapter
     public Task<RegulatoryResult<EdoOperatorCapabilities>> GetCapabilitiesAsync(CancellationToken ct = default)
     {
         var error = Check("capabilities");
-        return Task.FromResult<RegulatoryResult<EdoOperatorCapabilities>>(error ?? new EdoOperatorCapabilities(
+        return Task.FromResult<RegulatoryResult<EdoOperatorCapabilities>>(error is not null ? error : new EdoOperatorCapabilities(
             Provider, Capabilities, format.FormatVersion, "Демо-оператор внутри Агента: ничего не уходит в сеть."));
     }
 
@@ -172,16 +172,16 @@ public sealed class FakeEdoAdapter
             cfg.ParticipantId ?? "2FK-" + cfg.Inn, "Зарегистрирован (демо)"));
     }
 
-    public Task<RegulatoryResult<EdoCounterparty>> FindCounterpartyAsync(string inn, string? kpp = null,
+    public Task<RegulatoryResult<EdoCounterparty?>> FindCounterpartyAsync(string inn, string? kpp = null,
         CancellationToken ct = default)
     {
         var error = Check("counterparty");
-        if (error is not null) return Task.FromResult<RegulatoryResult<EdoCounterparty>>(error);
+        if (error is not null) return Task.FromResult<RegulatoryResult<EdoCounterparty?>>(error);
         // An INN counts as valid when it has 10 or 12 ASCII digits, so "7701234567" is valid and
         // "77012" is not. An invalid INN yields a null result, meaning not found, rather than an
         // error.
         var valid = inn.Length is 10 or 12 && inn.All(char.IsAsciiDigit);
-        return Task.FromResult<RegulatoryResult<EdoCounterparty>>(valid
+        return Task.FromResult<RegulatoryResult<EdoCounterparty?>>(valid
             ? new EdoCounterparty("Контрагент " + inn, inn, kpp, "2FK-" + inn, true, "Демо")
             : null);
     }
@@ -219,7 +219,7 @@ public sealed class FakeEdoAdapter
         CancellationToken ct = default)
     {
         var error = Check("create-seller-title");
-        return Task.FromResult<RegulatoryResult<EdoPreparedTitle>>(error ?? new EdoPreparedTitle(
+        return Task.FromResult<RegulatoryResult<EdoPreparedTitle>>(error is not null ? error : new EdoPreparedTitle(
             request.FileName, request.FileName, request.Xml));
     }
 
@@ -253,8 +253,8 @@ public sealed class FakeEdoAdapter
         var error = Check("operator-sign");
         // The signature is deterministic: the same content always gives the same bytes. Verifiers
         // can recompute it from the prefix and the SHA-256 of the content.
-        return Task.FromResult<RegulatoryResult<byte[]>>(error
-            ?? Encoding.ASCII.GetBytes(OperatorSignaturePrefix + ExternalHash.Sha256(title.Content)));
+        return Task.FromResult<RegulatoryResult<byte[]>>(error is not null ? error
+            : Encoding.ASCII.GetBytes(OperatorSignaturePrefix + ExternalHash.Sha256(title.Content)));
     }
 
     public Task<RegulatoryResult<EdoSendReceipt>> SendTitleAsync(EdoSendTitleRequest request,

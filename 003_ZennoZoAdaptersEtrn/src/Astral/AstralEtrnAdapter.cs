@@ -177,7 +177,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
             ct: ct);
         if (!sent.Succeeded) return sent.Error!;
         // The operator returns one id, used both as the document id and as the T1 title id.
-        return new EtrnRemoteDocumentRef(sent.Value!, sent.Value!, EtrnRemoteTitleStatus.AcceptedByOperator, "epd.doc.send");
+        return new EtrnRemoteDocumentRef(sent.Value!, sent.Value!, EtrnRemoteTitleStatus.Sent, "epd.doc.send");
     }
 
     public async Task<RegulatoryResult<EtrnTitleReceipt>> SubmitTitleAsync(
@@ -228,7 +228,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
                 : [(incoming.Str("ИдОтправителя")!, incoming.Str("ТипОтправителя") ?? "Грузоотправитель")],
             ct, docflow);
         return sent.Succeeded
-            ? new EtrnTitleReceipt(sent.Value!, EtrnRemoteTitleStatus.AcceptedByOperator, "epd.doc.send")
+            ? new EtrnTitleReceipt(sent.Value!, EtrnRemoteTitleStatus.Sent, "epd.doc.send")
             : sent.Error!;
     }
 
@@ -421,22 +421,22 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
         {
             var error = AstralPlatformClient.AsyncError(failure);
             titles[EtrnTitleKind.T1] = new EtrnRemoteTitle(EtrnTitleKind.T1,
-                error.Kind == RegulatoryErrorKind.Refused ? EtrnRemoteTitleStatus.Rejected : EtrnRemoteTitleStatus.Accepted,
+                error.Kind == RegulatoryErrorKind.Refused ? EtrnRemoteTitleStatus.Rejected : EtrnRemoteTitleStatus.Processing,
                 null, error.Code, $"{error.Message} {error.ProviderMessage}".Trim(), failure.Created);
             lastRaw = error.Code;
             lastError = error.ProviderMessage ?? error.Message;
             // Only a refused error ends the document as Rejected; any other error leaves the
-            // overall status Unknown, so a later epd.docflow event can still move it to Sent.
+            // overall status Unknown, so a later epd.docflow event can still move it to InProgress.
             overall = error.Kind == RegulatoryErrorKind.Refused
                 ? EtrnRemoteDocumentStatus.Rejected : EtrnRemoteDocumentStatus.Unknown;
         }
-        // The docflow event marks the document Sent only while no rejection has been recorded
+        // The docflow event marks the document InProgress only while no rejection has been recorded
         // above.
         if (created is not null && overall == EtrnRemoteDocumentStatus.Unknown)
         {
-            overall = EtrnRemoteDocumentStatus.Sent;
+            overall = EtrnRemoteDocumentStatus.InProgress;
             titles[EtrnTitleKind.T1] = new EtrnRemoteTitle(
-                EtrnTitleKind.T1, EtrnRemoteTitleStatus.Accepted, t1DocumentId, "epd.docflow", null, created.Created);
+                EtrnTitleKind.T1, EtrnRemoteTitleStatus.Processing, t1DocumentId, "epd.docflow", null, created.Created);
         }
         // Статус документа титула (epd.doc.status.info).
         foreach (var item in journal.Where(x =>
@@ -456,14 +456,14 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
                 raw, item.Str("Описание") ?? item.Str("Комментарий"), item.Created);
             lastRaw = raw;
             // The overall status follows T1 document statuses only while it is still Unknown or
-            // Sent; a Rejected or Processing value set earlier is kept.
-            if (kind == EtrnTitleKind.T1 && overall is EtrnRemoteDocumentStatus.Unknown or EtrnRemoteDocumentStatus.Sent)
+            // InProgress; a Rejected value set earlier is kept.
+            if (kind == EtrnTitleKind.T1 && overall is EtrnRemoteDocumentStatus.Unknown or EtrnRemoteDocumentStatus.InProgress)
             {
                 overall = status switch
                 {
                     EtrnRemoteTitleStatus.Rejected => EtrnRemoteDocumentStatus.Rejected,
-                    EtrnRemoteTitleStatus.Completed => EtrnRemoteDocumentStatus.Processing,
-                    _ => EtrnRemoteDocumentStatus.Sent,
+                    EtrnRemoteTitleStatus.Accepted => EtrnRemoteDocumentStatus.InProgress,
+                    _ => EtrnRemoteDocumentStatus.InProgress,
                 };
             }
         }
@@ -475,7 +475,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
                 var kind = TitleOf(DocumentType(item)).Value;
                 var error = AstralPlatformClient.AsyncError(item);
                 titles[kind] = new EtrnRemoteTitle(kind,
-                    error.Kind == RegulatoryErrorKind.Refused ? EtrnRemoteTitleStatus.Rejected : EtrnRemoteTitleStatus.Accepted,
+                    error.Kind == RegulatoryErrorKind.Refused ? EtrnRemoteTitleStatus.Rejected : EtrnRemoteTitleStatus.Processing,
                     null, error.Code, $"{error.Message} {error.ProviderMessage}".Trim(), item.Created);
             }
         }
@@ -490,16 +490,16 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
                 lastRaw = raw;
                 if (accepted is { } kind)
                 {
-                    // Accepting a title also marks every earlier title Completed:
+                    // Accepting a title also marks every earlier title Accepted:
                     // "ПринятКПеревозке" completes T1 and T2, keeping any title id already known.
                     for (var k = EtrnTitleKind.T1; k <= kind; k++)
                     {
-                        titles[k] = new EtrnRemoteTitle(k, EtrnRemoteTitleStatus.Completed,
+                        titles[k] = new EtrnRemoteTitle(k, EtrnRemoteTitleStatus.Accepted,
                             titles.GetValueOrDefault(k)?.ProviderTitleId, raw, null, item.Created);
                     }
                 }
                 // "ОтказаноВПриемке" yields both a T1 acceptance and a T2 rejection, so T1 ends
-                // Completed and T2 Rejected.
+                // Accepted and T2 Rejected.
                 if (rejected is { } rejectedKind)
                 {
                     titles[rejectedKind] = new EtrnRemoteTitle(rejectedKind, EtrnRemoteTitleStatus.Rejected,
@@ -523,8 +523,8 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
     /// <summary>Статус документа титула (epd.doc.status.info.ТекущийСтатус).</summary>
     internal static EtrnRemoteTitleStatus MapDocumentStatus(string? status) => status switch
     {
-        "ПолученОператором" or "ВыполняетсяПроверка" or "ПринятОператором" or "ОтправленВГИС" => EtrnRemoteTitleStatus.Accepted,
-        "ОтправленПолучателю" or "ДоставленПолучателю" or "ПринятВГИС" => EtrnRemoteTitleStatus.Completed,
+        "ПолученОператором" or "ВыполняетсяПроверка" or "ПринятОператором" or "ОтправленВГИС" => EtrnRemoteTitleStatus.Processing,
+        "ОтправленПолучателю" or "ДоставленПолучателю" or "ПринятВГИС" => EtrnRemoteTitleStatus.Accepted,
         "ОшибкаПоДокументу" => EtrnRemoteTitleStatus.Rejected,
         _ => EtrnRemoteTitleStatus.Unknown,
     };
@@ -532,15 +532,15 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
     /// <summary>Статус документооборота: последний принятый титул, отклонённый титул и состояние документа.</summary>
     internal static (EtrnTitleKind? Accepted, EtrnTitleKind? Rejected, EtrnRemoteDocumentStatus Status) MapDocflowStatus(string? status) => status switch
     {
-        "Обработка" => (null, null, EtrnRemoteDocumentStatus.Processing),
-        "ОжидаетОтгрузкиОтправителем" => (EtrnTitleKind.T1, null, EtrnRemoteDocumentStatus.Processing),
-        "ПринятКПеревозке" or "ПринятКПеревозкеСЗамечаниями" => (EtrnTitleKind.T2, null, EtrnRemoteDocumentStatus.Processing),
+        "Обработка" => (null, null, EtrnRemoteDocumentStatus.InProgress),
+        "ОжидаетОтгрузкиОтправителем" => (EtrnTitleKind.T1, null, EtrnRemoteDocumentStatus.InProgress),
+        "ПринятКПеревозке" or "ПринятКПеревозкеСЗамечаниями" => (EtrnTitleKind.T2, null, EtrnRemoteDocumentStatus.InProgress),
         "ОтказаноВПриемке" => (EtrnTitleKind.T1, EtrnTitleKind.T2, EtrnRemoteDocumentStatus.Rejected),
-        "ПринятГрузополучателем" or "ПринятГрузополучателемСЗамечаниями" => (EtrnTitleKind.T3, null, EtrnRemoteDocumentStatus.Processing),
-        "ВыданГрузополучателю" or "ВыданГрузополучателюСЗамечаниями" => (EtrnTitleKind.T4, null, EtrnRemoteDocumentStatus.Processing),
+        "ПринятГрузополучателем" or "ПринятГрузополучателемСЗамечаниями" => (EtrnTitleKind.T3, null, EtrnRemoteDocumentStatus.InProgress),
+        "ВыданГрузополучателю" or "ВыданГрузополучателюСЗамечаниями" => (EtrnTitleKind.T4, null, EtrnRemoteDocumentStatus.InProgress),
         "ДОЗавершен" => (EtrnTitleKind.T4, null, EtrnRemoteDocumentStatus.Completed),
         "ОшибкаПоДокументообороту" => (null, null, EtrnRemoteDocumentStatus.Rejected),
-        "СППринята" or "ТребуетсяИсправление" or "ЗаменаВодителя" or "ЗаменаТС" or "Переадресовка" or "УОУ" or "ОтправленРСП" => (null, null, EtrnRemoteDocumentStatus.Processing),
+        "СППринята" or "ТребуетсяИсправление" or "ЗаменаВодителя" or "ЗаменаТС" or "Переадресовка" or "УОУ" or "ОтправленРСП" => (null, null, EtrnRemoteDocumentStatus.InProgress),
         _ => (null, null, EtrnRemoteDocumentStatus.Unknown),
     };
 

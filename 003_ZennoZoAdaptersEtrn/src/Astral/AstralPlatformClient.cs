@@ -43,6 +43,8 @@ internal sealed partial class AstralPlatformClient
         _options = options;
         _environment = environment;
         _http = http;
+        // Each request gets its own timeout from AstralOptions.TimeoutSeconds (plus the long-poll wait).
+        _http.Timeout = Timeout.InfiniteTimeSpan;
         _audit = audit;
         _clock = clock;
     }
@@ -89,7 +91,7 @@ internal sealed partial class AstralPlatformClient
         // used while waiting for an answer, is always 10 s.
         var seconds = longPoll ? Math.Clamp(options.LongPollSeconds, 10, 600) : 10;
         var poll = await SendAsync("events.poll", HttpMethod.Get,
-            $"events?timeout={seconds}&limit=100", null, idempotent: true, ct);
+            $"events?timeout={seconds}&limit=100", null, idempotent: true, ct, seconds);
         if (!poll.Succeeded) return poll.Error;
         added += await AbsorbAsync(poll.Value, ct);
         return added;
@@ -240,7 +242,7 @@ internal sealed partial class AstralPlatformClient
             $"files?storage=standard&ttl={Math.Clamp(options.FileTtlSeconds, 60, 15552000)}", form, idempotent: true, ct);
         if (!response.Succeeded) return response.Error;
         var id = FirstId(response.Value);
-        return id ?? Error(RegulatoryErrorKind.Unavailable, "ASTRAL_NO_FILE_ID",
+        return id is not null ? id : Error(RegulatoryErrorKind.Unavailable, "ASTRAL_NO_FILE_ID",
             "Астрал не вернул идентификатор файла.", Short(response.Value));
     }
 
@@ -260,14 +262,14 @@ internal sealed partial class AstralPlatformClient
     // -- wire ---------------------------------------------------------------
 
     private async Task<RegulatoryResult<string>> SendAsync(string operation, HttpMethod method, string path,
-        HttpContent? content, bool idempotent, CancellationToken ct)
+        HttpContent? content, bool idempotent, CancellationToken ct, int waitSeconds = 0)
     {
-        var bytes = await SendRawAsync(operation, method, path, content, idempotent, ct);
+        var bytes = await SendRawAsync(operation, method, path, content, idempotent, ct, waitSeconds);
         return bytes.Succeeded ? Encoding.UTF8.GetString(bytes.Value!) : bytes.Error;
     }
 
     private async Task<RegulatoryResult<byte[]>> SendRawAsync(string operation, HttpMethod method, string path,
-        HttpContent? content, bool idempotent, CancellationToken ct)
+        HttpContent? content, bool idempotent, CancellationToken ct, int waitSeconds = 0)
     {
         var options = _options();
         using var request = new HttpRequestMessage(method, EffectiveBaseUrl(options).TrimEnd('/') + "/" + path);
@@ -283,7 +285,9 @@ internal sealed partial class AstralPlatformClient
         HttpResponseMessage response;
         try
         {
-            response = await _http.SendAsync(request, ct);
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(TimeSpan.FromSeconds(Math.Max(1, options.TimeoutSeconds) + waitSeconds));
+            response = await _http.SendAsync(request, timeout.Token);
         }
         catch (HttpRequestException ex)
         {

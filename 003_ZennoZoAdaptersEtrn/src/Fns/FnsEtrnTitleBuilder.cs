@@ -296,11 +296,11 @@ public sealed class FnsEtrnTitleBuilder : IEtrnTitleBuilder
         // missing carrier leaves an empty segment, as in "PREFIX__id_id_0_…".
         var (prefix, a, b, c) = kind switch
         {
-            EtrnTitleKind.Title2_1110340 => (Title2Prefix, draft.Consignee.ParticipantId,
+            EtrnTitleKind.T2 => (Title2Prefix, draft.Consignee.ParticipantId,
                 draft.Shipper.ParticipantId, draft.Carrier?.ParticipantId),
-            EtrnTitleKind.Title3_1110341 => (Title3Prefix, draft.Carrier?.ParticipantId,
+            EtrnTitleKind.T3 => (Title3Prefix, draft.Carrier?.ParticipantId,
                 draft.Shipper.ParticipantId, draft.Consignee.ParticipantId),
-            EtrnTitleKind.Title4_1110342 => (Title4Prefix, draft.Consignee.ParticipantId,
+            EtrnTitleKind.T4 => (Title4Prefix, draft.Consignee.ParticipantId,
                 draft.Shipper.ParticipantId, draft.Carrier?.ParticipantId),
             _ => throw new DomainException("etrn.title_unknown", $"No follow-up title {kind}."),
         };
@@ -315,7 +315,7 @@ public sealed class FnsEtrnTitleBuilder : IEtrnTitleBuilder
         if (missing.Count > 0)
             throw new DomainException("etrn.title2_incomplete",
                 "Титул 2 не может быть сформирован, не хватает: " + string.Join("; ", missing) + ".");
-        var fileName = FollowUpFileName(EtrnTitleKind.Title2_1110340, draft, context.FileGuid, context.CreatedAt);
+        var fileName = FollowUpFileName(EtrnTitleKind.T2, draft, context.FileGuid, context.CreatedAt);
         var created = context.CreatedAt.ToOffset(Moscow);
         // Write supplies the Файл root and its version attributes. The lambda writes only Документ
         // and its contents.
@@ -362,7 +362,7 @@ public sealed class FnsEtrnTitleBuilder : IEtrnTitleBuilder
         if (missing.Count > 0)
             throw new DomainException("etrn.title3_incomplete",
                 "Титул 3 не может быть сформирован, не хватает: " + string.Join("; ", missing) + ".");
-        var fileName = FollowUpFileName(EtrnTitleKind.Title3_1110341, draft, context.FileGuid, context.CreatedAt);
+        var fileName = FollowUpFileName(EtrnTitleKind.T3, draft, context.FileGuid, context.CreatedAt);
         var created = context.CreatedAt.ToOffset(Moscow);
         return Write(fileName, context, xml =>
         {
@@ -439,7 +439,7 @@ public sealed class FnsEtrnTitleBuilder : IEtrnTitleBuilder
         if (missing.Count > 0)
             throw new DomainException("etrn.title4_incomplete",
                 "Титул 4 не может быть сформирован, не хватает: " + string.Join("; ", missing) + ".");
-        var fileName = FollowUpFileName(EtrnTitleKind.Title4_1110342, draft, context.FileGuid, context.CreatedAt);
+        var fileName = FollowUpFileName(EtrnTitleKind.T4, draft, context.FileGuid, context.CreatedAt);
         var created = context.CreatedAt.ToOffset(Moscow);
         return Write(fileName, context, xml =>
         {
