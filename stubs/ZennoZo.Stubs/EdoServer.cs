@@ -5,6 +5,9 @@
 // rejection and cancellation. Organisations and docflows come from the "edo" data section and change
 // with the calls. Where the adapter shows no shape (error codes, the drafted title, status order) the
 // public description and the ФНС УПД format (ЕД-7-26/970@) are followed.
+// The agent points Edo:Astral:TestBaseUrl (Edo:Environment "test") at http://127.0.0.1:PORT/edo/, with
+// Edo:Astral:AbonentId an organisation's "abonentId" and Edo:Astral:ApiToken one of "apiTokens" (or
+// AuthMode "certificate": any certificate whose CMS over the challenge verifies).
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;

@@ -8,6 +8,8 @@
 // plays its part of the docflow (sends its next title when its turn comes). Error events carry the codes
 // the adapter knows (epd40013, epd4221, epd40021, epd40022); "epd4040"/"epd4030" are the stand-in's own
 // for "not found"/"not a party".
+// The agent points Etrn:Astral:TestBaseUrl (Etrn:Environment "test") at http://127.0.0.1:PORT/etrn, with
+// Etrn:Astral:ApiKey a participant's "apiKey" and Etrn:ParticipantId / Etrn:Inn that participant's "id" / "inn".
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
