@@ -1,4 +1,5 @@
-using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using ZennoZo.Application.Abstractions;
 using ZennoZo.Application.Mercury;
 using ZennoZo.Application.Regulation;
@@ -92,6 +93,10 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
     /// <summary>A fresh GUID, for documents seeded by tests.</summary>
     public static string NewGuid() => Guid.NewGuid().ToString("D");
 
+    /// <summary>The same value in every process, so a product keeps its GUIDs across restarts.</summary>
+    private static string StableHash(string text) =>
+        BitConverter.ToUInt32(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToString("x8");
+
     // --------------------------------------------------------------- faults
 
     /// <summary>
@@ -107,42 +112,42 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
 
     /// <summary>Seeds an incoming ВСД as though found in the sender's outgoing register.</summary>
     public MercuryVetDocument SeedIncoming(
-        MercuryParty consignor,
-        string consigneeEnterpriseGuid,
+        MercuryParty supplier,
+        string recipientEnterpriseGuid,
         string productName,
         string? gtin,
-        decimal volume,
+        decimal quantity,
         string unit,
-        DateOnly? expiry = null,
-        DateOnly? produced = null,
-        string? batch = null,
-        string? waybill = null,
+        DateOnly? expiryDate = null,
+        DateOnly? productionDate = null,
+        string? batchId = null,
+        string? waybillNumber = null,
         string? productItemGuid = null)
     {
         var s = _settings();
         var document = new MercuryVetDocument(
             Uuid: NewGuid(),
             Type: MercuryVetDocumentType.Incoming,
-            Status: MercuryVetDocumentStatus.ConfirmedByProducer,
+            Status: MercuryVetDocumentStatus.Confirmed,
             Number: $"ВСД-{Interlocked.Increment(ref _ids):D5}",
-            Date: DateOnly.FromDateTime(_clock.UtcNow.UtcDateTime),
-            Consignor: consignor,
-            Consignee: new MercuryParty(s.OrganizationName, s.BusinessEntityGuid, s.Inn, consigneeEnterpriseGuid),
-            ProductGuid: "product-" + (gtin ?? productName).GetHashCode().ToString("x8"),
-            SubProductGuid: "subproduct-" + (gtin ?? productName).GetHashCode().ToString("x8"),
+            IssueDate: DateOnly.FromDateTime(_clock.UtcNow.UtcDateTime),
+            Consignor: supplier,
+            Consignee: new MercuryParty(s.OrganizationName, s.BusinessEntityGuid, s.Inn, recipientEnterpriseGuid),
+            ProductGuid: "product-" + StableHash(gtin ?? productName),
+            SubProductGuid: "subproduct-" + StableHash(gtin ?? productName),
             ProductItemGuid: productItemGuid ?? (gtin is null ? null : "item-" + gtin),
-            Gtin: gtin,
+            ProductItemGtin: gtin,
             ProductName: productName,
-            Volume: volume,
+            Volume: quantity,
             Unit: unit,
             UnitGuid: null,
-            ProductionDate: produced,
-            ExpiryDate: expiry,
-            BatchId: batch,
-            WaybillNumber: waybill,
+            ProductionDate: productionDate,
+            ExpiryDate: expiryDate,
+            BatchId: batchId,
+            WaybillNumber: waybillNumber,
             WaybillDate: DateOnly.FromDateTime(_clock.UtcNow.UtcDateTime),
             SourceStockEntryGuid: null,
-            AcceptancePossible: true);
+            GoodsTravel: true);
 
         lock (_gate) _documents[document.Uuid] = document;
         return document;
@@ -161,7 +166,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
                 StockEntryUuid = NewGuid(),
                 Quantity = volume,
                 UpdatedAt = _clock.UtcNow,
-                Status = volume > 0 ? MercuryStockEntryStatus.Confirmed : MercuryStockEntryStatus.Closed,
+                Status = volume > 0 ? MercuryStockEntryStatus.Active : MercuryStockEntryStatus.Consumed,
             };
             _entries[guid].Add(next);
             return next;
@@ -234,7 +239,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
                 return Task.FromResult<RegulatoryResult<MercuryApplicationTicket>>(fault.Error with { MayHaveBeenApplied = true });
 
             return Task.FromResult<RegulatoryResult<MercuryApplicationTicket>>(
-                new MercuryApplicationTicket(applicationId, MercuryApplicationStatus.Pending));
+                new MercuryApplicationTicket(applicationId, MercuryApplicationStatus.Accepted));
         }
     }
 
@@ -258,7 +263,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
                 // act on results that are not yet final.
                 return Task.FromResult<RegulatoryResult<MercuryApplicationOutcome>>(held.Outcome with
                 {
-                    Status = MercuryApplicationStatus.Processing,
+                    Status = MercuryApplicationStatus.InProcess,
                     StockEntries = [],
                     VetDocuments = [],
                     Errors = [],
@@ -273,41 +278,51 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
     public Task<RegulatoryResult<IReadOnlyList<MercuryVetDocument>>> ListIncomingVetDocumentsAsync(
         string enterpriseGuid, DateTimeOffset since, CancellationToken ct = default) =>
         Query<IReadOnlyList<MercuryVetDocument>>(() => _documents.Values
-            .Where(d => d.Type == MercuryVetDocumentType.Incoming && string.Equals(d.Consignee.EnterpriseGuid, enterpriseGuid, StringComparison.OrdinalIgnoreCase))
+            .Where(d => d.Type == MercuryVetDocumentType.Incoming && string.Equals(d.Consignee.EnterpriseGuid, enterpriseGuid, StringComparison.OrdinalIgnoreCase)
+                        && IssuedSince(d, since))
             .ToList());
 
     public Task<RegulatoryResult<IReadOnlyList<MercuryVetDocument>>> ListOutgoingVetDocumentsAsync(
         string enterpriseGuid, DateTimeOffset since, CancellationToken ct = default) =>
         Query<IReadOnlyList<MercuryVetDocument>>(() => _documents.Values
-            .Where(d => d.Type == MercuryVetDocumentType.Outgoing && string.Equals(d.Consignor.EnterpriseGuid, enterpriseGuid, StringComparison.OrdinalIgnoreCase))
+            .Where(d => d.Type == MercuryVetDocumentType.Outgoing && string.Equals(d.Consignor.EnterpriseGuid, enterpriseGuid, StringComparison.OrdinalIgnoreCase)
+                        && IssuedSince(d, since))
             .ToList());
 
     public Task<RegulatoryResult<MercuryVetDocument>> GetVetDocumentAsync(
         string uuid, string enterpriseGuid, CancellationToken ct = default) =>
-        Query(() => _documents.GetValueOrDefault(uuid)!);
+        Query(() => _documents.GetValueOrDefault(uuid)!, "Ветеринарный документ не найден.");
 
     public Task<RegulatoryResult<MercuryStockEntry>> GetStockEntryAsync(
         string guid, string enterpriseGuid, CancellationToken ct = default) =>
-        Query(() => _entries.TryGetValue(guid, out var versions) && versions[^1].Status == MercuryStockEntryStatus.Confirmed
-            ? versions[^1]
-            : null!);
+        Query(() => _entries.TryGetValue(guid, out var versions) ? versions[^1] : null!,
+            "Запись журнала не найдена.");
 
     public Task<RegulatoryResult<IReadOnlyList<MercuryStockEntry>>> ListStockEntriesAsync(
         string enterpriseGuid, CancellationToken ct = default) =>
         Query<IReadOnlyList<MercuryStockEntry>>(() => _entries.Values.Select(v => v[^1])
-            .Where(e => e.Status == MercuryStockEntryStatus.Confirmed && e.Quantity > 0
+            .Where(e => e.Status == MercuryStockEntryStatus.Active && e.Quantity > 0
                         && string.Equals(e.EnterpriseGuid, enterpriseGuid, StringComparison.OrdinalIgnoreCase))
             .ToList());
 
-    private Task<RegulatoryResult<T>> Query<T>(Func<T> read)
+    /// <summary>A read; with <paramref name="notFound"/>, nothing found answers MERC24008 as the register does.</summary>
+    private Task<RegulatoryResult<T>> Query<T>(Func<T> read, string? notFound = null)
     {
         lock (_gate)
         {
             // An outage fails every query before any register is read.
             if (Down is { } down) return Task.FromResult(RegulatoryResult<T>.Fail(down));
-            return Task.FromResult(RegulatoryResult<T>.Ok(read()));
+            var value = read();
+            if (value is null && notFound is not null)
+                return Task.FromResult(RegulatoryResult<T>.Fail(
+                    new RegulatoryError(RegulatoryErrorKind.Refused, "MERC24008", notFound) { System = System }));
+            return Task.FromResult(RegulatoryResult<T>.Ok(value));
         }
     }
+
+    /// <summary>Documents issued on or after the day of <paramref name="since"/>; one without a date always counts.</summary>
+    private static bool IssuedSince(MercuryVetDocument d, DateTimeOffset since) =>
+        d.IssueDate is not { } issued || issued >= DateOnly.FromDateTime(since.UtcDateTime);
 
     // -------------------------------------------------------------- semantics
 
@@ -325,11 +340,11 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
         // Any application kind not matched above is read as an inventory.
         switch (VetIsApplicationXml.KindOf(submission.ApplicationData))
         {
-            case MercuryApplicationKind.IncomingVetDocument:
+            case MercuryApplicationKind.ProcessIncomingConsignment:
                 return ApplyIncoming(id, VetIsApplicationXml.ReadIncoming(submission.ApplicationData), now);
-            case MercuryApplicationKind.OutgoingVetDocument:
+            case MercuryApplicationKind.PrepareOutgoingConsignment:
                 return ApplyOutgoing(id, VetIsApplicationXml.ReadOutgoing(submission.ApplicationData), now);
-            case MercuryApplicationKind.WithdrawnVetDocument:
+            case MercuryApplicationKind.WithdrawVetDocument:
                 return ApplyWithdraw(id, VetIsApplicationXml.ReadWithdraw(submission.ApplicationData), now);
             default:
                 return ApplyInventory(id, VetIsApplicationXml.ReadInventory(submission.ApplicationData), now);
@@ -340,12 +355,12 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
     {
         if (!_documents.TryGetValue(request.VetDocumentUuid, out var document))
             return Rejected(id, Error("MERC24008", "Ветеринарный документ не найден."));
-        if (document.Status != MercuryVetDocumentStatus.ConfirmedByProducer)
+        if (document.Status != MercuryVetDocumentStatus.Confirmed)
             return Rejected(id, Error("MERC14105", $"Ветеринарный документ в статусе {document.Status} — погасить нельзя."));
 
         // The stock entry takes the volume from the request, not from the certificate, so
         // accepting less than was shipped is possible.
-        _documents[document.Uuid] = document with { Status = MercuryVetDocumentStatus.Redeemed };
+        _documents[document.Uuid] = document with { Status = MercuryVetDocumentStatus.Utilized };
 
         var entry = new MercuryStockEntry(
             EnterpriseGuid: request.Consignee.EnterpriseGuid ?? "",
@@ -358,15 +373,15 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
             Unit: document.Unit,
             ProductionDate: document.ProductionDate,
             ExpiryDate: document.ExpiryDate,
-            Certificate50Number: null,
+            SourceVetDocumentGuid: null,
             SourceVetDocumentUuid: document.Uuid,
-            Status: MercuryStockEntryStatus.Confirmed,
+            Status: MercuryStockEntryStatus.Active,
             UpdatedAt: now,
-            Code: $"№{_entries.Count + 1}",
+            EntryNumber: $"№{_entries.Count + 1}",
             BatchId: document.BatchId,
             ProductName: document.ProductName,
             UnitGuid: document.UnitGuid,
-            UpdateDate: now);
+            CreatedAt: now);
         // A new record starts its own version list. StockEntryGuid stays fixed across versions,
         // and StockEntryUuid identifies each version.
         _entries[entry.StockEntryGuid] = [entry];
@@ -380,11 +395,12 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
         // Validate every consignment against actual balances before changing anything — an
         // application is atomic, so a partial write-off must never survive a rejection.
         var errors = new List<MercuryApplicationError>();
+        var claimed = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
         foreach (var consignment in request.Consignments)
         {
             // A missing record and a closed record both produce the not-found error. A record
             // shipped down to zero can no longer be a source.
-            if (!_entries.TryGetValue(consignment.SourceGuid, out var versions) || versions[^1].Status != MercuryStockEntryStatus.Confirmed)
+            if (!_entries.TryGetValue(consignment.SourceGuid, out var versions) || versions[^1].Status != MercuryStockEntryStatus.Active)
             {
                 errors.Add(Error("MERC24008", $"Запись журнала {consignment.SourceGuid} не найдена."));
                 continue;
@@ -394,8 +410,9 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
             // an unseen balance.
             if (!string.Equals(versions[^1].StockEntryUuid, consignment.SourceUuid, StringComparison.OrdinalIgnoreCase))
                 errors.Add(Error("MERC24009", $"Указана неактуальная версия записи журнала {consignment.SourceGuid}."));
-            else if (consignment.Volume > versions[^1].Quantity)
-                errors.Add(Error("MERC24091", $"Объём {consignment.Volume} больше остатка {versions[^1].Quantity}."));
+            // Consignments from one source are summed, so together they cannot exceed its balance.
+            else if ((claimed[consignment.SourceGuid] = claimed.GetValueOrDefault(consignment.SourceGuid) + consignment.Volume) > versions[^1].Quantity)
+                errors.Add(Error("MERC24091", $"Объём {claimed[consignment.SourceGuid]} больше остатка {versions[^1].Quantity}."));
         }
         // Every error is reported together, and nothing has been changed at this point.
         if (errors.Count > 0) return Rejected(id, [.. errors]);
@@ -413,7 +430,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
                 StockEntryUuid = NewGuid(),
                 Quantity = remainder,
                 UpdatedAt = now,
-                Status = remainder > 0 ? MercuryStockEntryStatus.Confirmed : MercuryStockEntryStatus.Closed,
+                Status = remainder > 0 ? MercuryStockEntryStatus.Active : MercuryStockEntryStatus.Consumed,
             };
             _entries[consignment.SourceGuid].Add(next);
             entries.Add(next);
@@ -421,15 +438,15 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
             var vsd = new MercuryVetDocument(
                 Uuid: NewGuid(),
                 Type: MercuryVetDocumentType.Outgoing,
-                Status: MercuryVetDocumentStatus.ConfirmedByProducer,
+                Status: MercuryVetDocumentStatus.Confirmed,
                 Number: $"ВСД-{Interlocked.Increment(ref _ids):D5}",
-                Date: DateOnly.FromDateTime(now.UtcDateTime),
+                IssueDate: DateOnly.FromDateTime(now.UtcDateTime),
                 Consignor: request.Consignor,
                 Consignee: request.Consignee,
                 ProductGuid: source.ProductGuid,
                 SubProductGuid: source.SubProductGuid,
                 ProductItemGuid: source.ProductItemGuid,
-                Gtin: null,
+                ProductItemGtin: null,
                 ProductName: source.ProductName ?? "",
                 Volume: consignment.Volume,
                 Unit: source.Unit,
@@ -440,7 +457,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
                 WaybillNumber: request.WaybillNumber,
                 WaybillDate: request.WaybillDate,
                 SourceStockEntryGuid: consignment.SourceGuid,
-                AcceptancePossible: request.TransactionType != MercuryTransactionType.Delivery0113);
+                GoodsTravel: request.TransactionType != MercuryTransactionType.OwnerChangeWithoutTransport);
             _documents[vsd.Uuid] = vsd;
             documents.Add(vsd);
         }
@@ -451,9 +468,9 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
     {
         if (!_documents.TryGetValue(request.VetDocumentUuid, out var document))
             return Rejected(id, Error("MERC24008", "Ветеринарный документ не найден."));
-        // Only outgoing certificates still at ConfirmedByProducer can be voided. A second
+        // Only outgoing certificates still Confirmed can be voided. A second
         // withdrawal of the same certificate is rejected.
-        if (document.Type != MercuryVetDocumentType.Outgoing || document.Status != MercuryVetDocumentStatus.ConfirmedByProducer)
+        if (document.Type != MercuryVetDocumentType.Outgoing || document.Status != MercuryVetDocumentStatus.Confirmed)
             return Rejected(id, Error("MERC14105", $"Ветеринарный документ в статусе {document.Status} — аннулировать нельзя."));
 
         _documents[document.Uuid] = document with { Status = MercuryVetDocumentStatus.Withdrawn };
@@ -470,7 +487,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
                 StockEntryUuid = NewGuid(),
                 Quantity = versions[^1].Quantity + document.Volume,
                 UpdatedAt = now,
-                Status = MercuryStockEntryStatus.Confirmed,
+                Status = MercuryStockEntryStatus.Active,
             };
             versions.Add(restored);
             entries.Add(restored);
@@ -502,7 +519,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
                 StockEntryUuid = NewGuid(),
                 Quantity = change.NewVolume,
                 UpdatedAt = now,
-                Status = change.NewVolume > 0 ? MercuryStockEntryStatus.Confirmed : MercuryStockEntryStatus.Closed,
+                Status = change.NewVolume > 0 ? MercuryStockEntryStatus.Active : MercuryStockEntryStatus.Consumed,
             };
             _entries[change.Guid].Add(next);
             // Records set to zero are closed and left out of the outcome, though their Closed
