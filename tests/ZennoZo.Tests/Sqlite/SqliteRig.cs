@@ -97,6 +97,17 @@ sealed class SqliteRig : IAsyncDisposable
         return (await Get<TaskFeedService>().GetActiveAsync(forceImport: true)).Tasks.Single(t => t.SourceId == sourceId);
     }
 
+    /// <summary>Places every line of the receipt's put-away into a new bin A-1.</summary>
+    public async Task<Location> PutAwayAsync(Guid taskId)
+    {
+        var bin = await BinAsync("A-1");
+        var putAways = Get<PutAwayService>();
+        foreach (var line in (await putAways.GetAsync(taskId)).Lines)
+            await putAways.ConfirmAsync(taskId, Guid.NewGuid(), line.LineNo, bin.Code, line.Quantity, Guid.NewGuid(), Device,
+                line.Spec.MarkedCodes is null ? null : [MarkedCode]);
+        return bin;
+    }
+
     /// <summary>A storage bin inside the imported warehouse.</summary>
     public async Task<Location> BinAsync(string code)
     {
@@ -126,18 +137,18 @@ sealed class RigTaskSource : IWarehouseTaskSource
         Task.FromResult<IReadOnlyList<SourceTask>>(Open.ToList());
 }
 
-/// <summary>1С receiving write-back packages: records them, or fails the next <see cref="Failures"/> sends.</summary>
+/// <summary>1С receiving write-back packages: records them, or answers the next send with <see cref="Next"/>.</summary>
 sealed class RigWriteBack : IOneCWriteBack
 {
     public readonly List<(string TaskSourceId, string Payload)> Received = [];
-    public int Failures;
+    public WriteBackOutcome? Next;
 
     public Task<WriteBackResult> SendAsync(string taskSourceId, string payload, CancellationToken ct = default)
     {
-        if (Failures > 0)
+        if (Next is { } outcome)
         {
-            Failures--;
-            return Task.FromResult(new WriteBackResult(WriteBackOutcome.Unavailable, Message: "1С не отвечает"));
+            Next = null;
+            return Task.FromResult(new WriteBackResult(outcome, Message: "1С не приняла"));
         }
         Received.Add((taskSourceId, payload));
         return Task.FromResult(new WriteBackResult(WriteBackOutcome.Recorded, "ПТ-1", true));

@@ -24,10 +24,7 @@ public sealed class WarehouseJobTests
         var putAway = await rig.Get<PutAwayService>().GetAsync(taskId);
         Assert.Equal(WarehouseTaskStatus.PhysicallyConfirmed, (await rig.Get<ITaskRepository>().FindByIdAsync(taskId))!.Status);
         Assert.Equal(new[] { 1m, 12m }, putAway.Lines.OrderBy(l => l.LineNo).Select(l => l.Quantity));
-        var bin = await rig.BinAsync("A-1");
-        foreach (var line in putAway.Lines)
-            await rig.Get<PutAwayService>().ConfirmAsync(taskId, Guid.NewGuid(), line.LineNo, "A-1", line.Quantity, Guid.NewGuid(),
-                SqliteRig.Device, line.Spec.MarkedCodes is { } codes ? [SqliteRig.MarkedCode] : null);
+        var bin = await rig.PutAwayAsync(taskId);
 
         Assert.Equal(PutAwayStatus.Completed, (await rig.Get<PutAwayService>().GetAsync(taskId)).Status);
         var stock = await rig.Get<IStockRepository>().ListPlacementsAsync();
@@ -45,14 +42,11 @@ public sealed class WarehouseJobTests
     {
         await using var rig = await SqliteRig.StartAsync();
         var taskId = await rig.ReceiveAsync();
-        await rig.BinAsync("A-1");
-        foreach (var line in (await rig.Get<PutAwayService>().GetAsync(taskId)).Lines)
-            await rig.Get<PutAwayService>().ConfirmAsync(taskId, Guid.NewGuid(), line.LineNo, "A-1", line.Quantity, Guid.NewGuid(),
-                SqliteRig.Device, line.Spec.MarkedCodes is null ? null : [SqliteRig.MarkedCode]);
+        await rig.PutAwayAsync(taskId);
         var writeBack = rig.Get<WriteBackService>();
         var operations = rig.Get<IOperationRepository>();
 
-        rig.OneC.Failures = 1;
+        rig.OneC.Next = WriteBackOutcome.Unavailable;
         await writeBack.SendDueAsync();     // the acceptance fails; the placement waits for it
         var acceptance = (await operations.FindByTaskAsync(taskId, OperationKind.ReceiptAcceptance))!;
         Assert.Equal(ExternalStepStatus.Failed, acceptance.Step(ExternalSystem.OneC).Status);
@@ -69,13 +63,36 @@ public sealed class WarehouseJobTests
     }
 
     [Fact]
+    public async Task An_acceptance_1C_rejects_fails_the_receipt_until_it_is_retried_by_hand()
+    {
+        await using var rig = await SqliteRig.StartAsync();
+        var taskId = await rig.ReceiveAsync();
+        await rig.PutAwayAsync(taskId);
+        var writeBack = rig.Get<WriteBackService>();
+        var tasks = rig.Get<ITaskRepository>();
+
+        rig.OneC.Next = WriteBackOutcome.Rejected;
+        await writeBack.SendDueAsync();
+        Assert.Equal(WarehouseTaskStatus.SyncFailed, (await tasks.FindByIdAsync(taskId))!.Status);
+        rig.Clock.Now += TimeSpan.FromHours(1);
+        Assert.Equal(0, await writeBack.SendDueAsync());   // a rejection is not retried on its own
+
+        var acceptance = (await rig.Get<IOperationRepository>().FindByTaskAsync(taskId, OperationKind.ReceiptAcceptance))!;
+        await writeBack.RetryAsync(acceptance.Id);
+        Assert.Equal(WarehouseTaskStatus.Synchronizing, (await tasks.FindByIdAsync(taskId))!.Status);
+        await writeBack.SendDueAsync();
+        await writeBack.SendDueAsync();
+        Assert.Equal(2, rig.OneC.Received.Count);
+        Assert.Equal(WarehouseTaskStatus.Completed, (await tasks.FindByIdAsync(taskId))!.Status);
+    }
+
+    [Fact]
     public async Task A_shipment_is_allocated_picked_loaded_and_dispatched_and_a_cancelled_one_releases_its_reservations()
     {
         await using var rig = await SqliteRig.StartAsync();
         var taskId = await rig.ReceiveAsync();
-        await rig.BinAsync("A-1");
+        await rig.PutAwayAsync(taskId);
         var milk = (await rig.Get<PutAwayService>().GetAsync(taskId)).Lines.Single(l => l.Spec.MarkedCodes is null);
-        await rig.Get<PutAwayService>().ConfirmAsync(taskId, Guid.NewGuid(), milk.LineNo, "A-1", 12, Guid.NewGuid(), SqliteRig.Device);
         var outbound = rig.Get<OutboundService>();
         var stock = rig.Get<IStockRepository>();
         async Task<Shipment> Allocated(string number, decimal quantity)
@@ -115,6 +132,10 @@ public sealed class WarehouseJobTests
         var paired = (await pairing.ClaimAsync(new PairingClaim(session.Code, "ТСД-1", "android", "1.0"))).Device!;
         Assert.Equal(PairingError.InvalidOrExpiredCode, (await pairing.ClaimAsync(new PairingClaim(session.Code, "ТСД-2", "android", null))).Error);
         Assert.Equal(paired.DeviceId, (await devices.AuthenticateAsync(paired.DeviceToken, "127.0.0.1"))?.Id);
+
+        var late = await pairing.StartAsync("admin");
+        rig.Clock.Now += PairingService.CodeLifetime;
+        Assert.Equal(PairingError.InvalidOrExpiredCode, (await pairing.ClaimAsync(new PairingClaim(late.Code, "ТСД-3", "android", null))).Error);
 
         Assert.True(await devices.RevokeAsync(paired.DeviceId, "admin"));
         Assert.Null(await devices.AuthenticateAsync(paired.DeviceToken, "127.0.0.1"));
