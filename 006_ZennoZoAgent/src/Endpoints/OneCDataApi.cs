@@ -112,7 +112,7 @@ public static class OneCDataApi
                     && Enum.TryParse<ZennoZo.Domain.Outbound.ShortShipmentPolicy>(ShortShipmentPolicy.Replace("_", ""), ignoreCase: true, out var policy)
                     ? policy
                     : ShortShipmentPolicy is null
-                        ? ZennoZo.Domain.Outbound.ShortShipmentPolicy.StrictBlock
+                        ? ZennoZo.Domain.Outbound.ShortShipmentPolicy.RequireResolution
                         : throw new ArgumentException("Unknown ShortShipmentPolicy: " + ShortShipmentPolicy),
                 Id);
     }

@@ -52,9 +52,9 @@ public sealed record OperationDto(
         // Stable wire names for the known kinds.
         var kind = o.Kind switch
         {
-            OperationKind.Acceptance => "ACCEPTANCE",
-            OperationKind.Placement => "PLACEMENT",
-            OperationKind.CzAcceptance => "CZ_ACCEPTANCE",
+            OperationKind.ReceiptAcceptance => "ACCEPTANCE",
+            OperationKind.ReceiptPlacement => "PLACEMENT",
+            OperationKind.ChestnyZnakAcceptance => "CZ_ACCEPTANCE",
             OperationKind.EdoBuyerTitle => "EDO_BUYER_TITLE",
             OperationKind.EdoSellerTitle => "EDO_SELLER_TITLE",
             OperationKind.EtrnTitle => "ETRN_TITLE",

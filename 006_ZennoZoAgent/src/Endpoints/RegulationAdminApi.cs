@@ -16,18 +16,18 @@ public static class RegulationAdminApi
     {
         public RegulatoryProfileSpec ToSpec()
         {
-            // A missing or blank mode falls back to Optional. An unknown value throws
+            // A missing or blank mode falls back to None. An unknown value throws
             // regulation.invalid_mode, and the message lists the accepted names.
-            var mode = ParseEnum(ChestnyZnakMode, ZennoZo.Domain.Regulation.ChestnyZnakMode.Optional, "regulation.invalid_mode");
+            var mode = ParseEnum(ChestnyZnakMode, ZennoZo.Domain.Regulation.ChestnyZnakMode.None, "regulation.invalid_mode");
             // A null Operations array stays null rather than becoming empty, and ProfileDto.From
             // shows a null set as every operation. An empty array gives an empty set, which is not
             // the same thing.
             RegulatedOperation[]? operations = Operations?.Select(o =>
-                ParseEnum(o, RegulatedOperation.Inbound, "regulation.invalid_operation")).ToArray();
+                ParseEnum(o, RegulatedOperation.Receiving, "regulation.invalid_operation")).ToArray();
             // When ChestnyZnakRequired is omitted it is derived from the mode: any mode other than
-            // Optional makes marking required. An explicit true or false always wins, even when it
+            // None makes marking required. An explicit true or false always wins, even when it
             // contradicts the mode.
-            return new RegulatoryProfileSpec(ProductId, Gtin, ValidFrom, ValidTo, ChestnyZnakRequired ?? mode != ZennoZo.Domain.Regulation.ChestnyZnakMode.Optional,
+            return new RegulatoryProfileSpec(ProductId, Gtin, ValidFrom, ValidTo, ChestnyZnakRequired ?? mode != ZennoZo.Domain.Regulation.ChestnyZnakMode.None,
                 ChestnyZnakGroup, mode, MercuryRequired, EtrnRequired, operations, Note);
         }
     }
@@ -46,7 +46,7 @@ public static class RegulationAdminApi
         {
             // Operations are sorted so the API returns a stable order whatever order they were
             // stored in.
-            var operations = (p.Operations ?? RegulatedOperations.All)
+            var operations = ((IEnumerable<RegulatedOperation>?)p.Operations ?? RegulatedOperations.All)
                 .Order().Select(o => ApiEnum.Name(o)).ToList();
             // The order of these checks sets precedence. A retired profile reports RETIRED even
             // when it is also superseded or expired, and EXPIRED is tested before SCHEDULED.
@@ -115,9 +115,9 @@ public static class RegulationAdminApi
         admin.MapGet("/regulatory-profiles/resolve", async (Guid? productId, string? gtin, string? operation, DateTimeOffset? date,
             RegulatoryProfileService regulation, IClock clock, CancellationToken ct) =>
         {
-            // A missing or blank operation resolves as Inbound. A value that is present but not
+            // A missing or blank operation resolves as Receiving. A value that is present but not
             // recognized throws regulation.invalid_operation.
-            var op = ParseEnum(operation, RegulatedOperation.Inbound, "regulation.invalid_operation");
+            var op = ParseEnum(operation, RegulatedOperation.Receiving, "regulation.invalid_operation");
             // Without a date the resolution uses the current clock time, and the response echoes
             // the time it used.
             var at = date ?? clock.UtcNow;

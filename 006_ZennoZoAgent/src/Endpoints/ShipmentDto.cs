@@ -63,7 +63,7 @@ public sealed record ShipmentDto(
                             a.Lot, a.ExpiryDate, a.Quantity, a.PickedQuantity, a.RemainingQuantity, a.IsReleased, a.Codes?.Count ?? 0)).ToList());
                 }).ToList()))
             .ToList();
-        // Blocking discrepancies stop dispatch unless the policy is ShipPartial and every one of
+        // Blocking discrepancies stop dispatch unless the policy is AllowShortShipment and every one of
         // them is a shortage. Open non-blocking ones never affect dispatch.
         var blocking = s.Discrepancies.Where(d => d.BlocksConfirmation).ToList();
         var discrepancies = s.Discrepancies.Select(d => new DiscrepancyDto(
@@ -72,7 +72,7 @@ public sealed record ShipmentDto(
             d.LineNo,
             d.Quantity,
             d.Note,
-            d.IsMandatory,
+            d.BlocksConfirmation,
             d.Resolution is { } resolution ? ApiEnum.Name(resolution) : null,
             d.ResolvedBy,
             d.CreatedAt)).ToList();
@@ -88,7 +88,7 @@ public sealed record ShipmentDto(
         // потом «открыто несоответствий: N».
         string? blockedBy = s.IsCancelling ? "shipment.cancelling"
             : s.Status != OutboundStatus.Loaded ? "shipment.not_loaded"
-            : ((blocking.Count > 0 && !(s.Policy == ShortShipmentPolicy.ShipPartial && blocking.All(d => d.Type == DiscrepancyType.Shortage)))
+            : ((blocking.Count > 0 && !(s.Policy == ShortShipmentPolicy.AllowShortShipment && blocking.All(d => d.Type == DiscrepancyType.Shortage)))
                 ? "shipment.open_discrepancies"
                 : (regulatory is { Allowed: false } ? regulatory.Code ?? "shipment.not_ready" : null));
         // Текст под блокировкой — деталь (что именно не готово), из ДоменнойОшибки; код — контракт.

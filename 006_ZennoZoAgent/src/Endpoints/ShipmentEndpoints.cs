@@ -1,13 +1,3 @@
-using System.Security.Claims;
-using ZennoZo.Application.Wms.Orders;
-using ZennoZo.Application.Wms.Shipping;
-using ZennoZo.Application.Wms.Stock;
-using ZennoZo.Domain.Wms.Enums;
-using ZennoZo.Domain.Wms.Shipping;
-using ZennoZo.Domain.Wms.Stock;
-using ZennoZo.Domain.Wms.Tasks;
-using ZennoZo.Infrastructure.Wms;
-
 namespace ZennoZo.Agent.Endpoints;
 
 // ── Shipment DTOs ────────────────────────────────────────────────────────────

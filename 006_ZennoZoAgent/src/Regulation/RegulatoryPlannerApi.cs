@@ -47,9 +47,8 @@ public static class RegulatoryPlannerApi
             {
                 items = (await coordinator.BacklogAsync(feature, ct)).Select(i => new
                 {
-                    i.OperationId, system = ApiEnum.Name(i.System), module = LicenseFeatures.Code(i.Module),
-                    reason = ApiEnum.Name(i.Reason), i.Summary, i.At, status = ApiEnum.Name(i.Status),
-                    i.Decided, i.DecidedBy, i.Reasoning,
+                    i.OperationId, module = LicenseFeatures.Code(i.Module), reason = ApiEnum.Name(i.Reason),
+                    i.EventAt, i.HeldAt, status = ApiEnum.Name(i.Status), i.DecidedAt, i.DecidedBy, i.DecisionReason,
                 }),
                 periods = (await coordinator.LicencePeriodsAsync(ct)).Select(p => new
                 {
