@@ -1,9 +1,9 @@
 // Stand-in for the 1С HTTP service of the ZennoZo extension package (contract "zennozo.1c.v1"), as 005's
 // OneCHttpAdapter reads it. Base URL for the agent: the 1С publication root = http://127.0.0.1:PORT/onec/
 // (OneC:BaseUrl / «Мастер настройки → 1С»); paths are relative to it.
-// capabilities, warehouses and products follow the adapter's DTOs. tasks, counterparties, orders and the
-// write-back have no shape in the code yet: the lists are served as the data file holds them (shape of
-// 007's SourceTask, Counterparty and OneCOrder in camelCase), and the write-back is
+// capabilities, warehouses, products, tasks, counterparties and orders follow the adapter's DTOs (OneCWire:
+// 007's SourceTask, Counterparty and OneCOrder in camelCase); the lists are served as the data file holds
+// them. The write-back is 005's OneCWriteBack:
 // POST tasks/{id}/documents with the payload of OneCContract (its "type": ACCEPTANCE, PLACEMENT, PICKING,
 // SHIPMENT) answered with OneCSubmissionResult's fields: 201 recorded, 200 duplicate (a document of that
 // type already stands for the task), 422 refused, 501 switched off — {"error","message"} as the adapter
@@ -118,7 +118,7 @@ public static class OneCServer
                 var number = documents.Count + 1;
                 var document = new JsonObject
                 {
-                    ["taskId"] = id, ["type"] = type, ["operationId"] = Str(payload?["id"]),
+                    ["taskId"] = id, ["type"] = type, ["operationId"] = Str(payload?["operationId"]),
                     ["documentType"] = kind.DocumentType, ["documentId"] = Guid.NewGuid().ToString(),
                     ["documentNumber"] = $"ЗЗ-{number:D6}", ["posted"] = (bool?)data["postDocuments"] ?? true,
                     ["recordedAt"] = DateTimeOffset.UtcNow.ToString("O"), ["payload"] = payload!.DeepClone(),
