@@ -1,6 +1,7 @@
 using ZennoZo.Application.Abstractions;
 using ZennoZo.Application.External;
 using ZennoZo.Application.Regulation;
+using ZennoZo.Domain.Common;
 using ZennoZo.Domain.Sync;
 using ZennoZo.Infrastructure.Sqlite;
 using ZennoZo.Licensing;
@@ -44,8 +45,7 @@ public sealed class LicensingJobTests
         var backlog = new SqliteLicenseBacklogRepository(rig.Db);
         var handler = new EdoHandler();
         var coordinator = new ExternalOperationCoordinator(rig.Get<IOperationRepository>(), rig.Get<IUnitOfWork>(),
-            rig.Get<IAuditLog>(), rig.Clock, [handler], () => null,
-            modules, backlog);
+            rig.Get<IAuditLog>(), rig.Clock, [handler], () => null, modules, backlog);
         var licensed = (await rig.ImportAsync("1c-1", new SourceTaskLine(new SourceRef("p-milk", "Молоко"), SqliteRig.CountedGtin, 1, "шт"))).Id;
         var late = (await rig.ImportAsync("1c-2", new SourceTaskLine(new SourceRef("p-milk", "Молоко"), SqliteRig.CountedGtin, 2, "шт"))).Id;
 
@@ -65,9 +65,15 @@ public sealed class LicensingJobTests
         Assert.Equal(new[] { frozen.Operation.Id }, handler.Submitted);
         Assert.Equal(new[] { (true, true), (false, false) },
             (await coordinator.LicencePeriodsAsync()).Where(p => p.Module == LicenseFeature.Edo).Select(p => (p.Licensed, p.Until is not null)));
-        Assert.False(await backlog.HoldAsync(item));
-        Assert.True(await backlog.DecideAsync(item.OperationId, LicenseBacklogStatus.Dismissed, rig.Clock.UtcNow, "admin", "не наш"));
-        Assert.False(await backlog.DecideAsync(item.OperationId, LicenseBacklogStatus.Released, rig.Clock.UtcNow, "admin", "наш"));
+
+        // Held until an administrator decides, once.
+        Assert.Equal("backlog.module_not_licensed", (await Assert.ThrowsAsync<DomainException>(() =>
+            coordinator.ReleaseHeldAsync([item.OperationId], "наш", "admin"))).Code);
+        Assert.Equal(1, await coordinator.DismissHeldAsync([item.OperationId], "не наш", "admin"));
+        Assert.Equal("backlog.not_held", (await Assert.ThrowsAsync<DomainException>(() =>
+            coordinator.DismissHeldAsync([item.OperationId], "не наш", "admin"))).Code);
+        var decided = (await backlog.FindAsync(item.OperationId))!;
+        Assert.Equal((LicenseBacklogStatus.Dismissed, "admin", "не наш"), (decided.Status, decided.DecidedBy, decided.DecisionReason));
     }
 
     /// <summary>A licence whose ЭДО module is switched by the test (no key can be made here).</summary>
