@@ -56,6 +56,15 @@ public sealed class StorageTests
             Assert.Equal(19, (await Assert.ThrowsAsync<SqliteException>(() => Execute(connection, sql))).SqliteErrorCode);
     }
 
+    [Fact]
+    public async Task Settings_never_saved_read_as_the_defaults()
+    {
+        await using var rig = await SqliteRig.StartAsync();
+        Assert.Null((await new SqliteAgentSetupRepository(rig.Db).GetAsync()).Document.Wizard!.FinishedAt);
+        var chestnyZnak = await new SqliteChestnyZnakSettingsRepository(rig.Db).GetAsync();
+        Assert.Equal((null, 0), (chestnyZnak.Enabled, chestnyZnak.ProductGroups.Count));
+    }
+
     private static async Task Execute(SqliteConnection connection, string sql)
     {
         await using var command = connection.CreateCommand();
