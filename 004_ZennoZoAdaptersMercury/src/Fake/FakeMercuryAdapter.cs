@@ -254,12 +254,12 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
                     new RegulatoryError(RegulatoryErrorKind.Refused, "APPLICATION_NOT_FOUND",
                         "Заявка не найдена (applicationNotFoundFault)") { System = System });
 
-            // With ProcessingPolls = 1, the first poll answers Processing and the second returns
+            // With ProcessingPolls = 1, the first poll answers InProcess and the second returns
             // the stored outcome. With 0, the outcome comes back at once.
             if (held.PollsLeft > 0)
             {
                 _applications[applicationId] = (held.Outcome, held.PollsLeft - 1);
-                // A Processing answer carries no entries, documents or errors, so a caller cannot
+                // An InProcess answer carries no entries, documents or errors, so a caller cannot
                 // act on results that are not yet final.
                 return Task.FromResult<RegulatoryResult<MercuryApplicationOutcome>>(held.Outcome with
                 {
@@ -423,7 +423,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
         {
             var source = _entries[consignment.SourceGuid][^1];
             // A remainder of zero closes the record. For example, 10 on hand minus 10 shipped
-            // leaves 0, status Closed.
+            // leaves 0, status Consumed.
             var remainder = source.Quantity - consignment.Volume;
             var next = source with
             {
@@ -478,8 +478,8 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
         // The volume is returned to the source journal record.
         var entries = new List<MercuryStockEntry>();
         // The certificate volume is added to the latest version, and the record is confirmed again
-        // even if the shipment had closed it. For example, 0 Closed plus 10 voided gives 10
-        // Confirmed. A certificate with no source record is voided without restoring stock.
+        // even if the shipment had closed it. For example, 0 Consumed plus 10 voided gives 10
+        // Active. A certificate with no source record is voided without restoring stock.
         if (document.SourceStockEntryGuid is { } sourceGuid && _entries.TryGetValue(sourceGuid, out var versions))
         {
             var restored = versions[^1] with
@@ -522,7 +522,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
                 Status = change.NewVolume > 0 ? MercuryStockEntryStatus.Active : MercuryStockEntryStatus.Consumed,
             };
             _entries[change.Guid].Add(next);
-            // Records set to zero are closed and left out of the outcome, though their Closed
+            // Records set to zero are closed and left out of the outcome, though their Consumed
             // version is still stored.
             if (change.NewVolume > 0) entries.Add(next);
         }
