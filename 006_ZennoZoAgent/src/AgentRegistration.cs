@@ -29,6 +29,7 @@ using ZennoZo.Application.Tasks;
 using ZennoZo.Application.Warehouse;
 using ZennoZo.Infrastructure.Sqlite;
 using ZennoZo.Licensing;
+using ZennoZo.Signing;
 
 namespace ZennoZo.Agent;
 
@@ -48,8 +49,8 @@ public static class AgentRegistration
             .WriteTo.Console()
             .WriteTo.File(Path.Combine(dataDirectory, "logs", "agent-.log"),
                 rollingInterval: RollingInterval.Day, retainedFileCountLimit: 31, shared: true));
-        builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(https =>
-            https.ServerCertificate = AgentCertificate(dataDirectory)));
+        var certificate = AgentCertificate(dataDirectory);
+        builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
 
         // Настройки.
         services.Configure<ChestnyZnakOptions>(configuration.GetSection(ChestnyZnakOptions.Section));

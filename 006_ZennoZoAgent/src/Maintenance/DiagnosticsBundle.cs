@@ -335,8 +335,8 @@ public sealed partial class DiagnosticsBundle
         if (page.Value == null) return new { error = page.Error };
 
         return page.Value
-            .Where(op => op.Status == OperationStatus.Failed
-                         || op.Steps.Any(s => s.Status is ExternalStepStatus.Failed or ExternalStepStatus.Unknown))
+            .Where(op => op.Status == OperationStatus.PartiallyFailed
+                         || op.Steps.Any(s => s.Status is ExternalStepStatus.Failed or ExternalStepStatus.Uncertain))
             .Select(op =>
             {
                 var dto = OperationDto.From(op, null);

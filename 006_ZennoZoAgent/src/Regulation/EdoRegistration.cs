@@ -33,7 +33,7 @@ public static class EdoRegistration
     /// Доступные в мастере операторы ЭДО: код, название и признак наличия адаптера.
     /// Код совпадает с ключом регистрации адаптера.
     /// </summary>
-    public static readonly (string Code, string Label, bool Available)[] Providers =
+    public static readonly (string Value, string Name, bool Live)[] Providers =
     {
         ("fake", "Демо-оператор (встроенный, для проверки и обучения)", true),
         ("astral", "Калуга Астрал (Астрал.ЭДО)", true),

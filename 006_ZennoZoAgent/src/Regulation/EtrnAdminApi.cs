@@ -31,7 +31,7 @@ public static class EtrnAdminApi
             Consignors?.ToDictionary(c => c.SourceOrderId,
                 c => new Party(c.Name,
                     c.Address, new PartyIds(Inn: c.Inn, Kpp: c.Kpp,
-                        ParticipantId: c.ParticipantId)));
+                        EtrnParticipantId: c.ParticipantId)));
     }
 
     public sealed record ProductMeasure(Guid ProductId, decimal? GrossKg, decimal? NetKg,
@@ -92,7 +92,7 @@ public static class EtrnAdminApi
         /// </summary>
         public static EtrnDocumentDto From(EtrnDocument d) => new(d.Id, d.ShipmentId, d.StopSequence,
             d.Number, d.Stage, d.Provider, d.ProviderDocumentId, d.OurRoles, d.DraftSha256, d.Draft,
-            d.Direction == EtrnDirection.InboundTandem ? [] : d.Draft.MissingForTitle1(),
+            d.Direction == EtrnDirection.Incoming ? [] : d.Draft.MissingForTitle1(),
             d.Titles.Select(t => new TitleDto(t.Kind, t.Role, t.Origin, t.Status,
                 t.FileName, t.XmlSha256, t.SignatureSha256, t.CertificateThumbprint,
                 t.ProviderTitleId, t.ProviderStatus, t.CreatedAt, t.SignedAt, t.SubmittedAt,
@@ -113,7 +113,7 @@ public static class EtrnAdminApi
             // stored as an empty Guid.
             var next = await service.NextTitleNeedsAsync(d, ct);
             var ops = new Dictionary<string, Guid>();
-            foreach (var t in d.Titles.Where(t => t.Origin == EtrnTitleOrigin.Generated))
+            foreach (var t in d.Titles.Where(t => t.Origin == EtrnTitleOrigin.Ours))
                 if ((await service.OperationIdAsync(d, t.Kind, ct)) is { } op)
                     ops[t.Kind.ToString()] = op;
             // A `with` copy keeps everything From set and fills in only the three async-derived

@@ -26,7 +26,7 @@ public static class EtrnRegistration
     /// «Калуга Астрал» (готов), «Контур», «СБИС», «Такском» (допускаются оператором, пока недоступны).
     /// Выбранный оператор и реквизиты хранит <see cref="EtrnSettings"/> (<c>settings.db</c>); активный
     /// адаптер резолвится по <c>provider</c> (§3.3, этап 2).</summary>
-    public static readonly (string Key, string Name, bool Ready)[] Providers =
+    public static readonly (string Id, string Title, bool Available)[] Providers =
     [
         ("astral", "Калуга Астрал", true),
         ("kontur", "Контур (СКБ Контур)", false),

@@ -160,10 +160,10 @@ public static class MercuryAdminApi
                 docs.Add(await IncomingView(d, repo, operations, recon, ct));
 
             var plan = await planning.ViewSubjectAsync(taskId, ct);
-            // These are line numbers from Mercury actions whose outcome is Unconfirmed. A line
+            // These are line numbers from Mercury actions whose outcome is NeedsConfiguration. A line
             // named by several actions is listed once.
             var unconfirmed = plan.SelectMany(p => p.Actions)
-                .Where(a => a.Action.System == ExternalSystem.Mercury && a.Action.Outcome == PlannedActionOutcome.Unconfirmed)
+                .Where(a => a.Action.System == ExternalSystem.Mercury && a.Action.Outcome == PlannedActionOutcome.NeedsConfiguration)
                 .SelectMany(a => a.Action.Lines).Distinct().ToList();
 
             return Results.Ok(new
@@ -225,7 +225,7 @@ public static class MercuryAdminApi
                         consignment = st.Consignment,
                         stop = st.Stop,
                         destination = st.Destination,
-                        unconfirmed = action.Outcome == PlannedActionOutcome.Unconfirmed,
+                        unconfirmed = action.Outcome == PlannedActionOutcome.NeedsConfiguration,
                         state = ApiEnum.Name(st.State),
                         note = st.Note,
                         annulled = st.Annulled,
@@ -264,7 +264,7 @@ public static class MercuryAdminApi
                 shipmentId,
                 number = shipment.Number,
                 shipmentStatus = ApiEnum.Name(shipment.Status),
-                printable = readiness.Allowed && shipment.Status == OutboundStatus.CompletedWithOpenRegulatory,
+                printable = readiness.Allowed && shipment.Status == OutboundStatus.Shipped,
                 blockCode = readiness.Code,
                 blockMessage = readiness.Message,
                 current = current is null ? null : new { revision = current.Revision, framedAt = current.FrozenAt, framedBy = current.FrozenBy, factsSha256 = current.FactsSha256 },
@@ -341,7 +341,7 @@ public static class MercuryAdminApi
                 // One operations query runs for each disposition, so the cost grows with the size
                 // of the list.
                 var ops = await operations.ListByTaskAsync(d.Id, ct);
-                var op = ops.FirstOrDefault(o => o.Kind == OperationKind.MercuryDisposition);
+                var op = ops.FirstOrDefault(o => o.Kind == OperationKind.MercuryInventory);
                 // Status and error are null while no Mercury step exists.
                 var outbox = op?.Steps.FirstOrDefault(s => s.System == ExternalSystem.Mercury);
                 list.Add(new { id = d.Id, kind = ApiEnum.Name(d.Kind), kindText = MercuryService.KindTitle(d.Kind),
@@ -452,7 +452,7 @@ public static class MercuryAdminApi
             operationStatus = outbox is null ? null : ApiEnum.Name(ExternalActionStates.From(outbox)), operationError = outbox?.LastError, operation = operation?.Id,
             recordedGuid = Short(d.ResultStockEntryGuid), recordedUuid = Short(ourEntry?.StockEntryUuid ?? d.ResultStockEntryUuid),
             // Остаток по записи: 0, если она уже не на остатке.
-            recordedQuantity = ourEntry is null ? (decimal?)null : ourEntry.Status == MercuryStockEntryStatus.InStock ? ourEntry.Quantity : 0m,
+            recordedQuantity = ourEntry is null ? (decimal?)null : ourEntry.Status == MercuryStockEntryStatus.Active ? ourEntry.Quantity : 0m,
             recordedUnit = ourEntry?.Unit,
             recordedLot = lot?.LotNumber, recordedExpiry = lot?.ExpiryDate,
             reconciliation = item is null ? null : ApiEnum.Name(item.State),

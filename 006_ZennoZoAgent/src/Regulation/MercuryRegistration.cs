@@ -22,7 +22,7 @@ namespace ZennoZo.Agent.Regulation;
 public static class MercuryRegistration
 {
     /// <summary>Провайдеры, заявляемые в каталоге настроек. Первым — демо для обучения.</summary>
-    public static readonly (string Id, string Label, bool Needs)[] Providers =
+    public static readonly (string Id, string Label, bool Available)[] Providers =
     {
         ("fake", "Демо-Меркурий (встроенный, для проверки и обучения)", true),
         ("vetis", "ВетИС.API — Меркурий.ХС (прямое подключение)", true),

@@ -125,17 +125,13 @@ public sealed class ConfiguredOneCAdapter(SetupService setup, IHttpClientFactory
 
     /// <summary>
     /// Unlike the read methods, a submission to an unconfigured 1C does not throw. It returns a
-    /// Failed result that carries the reason.
+    /// Unavailable result that carries the reason.
     /// </summary>
     private Task<OneCSubmissionResult> Submit(
         Func<IZennoZo1CAdapter, Task<OneCSubmissionResult>> send)
     {
         var failure = Current().Adapter is null
-            ? new OneCSubmissionResult(
-                WriteBackOutcome.Failed,
-                ProblemCode: null, ExternalDocumentNumber: null, ExternalDocumentUid: null,
-                Accepted: null, AlreadyAccepted: false, AcceptedAt: null,
-                Problem: Current().Problem ?? NotConfigured)
+            ? new OneCSubmissionResult(WriteBackOutcome.Unavailable, Message: Current().Problem ?? NotConfigured)
             : null;
         return failure is not null
             ? Task.FromResult(failure)
