@@ -82,17 +82,20 @@ public sealed class EtrnAdapterTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Connection_test_organisation_and_counterparty_found()
+    public async Task Connection_test_organisation_counterparty_found_and_an_unseen_file_not_read_as_absent()
     {
         var adapter = Adapter();
 
         var test = await adapter.TestConnectionAsync();
+        // A file the platform's events never mention: it cannot tell, which is not "absent".
+        var lookup = await adapter.LookupSubmissionAsync(new EtrnSubmissionLookup(Guid.NewGuid(), null, EtrnTitleKind.T2, "ON_TRNACLPPRIN_never_sent", "", null));
         var organisation = (await adapter.GetOrganizationAsync()).Value!;
         var carrier = (await adapter.FindCounterpartyAsync("7812345678")).Value;
 
         Assert.True(test.Connected, test.Error?.Message);
         Assert.Equal((Ours, true), (organisation.ParticipantId, organisation.Registered));
         Assert.Equal((Trucks, "2AE"), (carrier!.ParticipantId, carrier.Operator));
+        Assert.Equal(EtrnLookupOutcome.Unknown, lookup.Value!.Outcome);
     }
 
     [Fact]
