@@ -131,7 +131,7 @@ public sealed class FnsUpdFormat : IUpdFormat
                 xml.WriteAttributeString("РеквНаимДок", "Без документа-основания");
             else
             {
-                xml.WriteAttributeString("РеквНаимДок", "Заказ");
+                xml.WriteAttributeString("РеквНаимДок", "Документ-основание");
                 xml.WriteAttributeString("РеквНомерДок", Cut(document.BasisDocument, 255));
             }
             xml.WriteEndElement();
