@@ -132,6 +132,11 @@ public static class AgentRegistration
         services.AddSingleton<OutboundService>();
         services.AddSingleton<StockService>();
         services.AddSingleton<WriteBackService>();
+        services.AddHostedService<ZennoZo.Agent.Sync.WriteBackWorker>();
+        services.AddSingleton<ZennoZo.Domain.PutAway.ILocationSuggestionPolicy, ZennoZo.Domain.PutAway.DefaultLocationSuggestionPolicy>();
+        services.AddSingleton<TaskFeedService>();
+        services.AddSingleton<ReceivingService>();
+        services.AddSingleton<PutAwayService>();
         services.AddSingleton<RegulatoryProfileService>();
         services.AddSingleton<ChestnyZnakProfileSync>();
         services.AddSingleton<RegulatoryRulePackService>();
@@ -162,6 +167,7 @@ public static class AgentRegistration
     {
         app.UseExceptionHandler();
         var admin = app.MapGroup("/api/v1/admin");
+        app.MapSkladApi(admin);
         admin.MapSetupApi();
         admin.MapLicenseApi();
         admin.MapOneCIntegrationApi();
