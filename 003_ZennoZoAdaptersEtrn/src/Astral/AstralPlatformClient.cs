@@ -286,7 +286,7 @@ internal sealed partial class AstralPlatformClient
         try
         {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            timeout.CancelAfter(TimeSpan.FromSeconds(Math.Max(1, options.TimeoutSeconds) + waitSeconds));
+            timeout.CancelAfter(TimeSpan.FromSeconds((options.TimeoutSeconds > 0 ? options.TimeoutSeconds : 30) + waitSeconds));
             response = await _http.SendAsync(request, timeout.Token);
         }
         catch (HttpRequestException ex)
