@@ -10,12 +10,12 @@ public sealed class SkladApiTests(SkladAgent agent) : IClassFixture<SkladAgent>
     [Fact]
     public async Task A_paired_phone_uses_its_token_until_it_is_revoked()
     {
-        var (phone, deviceId) = await agent.PairAsync();
+        var phone = await agent.PairAsync();
         await Json(await phone.GetAsync("/api/v1/locations"));
-        Assert.Equal("device.unauthorized", await Problem(await agent.Factory.CreateClient().GetAsync("/api/v1/locations"), 401));
+        var admin = agent.Host.Client;
+        Assert.Equal("device.unauthorized", await Problem(await admin.GetAsync("/api/v1/locations"), 401));
 
-        var admin = agent.Admin();
-        var code = (await Json(await admin.PostAsync("/api/v1/admin/devices/pairing", null))).GetProperty("code").GetString();
+        var code = (await agent.Host.PostAsync("devices/pairing")).GetProperty("code").GetString();
         await Json(await admin.PostAsJsonAsync("/api/v1/pairing/claim", new { code, deviceName = "ТСД-2", platform = "android" }));
         // A code is claimed once; a claim without a name is refused as it stands.
         Assert.Equal("pairing.invalid_or_expired_code", await Problem(
@@ -23,10 +23,10 @@ public sealed class SkladApiTests(SkladAgent agent) : IClassFixture<SkladAgent>
         Assert.Equal("pairing.invalid_request", await Problem(
             await admin.PostAsJsonAsync("/api/v1/pairing/claim", new { code, deviceName = "", platform = "android" }), 400));
 
-        Assert.Equal(204, (int)(await admin.PostAsync($"/api/v1/admin/devices/{deviceId}/revoke", null)).StatusCode);
+        await agent.Host.PostAsync($"devices/{phone.DeviceId}/revoke");
         Assert.Equal("device.unauthorized", await Problem(await phone.GetAsync("/api/v1/locations"), 401));
-        var listed = (await Json(await admin.GetAsync("/api/v1/admin/devices"))).EnumerateArray()
-            .Single(d => d.GetProperty("id").GetGuid() == deviceId);
+        var listed = (await agent.Host.GetAsync("devices")).EnumerateArray()
+            .Single(d => d.GetProperty("id").GetGuid() == phone.DeviceId);
         Assert.False(listed.GetProperty("active").GetBoolean());
     }
 
@@ -75,15 +75,15 @@ public sealed class SkladApiTests(SkladAgent agent) : IClassFixture<SkladAgent>
         var phone = await agent.PhoneAsync();
         async Task<JsonElement> Allocated(string number, int quantity)
         {
-            var created = await Json(await phone.PostAsJsonAsync("/api/v1/shipments", new
+            var created = await Json(await phone.PostAsync("/api/v1/shipments", new
             {
                 number, vehicle = new { id = "V1", plate = "А123ВС77" }, plannedDate = "2026-12-03",
                 stops = new[] { new { sequence = 1, destination = new { name = "Магазин у дома", address = "г. Москва", inn = "7702000003" },
                     lines = new[] { new { lineNo = 1, quantity, gtin = CountedGtin } } } },
             }));
             var id = created.GetProperty("id").GetGuid();
-            await Json(await phone.PostAsync($"/api/v1/shipments/{id}/auto-allocate", null));
-            return await Json(await phone.PostAsync($"/api/v1/shipments/{id}/confirm-allocation", null));
+            await Json(await phone.PostAsync($"/api/v1/shipments/{id}/auto-allocate"));
+            return await Json(await phone.PostAsync($"/api/v1/shipments/{id}/confirm-allocation"));
         }
 
         await Allocated("ОТГ-1", 6);           // takes all of A-1
@@ -91,14 +91,14 @@ public sealed class SkladApiTests(SkladAgent agent) : IClassFixture<SkladAgent>
         var url = $"/api/v1/shipments/{shipment.GetProperty("id")}";
         Assert.Equal("A-2", shipment.GetProperty("stops")[0].GetProperty("lines")[0].GetProperty("allocations")[0].GetProperty("location").GetString());
 
-        Assert.Equal("pick.not_allocated_here", await Problem(await phone.PostAsJsonAsync(url + "/picks",
+        Assert.Equal("pick.not_allocated_here", await Problem(await phone.PostAsync(url + "/picks",
             new { eventId = Guid.NewGuid(), stopSequence = 1, location = "A-1", lineNo = 1, quantity = 4 }), 422));
-        await Json(await phone.PostAsJsonAsync(url + "/picks", new { eventId = Guid.NewGuid(), stopSequence = 1, location = "A-2", lineNo = 1, quantity = 4 }));
-        await Json(await phone.PostAsync(url + "/stops/1/picked", null));
-        await Json(await phone.PostAsJsonAsync(url + "/loads", new { eventId = Guid.NewGuid(), stopSequence = 1, vehicle = "V1", lineNo = 1, quantity = 4 }));
-        var loaded = await Json(await phone.PostAsync(url + "/stops/1/loaded", null));
+        await Json(await phone.PostAsync(url + "/picks", new { eventId = Guid.NewGuid(), stopSequence = 1, location = "A-2", lineNo = 1, quantity = 4 }));
+        await Json(await phone.PostAsync(url + "/stops/1/picked"));
+        await Json(await phone.PostAsync(url + "/loads", new { eventId = Guid.NewGuid(), stopSequence = 1, vehicle = "V1", lineNo = 1, quantity = 4 }));
+        var loaded = await Json(await phone.PostAsync(url + "/stops/1/loaded"));
         Assert.True(loaded.GetProperty("canDispatch").GetBoolean());
-        var dispatched = await Json(await phone.PostAsync(url + "/dispatch", null));
+        var dispatched = await Json(await phone.PostAsync(url + "/dispatch"));
 
         Assert.Equal("SHIPPED", dispatched.GetProperty("status").GetString());
         var listed = (await Json(await phone.GetAsync("/api/v1/shipments?all=true"))).EnumerateArray()
