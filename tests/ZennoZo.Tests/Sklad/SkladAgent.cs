@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using ZennoZo.Tests.Agent;
 
 namespace ZennoZo.Tests.Sklad;
@@ -14,7 +15,8 @@ namespace ZennoZo.Tests.Sklad;
 /// </summary>
 public sealed class SkladAgent : IAsyncLifetime
 {
-    public const string OneCTaskId = "d4e3f5a7-0000-4000-8000-000000000001";
+    public const string OneCTaskId = "d4e3f5a7-0000-4000-8000-000000000001", ShortTaskId = "d4e3f5a7-0000-4000-8000-000000000002";
+    public const string WaterGtin = "04601234567800";
     public const string MarkedGtin = "04006381333931", CountedGtin = "04601234567893";
     public const string MarkedCode = "01" + MarkedGtin + "21AAA0001\u001D93ab12";
 
@@ -31,6 +33,13 @@ public sealed class SkladAgent : IAsyncLifetime
         var lines = Host.Stubs.Data["onec"]!["tasks"]![0]!["lines"]!.AsArray();
         (lines[0]!["gtin"], lines[0]!["quantity"]) = (MarkedGtin, 1);
         (lines[1]!["gtin"], lines[1]!["quantity"]) = (CountedGtin, 10);
+        // A second receipt, of five bottles of water, for the review path.
+        var second = Host.Stubs.Data["onec"]!["tasks"]![0]!.DeepClone().AsObject();
+        (second["id"], second["number"]) = (ShortTaskId, "ПТ-000124");
+        second["lines"] = new JsonArray(lines[1]!.DeepClone());
+        (second["lines"]![0]!["gtin"], second["lines"]![0]!["quantity"]) = (WaterGtin, 5);
+        second["lines"]![0]!["product"] = JsonNode.Parse("""{"id":"b2e1d3c5-0000-4000-8000-000000000002","name":"Вода питьевая 0,5 л"}""");
+        Host.Stubs.Data["onec"]!["tasks"]!.AsArray().Add(second);
     }
 
     public async Task DisposeAsync() => await Host.DisposeAsync();

@@ -1,4 +1,8 @@
+using System.Net;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using System.Text.Json;
 using static ZennoZo.Tests.Sklad.SkladAgent;
 
@@ -28,6 +32,38 @@ public sealed class SkladApiTests(SkladAgent agent) : IClassFixture<SkladAgent>
         var listed = (await agent.Host.GetAsync("devices")).EnumerateArray()
             .Single(d => d.GetProperty("id").GetGuid() == phone.DeviceId);
         Assert.False(listed.GetProperty("active").GetBoolean());
+
+        // The admin routes answer on this machine only.
+        var server = (TestServer)agent.Host.Services.GetRequiredService<IServer>();
+        var remote = await server.SendAsync(c =>
+        {
+            c.Request.Path = "/api/v1/admin/devices";
+            c.Connection.RemoteIpAddress = IPAddress.Parse("192.168.1.20");
+        });
+        Assert.Equal(401, remote.Response.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_short_receipt_waits_for_review_until_its_discrepancy_is_resolved_and_confirmed()
+    {
+        var phone = await agent.PhoneAsync();
+        var task = (await Json(await phone.GetAsync("/api/v1/tasks?refresh=true"))).GetProperty("tasks").EnumerateArray()
+            .Single(t => t.GetProperty("number").GetString() == "ПТ-000124");
+        var receipt = $"/api/v1/receipts/{task.GetProperty("id")}";
+        await Json(await phone.PostAsync(receipt + "/start"));
+        await Json(await phone.PostAsync(receipt + "/counts", new { eventId = Guid.NewGuid(), lineNo = 1, quantity = 3 }));
+
+        var review = await Json(await phone.PostAsync(receipt + "/finish"));
+        Assert.Equal("NEEDS_REVIEW", review.GetProperty("status").GetString());
+        var shortage = Assert.Single(review.GetProperty("discrepancies").EnumerateArray());
+        Assert.Equal("SHORTAGE", shortage.GetProperty("type").GetString());
+        Assert.Equal("invalid_request", await Problem(await phone.PostAsync(
+            $"{receipt}/discrepancies/{shortage.GetProperty("id")}/resolve", new { resolution = "MAYBE" }), 400));
+        await Json(await phone.PostAsync($"{receipt}/discrepancies/{shortage.GetProperty("id")}/resolve", new { resolution = "ACCEPTED" }));
+        var confirmed = await Json(await phone.PostAsync(receipt + "/confirm"));
+
+        Assert.Equal("PHYSICALLY_CONFIRMED", confirmed.GetProperty("status").GetString());
+        Assert.Equal(3m, confirmed.GetProperty("putAway").GetProperty("total").GetDecimal());
     }
 
     [Fact]
