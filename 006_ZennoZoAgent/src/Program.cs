@@ -1,7 +1,8 @@
 using ZennoZo.Agent;
 using ZennoZo.Agent.Maintenance;
 
-var builder = WebApplication.CreateBuilder(args);
+// Файл копии — операнд команды, не ключ настроек («/path/x.zip» разобрался бы как ключ).
+var builder = WebApplication.CreateBuilder(args is ["restore", _, ..] ? args[2..] : args);
 builder.Services.Configure<AgentOptions>(builder.Configuration.GetSection("Agent"));
 
 var agent = builder.Configuration.GetSection("Agent").Get<AgentOptions>() ?? new AgentOptions();
