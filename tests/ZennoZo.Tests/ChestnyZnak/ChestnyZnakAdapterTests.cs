@@ -19,7 +19,7 @@ public sealed class ChestnyZnakAdapterTests : IAsyncLifetime
 {
     const string Inn = "7700000000"; // the ИНН in StoreCertificate's subject
     const string Shipment = "7f9c2b1e-4d3a-4c5b-9e8f-000000000001";
-    const string Milk1 = "010460000000001721MLK001", Milk2 = "010460000000001721MLK002", Milk3 = "010460000000001721MLK003";
+    const string Milk1 = "010460000000001521MLK001", Milk2 = "010460000000001521MLK002", Milk3 = "010460000000001521MLK003";
 
     readonly StoreCertificate _cert = new();
     StubServer _stub = null!;
@@ -86,15 +86,15 @@ public sealed class ChestnyZnakAdapterTests : IAsyncLifetime
         var adapter = Adapter();
 
         var status = await adapter.GetCodeStatusAsync(Milk1 + "\u001D91EE07");
-        Assert.Equal((MarkingCodeStatus.Introduced, "5001000002", "04600000000017"),
+        Assert.Equal((MarkingCodeStatus.Introduced, "5001000002", "04600000000015"),
             (status.Value!.Status, status.Value.OwnerInn, status.Value.Gtin));
 
-        var product = await adapter.GetProductAsync("4600000000017");
+        var product = await adapter.GetProductAsync("4600000000015");
         Assert.True(product.Value!.Found);
         Assert.Equal(("Молоко 3,2% 1 л", "milk", true), (product.Value.Name, product.Value.ProductGroup, product.Value.ReadyForCirculation));
 
-        var checks = await adapter.CheckCodesAsync(["010460000000001721MLK004", "010460000000001721NOPE"],
-            new CodeExpectation(OwnerInn: "5001000002", Gtin: "04600000000024"));
+        var checks = await adapter.CheckCodesAsync(["010460000000001521MLK004", "010460000000001521NOPE"],
+            new CodeExpectation(OwnerInn: "5001000002", Gtin: "04600000000022"));
         Assert.Equal([CodeProblem.NotInCirculation, CodeProblem.WrongGtin], checks.Value![0].Problems);
         Assert.Equal([CodeProblem.NotFound], checks.Value[1].Problems);
     }

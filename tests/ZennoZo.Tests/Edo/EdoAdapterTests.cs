@@ -90,7 +90,7 @@ public sealed class EdoAdapterTests : IAsyncLifetime
         Assert.Equal(("МЗ-1024", new DateOnly(2026, 12, 1), "5001000002", "2AE-5001000002-500101001-000002"),
             (title.Document.Number, title.Document.Date, title.Document.Seller.Inn, title.Document.Seller.EdoId));
         var line = Assert.Single(title.Document.Lines);
-        Assert.Equal(("4600000000017", 120m, 960m), (line.Gtin, line.Quantity, line.VatAmount));
+        Assert.Equal(("4600000000015", 120m, 960m), (line.Gtin, line.Quantity, line.VatAmount));
         Assert.Equal(("10.15.00", new DateOnly(2026, 12, 1)), (title.FileTime, title.FileDate));
     }
 
@@ -100,8 +100,8 @@ public sealed class EdoAdapterTests : IAsyncLifetime
         var adapter = Adapter();
         // A discrepancy without a note goes out as an empty text.
         var acceptance = new UpdAcceptance(UpdAcceptanceResult.AcceptedWithDiscrepancies, new DateOnly(2026, 12, 2),
-            "Товары приняты с расхождениями", [new UpdAcceptedLine(1, "4600000000017", 120, 118, [], [])],
-            [new UpdDiscrepancy(1, "4600000000017", UpdDiscrepancyKind.Shortage, 2, [], null)],
+            "Товары приняты с расхождениями", [new UpdAcceptedLine(1, "4600000000015", 120, 118, [], [])],
+            [new UpdDiscrepancy(1, "4600000000015", UpdDiscrepancyKind.Shortage, 2, [], null)],
             new UpdDiscrepancyDocument("Акт о расхождении", "А-7", new DateOnly(2026, 12, 2)));
 
         var draft = await adapter.CreateBuyerTitleAsync(new EdoBuyerTitleRequest(Answered, acceptance, Signer, "answer.xml", []));
@@ -124,8 +124,8 @@ public sealed class EdoAdapterTests : IAsyncLifetime
         var document = new UpdDocument(UpdFunctions.InvoiceAndTransfer, "1042-3", new DateOnly(2026, 12, 10),
             new UpdParty("ООО «ЗенноЗо Склад»", "7701000001", "770101001", "г. Москва", Ours),
             new UpdParty("ООО «Магазин у дома»", "7702000003", "770201001"),
-            [new UpdLine(1, "Молоко 3,2% 1 л", "4600000000017", 2, Price: 80, AmountWithoutVat: 160, VatRate: "10%", VatAmount: 16,
-                AmountWithVat: 176, MarkingCodes: ["010460000000001721MLK001", "010460000000001721MLK002"])]);
+            [new UpdLine(1, "Молоко 3,2% 1 л", "4600000000015", 2, Price: 80, AmountWithoutVat: 160, VatRate: "10%", VatAmount: 16,
+                AmountWithVat: 176, MarkingCodes: ["010460000000001521MLK001", "010460000000001521MLK002"])]);
         var file = _format.BuildSellerTitle(document, new UpdTitleContext(Signer, "ZennoZo", DateTimeOffset.UtcNow, Guid.NewGuid(),
             Ours, "2BM-7702000003-770201001-000003"));
         var prepared = (await adapter.CreateSellerTitleAsync(new EdoSellerTitleRequest(document, file.FileId + ".xml", file.Xml))).Value!;
@@ -163,14 +163,14 @@ public sealed class EdoAdapterTests : IAsyncLifetime
         var fake = new FakeEdoAdapter(_format, () => settings, new SystemClock());
         var document = new UpdDocument(UpdFunctions.InvoiceAndTransfer, "МЗ-2001", new DateOnly(2026, 12, 12),
             new UpdParty("ООО «Молочный завод»", "5001000002", "500101001"), new UpdParty("ООО «ЗенноЗо Склад»", "7701000001", "770101001"),
-            [new UpdLine(1, "Молоко 3,2% 1 л", "4600000000017", 2, MarkingCodes: ["010460000000001721MLK001", "010460000000001721MLK002"])]);
+            [new UpdLine(1, "Молоко 3,2% 1 л", "4600000000015", 2, MarkingCodes: ["010460000000001521MLK001", "010460000000001521MLK002"])]);
 
         var id = fake.SeedIncoming(document, DateTimeOffset.UtcNow);
         var listed = Assert.Single((await fake.GetIncomingDocumentsAsync(Since)).Value!);
         var content = (await fake.GetDocumentAsync(id)).Value!;
         var seller = _format.ParseSellerTitle(content.Content).Value!;
         var acceptance = new UpdAcceptance(UpdAcceptanceResult.Accepted, new DateOnly(2026, 12, 13), "Товары приняты без расхождений",
-            [new UpdAcceptedLine(1, "4600000000017", 2, 2, seller.Document.Codes, [])], []);
+            [new UpdAcceptedLine(1, "4600000000015", 2, 2, seller.Document.Codes, [])], []);
         var answer = _format.BuildBuyerTitle(seller.Document,
             new UpdSellerFileRef(seller.FileId, seller.FileDate, seller.FileTime, Convert.ToBase64String(content.Signature!)),
             acceptance, new UpdTitleContext(Signer, "ZennoZo", DateTimeOffset.UtcNow, Guid.NewGuid(), Ours, seller.Document.Seller.EdoId!));

@@ -56,7 +56,7 @@ public sealed class EtrnAdapterTests : IAsyncLifetime
         Guid.NewGuid(), "1042", 1, "ТН-1042-1", new DateOnly(2026, 12, 14), shipper, consignee, carrier,
         new EtrnVehicle("truck-1", "А123ВС77", "ГАЗель"), new EtrnDriver("Петров Пётр Петрович", "77 11 123456", "+79990000000"),
         "г. Москва, ул. Складская, д. 5", "г. Москва, ул. Торговая, д. 1", DateTimeOffset.UtcNow,
-        [new EtrnCargoLine(1, "Молоко 3,2% 1 л", "4600000000017", "шт", 120, 120, GrossWeightKg: 130, PackageCount: 10)], [], "facts");
+        [new EtrnCargoLine(1, "Молоко 3,2% 1 л", "4600000000015", "шт", 120, 120, GrossWeightKg: 130, PackageCount: 10)], [], "facts");
 
     static EtrnParty Us => new("ООО «ЗенноЗо Склад»", "7701000001", "770101001", "г. Москва, ул. Складская, д. 5", Ours);
     static EtrnParty DairyParty => new("ООО «Молочный завод»", "5001000002", "500101001", null, Dairy);
@@ -174,7 +174,7 @@ public sealed class EtrnAdapterTests : IAsyncLifetime
         var title2 = (await adapter.GetTitleFileAsync(AsConsignee, EtrnTitleKind.T2)).Value!;
         var received = new EtrnReceivedCargo(DateTimeOffset.UtcNow.AddHours(-2), DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(-2),
             "г. Москва, ул. Складская, д. 5", 10, 130, null, null, "Без повреждений",
-            [new EtrnReceivedLine("Молоко 3,2% 1 л", 10, 130, null, null, "Без повреждений", ["GTIN 4600000000017"])]);
+            [new EtrnReceivedLine("Молоко 3,2% 1 л", 10, 130, null, null, "Без повреждений", ["GTIN 4600000000015"])]);
         var title3 = _builder.BuildTitle3(Draft(DairyParty, TrucksParty, Us), FollowUp("20261201-4F2A8B1D5C3E2F1A", title2), received);
 
         var sent = await adapter.SubmitTitleAsync(new EtrnSignedTitle(Guid.NewGuid(), AsConsignee, EtrnTitleKind.T3,

@@ -23,7 +23,7 @@ public sealed class FakeMercuryAdapterTests
         var fake = new FakeMercuryAdapter(() => settings, new SystemClock()) { ProcessingPolls = 0 };
         var us = new MercuryParty("ЗенноЗо", "our-entity", "7701000001", Warehouse);
         var vsd = fake.SeedIncoming(supplier: new MercuryParty("Завод", "plant", "5001000002", "plant-site"),
-            recipientEnterpriseGuid: Warehouse, "Молоко", "4600000000017", quantity: 10m, unit: "шт",
+            recipientEnterpriseGuid: Warehouse, "Молоко", "4600000000015", quantity: 10m, unit: "шт",
             productionDate: null, expiryDate: new DateOnly(2027, 1, 1), batchId: "П-1", waybillNumber: "ТН-1");
         Assert.Empty((await fake.ListIncomingVetDocumentsAsync(Warehouse, DateTimeOffset.UtcNow.AddDays(2))).Value!);
 

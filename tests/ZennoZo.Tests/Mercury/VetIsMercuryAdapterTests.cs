@@ -68,7 +68,7 @@ public sealed class VetIsMercuryAdapterTests : IAsyncLifetime
         Assert.True(listed.Succeeded, listed.Error?.Message);
         var milk = Assert.Single(listed.Value!, d => d.Uuid == MilkVsd);
         Assert.Equal(2, listed.Value!.Count);
-        Assert.Equal((MercuryVetDocumentType.Incoming, MercuryVetDocumentStatus.Confirmed, 120m, "шт", "4600000000017"),
+        Assert.Equal((MercuryVetDocumentType.Incoming, MercuryVetDocumentStatus.Confirmed, 120m, "шт", "4600000000015"),
             (milk.Type, milk.Status, milk.Volume, milk.Unit, milk.ProductItemGtin));
         Assert.Equal(("5001000002", Warehouse, "МЗ-1024", new DateOnly(2026, 12, 14)),
             (milk.Consignor.Inn, milk.Consignee.EnterpriseGuid, milk.WaybillNumber, milk.ExpiryDate));
