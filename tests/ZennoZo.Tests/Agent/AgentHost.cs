@@ -71,9 +71,18 @@ public sealed class AgentHost : IAsyncDisposable
             ["Etrn:Environment"] = "test",
             ["Etrn:Astral:TestBaseUrl"] = stubs.For("etrn").ToString(),
             ["Etrn:Astral:ApiKey"] = (string?)etrn["apiKey"],
+            ["Etrn:Astral:LongPollSeconds"] = "0",
             ["Etrn:ParticipantId"] = (string?)etrn["id"],
             ["Etrn:Inn"] = Inn,
+            ["Edo:CertificateThumbprint"] = certificate.Thumbprint,
+            ["Etrn:CertificateThumbprint"] = certificate.Thumbprint,
+            ["Etrn:Roles:0"] = "Shipper",
+            ["Etrn:Roles:1"] = "Consignee",
             ["Mercury:Provider"] = "fake",
+            ["Mercury:Inn"] = Inn,
+            ["Mercury:BusinessEntityGuid"] = (string?)data["vetis"]!["businessEntities"]![0]!["guid"],
+            ["Mercury:Enterprises:0:Guid"] = (string?)data["vetis"]!["businessEntities"]![0]!["enterprises"]![0]!["guid"],
+            ["Mercury:Enterprises:0:Name"] = "Основной склад",
         };
         foreach (var (key, value) in settings ?? new Dictionary<string, string?>()) all[key] = value;
         var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
