@@ -120,7 +120,7 @@ public sealed partial class DiagnosticsBundle
         {
             // The schema version is read once and reused for summary.json and database.json, so
             // both files report the same value even if one read fails; on failure both carry null.
-            var schema = await Safe(() => database.ReadSchemaVersionAsync(ct));
+            var schema = await Safe<long?>(async () => await database.ReadSchemaVersionAsync(ct));
 
             Add(zip, "summary.json", new
             {
