@@ -1,0 +1,126 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using ZennoZo.Tests.Sklad;
+using static ZennoZo.Tests.Sklad.SkladAgent;
+
+namespace ZennoZo.Tests.Agent;
+
+/// <summary>The regulatory jobs that follow a receipt and a dispatched shipment: Меркурий, ЭТрН, ЭДО seller title.</summary>
+public sealed class DispatchJobTests
+{
+    /// <summary>Four of the counted goods shipped to the shop of the 1С order and dispatched.</summary>
+    static async Task<JsonElement> DispatchedAsync(SkladAgent sklad) =>
+        await Json(await (await sklad.PhoneAsync()).PostAsync(await LoadedAsync(sklad) + "/dispatch"));
+
+    /// <summary>The shipment picked and loaded; returns its terminal route.</summary>
+    static async Task<string> LoadedAsync(SkladAgent sklad)
+    {
+        var phone = await sklad.PhoneAsync();
+        var created = await Json(await phone.PostAsync("/api/v1/shipments", new
+        {
+            number = "ОТГ-1", vehicle = new { id = "V1", plate = "А123ВС77" }, plannedDate = "2026-12-03",
+            driver = new { name = "Петров Пётр Петрович", licenseNumber = "77 00 123456", phone = "+79001234567" },
+            carrier = new { name = "ООО «Перевозчик»", inn = "7812345678", kpp = "781201001", etrnParticipantId = "2AE-7812345678-781201001-201912190532201100003" },
+            consignor = new { name = "ООО «ЗенноЗо Склад»", address = "Московская обл., г. Химки, ул. Складская, 5", inn = AgentHost.Inn },
+            stops = new[] { new { sequence = 1, destination = new { name = "ООО «Магазин у дома»", address = "г. Москва, ул. Садовая, 10", inn = "7702000003",
+                    kpp = "770201001", etrnParticipantId = "2BM-7702000003-770201001-201912190532201100004" },
+                lines = new[] { new { lineNo = 1, quantity = 4, gtin = CountedGtin } } } },
+        }));
+        var url = $"/api/v1/shipments/{created.GetProperty("id")}";
+        await Json(await phone.PostAsync(url + "/auto-allocate"));
+        var allocated = await Json(await phone.PostAsync(url + "/confirm-allocation"));
+        var bin = allocated.GetProperty("stops")[0].GetProperty("lines")[0].GetProperty("allocations")[0].GetProperty("location").GetString();
+        await Json(await phone.PostAsync(url + "/picks", new { eventId = Guid.NewGuid(), stopSequence = 1, location = bin, lineNo = 1, quantity = 4 }));
+        await Json(await phone.PostAsync(url + "/stops/1/picked"));
+        await Json(await phone.PostAsync(url + "/loads", new { eventId = Guid.NewGuid(), stopSequence = 1, vehicle = "V1", lineNo = 1, quantity = 4 }));
+        await Json(await phone.PostAsync(url + "/stops/1/loaded"));
+        return url;
+    }
+
+    [Fact]
+    public async Task Mercury_demo_vsd_is_matched_to_the_receipt_the_shipment_waits_for_its_vsd_and_a_loss_is_recorded()
+    {
+        var sklad = new SkladAgent();
+        await sklad.InitializeAsync();
+        try
+        {
+            var agent = sklad.Host;
+            await agent.PostAsync("regulatory-profiles", new
+            {
+                gtin = CountedGtin, chestnyZnakMode = "NONE", mercuryRequired = true, etrnRequired = false, reason = "ветконтроль", untilRevoked = true,
+            });
+            var taskId = (await sklad.ReceivedAsync()).GetProperty("id").GetGuid();
+
+            await agent.GetAsync($"mercury/receipts/{taskId}");
+            Assert.Equal(1, (await agent.PostAsync("mercury/demo/incoming", new { taskId })).GetProperty("created").GetInt32());
+            await agent.PostAsync("mercury/process");
+            var receipt = await agent.GetAsync($"mercury/receipts/{taskId}");
+            var vsd = receipt.GetProperty("documents")[0];
+            // Сопоставленный с приёмкой эВСД гасится очередью; перепривязать его уже нельзя.
+            var again = await AgentHost.Refusal(await agent.Client.PostAsJsonAsync(
+                $"mercury/incoming/{vsd.GetProperty("id").GetGuid()}/confirm", new { taskId, lineNo = 2 }));
+            Assert.Equal((422, "mercury.vsd_in_progress"), (again.Status, again.Code));
+            Assert.NotEqual(0, (await agent.GetAsync("mercury/incoming")).GetArrayLength());
+
+            // Рейс под ветконтролем не уходит, пока Меркурий не оформил исходящий эВСД.
+            var url = await LoadedAsync(sklad);
+            var phone = await sklad.PhoneAsync();
+            Assert.Equal("shipment.mercury_not_issued", await Problem(await phone.PostAsync(url + "/dispatch"), 422));
+            var view = await agent.GetAsync($"mercury/{url["/api/v1/".Length..]}");
+            Assert.Equal(1, view.GetProperty("stops").GetArrayLength());
+
+            var productId = (await Json(await phone.GetAsync(url))).GetProperty("stops")[0].GetProperty("lines")[0].GetProperty("productId").GetGuid();
+            var disposition = await agent.PostAsync("mercury/dispositions", new { kind = "LOSS", productId, quantity = 1m, reason = "бой" });
+            Assert.Contains((await agent.GetAsync("mercury/dispositions")).EnumerateArray(),
+                d => d.GetProperty("id").GetGuid() == disposition.GetProperty("id").GetGuid());
+        }
+        finally { await sklad.DisposeAsync(); }
+    }
+
+    [Fact]
+    public async Task A_dispatched_shipment_gets_its_etrn_t1_submitted_and_refreshed_and_edo_asks_the_planner_for_a_seller_title()
+    {
+        var sklad = new SkladAgent();
+        await sklad.InitializeAsync();
+        try
+        {
+            var agent = sklad.Host;
+            await sklad.ReceivedAsync();
+            var shipmentId = (await DispatchedAsync(sklad)).GetProperty("id").GetGuid();
+
+            var productId = (await Json(await (await sklad.PhoneAsync()).GetAsync($"/api/v1/shipments/{shipmentId}")))
+                .GetProperty("stops")[0].GetProperty("lines")[0].GetProperty("productId").GetGuid();
+            var settings = System.Text.Json.Nodes.JsonNode.Parse((await agent.GetAsync("etrn/settings")).GetProperty("settings").GetRawText())!;
+            (settings["signerName"], settings["signerPosition"]) = ("Иванов Иван Иванович", "Кладовщик");
+            var profile = settings["titleProfile"]!;
+            (profile["contactPhone"], profile["packageKindCode"]) = ("+74950000000", "BX");
+            profile["defaultVehicle"] = new System.Text.Json.Nodes.JsonObject
+            {
+                ["type"] = "Грузовой автомобиль", ["ownership"] = "1", ["capacityTonnes"] = 5, ["volumeM3"] = 20, ["brand"] = "ГАЗель",
+            };
+            await agent.PutAsync("etrn/settings", settings);
+            var drafts = await agent.PostAsync($"etrn/shipments/{shipmentId}/drafts", new
+            {
+                productMeasures = new[] { new { productId, grossKg = 0.55m, netKg = 0.5m, volumeM3 = 0.0006m, unitsPerPackage = 12m } },
+            });
+            var document = drafts.ValueKind == JsonValueKind.Array ? drafts[0] : drafts;
+            var id = document.GetProperty("document").GetProperty("id").GetGuid();
+            await agent.PostAsync($"etrn/documents/{id}/submit");
+            var refreshed = await agent.PostAsync($"etrn/documents/{id}/refresh");
+            Assert.NotEqual("DRAFT", refreshed.GetProperty("stage").GetString());
+
+            await agent.PutAsync("edo/settings", new
+            {
+                provider = "fake", organizationName = "ООО «ЗенноЗо Склад»", inn = AgentHost.Inn,
+                certificateThumbprint = agent.Certificate.Thumbprint, signerName = "Иванов Иван Иванович", signerPosition = "Кладовщик",
+            });
+            // Немаркированный товар: встроенные правила УПД продавца для точки не требуют.
+            var seller = await AgentHost.Refusal(await agent.Client.PostAsJsonAsync($"edo/shipments/{shipmentId}/stops/1/seller-title", new
+            {
+                prices = new[] { new { lineNo = 1, price = 30m, vatRate = "20%" } },
+            }));
+            Assert.Equal((422, "edo.not_planned"), (seller.Status, seller.Code));
+        }
+        finally { await sklad.DisposeAsync(); }
+    }
+}
