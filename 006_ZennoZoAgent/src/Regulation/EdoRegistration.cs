@@ -198,7 +198,7 @@ internal sealed class SelectingEdoOperatorAdapter : IEdoOperatorAdapter, IRegula
     // ---- IEdoOperatorAdapter ----
     public Task<RegulatoryResult<EdoOperatorCapabilities>> GetCapabilitiesAsync(CancellationToken ct = default) => Call(a => a.GetCapabilitiesAsync(ct));
     public Task<RegulatoryResult<EdoOrganization>> GetOrganizationAsync(CancellationToken ct = default) => Call(a => a.GetOrganizationAsync(ct));
-    public Task<RegulatoryResult<EdoCounterparty>> FindCounterpartyAsync(string inn, string? kpp = null, CancellationToken ct = default) => Call(a => a.FindCounterpartyAsync(inn, kpp, ct));
+    public Task<RegulatoryResult<EdoCounterparty?>> FindCounterpartyAsync(string inn, string? kpp = null, CancellationToken ct = default) => Call(a => a.FindCounterpartyAsync(inn, kpp, ct));
     public Task<RegulatoryResult<IReadOnlyList<EdoDocumentSummary>>> GetIncomingDocumentsAsync(DateTimeOffset since, CancellationToken ct = default) => Call(a => a.GetIncomingDocumentsAsync(since, ct));
     public Task<RegulatoryResult<EdoDocumentContent>> GetDocumentAsync(string docflowId, CancellationToken ct = default) => Call(a => a.GetDocumentAsync(docflowId, ct));
     public Task<RegulatoryResult<EdoPreparedTitle>> CreateSellerTitleAsync(EdoSellerTitleRequest request, CancellationToken ct = default) => Call(a => a.CreateSellerTitleAsync(request, ct));
