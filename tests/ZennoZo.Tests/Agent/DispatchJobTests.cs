@@ -78,13 +78,18 @@ public sealed class DispatchJobTests
     }
 
     [Fact]
-    public async Task A_dispatched_shipment_gets_its_etrn_t1_submitted_and_refreshed_and_edo_asks_the_planner_for_a_seller_title()
+    public async Task A_dispatched_marked_shipment_gets_its_etrn_t1_submitted_and_refreshed_and_an_edo_seller_title()
     {
         var sklad = new SkladAgent();
         await sklad.InitializeAsync();
         try
         {
             var agent = sklad.Host;
+            await agent.PostAsync("regulatory-profiles", new
+            {
+                gtin = CountedGtin, chestnyZnakMode = "QUANTITY", chestnyZnakGroup = "water", mercuryRequired = false, etrnRequired = true,
+                reason = "маркировка", untilRevoked = true,
+            });
             await sklad.ReceivedAsync();
             var shipmentId = (await DispatchedAsync(sklad)).GetProperty("id").GetGuid();
 
@@ -114,12 +119,13 @@ public sealed class DispatchJobTests
                 provider = "fake", organizationName = "ООО «ЗенноЗо Склад»", inn = AgentHost.Inn,
                 certificateThumbprint = agent.Certificate.Thumbprint, signerName = "Иванов Иван Иванович", signerPosition = "Кладовщик",
             });
-            // Немаркированный товар: встроенные правила УПД продавца для точки не требуют.
-            var seller = await AgentHost.Refusal(await agent.Client.PostAsJsonAsync($"edo/shipments/{shipmentId}/stops/1/seller-title", new
+            var seller = await agent.PostAsync($"edo/shipments/{shipmentId}/stops/1/seller-title", new
             {
                 prices = new[] { new { lineNo = 1, price = 30m, vatRate = "20%" } },
-            }));
-            Assert.Equal((422, "edo.not_planned"), (seller.Status, seller.Code));
+            });
+            Assert.True(seller.GetProperty("created").GetBoolean());
+            Assert.Contains((await agent.GetAsync("edo/titles")).EnumerateArray(),
+                t => t.GetProperty("operationId").GetGuid() == seller.GetProperty("operation").GetProperty("operationId").GetGuid());
         }
         finally { await sklad.DisposeAsync(); }
     }
