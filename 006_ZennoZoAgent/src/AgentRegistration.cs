@@ -79,6 +79,7 @@ public static class AgentRegistration
         services.AddSingleton<IAgentSetupRepository, SqliteAgentSetupRepository>();
         services.AddSingleton<ILicenseRepository, SqliteLicenseRepository>();
         services.AddSingleton<IRulePackRepository, SqliteRulePackRepository>();
+        services.AddSingleton<ILicenseBacklogRepository, SqliteLicenseBacklogRepository>();
         services.AddSingleton<IClock, SystemClock>();
         services.AddSingleton(TimeProvider.System);
 

@@ -42,7 +42,6 @@ var app = builder.Build();
 app.Logger.LogInformation("Data directory: {DataDirectory}", dataDirectory);
 await app.PrepareAsync();
 app.MapAgent();
-app.MapGet("/", () => Results.Ok(new { name = agent.Name ?? Environment.MachineName, dataDirectory }));
 await app.RunAsync();
 return 0;
 

@@ -12,9 +12,9 @@ public sealed class AgentStartTests
         {
             using var factory = new WebApplicationFactory<Program>()
                 .WithWebHostBuilder(b => b.UseSetting("Agent:DataDirectory", data));
-            var response = await factory.CreateClient().GetAsync("/");
+            var response = await factory.CreateClient().GetAsync("/api/v1/admin/setup/state");
             Assert.True(response.IsSuccessStatusCode);
-            Assert.True(Directory.Exists(data));
+            Assert.True(File.Exists(Path.Combine(data, "zennozo.db")));
         }
         finally { if (Directory.Exists(data)) Directory.Delete(data, true); }
     }
