@@ -5,8 +5,8 @@
 // applicationId; application statuses ACCEPTED, IN_PROCESS, COMPLETED, REJECTED; faults accessDeniedFault,
 // incorrectRequestFault, applicationNotFoundFault, unknownServiceIdFault, unsupportedApplicationDataTypeFault;
 // the data and result elements of the Mercury g2b applications v2 schema (processIncomingConsignment,
-// prepareOutgoingConsignment, withdrawVetDocument, resolveDiscrepancy, getVetDocumentList / ChangesList /
-// ByUuid, getStockEntryList / ChangesList / ByGuid / ByUuid) with vd:VetDocument and vd:StockEntry.
+// prepareOutgoingConsignment, withdrawVetDocument, resolveDiscrepancy, getVetDocumentChangesList,
+// getVetDocumentByUuid, getStockEntryList, getStockEntryByGuid) with vd:VetDocument and vd:StockEntry.
 // Requests are read by local element names. Business entities, enterprises, ВСД and stock entries come
 // from the "vetis" data section; a submitted application is applied to them at once and answered
 // IN_PROCESS for "pollsInProcess" polls, then COMPLETED with its result or REJECTED with its errors.
@@ -113,10 +113,10 @@ public static class VetIsServer
             "prepareOutgoingConsignmentRequest" => PrepareOutgoing,
             "withdrawVetDocumentRequest" => Withdraw,
             "resolveDiscrepancyRequest" => ResolveDiscrepancy,
-            "getVetDocumentListRequest" or "getVetDocumentChangesListRequest" => VetDocumentList,
+            "getVetDocumentChangesListRequest" => VetDocumentList,
             "getVetDocumentByUuidRequest" => VetDocumentByUuid,
-            "getStockEntryListRequest" or "getStockEntryChangesListRequest" => StockEntryList,
-            "getStockEntryByGuidRequest" or "getStockEntryByUuidRequest" => StockEntryBy,
+            "getStockEntryListRequest" => StockEntryList,
+            "getStockEntryByGuidRequest" => StockEntryBy,
             _ => null
         };
         if (apply is null) return Fault("soap:Client", "unsupportedApplicationDataTypeFault", $"Тип заявки {data?.Name.LocalName ?? "(нет data)"} не поддерживается.");
@@ -329,11 +329,7 @@ public static class VetIsServer
     {
         var enterprise = Val(data, "enterpriseGuid");
         if (!st.Owns(issuer, enterprise)) return Err("MERC10003", $"Площадка {enterprise} — не площадка этого хозяйствующего субъекта.");
-        var changes = data.Name.LocalName == "getStockEntryChangesListRequest";
-        var (from, to) = Interval(data);
-        var entries = changes
-            ? st.Entries.Where(e => e.Enterprise == enterprise && e.Updated >= from && e.Updated <= to).ToList()
-            : st.Entries.GroupBy(e => e.Guid).Select(g => g.Last()).Where(e => e.Enterprise == enterprise && e.Active).ToList();
+        var entries = st.Entries.GroupBy(e => e.Guid).Select(g => g.Last()).Where(e => e.Enterprise == enterprise && e.Active).ToList();
         var (offset, count) = Page(data);
         var page = entries.Skip(offset).Take(count).ToList();
         return new XElement(Merc + $"{data.Name.LocalName[..^7]}Response",
@@ -344,9 +340,7 @@ public static class VetIsServer
     private static object StockEntryBy(State st, string issuer, XElement data)
     {
         var enterprise = Val(data, "enterpriseGuid");
-        var entry = data.Name.LocalName == "getStockEntryByGuidRequest"
-            ? Val(data, "guid") is { } guid ? st.Current(guid) : null
-            : st.Entries.FirstOrDefault(e => e.Uuid == Val(data, "uuid"));
+        var entry = Val(data, "guid") is { } guid ? st.Current(guid) : null;
         return entry is not null && entry.Enterprise == enterprise && st.Owns(issuer, enterprise)
             ? new XElement(Merc + $"{data.Name.LocalName[..^7]}Response", StockEntryXml(Vd + "stockEntry", entry))
             : Err("MERC24008", "Запись журнала не найдена на этой площадке.");
