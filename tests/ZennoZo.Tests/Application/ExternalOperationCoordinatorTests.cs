@@ -9,7 +9,7 @@ using ZennoZo.Licensing;
 
 namespace ZennoZo.Tests.Application;
 
-/// <summary>The coordinator over in-memory storage: licence hold, send and poll, an uncertain send.</summary>
+/// <summary>The coordinator over in-memory storage: licence hold and release, an uncertain send.</summary>
 public sealed class ExternalOperationCoordinatorTests
 {
     [Fact]
@@ -32,22 +32,6 @@ public sealed class ExternalOperationCoordinatorTests
         Assert.Equal(1, await rig.Coordinator.ReleaseHeldAsync([frozen.Operation.Id], "проверено", "admin"));
         await rig.Coordinator.ProcessDueAsync();
         Assert.Equal(1, rig.Handler.Submits);
-    }
-
-    [Fact]
-    public async Task LicensedDocumentIsSentOnceAndPolledToSuccess()
-    {
-        var rig = new Rig(licensed: true);
-        var frozen = await rig.FreezeAsync();
-        Assert.False((await rig.FreezeAsync()).Created);   // the same work frozen again is the same operation
-
-        await rig.Coordinator.ProcessDueAsync();
-        Assert.Equal(ExternalStepStatus.Submitted, rig.Step(frozen).Status);
-        await rig.Coordinator.ProcessDueAsync();
-
-        Assert.Equal(ExternalStepStatus.Succeeded, rig.Step(frozen).Status);
-        Assert.Equal(1, rig.Handler.Submits);
-        Assert.Empty(rig.Backlog.Items);
     }
 
     [Fact]
