@@ -44,6 +44,8 @@ public static class AgentRegistration
         var services = builder.Services;
         var configuration = builder.Configuration;
 
+        // Служба Windows «ZennoZoAgent» (вне службы и на других ОС ничего не меняет).
+        services.AddWindowsService(o => o.ServiceName = "ZennoZoAgent");
         builder.Host.UseSerilog((context, log) => log
             .ReadFrom.Configuration(context.Configuration)
             .WriteTo.Console()
@@ -158,6 +160,7 @@ public static class AgentRegistration
     public static async Task PrepareAsync(this WebApplication app)
     {
         await app.Services.GetRequiredService<SqliteDatabase>().MigrateAsync();
+        _ = app.Services.GetRequiredService<AgentInstallation>().InstallationId; // agent-id.json — с первого старта
         await app.Services.GetRequiredService<LicenseService>().InitializeAsync();
         await app.Services.GetRequiredService<SetupService>().LoadAsync();
         await app.Services.GetRequiredService<ChestnyZnakSettingsService>().LoadAsync();
