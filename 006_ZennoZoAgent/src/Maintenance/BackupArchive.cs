@@ -181,7 +181,17 @@ public static class BackupArchive
         string? configHold = null;
         bool hadCertificate;
         bool hadIdentity;
-        using (var zip = ZipFile.OpenRead(zipPath))
+        ZipArchive zip;
+        try
+        {
+            zip = ZipFile.OpenRead(zipPath);
+        }
+        catch (InvalidDataException)
+        {
+            throw new MaintenanceException($"The backup is damaged or not a backup (not a zip archive): {zipPath}", 2);
+        }
+
+        using (zip)
         {
             var manifest = ReadManifest(zip);
             output.WriteLine($"Backup of {manifest.Machine}, {manifest.CreatedAt.ToLocalTime():yyyy-MM-dd HH:mm:ss}, Agent {manifest.AgentVersion}, schema v{manifest.SchemaVersion}.");

@@ -6,8 +6,8 @@ namespace ZennoZo.Agent.Maintenance;
 /// Migrates a per-user Agent data directory into another one, mainly into the directory the service uses.
 /// </summary>
 /// <remarks>
-/// <para>The database, the TLS certificate (a new one would unpair every phone), the installation id and the
-/// licence state are carried over.</para>
+/// <para>The database, the TLS certificate (a new one would unpair every phone), the installation id, the
+/// wizard's settings (<c>config/</c>, protected secrets copied as they are) and the licence state are carried over.</para>
 /// </remarks>
 public static class DataMigration
 {
@@ -155,6 +155,19 @@ public static class DataMigration
             if (File.Exists(targetId)) File.Delete(targetId);  // never leave an id with no database to go with it
             output.WriteLine("Warning: no agent-id.json in the source (an Agent older than installation ids) — "
                 + "the service creates a new one; phones with unsent actions will ask whether this is the same server.");
+        }
+
+        // The wizard's settings (organisation, 1С, Astral) travel as they are; protected secrets are not re-protected.
+        var sourceConfig = Path.Combine(from, "config");
+        if (Directory.Exists(sourceConfig))
+        {
+            foreach (var file in Directory.GetFiles(sourceConfig, "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(to, "config", Path.GetRelativePath(sourceConfig, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                File.Copy(file, copy, true);
+            }
+            output.WriteLine("Setup settings (config/) kept.");
         }
 
         var license = Path.Combine(from, "license-state.dat");

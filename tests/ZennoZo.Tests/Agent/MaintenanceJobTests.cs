@@ -14,43 +14,68 @@ public sealed class MaintenanceJobTests
     public async Task Daily_backup_restores_into_a_stopped_agent_and_migrate_copies_the_data()
     {
         string zip;
-        string data;
+        var source = Path.Combine(Path.GetTempPath(), "zz-source-" + Guid.NewGuid().ToString("N"));
         var target = Path.Combine(Path.GetTempPath(), "zz-migrated-" + Guid.NewGuid().ToString("N"));
+        // Мастер сохраняет организацию (config/setup.json), следующий старт пишет ежедневную копию.
+        await using (var agent = await AgentHost.StartAsync(new Dictionary<string, string?> { ["Agent:DataDirectory"] = source }))
+            await agent.PutAsync("setup/organization", new { name = "ООО «ЗенноЗо Склад»", inn = AgentHost.Inn, kpp = "770101001" });
         await using (var agent = await AgentHost.StartAsync(new Dictionary<string, string?>
         {
-            ["Backup:Enabled"] = "true", ["Backup:FirstCheckDelayMinutes"] = "0",
+            ["Agent:DataDirectory"] = source, ["Backup:Enabled"] = "true", ["Backup:FirstCheckDelayMinutes"] = "0",
         }))
         {
-            data = agent.DataDirectory;
-            await agent.PutAsync("setup/wizard", new { currentStep = "onec" });
-            var backups = Path.Combine(data, "backups");
+            var backups = Path.Combine(source, "backups");
             for (var i = 0; i < 100 && !(Directory.Exists(backups) && Directory.GetFiles(backups, "*.zip").Length > 0); i++)
                 await Task.Delay(100);
             zip = Assert.Single(Directory.GetFiles(backups, "zennozo-backup-*.zip"));
-            Assert.Equal(3, await RunAsync("restore", zip, "--Agent:DataDirectory=" + data));
+            Assert.Equal(3, await RunAsync("restore", zip, "--Agent:DataDirectory=" + source));
 
             var copy = Path.Combine(Path.GetTempPath(), Path.GetFileName(zip));
             File.Copy(zip, copy, true);
             zip = copy;
         }
-        // Остановленный агент (здесь — новый каталог): копия встаёт на место, прежнее — в backups/restore-*.
-        data = Path.Combine(Path.GetTempPath(), "zz-restored-" + Guid.NewGuid().ToString("N"));
+        // Остановленный агент (здесь — новый каталог): копия встаёт на место, прежнее и настройки копии — в backups/restore-*.
+        var data = Path.Combine(Path.GetTempPath(), "zz-restored-" + Guid.NewGuid().ToString("N"));
         try
         {
             Assert.Equal(0, await RunAsync("restore", zip, "--Agent:DataDirectory=" + data));
-            Assert.Single(Directory.GetDirectories(Path.Combine(data, "backups"), "restore-*"));
+            var restore = Assert.Single(Directory.GetDirectories(Path.Combine(data, "backups"), "restore-*"));
+            Assert.True(File.Exists(Path.Combine(restore, "config-from-backup", "setup.json")));
             Assert.Equal(2, await RunAsync("restore", zip + ".missing", "--Agent:DataDirectory=" + data));
 
-            Assert.Equal(0, await RunAsync("migrate", "--from", data, "--to", target));
+            Assert.Equal(0, await RunAsync("migrate", "--from", source, "--to", target));
             Assert.True(File.Exists(Path.Combine(target, "zennozo.db")));
             Assert.True(File.Exists(Path.Combine(target, "migrated-from.json")));
-            Assert.Equal(0, await RunAsync("migrate", "--from", data, "--to", target));
+            Assert.Contains(AgentHost.Inn, File.ReadAllText(Path.Combine(target, "config", "setup.json")));
+            Assert.Equal(0, await RunAsync("migrate", "--from", source, "--to", target));
             Assert.Equal(2, await RunAsync("migrate", "--to", target));
         }
         finally
         {
             File.Delete(zip);
-            if (Directory.Exists(target)) Directory.Delete(target, true);
+            foreach (var directory in new[] { source, target, data })
+                if (Directory.Exists(directory)) Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
+    public async Task Restore_of_a_file_that_is_not_a_zip_ends_with_exit_2_and_one_line()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "zz-notzip-" + Guid.NewGuid().ToString("N"));
+        var file = data + ".zip";
+        File.WriteAllText(file, "not a backup");
+        var error = Console.Error;
+        var captured = new StringWriter();
+        Console.SetError(captured);
+        try
+        {
+            Assert.Equal(2, await RunAsync("restore", file, "--Agent:DataDirectory=" + data));
+            Assert.Contains("damaged or not a backup", captured.ToString());
+        }
+        finally
+        {
+            Console.SetError(error);
+            File.Delete(file);
             if (Directory.Exists(data)) Directory.Delete(data, true);
         }
     }
