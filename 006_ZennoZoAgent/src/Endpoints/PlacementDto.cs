@@ -3,11 +3,12 @@ using ZennoZo.Domain.Locations;
 
 namespace ZennoZo.Agent.Endpoints;
 
-/// <summary>Где лежит товар: ячейка, состояние, партия и сколько из этого свободно.</summary>
+/// <summary>Где лежит товар: размещение (его Id нужен ручному подбору), товар, ячейка, состояние, партия и
+/// сколько из этого свободно.</summary>
 public sealed record PlacementDto(
-    LocationDto? Location, string State, decimal Quantity, decimal Reserved, string? Lot, DateOnly? ExpiryDate)
+    Guid Id, Guid ProductId, string? ProductName, LocationDto? Location, string State, decimal Quantity, decimal Reserved, string? Lot, DateOnly? ExpiryDate)
 {
-    public static PlacementDto From(StockPlacement p, LocationTree tree) =>
-        new(tree.Find(p.LocationId) is { } l ? LocationDto.From(l, tree) : null, ApiEnum.Name(p.State),
+    public static PlacementDto From(StockPlacement p, string? productName, LocationTree tree) =>
+        new(p.Id, p.ProductId, productName, tree.Find(p.LocationId) is { } l ? LocationDto.From(l, tree) : null, ApiEnum.Name(p.State),
             p.Quantity, p.Reserved, string.IsNullOrEmpty(p.Lot) ? null : p.Lot, p.ExpiryDate);
 }

@@ -37,15 +37,15 @@ public sealed record PutAwayDto(
         // A null id and an id the tree cannot find both yield null, so an unknown cell shows as
         // null instead of failing.
         LocationDto? ToLoc(Guid? id) => id is { } g && tree.Find(g) is { } l ? LocationDto.From(l, tree) : null;
-        // A placement counts as following the suggestion when none was given. Quarantine lines
-        // report Available as their second state; other states pass through. Null MarkedCodes
-        // count as zero.
+        // A placement counts as following the suggestion when none was given. Receiving lines
+        // report Available as their second state, as the ledger moves them; other states pass
+        // through. Null MarkedCodes count as zero.
         return new(
             t.Id, t.ReceivingTaskId, t.ReceivingTaskNumber, ApiEnum.Name(t.Status), ToLoc(t.ReceivingLocationId),
             t.Lines.Select(l => new PutAwayLineDto(
                 l.LineNo, l.Spec.SourceLineNo, l.ProductId, l.Spec.ProductName, l.Spec.Unit, l.Quantity,
                 l.PlacedQuantity, l.RemainingQuantity, l.IsTracked, l.RemainingCodes.Count,
-                ApiEnum.Name(l.State), ApiEnum.Name(l.State == StockState.Quarantine ? StockState.Available : l.State),
+                ApiEnum.Name(l.State), ApiEnum.Name(l.State == StockState.Receiving ? StockState.Available : l.State),
                 ToLoc(l.SuggestedLocationId),
                 l.Placements.Select(p => new PutAwayPlacementDto(
                         p.MovementId, ToLoc(p.LocationId), p.Quantity,

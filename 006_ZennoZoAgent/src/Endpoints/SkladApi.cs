@@ -101,14 +101,14 @@ public static class SkladApi
             var scan = ScanCodeParser.Parse(code);
             if (scan.Kind == CodeKind.Invalid && tree.FindByCode(code.Trim()) is { } location)
                 return Results.Ok(new LookupDto("LOCATION", LocationDto.From(location, tree), null, "",
-                    Placed(await stock.ListPlacementsAsync(locationId: location.Id, ct: ct), tree)));
+                    Placed(await stock.ListPlacementsAsync(locationId: location.Id, ct: ct), await products.ListAsync(ct), tree)));
             var product = scan.Gtin is null ? null : await products.FindByGtinAsync(scan.Gtin, ct);
             var unit = scan.IdentityKey is null ? null
                 : (await stock.FindMarkedUnitsAsync([scan.IdentityKey], ct)).FirstOrDefault();
             return Results.Ok(new LookupDto(ApiEnum.Name(scan.Kind), null,
                 product is null ? null : new ProductDto(product.Id, product.Name, product.Gtin, product.Unit, product.IsMarked),
                 scan.Serial ?? scan.Sscc ?? "",
-                product is null ? [] : Placed(await stock.ListPlacementsAsync(product.Id, ct: ct), tree),
+                product is null ? [] : Placed(await stock.ListPlacementsAsync(product.Id, ct: ct), [product], tree),
                 MarkedUnitDto.From(unit, tree)));
         });
 
@@ -172,8 +172,10 @@ public static class SkladApi
             r.Scan.Quantity, r.Scan.AcceptedQuantity },
     });
 
-    private static IReadOnlyList<PlacementDto> Placed(IEnumerable<ZennoZo.Domain.Inventory.StockPlacement> placements, LocationTree tree) =>
-        [.. placements.Where(p => p.Quantity > 0).Select(p => PlacementDto.From(p, tree))];
+    private static IReadOnlyList<PlacementDto> Placed(IEnumerable<ZennoZo.Domain.Inventory.StockPlacement> placements,
+        IReadOnlyList<ZennoZo.Domain.Catalog.Product> products, LocationTree tree) =>
+        [.. placements.Where(p => p.Quantity > 0)
+            .Select(p => PlacementDto.From(p, products.FirstOrDefault(x => x.Id == p.ProductId)?.Name, tree))];
 
     private static async Task<IResult> LocationAsync(Location location, LocationService l, CancellationToken ct)
     {

@@ -78,6 +78,8 @@ public sealed class SkladApiTests(SkladAgent agent) : IClassFixture<SkladAgent>
         var phone = await agent.PhoneAsync();
         var putAway = await Json(await phone.GetAsync($"/api/v1/receipts/{finished.GetProperty("id")}"));
         Assert.Equal(11m, putAway.GetProperty("putAway").GetProperty("placed").GetDecimal());
+        var view = await Json(await phone.GetAsync($"/api/v1/receipts/{finished.GetProperty("id")}/put-away"));
+        Assert.All(view.GetProperty("lines").EnumerateArray(), l => Assert.Equal("AVAILABLE", l.GetProperty("stateAfter").GetString()));
 
         string[] types = [];
         for (var i = 0; i < 100 && types.Length < 2; i++, await Task.Delay(200))
@@ -102,6 +104,26 @@ public sealed class SkladApiTests(SkladAgent agent) : IClassFixture<SkladAgent>
         var bin = await Json(await phone.GetAsync("/api/v1/lookup?code=A-1"));
         Assert.Equal("LOCATION", bin.GetProperty("kind").GetString());
         Assert.Equal(new[] { 1m, 6m }, bin.GetProperty("placements").EnumerateArray().Select(p => p.GetProperty("quantity").GetDecimal()).Order());
+    }
+
+    [Fact]
+    public async Task A_bin_lookup_names_the_product_of_each_placement_and_gives_the_id_a_manual_allocation_takes()
+    {
+        await agent.ReceivedAsync();
+        var phone = await agent.PhoneAsync();
+        var product = (await Json(await phone.GetAsync("/api/v1/lookup?code=" + Uri.EscapeDataString(MarkedCode)))).GetProperty("product");
+        var placement = (await Json(await phone.GetAsync("/api/v1/lookup?code=A-1"))).GetProperty("placements").EnumerateArray()
+            .Single(p => p.GetProperty("productId").GetGuid() == product.GetProperty("id").GetGuid());
+        Assert.Equal(product.GetProperty("name").GetString(), placement.GetProperty("productName").GetString());
+        var created = await Json(await phone.PostAsync("/api/v1/shipments", new
+        {
+            number = "ОТГ-Р", vehicle = new { id = "V2", plate = "В456ОР77" }, plannedDate = "2026-12-04",
+            stops = new[] { new { sequence = 1, destination = new { name = "Магазин у дома", address = "г. Москва", inn = "7702000003" },
+                lines = new[] { new { lineNo = 1, quantity = 1, gtin = MarkedGtin } } } },
+        }));
+        var allocated = await Json(await phone.PostAsync($"/api/v1/shipments/{created.GetProperty("id")}/allocations",
+            new { reservationId = Guid.NewGuid(), lineNo = 1, placementId = placement.GetProperty("id").GetGuid(), quantity = 1 }));
+        Assert.Equal("A-1", allocated.GetProperty("stops")[0].GetProperty("lines")[0].GetProperty("allocations")[0].GetProperty("location").GetString());
     }
 
     [Fact]
