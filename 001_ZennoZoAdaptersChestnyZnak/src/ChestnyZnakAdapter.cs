@@ -327,7 +327,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
             return TrueApiClient.Error(RegulatoryErrorKind.Unauthorized, "CERTIFICATE_EXPIRED", Detail("certificate-valid"));
         if (failed.Contains("algorithm"))
             return TrueApiClient.Error(RegulatoryErrorKind.NotConfigured, "ALGORITHM_UNSUPPORTED", Detail("algorithm"));
-        // A missing key or token is treated as Transient, like waiting for a signature, because
+        // A missing key or token is treated as Unavailable, like waiting for a signature, because
         // the user can insert the token and retry. The [TOKEN_NOT_PRESENT] prefix marks it in the
         // message.
         if (failed.Contains("private-key") || failed.Contains("token"))
@@ -568,7 +568,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         // документ принят.
         var id = create.Value.Body.Trim().Trim('"');
         // An empty body after a successful status still does not prove that nothing was created.
-        // The error is therefore Transient and marked as possibly applied, like a transport
+        // The error is therefore Unavailable and marked as possibly applied, like a transport
         // failure.
         if (id.Length == 0)
             return TrueApiClient.Error(RegulatoryErrorKind.Unavailable, "INVALID_RESPONSE",
@@ -638,7 +638,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
 
         try
         {
-            // A body with no document is reported as Transient INVALID_RESPONSE, not as a missing
+            // A body with no document is reported as Unavailable INVALID_RESPONSE, not as a missing
             // operation.
             return TrueApiMapping.DocumentInfo(operationId, response.Value.Body) is { } status
                 ? (RegulatoryResult<RegulatoryOperationStatus>)status

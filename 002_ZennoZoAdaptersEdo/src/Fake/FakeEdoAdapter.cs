@@ -358,7 +358,7 @@ public sealed class FakeEdoAdapter
             }
             // The last argument tells whether the counterparty side has answered. For incoming
             // docflows that means our answer was stored or we disagreed. For outgoing ones it
-            // means the simulated counterparty reached AnswerSent or Disagreed.
+            // means the simulated counterparty reached Completed or Rejected.
             return Task.FromResult<RegulatoryResult<EdoStatus>>(new EdoStatus(d.Id, d.Status, d.Status.ToString(),
                 d.Message, d.Incoming ? d.Answer is not null || d.Status == EdoDocflowStatus.Rejected
                     : d.Status is EdoDocflowStatus.Completed or EdoDocflowStatus.Rejected));

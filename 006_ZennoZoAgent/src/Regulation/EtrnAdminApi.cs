@@ -108,7 +108,7 @@ public static class EtrnAdminApi
         public static async Task<EtrnDocumentDto> FromAsync(
             EtrnDocument d, EtrnService service, CancellationToken ct)
         {
-            // The operation map holds only titles with Origin Generated, keyed by the title kind's
+            // The operation map holds only titles with Origin Ours, keyed by the title kind's
             // enum name. A title for which OperationIdAsync returns null is left out rather than
             // stored as an empty Guid.
             var next = await service.NextTitleNeedsAsync(d, ct);

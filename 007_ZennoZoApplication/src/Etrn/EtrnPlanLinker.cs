@@ -164,7 +164,7 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
         }
 
         // Text for non-draft states: the last error takes priority over the provider status, and
-        // with neither only "number: kind" remains, e.g. "N-5: Title2: timeout" or "N-5: Title2
+        // with neither only "number: kind" remains, e.g. "N-5: T2: timeout" or "N-5: T2
         // (sent)".
         var where = $"{doc.Number}: {kind}{(title.LastError is null ? (title.ProviderStatus is null ? "" : $" ({title.ProviderStatus})") : $": {title.LastError}")}";
         return title.Status switch

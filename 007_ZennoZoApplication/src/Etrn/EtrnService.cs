@@ -617,7 +617,7 @@ public sealed class EtrnService : IExternalOperationSource
         var finishedAt = title.SettledAt ?? title.SubmittedAt ?? title.SignedAt ?? title.CreatedAt;
         const string interrupted = "Отправка была прервана (титул подписан, ответа оператора нет) — сначала проверка у оператора, без повтора";
 
-        // Sending or Processing without a provider document id has no reference to poll by, so it
+        // Submitted or Processing without a provider document id has no reference to poll by, so it
         // goes to review instead of waiting for status.
         return title.Status switch
         {

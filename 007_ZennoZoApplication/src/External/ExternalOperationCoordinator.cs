@@ -593,8 +593,8 @@ public sealed class ExternalOperationCoordinator(
     {
         var system = handler.System;
         var timing = handler.Timing;
-        // Claiming and marking the step Sending happen in one transaction, so two passes cannot
-        // both send it; the status reaches Sending before any network call.
+        // Claiming and marking the step Running happen in one transaction, so two passes cannot
+        // both send it; the status reaches Running before any network call.
         var claimed = await uow.InTransactionAsync<OperationExecution?>(async () =>
         {
             var op = await operations.FindAsync(operationId, ct);

@@ -80,8 +80,8 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
                 }
 
                 // The list is never empty here, so First is safe. OrderBy is stable, so ties keep
-                // document order. For example, Succeeded plus AwaitingExternalState gives
-                // AwaitingExternalState.
+                // document order. For example, Succeeded plus WaitingForProvider gives
+                // WaitingForProvider.
                 var worst = states.OrderBy(s => { var index = Array.IndexOf(Severity, s.State); return index < 0 ? 99 : index; }).First();
                 var discharged = states.Count(s => s.State == ExternalActionState.Succeeded);
                 // Trim drops the trailing space when the worst reason is null, leaving for example
@@ -98,7 +98,7 @@ public sealed class MercuryActionLinker : IMercuryActionLinker
                     {
                         var latest = snapshots.LastOrDefault();
                         // With no current snapshot, only an annulled latest snapshot changes the
-                        // message; the state stays AwaitingExternalState.
+                        // message; the state stays WaitingForProvider.
                         return latest?.DiscardKind == "ANNULLED"
                             ? (ExternalActionState.WaitingForProvider, "эВСД аннулированы — ждёт изменения груза или «Пересобрать».")
                             : (ExternalActionState.WaitingForProvider, "Сведения пересобираются: рейс снова погружают.");

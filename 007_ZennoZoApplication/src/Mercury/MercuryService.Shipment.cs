@@ -284,7 +284,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             throw new DomainException("mercury.reason_required", "Укажите причину аннулирования.");
         var shipment = await _shipments.FindAsync(shipmentId, ct)
             ?? throw new DomainException("shipment.not_found", "Рейс не найден.");
-        // Annulment is refused only after Dispatched or Delivered. Other statuses, including
+        // Annulment is refused only after Shipped or Delivered. Other statuses, including
         // Loaded, are allowed.
         if (shipment.Status is OutboundStatus.Shipped or OutboundStatus.Delivered)
             throw new DomainException("mercury.annul_after_dispatch",
