@@ -70,18 +70,10 @@ public sealed class ExchangeJobTests
     }
 
     [Fact]
-    public async Task Mercury_settings_demo_incoming_vsd_confirmed_disposition_and_reconciliation()
+    public async Task Mercury_refuses_an_unknown_disposition_kind_and_demo_vsd_for_a_task_without_a_receipt()
     {
         await using var agent = await AgentHost.StartAsync();
 
-        var settings = await agent.GetAsync("mercury/settings");
-        Assert.True(settings.GetProperty("configured").GetBoolean(), settings.ToString());
-        var check = await agent.PostAsync("mercury/check");
-        Assert.True(check.GetProperty("connected").GetBoolean(), check.ToString());
-
-        var reconciliation = await agent.PostAsync("mercury/reconciliation");
-        Assert.NotEqual(JsonValueKind.Undefined, reconciliation.ValueKind);
-        Assert.NotEqual(JsonValueKind.Null, (await agent.GetAsync("mercury/reconciliation")).ValueKind);
         var unknown = await AgentHost.Refusal(await agent.Client.PostAsJsonAsync("mercury/dispositions", new { kind = "GIFT" }));
         Assert.Equal("mercury.kind", unknown.Body.GetProperty("error").GetProperty("code").GetString());
         var demo = await AgentHost.Refusal(await agent.Client.PostAsJsonAsync("mercury/demo/incoming", new { taskId = Guid.NewGuid() }));

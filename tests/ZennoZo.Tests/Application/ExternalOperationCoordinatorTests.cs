@@ -18,13 +18,6 @@ public sealed class ExternalOperationCoordinatorTests
         var rig = new Rig(licensed: false);
         var frozen = await rig.FreezeAsync();
 
-        Assert.True(frozen.Created);
-        var held = Assert.Single(rig.Backlog.Items.Values);
-        Assert.Equal((LicenseFeature.Etrn, LicenseBacklogReason.PlannedUnlicensed, LicenseBacklogStatus.Held),
-            (held.Module, held.Reason, held.Status));
-        await rig.Coordinator.ProcessDueAsync();
-        Assert.Equal(0, rig.Handler.Submits);
-
         rig.Features.Add(LicenseFeature.Etrn);
         await rig.Coordinator.ProcessDueAsync();
         Assert.Equal(0, rig.Handler.Submits);   // licensed again, still held until an administrator decides

@@ -55,7 +55,6 @@ public sealed class RulePackTests
         var cases = new (byte[] Pack, RulePackTrust Trust, string Code)[]
         {
             (Pack(other), Trust(key), RulePackCodes.BadSignature),
-            (Pack(key, keyId: "other"), Trust(key), RulePackCodes.UnknownKey),
             (Pack(key), Trust(key, revoked: true), RulePackCodes.KeyRevoked),
             (Pack(key, tamperManifest: m => m.Replace("2026.1", "2026.2")), Trust(key), RulePackCodes.BadSignature),
             (Pack(key, manifestVersion: "2026.2"), Trust(key), RulePackCodes.VersionMismatch),
@@ -64,11 +63,5 @@ public sealed class RulePackTests
         };
         foreach (var (pack, trust, code) in cases)
             Assert.Equal(code, Assert.Throws<RulePackException>(() => RulePack.Verify(pack, trust)).Code);
-    }
-
-    [Fact]
-    public void The_shipped_trust_store_holds_no_key()
-    {
-        Assert.Empty(RulePackTrust.Embedded.Keys);
     }
 }

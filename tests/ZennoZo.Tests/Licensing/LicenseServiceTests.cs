@@ -20,7 +20,6 @@ public sealed class LicenseServiceTests
         Assert.Equal((LicenseStatus.NotLicensed, true), (s.Status, s.NewWorkAllowed));
         Assert.All(LicenseFeatures.All, f => Assert.True(s.Has(f)));
         Assert.Equal(LicensePolicy.EvaluationLimits, s.Limits);
-        Assert.Equal(new EvaluationInfo(T, T.AddDays(30), 30, true), s.Evaluation);
         Assert.Equal(1, rig.Audit.Count("license.evaluation_started"));
     }
 

@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using ZennoZo.Application.Abstractions;
-using ZennoZo.Application.Devices;
 using ZennoZo.Application.Outbound;
 using ZennoZo.Application.Pairing;
 using ZennoZo.Application.Regulation;
@@ -54,7 +53,7 @@ sealed class SqliteRig : IAsyncDisposable
         s.AddSingleton<IRegulatoryProfileRepository, SqliteRegulatoryProfileRepository>();
         foreach (var service in new[] { typeof(RegulatoryProfileService), typeof(TaskImportService), typeof(TaskFeedService),
                      typeof(StockService), typeof(WriteBackService), typeof(ReceivingService), typeof(PutAwayService),
-                     typeof(LocationService), typeof(OutboundService), typeof(PairingService), typeof(DeviceService) })
+                     typeof(LocationService), typeof(OutboundService), typeof(PairingService) })
             s.AddSingleton(service);
         _services = s.BuildServiceProvider();
     }

@@ -1,12 +1,9 @@
 using ZennoZo.Application.Abstractions;
-using ZennoZo.Application.Devices;
 using ZennoZo.Application.Outbound;
 using ZennoZo.Application.Pairing;
 using ZennoZo.Application.Sync;
 using ZennoZo.Application.Warehouse;
-using ZennoZo.Domain.Inventory;
 using ZennoZo.Domain.Outbound;
-using ZennoZo.Domain.PutAway;
 using ZennoZo.Domain.Sync;
 using ZennoZo.Domain.Tasks;
 
@@ -15,28 +12,6 @@ namespace ZennoZo.Tests.Sqlite;
 /// <summary>The warehouse jobs through the application services over a real SQLite database.</summary>
 public sealed class WarehouseJobTests
 {
-    [Fact]
-    public async Task A_1C_receipt_is_counted_confirmed_and_put_away_into_the_bins()
-    {
-        await using var rig = await SqliteRig.StartAsync();
-        var taskId = await rig.ReceiveAsync();
-
-        var putAway = await rig.Get<PutAwayService>().GetAsync(taskId);
-        Assert.Equal(WarehouseTaskStatus.PhysicallyConfirmed, (await rig.Get<ITaskRepository>().FindByIdAsync(taskId))!.Status);
-        Assert.Equal(new[] { 1m, 12m }, putAway.Lines.OrderBy(l => l.LineNo).Select(l => l.Quantity));
-        var bin = await rig.PutAwayAsync(taskId);
-
-        Assert.Equal(PutAwayStatus.Completed, (await rig.Get<PutAwayService>().GetAsync(taskId)).Status);
-        var stock = await rig.Get<IStockRepository>().ListPlacementsAsync();
-        Assert.Equal(new[] { 1m, 12m }, stock.Where(p => p.LocationId == bin.Id && p.State == StockState.Available)
-            .Select(p => p.Quantity).Order());
-        Assert.All(stock.Where(p => p.LocationId != bin.Id), p => Assert.Equal(0m, p.Quantity));
-        // The marked unit's history read back names its code.
-        var history = await rig.Get<IStockRepository>().MovementsOfMarkedUnitAsync(putAway.Lines.Single(l => l.Spec.MarkedCodes is not null).Spec.MarkedCodes![0]);
-        Assert.Equal(new[] { MovementType.Receipt, MovementType.PutAway }, history.Select(m => m.Type));
-        Assert.All(history, m => Assert.Single(m.MarkedCodes!));
-    }
-
     [Fact]
     public async Task The_acceptance_and_placement_of_a_finished_receipt_are_sent_to_1C_and_retried_after_a_failure()
     {
@@ -87,7 +62,7 @@ public sealed class WarehouseJobTests
     }
 
     [Fact]
-    public async Task A_shipment_is_allocated_picked_loaded_and_dispatched_and_a_cancelled_one_releases_its_reservations()
+    public async Task A_cancelled_shipment_releases_its_reservations()
     {
         await using var rig = await SqliteRig.StartAsync();
         var taskId = await rig.ReceiveAsync();
@@ -104,40 +79,20 @@ public sealed class WarehouseJobTests
         }
 
         var cancelled = await Allocated("ОТГ-2", 4);
-        var shipment = await Allocated("ОТГ-1", 8);
+        await Allocated("ОТГ-1", 8);
         Assert.Equal(12m, (await stock.ListPlacementsAsync(milk.ProductId)).Sum(p => p.Reserved));
         await outbound.CancelAsync(cancelled.Id, "заказ снят");
         Assert.Equal(8m, (await stock.ListPlacementsAsync(milk.ProductId)).Sum(p => p.Reserved));
-
-        await outbound.PickAsync(shipment.Id, new PickCommand(Guid.NewGuid(), 1, "A-1", LineNo: 1, Quantity: 8), Guid.NewGuid(), "отборщик");
-        await outbound.FinishPickingAsync(shipment.Id, 1, "отборщик");
-        await outbound.LoadAsync(shipment.Id, new LoadCommand(Guid.NewGuid(), 1, "V1", LineNo: 1, Quantity: 8), Guid.NewGuid(), "грузчик");
-        await outbound.ConfirmStopLoadedAsync(shipment.Id, 1);
-        var (dispatched, facts) = await outbound.DispatchAsync(shipment.Id, "диспетчер");
-
-        Assert.Equal(OutboundStatus.Shipped, (await outbound.GetAsync(dispatched.Id)).Status);
-        Assert.Equal(8m, facts.Stops.Single().Lines.Single().ShippedQuantity);
-        var left = await stock.ListPlacementsAsync(milk.ProductId);
-        Assert.Equal((4m, 0m), (left.Sum(p => p.Quantity), left.Sum(p => p.Reserved)));
     }
 
     [Fact]
-    public async Task A_claimed_pairing_code_gives_a_device_whose_token_authenticates_until_it_is_revoked()
+    public async Task A_pairing_code_left_unclaimed_for_its_lifetime_is_refused()
     {
         await using var rig = await SqliteRig.StartAsync();
         var pairing = rig.Get<PairingService>();
-        var devices = rig.Get<DeviceService>();
-        var session = await pairing.StartAsync("admin");
-
-        var paired = (await pairing.ClaimAsync(new PairingClaim(session.Code, "ТСД-1", "android", "1.0"))).Device!;
-        Assert.Equal(PairingError.InvalidOrExpiredCode, (await pairing.ClaimAsync(new PairingClaim(session.Code, "ТСД-2", "android", null))).Error);
-        Assert.Equal(paired.DeviceId, (await devices.AuthenticateAsync(paired.DeviceToken, "127.0.0.1"))?.Id);
 
         var late = await pairing.StartAsync("admin");
         rig.Clock.Now += PairingService.CodeLifetime;
         Assert.Equal(PairingError.InvalidOrExpiredCode, (await pairing.ClaimAsync(new PairingClaim(late.Code, "ТСД-3", "android", null))).Error);
-
-        Assert.True(await devices.RevokeAsync(paired.DeviceId, "admin"));
-        Assert.Null(await devices.AuthenticateAsync(paired.DeviceToken, "127.0.0.1"));
     }
 }

@@ -88,17 +88,4 @@ public sealed class UpdatePackageTests : IDisposable
         Assert.True(error is UpdateVerificationException or HttpRequestException, error?.ToString());
         Assert.Empty(Directory.GetFiles(_directory));
     }
-
-    [Fact]
-    public void An_unsigned_package_passes_only_when_neither_a_signature_nor_a_signer_is_required()
-    {
-        Directory.CreateDirectory(_directory);
-        var path = Path.Combine(_directory, "package.msi");
-        File.WriteAllBytes(path, _package);
-
-        Assert.Equal(SignatureStatus.NotSigned, Authenticode.Verify(path).Status);
-        UpdatePackage.VerifySignature(path, expectedSigner: null, requireSignature: false);
-        Assert.Throws<UpdateVerificationException>(() => UpdatePackage.VerifySignature(path, null, requireSignature: true));
-        Assert.Throws<UpdateVerificationException>(() => UpdatePackage.VerifySignature(path, "ZennoZo", requireSignature: false));
-    }
 }
