@@ -37,9 +37,9 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 if (!abandoned.TryGetValue(operationId, out var cached))
                 {
                     var op = await _operations.FindAsync(operationId, ct);
-                    // An allocation stops holding stock only when its operation's Mercury step
-                    // Failed or was Skipped. If the operation log entry is missing, the allocation
-                    // still counts as held.
+                    // An allocation stops holding stock when its operation's Mercury step Failed
+                    // or was Skipped, or (below) once its entry has a newer version. If the
+                    // operation log entry is missing, the allocation still counts as held.
                     cached = op is not null && op.Step(ExternalSystem.Mercury).Status is ExternalStepStatus.Failed or ExternalStepStatus.Skipped;
                     abandoned[operationId] = cached;
                 }
@@ -59,8 +59,10 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 && string.Equals(entry.EnterpriseGuid, enterpriseGuid, StringComparison.OrdinalIgnoreCase))
             {
                 // Sums the held quantities of every allocation on this stock entry, across all
-                // lots.
-                var held = allocations.Where(a => a.MercuryStockEntryGuid == link.StockEntryGuid).Sum(a => a.AllocatedQuantity);
+                // lots, taken from its current version: the write-off (and annulment) of an
+                // allocation from an earlier version is already in the current one.
+                var held = allocations.Where(a => a.MercuryStockEntryGuid == link.StockEntryGuid
+                    && a.MercuryStockEntryUuid == entry.StockEntryUuid).Sum(a => a.AllocatedQuantity);
                 // Remaining quantity is clamped at zero. For example, 10 in stock with 12 held
                 // gives 0, not -2.
                 candidates.Add(new MercuryAllocationCandidate(lot, entry, Math.Max(0m, entry.Quantity - held)));

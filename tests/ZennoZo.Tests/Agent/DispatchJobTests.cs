@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using ZennoZo.Adapters.Mercury.Fake;
 using ZennoZo.Tests.Sklad;
 using static ZennoZo.Tests.Sklad.SkladAgent;
 
@@ -23,7 +25,8 @@ public sealed class DispatchJobTests
             carrier = new { name = "ООО «Перевозчик»", inn = "7812345678", kpp = "781201001", etrnParticipantId = "2AE-7812345678-781201001-201912190532201100003" },
             consignor = new { name = "ООО «ЗенноЗо Склад»", address = "Московская обл., г. Химки, ул. Складская, 5", inn = AgentHost.Inn },
             stops = new[] { new { sequence = 1, destination = new { name = "ООО «Магазин у дома»", address = "г. Москва, ул. Садовая, 10", inn = "7702000003",
-                    kpp = "770201001", etrnParticipantId = "2BM-7702000003-770201001-201912190532201100004" },
+                    kpp = "770201001", etrnParticipantId = "2BM-7702000003-770201001-201912190532201100004",
+                    mercuryBusinessEntityGuid = "9e2f0b31-4a5b-4c6d-9e7f-2a3b4c5d6e01", mercuryEnterpriseGuid = "9e2f0b31-4a5b-4c6d-9e7f-2a3b4c5d6e11" },
                 lines = new[] { new { lineNo = 1, quantity = 4, gtin = CountedGtin } } } },
         }));
         var url = $"/api/v1/shipments/{created.GetProperty("id")}";
@@ -73,6 +76,48 @@ public sealed class DispatchJobTests
             var disposition = await agent.PostAsync("mercury/dispositions", new { kind = "LOSS", productId, quantity = 1m, reason = "бой" });
             Assert.Contains((await agent.GetAsync("mercury/dispositions")).EnumerateArray(),
                 d => d.GetProperty("id").GetGuid() == disposition.GetProperty("id").GetGuid());
+        }
+        finally { await sklad.DisposeAsync(); }
+    }
+
+    [Fact]
+    public async Task Mercury_stock_of_an_annulled_outgoing_vsd_is_available_again()
+    {
+        var sklad = new SkladAgent();
+        await sklad.InitializeAsync();
+        try
+        {
+            var agent = sklad.Host;
+            agent.Services.GetRequiredService<FakeMercuryAdapter>().ProcessingPolls = 0;
+            await agent.PostAsync("regulatory-profiles", new
+            {
+                gtin = CountedGtin, chestnyZnakMode = "NONE", mercuryRequired = true, etrnRequired = false, reason = "ветконтроль", untilRevoked = true,
+            });
+            var taskId = (await sklad.ReceivedAsync()).GetProperty("id").GetGuid();
+            await agent.GetAsync($"mercury/receipts/{taskId}");
+            await agent.PostAsync("mercury/demo/incoming", new { taskId });
+            await agent.PostAsync("mercury/process");
+            var url = await LoadedAsync(sklad);
+            var shipment = "mercury/" + url["/api/v1/".Length..];
+            // Очередь Меркурия прогоняется, пока вид рейса не дойдёт до ожидаемого.
+            async Task ProcessUntilAsync(Func<JsonElement, bool> done)
+            {
+                for (var i = 0; i < 100 && !done(await agent.GetAsync(shipment)); i++, await Task.Delay(200))
+                    await agent.PostAsync("mercury/process");
+            }
+            await ProcessUntilAsync(v => v.GetProperty("stops")[0].GetProperty("state").GetString() == "SUCCEEDED");
+
+            // Аннулированный эВСД вернул 4 шт в запись журнала (10); выбранное под него больше не держит остаток.
+            await agent.PostAsync(shipment + "/annul", new { reason = "ошибка" });
+            await ProcessUntilAsync(v => v.GetProperty("current").ValueKind == JsonValueKind.Null);
+            await agent.PostAsync(shipment + "/rebuild", new { reason = "заново" });
+            Assert.Equal(10m, (await agent.GetAsync(shipment + "/stops/1/candidates"))[0].GetProperty("available").GetDecimal());
+
+            // Новый эВСД на 4 шт оформлен: в журнале 6, и списание 6 не отказано.
+            await ProcessUntilAsync(v => v.GetProperty("stops")[0].GetProperty("state").GetString() == "SUCCEEDED");
+            var productId = (await Json(await (await sklad.PhoneAsync()).GetAsync(url))).GetProperty("stops")[0].GetProperty("lines")[0].GetProperty("productId").GetGuid();
+            var loss = await agent.PostAsync("mercury/dispositions", new { kind = "LOSS", productId, quantity = 6m, reason = "бой" });
+            Assert.Null(loss.GetProperty("note").GetString());
         }
         finally { await sklad.DisposeAsync(); }
     }
