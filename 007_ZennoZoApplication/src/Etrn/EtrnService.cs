@@ -171,7 +171,8 @@ public sealed class EtrnService : IExternalOperationSource
             // Полный черновик грузоотправителя сразу получает титул 1.
             var draft = EtrnDraftFactory.ForGroup(facts, group, context);
             var now = clock.UtcNow;
-            var doc = EtrnDocument.Create(Guid.NewGuid(), draft, s.Roles,
+            // On our own waybill the customer is the consignee: its title 3 is awaited, not built here.
+            var doc = EtrnDocument.Create(Guid.NewGuid(), draft, s.Roles.Where(r => r != EtrnRole.Consignee),
                 s.HasProvider ? s.Provider : "none",
                 actor, now);
             var missing = draft.MissingForTitle1();
@@ -486,13 +487,14 @@ public sealed class EtrnService : IExternalOperationSource
 
             var now = clock.UtcNow;
             // Number falls back from the XML to the operator's value; the date falls back from the
-            // XML to the operator's value, then to today's UTC date.
+            // XML to the operator's value, then to today's UTC date. Participant ids not named by the
+            // title 1 file id come from the operator's sender (shipper) and our own settings (consignee).
             var draft = EtrnDraftFactory.ForIncoming(
                 remote.ProviderDocumentId,
                 xml.Number ?? remote.Number,
                 xml.Date ?? remote.Date ?? DateOnly.FromDateTime(now.UtcDateTime),
-                xml.Shipper,
-                xml.Consignee,
+                xml.Shipper with { ParticipantId = xml.Shipper.ParticipantId ?? Blank(remote.Shipper?.ExternalId) },
+                xml.Consignee with { ParticipantId = xml.Consignee.ParticipantId ?? Blank(s.ParticipantId) },
                 xml.Carrier,
                 xml.DeliveryAddress);
             var doc = EtrnDocument.CreateIncoming(Guid.NewGuid(), draft, adapter.Provider, remote.ProviderDocumentId,
@@ -853,7 +855,7 @@ public sealed class EtrnService : IExternalOperationSource
         var now = clock.UtcNow;
         // Пока какой-то титул в пути к оператору или в неопределённости, состояние документа не запрашивается.
         if (doc.ProviderDocumentId is not null
-            && doc.Stage is EtrnDocumentStage.AcceptedByCarrier or EtrnDocumentStage.ReceivedByConsignee or EtrnDocumentStage.CancelRequested
+            && doc.Stage is EtrnDocumentStage.Issued or EtrnDocumentStage.AcceptedByCarrier or EtrnDocumentStage.ReceivedByConsignee or EtrnDocumentStage.CancelRequested
             && doc.Titles.All(t => t.Status is not (EtrnTitleStatus.Submitted or EtrnTitleStatus.Processing or EtrnTitleStatus.Uncertain)))
         {
             // No scheduled check means check now; force ignores the schedule.

@@ -35,21 +35,24 @@ public static class EtrnTitle1Reader
             var content = root?.Element("Документ")?.Element("СодИнфГО");
             if (root is null || content is null) return null;
 
-            var shipper = Party(content.Element("СвГО")?.Element("РекИдентГО"));
+            // ИдФайл титула 1 называет участников ЭПД: ON_TRNACLGROT_перевозчик_грузополучатель_грузоотправитель_0_….
+            var fileId = (string?)root.Attribute("ИдФайл");
+            var ids = fileId?.Split('_') is { Length: > 4 } parts && parts[1] == "TRNACLGROT" ? parts[2..5] : new string[3];
+            var shipper = Party(content.Element("СвГО")?.Element("РекИдентГО"), ids[2]);
             var consigneeInfo = content.Element("СвГП");
-            var consignee = Party(consigneeInfo?.Element("РекИдентГП"));
+            var consignee = Party(consigneeInfo?.Element("РекИдентГП"), ids[1]);
             if (shipper is null || consignee is null) return null;
 
             var date = DateOnly.TryParseExact((string?)content.Attribute("ДатаТрН"), "dd.MM.yyyy",
                 CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : (DateOnly?)null;
             var address = (string?)consigneeInfo?.Element("АдресДостГр")?.Element("АдресИнф")?.Attribute("АдрТекст");
             return new Title1(
-                (string?)root.Attribute("ИдФайл"),
+                fileId,
                 (string?)content.Attribute("НомерТрН"),
                 date,
                 shipper,
                 consignee,
-                Party(content.Element("СвПер")),
+                Party(content.Element("СвПер"), ids[0]),
                 string.IsNullOrWhiteSpace(address) ? null : address);
         }
         catch (XmlException)
@@ -58,20 +61,21 @@ public static class EtrnTitle1Reader
         }
     }
 
-    private static EtrnParty? Party(XElement? participant)
+    private static EtrnParty? Party(XElement? participant, string? participantId)
     {
+        participantId = string.IsNullOrWhiteSpace(participantId) ? null : participantId;
         var id = participant?.Element("ИдСв");
         if (id is null) return null;
         var address = (string?)participant!.Element("Адрес")?.Element("АдрИнф")?.Attribute("АдрТекст");
         if (id.Element("СвЮЛУч") is { } org)
             return new EtrnParty((string?)org.Attribute("НаимОрг") ?? "", (string?)org.Attribute("ИННЮЛ"),
-                (string?)org.Attribute("КПП"), address);
+                (string?)org.Attribute("КПП"), address, participantId);
         if (id.Element("СвИП") is { } ip)
         {
             var fio = ip.Element("ФИО");
             var name = string.Join(' ', new[] { "Фамилия", "Имя", "Отчество" }
                 .Select(a => (string?)fio?.Attribute(a)).Where(p => !string.IsNullOrWhiteSpace(p)));
-            return new EtrnParty("ИП " + name, (string?)ip.Attribute("ИННФЛ"), null, address);
+            return new EtrnParty("ИП " + name, (string?)ip.Attribute("ИННФЛ"), null, address, participantId);
         }
         return null;
     }

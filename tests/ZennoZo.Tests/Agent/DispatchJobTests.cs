@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using ZennoZo.Tests.Sklad;
 using static ZennoZo.Tests.Sklad.SkladAgent;
 
@@ -35,6 +36,57 @@ public sealed class DispatchJobTests
         await Json(await phone.PostAsync(url + "/loads", new { eventId = Guid.NewGuid(), stopSequence = 1, vehicle = "V1", lineNo = 1, quantity = 4 }));
         await Json(await phone.PostAsync(url + "/stops/1/loaded"));
         return url;
+    }
+
+    /// <summary>The ЭТрН signer and title profile set; with <paramref name="measures"/> (product id → unit measures), the warehouse address too.</summary>
+    static async Task EtrnSettingsAsync(AgentHost agent, JsonObject? measures = null)
+    {
+        var settings = JsonNode.Parse((await agent.GetAsync("etrn/settings")).GetProperty("settings").GetRawText())!;
+        (settings["signerName"], settings["signerPosition"]) = ("Иванов Иван Иванович", "Кладовщик");
+        var profile = settings["titleProfile"]!;
+        (profile["contactPhone"], profile["packageKindCode"]) = ("+74950000000", "BX");
+        profile["defaultVehicle"] = new JsonObject
+        {
+            ["type"] = "Грузовой автомобиль", ["ownership"] = "1", ["capacityTonnes"] = 5, ["volumeM3"] = 20, ["brand"] = "ГАЗель",
+        };
+        if (measures is not null) (settings["productMeasures"], settings["loadingAddress"]) = (measures, "Московская обл., г. Химки, ул. Складская, 5");
+        await agent.PutAsync("etrn/settings", settings);
+    }
+
+    /// <summary>The counted goods received and dispatched under ЭТрН, and the waybill's title 1 submitted; returns the shipment and the waybill.</summary>
+    static async Task<(Guid Shipment, Guid Waybill)> SubmittedWaybillAsync(SkladAgent sklad)
+    {
+        var agent = sklad.Host;
+        await agent.PostAsync("regulatory-profiles", new
+        {
+            gtin = CountedGtin, chestnyZnakMode = "QUANTITY", chestnyZnakGroup = "water", mercuryRequired = false, etrnRequired = true,
+            reason = "маркировка", untilRevoked = true,
+        });
+        await sklad.ReceivedAsync();
+        var shipmentId = (await DispatchedAsync(sklad)).GetProperty("id").GetGuid();
+
+        var productId = (await Json(await (await sklad.PhoneAsync()).GetAsync($"/api/v1/shipments/{shipmentId}")))
+            .GetProperty("stops")[0].GetProperty("lines")[0].GetProperty("productId").GetGuid();
+        await EtrnSettingsAsync(agent);
+        var drafts = await agent.PostAsync($"etrn/shipments/{shipmentId}/drafts", new
+        {
+            productMeasures = new[] { new { productId, grossKg = 0.55m, netKg = 0.5m, volumeM3 = 0.0006m, unitsPerPackage = 12m } },
+        });
+        var document = drafts.ValueKind == JsonValueKind.Array ? drafts[0] : drafts;
+        var id = document.GetProperty("document").GetProperty("id").GetGuid();
+        await agent.PostAsync($"etrn/documents/{id}/submit");
+        return (shipmentId, id);
+    }
+
+    /// <summary>The waybill refreshed (each refresh reads the platform's new events) until it reaches <paramref name="stage"/>, at most
+    /// ten times; a refresh that the background round overtook on the same waybill (409) counts as one.</summary>
+    static async Task<JsonElement> RefreshedAsync(AgentHost agent, Guid id, string stage)
+    {
+        var document = default(JsonElement);
+        for (var i = 0; i < 10 && (document.ValueKind != JsonValueKind.Object || document.GetProperty("stage").GetString() != stage); i++)
+            if (await agent.Client.PostAsync($"etrn/documents/{id}/refresh", null) is { StatusCode: not System.Net.HttpStatusCode.Conflict } response)
+                document = await Json(response);
+        return document;
     }
 
     [Fact]
@@ -85,32 +137,7 @@ public sealed class DispatchJobTests
         try
         {
             var agent = sklad.Host;
-            await agent.PostAsync("regulatory-profiles", new
-            {
-                gtin = CountedGtin, chestnyZnakMode = "QUANTITY", chestnyZnakGroup = "water", mercuryRequired = false, etrnRequired = true,
-                reason = "маркировка", untilRevoked = true,
-            });
-            await sklad.ReceivedAsync();
-            var shipmentId = (await DispatchedAsync(sklad)).GetProperty("id").GetGuid();
-
-            var productId = (await Json(await (await sklad.PhoneAsync()).GetAsync($"/api/v1/shipments/{shipmentId}")))
-                .GetProperty("stops")[0].GetProperty("lines")[0].GetProperty("productId").GetGuid();
-            var settings = System.Text.Json.Nodes.JsonNode.Parse((await agent.GetAsync("etrn/settings")).GetProperty("settings").GetRawText())!;
-            (settings["signerName"], settings["signerPosition"]) = ("Иванов Иван Иванович", "Кладовщик");
-            var profile = settings["titleProfile"]!;
-            (profile["contactPhone"], profile["packageKindCode"]) = ("+74950000000", "BX");
-            profile["defaultVehicle"] = new System.Text.Json.Nodes.JsonObject
-            {
-                ["type"] = "Грузовой автомобиль", ["ownership"] = "1", ["capacityTonnes"] = 5, ["volumeM3"] = 20, ["brand"] = "ГАЗель",
-            };
-            await agent.PutAsync("etrn/settings", settings);
-            var drafts = await agent.PostAsync($"etrn/shipments/{shipmentId}/drafts", new
-            {
-                productMeasures = new[] { new { productId, grossKg = 0.55m, netKg = 0.5m, volumeM3 = 0.0006m, unitsPerPackage = 12m } },
-            });
-            var document = drafts.ValueKind == JsonValueKind.Array ? drafts[0] : drafts;
-            var id = document.GetProperty("document").GetProperty("id").GetGuid();
-            await agent.PostAsync($"etrn/documents/{id}/submit");
+            var (shipmentId, id) = await SubmittedWaybillAsync(sklad);
             var refreshed = await agent.PostAsync($"etrn/documents/{id}/refresh");
             Assert.NotEqual("DRAFT", refreshed.GetProperty("stage").GetString());
 
@@ -126,6 +153,54 @@ public sealed class DispatchJobTests
             Assert.True(seller.GetProperty("created").GetBoolean());
             Assert.Contains((await agent.GetAsync("edo/titles")).EnumerateArray(),
                 t => t.GetProperty("operationId").GetGuid() == seller.GetProperty("operation").GetProperty("operationId").GetGuid());
+        }
+        finally { await sklad.DisposeAsync(); }
+    }
+
+    [Fact]
+    public async Task An_outgoing_waybill_follows_the_carriers_t2_to_the_next_stage()
+    {
+        var sklad = new SkladAgent();
+        await sklad.InitializeAsync();
+        try
+        {
+            var (_, id) = await SubmittedWaybillAsync(sklad);
+            // The stand-ins' carrier answers with T2 and T4, the customer with T3: none of them is ours to build.
+            var document = await RefreshedAsync(sklad.Host, id, "Completed");
+            Assert.Equal("Completed", document.GetProperty("stage").GetString());
+            Assert.False(string.IsNullOrEmpty(document.GetProperty("waybillUid").GetString()));
+            Assert.Equal(["T2", "T3", "T4"], document.GetProperty("titles").EnumerateArray()
+                .Where(t => t.GetProperty("origin").GetString() == "Counterparty").Select(t => t.GetProperty("kind").GetString()));
+        }
+        finally { await sklad.DisposeAsync(); }
+    }
+
+    [Fact]
+    public async Task An_incoming_waybill_linked_to_its_receipt_gets_its_t3_built_and_sent()
+    {
+        var sklad = new SkladAgent();
+        await sklad.InitializeAsync();
+        try
+        {
+            var agent = sklad.Host;
+            var received = await sklad.ReceivedAsync();
+            var measures = new JsonObject();
+            foreach (var line in received.GetProperty("lines").EnumerateArray())
+                measures[line.GetProperty("productId").GetString()!] = new JsonObject { ["grossKg"] = 1.05m, ["unitsPerPackage"] = 12m };
+            await EtrnSettingsAsync(agent, measures);
+            // The agent's background round takes the incoming waybills in.
+            var id = Guid.Empty;
+            for (var i = 0; i < 30 && id == Guid.Empty; i++, await Task.Delay(1000))
+                id = (await agent.GetAsync("etrn/documents")).EnumerateArray()
+                    .Where(d => d.GetProperty("number").GetString() == "ТН-501").Select(d => d.GetProperty("id").GetGuid()).FirstOrDefault();
+
+            await agent.PostAsync($"etrn/documents/{id}/receipt", new { taskId = received.GetProperty("id").GetGuid() });
+            await agent.PostAsync($"etrn/documents/{id}/submit");
+            // Our T3 accepted, the stand-ins' carrier answers with T4.
+            var document = await RefreshedAsync(agent, id, "Completed");
+            Assert.Equal("Completed", document.GetProperty("stage").GetString());
+            Assert.Contains(document.GetProperty("titles").EnumerateArray(), t => t.GetProperty("kind").GetString() == "T3"
+                && t.GetProperty("origin").GetString() == "Ours" && t.GetProperty("status").GetString() == "Succeeded");
         }
         finally { await sklad.DisposeAsync(); }
     }
