@@ -141,7 +141,13 @@ public static class AgentRegistration
         services.AddSingleton<RegulatoryProfileService>();
         services.AddSingleton<ChestnyZnakProfileSync>();
         services.AddSingleton<RegulatoryRulePackService>();
-        services.AddSingleton<RegulatoryPlanningService>();
+        // Раздел RegulatoryPlanner читается к каждому плану; без OrganizationInn — ИНН организации из мастера.
+        services.AddSingleton(sp => ActivatorUtilities.CreateInstance<RegulatoryPlanningService>(sp, (Func<RegulatoryPlannerOptions>)(() =>
+        {
+            var options = configuration.GetSection(RegulatoryPlannerOptions.Section).Get<RegulatoryPlannerOptions>() ?? new();
+            if (string.IsNullOrWhiteSpace(options.OrganizationInn)) options.OrganizationInn = sp.GetRequiredService<SetupService>().Organization.Inn;
+            return options;
+        })));
         services.AddSingleton<ChestnyZnakAcceptanceService>();
 
         // Обслуживание.

@@ -56,7 +56,8 @@ public static class RegulatoryAdminApi
 
         // Plan a per-operation acceptance.
         admin.MapPost("/integrations/chestny-znak/acceptances",
-            async (PlanAcceptanceRequest r, ChestnyZnakAcceptanceService acceptance, ITaskRepository tasks, CancellationToken ct) =>
+            async (PlanAcceptanceRequest r, ChestnyZnakAcceptanceService acceptance, ITaskRepository tasks,
+                RegulatoryPlanningService planner, CancellationToken ct) =>
             {
                 // A missing transferDate throws ArgumentException rather than returning a 400,
                 // unlike the other required fields, which are passed on as empty strings.
@@ -66,6 +67,8 @@ public static class RegulatoryAdminApi
                     r.ProductGroup, r.DocumentNumber, r.DocumentDate,
                     r.TurnoverType, RegulatoryPlanningService.ParseEnum<ZennoZo.Domain.Regulation.Planning.BusinessTransaction>(r.Transaction),
                     r.SenderCountry), "admin@local", ct);
+                // The planned Честный ЗНАК action is linked to the operation made for it.
+                await planner.LinkSubjectAsync(result.Operation.TaskId, ct);
                 // The task number is only for display; if the task is not found it is null and the
                 // response is still returned.
                 var taskNumber = (await tasks.FindByIdAsync(result.Operation.TaskId, ct))?.Number;

@@ -18,7 +18,7 @@ public sealed class PlanningJobTests
             new RegulatoryRulePackService(new SqliteRulePackRepository(rig.Db), rig.Get<IAuditLog>(), rig.Clock),
             rig.Get<ITaskRepository>(), rig.Get<IShipmentRepository>(), rig.Get<IOperationRepository>(),
             rig.Get<RegulatoryProfileService>(), rig.Clock, new SqliteOneCMasterDataRepository(rig.Db),
-            new RegulatoryPlannerOptions { Transaction = transaction });
+            () => new RegulatoryPlannerOptions { Transaction = transaction });
 
     [Fact]
     public async Task A_confirmed_receipt_is_planned_once_and_its_actions_link_to_the_operations_already_made()

@@ -26,9 +26,12 @@ public sealed class SkladAgent : IAsyncLifetime
 
     public AgentHost Host { get; private set; } = null!;
 
+    /// <summary>The settings the agent starts with; a test may add its own.</summary>
+    public Dictionary<string, string?> Settings { get; init; } = new() { ["ExternalOperations:WorkerIntervalSeconds"] = "1" };
+
     public async Task InitializeAsync()
     {
-        Host = await AgentHost.StartAsync(new Dictionary<string, string?> { ["ExternalOperations:WorkerIntervalSeconds"] = "1" });
+        Host = await AgentHost.StartAsync(Settings);
         // The sample task's GTINs fail their check digit, so a marking code on them would not parse.
         var lines = Host.Stubs.Data["onec"]!["tasks"]![0]!["lines"]!.AsArray();
         (lines[0]!["gtin"], lines[0]!["quantity"]) = (MarkedGtin, 1);

@@ -36,7 +36,7 @@ public sealed class RegulatoryPlanningService
     private readonly RegulatoryProfileService _regulation;
     private readonly IClock _clock;
     private readonly IOneCMasterDataRepository? _masterData;
-    private readonly RegulatoryPlannerOptions _options;
+    private readonly Func<RegulatoryPlannerOptions> _options;
     private readonly IEtrnActionLinker? _etrn;
     private readonly IMercuryActionLinker? _mercury;
 
@@ -49,7 +49,7 @@ public sealed class RegulatoryPlanningService
         RegulatoryProfileService regulation,
         IClock clock,
         IOneCMasterDataRepository? masterData = null,
-        RegulatoryPlannerOptions? options = null,
+        Func<RegulatoryPlannerOptions>? options = null,
         IEtrnActionLinker? etrn = null,
         IMercuryActionLinker? mercury = null)
     {
@@ -61,7 +61,7 @@ public sealed class RegulatoryPlanningService
         _regulation = regulation;
         _clock = clock;
         _masterData = masterData;
-        _options = options ?? new RegulatoryPlannerOptions();
+        _options = options ?? (() => new RegulatoryPlannerOptions());
         _etrn = etrn;
         _mercury = mercury;
     }
@@ -94,9 +94,10 @@ public sealed class RegulatoryPlanningService
             party = new PlanningParty(known.Counterparty.Name, known.Counterparty.Inn, known.Counterparty.CountryCode, "1С");
         party ??= new PlanningParty("поставщик не указан");
 
-        var stated = supplier?.Transaction is { } t && t != BusinessTransaction.Unknown ? t : _options.Transaction;
+        var options = _options();
+        var stated = supplier?.Transaction is { } t && t != BusinessTransaction.Unknown ? t : options.Transaction;
         var (transaction, why) = BusinessTransactions.Derive(
-            stated, supplier?.StatedBy ?? "настройки", party, inbound: true, _options.OrganizationInn ?? "");
+            stated, supplier?.StatedBy ?? "настройки", party, inbound: true, options.OrganizationInn ?? "");
 
         var operation = RegulatedOperations.From(task.Type);
         var lines = new List<PlanningLine>(task.Lines.Count);
@@ -109,7 +110,7 @@ public sealed class RegulatoryPlanningService
         }
 
         return new WarehouseEvent(type, WarehouseEvent.TaskSubject, task.Id, task.Number, at,
-            [OurRole.Recipient], _options.ReceiptTransport,
+            [OurRole.Recipient], options.ReceiptTransport,
             [new PlanningConsignment("supplier", $"поставка {task.Number}", party, transaction, why, lines)]);
     }
 
@@ -169,8 +170,10 @@ public sealed class RegulatoryPlanningService
             foreach (var action in plan.Actions.Where(a => a.OperationId is null && a.Outcome == PlannedActionOutcome.Required))
             {
                 if (KindOf(action) is not { } kind) continue;
+                // Операция Честного ЗНАКа заводится на товарную группу, прочие — на партию.
+                var subject = action.System == ExternalSystem.ChestnyZnak ? action.ProductGroup : action.Consignment;
                 var operation = operations.FirstOrDefault(o => o.Kind == kind
-                    && (o.Subject is null || action.Consignment is null || o.Subject == action.Consignment));
+                    && (o.Subject is null || subject is null || o.Subject == subject));
                 if (operation is not null)
                     await _plans.LinkOperationAsync(action.Id, operation.Id, ct);
             }
@@ -253,11 +256,12 @@ public sealed class RegulatoryPlanningService
         IReadOnlyList<StopFacts> stops, DateTimeOffset at, CancellationToken ct)
     {
         var consignments = new List<PlanningConsignment>(stops.Count);
+        var options = _options();
         foreach (var stop in stops)
         {
             var party = new PlanningParty(stop.Destination.Name, stop.Destination.Ids.Inn, null, "отгрузка");
             var (transaction, why) = BusinessTransactions.Derive(
-                _options.Transaction, "настройки", party, inbound: false, _options.OrganizationInn ?? "");
+                options.Transaction, "настройки", party, inbound: false, options.OrganizationInn ?? "");
             var lines = new List<PlanningLine>(stop.Lines.Count);
             foreach (var line in stop.Lines)
             {
