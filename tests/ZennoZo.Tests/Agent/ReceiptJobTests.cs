@@ -50,7 +50,7 @@ public sealed class ReceiptJobTests
     [Fact]
     public async Task The_planned_chestny_znak_acceptance_follows_the_operation_sent_for_it()
     {
-        // ЭТрН is left out: on the stand-in its pass stops on a UNIQUE constraint and ends the worker's round before the queue is sent.
+        // ЭТрН is left out: its event poll holds each worker round for at least 10 s.
         var sklad = new SkladAgent { Settings = { ["Etrn:Provider"] = "none" } };
         await sklad.InitializeAsync();
         try
