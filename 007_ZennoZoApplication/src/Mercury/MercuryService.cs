@@ -248,6 +248,18 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         var links = (await _repository.ListProductLinksAsync(ct))
             .ToDictionary(l => l.ProductId);
         var incoming = await _repository.ListIncomingAsync(null, ct);
+        foreach (var (task, lines) in await ReceiptsWaitingAsync(ct))
+        {
+            if (await BuildReceiptContextAsync(lines, task, null, incoming, links, ct) is { } context)
+                result.Add(context);
+        }
+        return result;
+    }
+
+    /// <summary>Accepted receipts (and returns) whose current plan requires Merkuriy, with those lines.</summary>
+    private async Task<List<(WarehouseTask Task, IReadOnlySet<int> Lines)>> ReceiptsWaitingAsync(CancellationToken ct)
+    {
+        var result = new List<(WarehouseTask Task, IReadOnlySet<int> Lines)>();
         // Only the first 500 current plans are considered.
         foreach (var plan in await _plans.ListCurrentAsync(500, ct))
         {
@@ -262,8 +274,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             // A plan whose task no longer exists yields no context.
             if (await _tasks.FindByIdAsync(plan.SubjectId, ct) is not { } task)
                 continue;
-            if (await BuildReceiptContextAsync(lines, task, null, incoming, links, ct) is { } context)
-                result.Add(context);
+            result.Add((task, lines));
         }
         return result;
     }
@@ -280,18 +291,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             && d.MatchState is IncomingVsdMatchState.Unmatched or IncomingVsdMatchState.NeedsReview).ToList();
         if (waiting.Count == 0) return 0;
         var links = (await _repository.ListProductLinksAsync(ct)).ToDictionary(l => l.ProductId);
-        var receipts = new List<(WarehouseTask Task, IReadOnlySet<int> Lines)>();
-        foreach (var plan in await _plans.ListCurrentAsync(500, ct))
-        {
-            if (plan.EventType is not (WarehouseEventType.ReceiptAccepted
-                or WarehouseEventType.ReturnReceived)) continue;
-            var lines = plan.Actions
-                .Where(a => a.System == ExternalSystem.Mercury
-                    && a.Outcome == PlannedActionOutcome.Required)
-                .SelectMany(a => a.Lines).ToHashSet();
-            if (lines.Count > 0 && await _tasks.FindByIdAsync(plan.SubjectId, ct) is { } task)
-                receipts.Add((task, lines));
-        }
+        var receipts = await ReceiptsWaitingAsync(ct);
 
         var matched = 0;
         foreach (var doc in waiting)
