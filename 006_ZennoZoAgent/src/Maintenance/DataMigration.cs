@@ -74,7 +74,8 @@ public static class DataMigration
                 throw new MaintenanceException($"{to} already has СкладСкан data that did not come from {from}. "
                     + "Refusing to overwrite it; use --force to keep it aside and replace it.", 3);
 
-            // The old service data is worth keeping: it may pair devices that existed before this migration.
+            // The old service data is worth keeping: it may pair devices that existed before this migration,
+            // and its config/ holds the wizard's settings that the copy below overwrites.
             var keep = Path.Combine(to, "backups", $"pre-migrate-{now.ToLocalTime():yyyyMMdd-HHmmss}");
             Directory.CreateDirectory(keep);
             if (File.Exists(targetDb))
@@ -83,6 +84,7 @@ public static class DataMigration
             {
                 if (File.Exists(Path.Combine(to, file))) File.Copy(Path.Combine(to, file), Path.Combine(keep, file), true);
             }
+            CopyDirectory(Path.Combine(to, "config"), Path.Combine(keep, "config"));
             // A connection that touched that data would still hold its file open: free it before replacing.
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             output.WriteLine($"Existing service data kept in {keep}");
@@ -159,16 +161,8 @@ public static class DataMigration
 
         // The wizard's settings (organisation, 1С, Astral) travel as they are; protected secrets are not re-protected.
         var sourceConfig = Path.Combine(from, "config");
-        if (Directory.Exists(sourceConfig))
-        {
-            foreach (var file in Directory.GetFiles(sourceConfig, "*", SearchOption.AllDirectories))
-            {
-                var copy = Path.Combine(to, "config", Path.GetRelativePath(sourceConfig, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-                File.Copy(file, copy, true);
-            }
+        if (CopyDirectory(sourceConfig, Path.Combine(to, "config")))
             output.WriteLine("Setup settings (config/) kept.");
-        }
 
         var license = Path.Combine(from, "license-state.dat");
         if (File.Exists(license))
@@ -218,6 +212,19 @@ public static class DataMigration
             return document.RootElement.TryGetProperty("installationId", out var id) ? id.GetString() : null;
         }
         catch (JsonException) { return null; }
+    }
+
+    /// <summary>Copies a directory's files, subfolders included; false when there is no such directory.</summary>
+    private static bool CopyDirectory(string directory, string target)
+    {
+        if (!Directory.Exists(directory)) return false;
+        foreach (var file in Directory.GetFiles(directory, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(target, Path.GetRelativePath(directory, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy, true);
+        }
+        return true;
     }
 
     private static string Fingerprint(string pfxPath)

@@ -183,8 +183,9 @@ public sealed class DispatchJobTests
         {
             var agent = sklad.Host;
             var (shipmentId, id) = await SubmittedWaybillAsync(sklad);
-            var refreshed = await agent.PostAsync($"etrn/documents/{id}/refresh");
-            Assert.NotEqual("DRAFT", refreshed.GetProperty("stage").GetString());
+            // The platform takes T1 a moment after the submit; the carrier's T2 may already have moved it past Issued.
+            var refreshed = await RefreshedAsync(agent, id, "Issued");
+            Assert.NotEqual("Draft", refreshed.GetProperty("stage").GetString());
 
             await agent.PutAsync("edo/settings", new
             {
