@@ -241,7 +241,9 @@ public sealed class DispatchJobTests
                     .Where(d => d.GetProperty("number").GetString() == "ТН-501").Select(d => d.GetProperty("id").GetGuid()).FirstOrDefault();
 
             await agent.PostAsync($"etrn/documents/{id}/receipt", new { taskId = received.GetProperty("id").GetGuid() });
-            await agent.PostAsync($"etrn/documents/{id}/submit");
+            // The background round queues the prepared T3 too; a submit that it overtook (409) leaves the sending to it.
+            var submitted = await agent.Client.PostAsync($"etrn/documents/{id}/submit", null);
+            Assert.True(submitted.IsSuccessStatusCode || submitted.StatusCode == System.Net.HttpStatusCode.Conflict, await submitted.Content.ReadAsStringAsync());
             // Our T3 accepted, the stand-ins' carrier answers with T4.
             var document = await RefreshedAsync(agent, id, "Completed");
             Assert.Equal("Completed", document.GetProperty("stage").GetString());
