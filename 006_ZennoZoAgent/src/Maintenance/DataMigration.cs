@@ -160,8 +160,7 @@ public static class DataMigration
         }
 
         // The wizard's settings (organisation, 1С, Astral) travel as they are; protected secrets are not re-protected.
-        var sourceConfig = Path.Combine(from, "config");
-        if (CopyDirectory(sourceConfig, Path.Combine(to, "config")))
+        if (CopyDirectory(Path.Combine(from, "config"), Path.Combine(to, "config")))
             output.WriteLine("Setup settings (config/) kept.");
 
         var license = Path.Combine(from, "license-state.dat");

@@ -92,15 +92,15 @@ public sealed class AgentHost : IAsyncDisposable
         return new AgentHost(stubs, certificate, directory, factory);
     }
 
-    public async Task<JsonElement> GetAsync(string path) => await Read(await Client.GetAsync(path));
+    public async Task<JsonElement> GetAsync(string path) => await Json(await Client.GetAsync(path));
 
     public async Task<JsonElement> PostAsync(string path, object? body = null) =>
-        await Read(await Client.PostAsJsonAsync(path, body ?? new { }));
+        await Json(await Client.PostAsJsonAsync(path, body ?? new { }));
 
-    public async Task<JsonElement> PutAsync(string path, object body) => await Read(await Client.PutAsJsonAsync(path, body));
+    public async Task<JsonElement> PutAsync(string path, object body) => await Json(await Client.PutAsJsonAsync(path, body));
 
     /// <summary>The answer's JSON; a failure shows its body.</summary>
-    static async Task<JsonElement> Read(HttpResponseMessage response)
+    public static async Task<JsonElement> Json(HttpResponseMessage response)
     {
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {text}");

@@ -130,12 +130,7 @@ public sealed class SkladAgent : IAsyncLifetime
     }
 
     /// <summary>The body of a successful answer; anything else fails with the answer's text.</summary>
-    public static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
-    }
+    public static Task<JsonElement> Json(HttpResponseMessage response) => AgentHost.Json(response);
 
     /// <summary>The problem code of a refused answer, after checking its status.</summary>
     public static async Task<string?> Problem(HttpResponseMessage response, int status)
