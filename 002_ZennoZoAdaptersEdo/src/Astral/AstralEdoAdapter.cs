@@ -371,9 +371,9 @@ public sealed class AstralEdoAdapter(
                 File(request.Signature, "SignDocumentFile", request.FileName + ".sig", "application/octet-stream")
             }, false, ct);
         if (!r.Succeeded) return r.Error!;
-        // Parsed directly instead of through Json, so a non-JSON 2xx body would throw a
-        // JsonException out of this method.
-        var arr = JsonNode.Parse(r.Value!.Text) as JsonArray;
+        // Parsed through Json, so a non-JSON 2xx body yields no docflow id and is reported
+        // below as possibly applied.
+        var arr = Json(r.Value!.Text) as JsonArray;
         var d = arr?.OfType<JsonObject>().FirstOrDefault();
         var docflowId = Str(d, "docflowId");
         if (string.IsNullOrWhiteSpace(docflowId))
