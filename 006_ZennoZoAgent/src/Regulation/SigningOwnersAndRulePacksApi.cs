@@ -38,7 +38,9 @@ public static class SigningOwnersAndRulePacksApi
                     learnedAt = o.LearnedAt,
                     confirmedAt = o.ConfirmedAt,
                     confirmedBy = o.ConfirmedBy,
-                    hasPrivateKey = trays.Any(t => t.Verified && t.Sid.Equals(o.UserSid, StringComparison.OrdinalIgnoreCase)),
+                    hasPrivateKey = trays.Any(t => t.Verified && t.Sid.Equals(o.UserSid, StringComparison.OrdinalIgnoreCase)
+                        && (t.Response?.Certificates ?? []).Any(c => c.HasPrivateKey
+                            && string.Equals(SigningCertificates.Normalize(c.Thumbprint), o.Thumbprint, StringComparison.OrdinalIgnoreCase))),
                 }),
                 trays = trays.Select(t => new
                 {
