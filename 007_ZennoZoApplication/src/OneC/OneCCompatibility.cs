@@ -69,15 +69,15 @@ public static class OneCCompatibilityReport
     /// <summary>«1С: Управление торговлей 11.5»; для прочих редакций синоним (или имя) конфигурации с версией.</summary>
     public static string DisplayName(OneCEdition edition, OneCConfigurationInfo configuration)
     {
-        var minor = (configuration.Version ?? "").Split('.');
-        var releaseLine = minor.Length < 2 ? (configuration.Version ?? "") : $"{minor[0]}.{minor[1]}";
+        var minor = (configuration?.Version ?? "").Split('.');
+        var releaseLine = minor.Length < 2 ? (configuration?.Version ?? "") : $"{minor[0]}.{minor[1]}";
         return edition switch
         {
             OneCEdition.UT11 => $"1С: Управление торговлей {releaseLine}".Trim(),
             OneCEdition.KA2 => $"1С: Комплексная автоматизация {releaseLine}".Trim(),
             OneCEdition.ERP2 => $"1С: ERP Управление предприятием {releaseLine}".Trim(),
-            _ => ($"{(string.IsNullOrWhiteSpace(configuration.Synonym) ? configuration.Name : configuration.Synonym)}"
-                + $" {configuration.Version}").Trim(),
+            _ => ($"{(string.IsNullOrWhiteSpace(configuration?.Synonym) ? configuration?.Name : configuration?.Synonym)}"
+                + $" {configuration?.Version}").Trim(),
         };
     }
 
