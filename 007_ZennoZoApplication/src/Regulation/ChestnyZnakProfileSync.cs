@@ -300,9 +300,9 @@ public sealed class ChestnyZnakProfileSync
                 && (productId is not null || p.Gtin == gtin14))
             .ToList();
 
-        // A card without a product group is treated like no card. Nothing is superseded, and the
-        // profile already in force is returned as it was.
-        if (!check.Found || check.ProductGroup is null)
+        // A card without a product group, or not ready for circulation, is treated like no card.
+        // Nothing is superseded, and the profile already in force is returned as it was.
+        if (!check.Found || check.ProductGroup is null || !check.ReadyForCirculation)
         {
             // §2: no card — not "не обязательно". The products stay mandatorily marked
             // by whatever source said so, and what the register says is its own line on the

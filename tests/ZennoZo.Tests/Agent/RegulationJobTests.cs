@@ -33,6 +33,9 @@ public sealed class RegulationJobTests
 
         var refreshed = await agent.PostAsync("regulatory-profiles/chestny-znak/refresh", new { gtin = Milk });
         Assert.Equal(Milk, Assert.Single(refreshed.EnumerateArray()).GetProperty("gtin").GetString());
+        // A card that is not ready for circulation writes no profile.
+        var notReady = await agent.PostAsync("regulatory-profiles/chestny-znak/refresh", new { gtin = "04600000000039" });
+        Assert.Equal("NOT_FOUND", Assert.Single(notReady.EnumerateArray()).GetProperty("status").GetString());
         var history = await agent.GetAsync($"regulatory-profiles/history?gtin={Milk}");
         Assert.True(history.GetProperty("chestnyZnakConfigured").GetBoolean());
         Assert.NotEqual(System.Text.Json.JsonValueKind.Null, history.GetProperty("lastCheck").ValueKind);
