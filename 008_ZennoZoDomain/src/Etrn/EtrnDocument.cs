@@ -389,8 +389,9 @@ public sealed class EtrnDocument
             title.AttachFile(file.FileName, file.Xml, file.Signature);
         _titles.Add(title);
         // The stage moves past this title right away, since the operator has already reported it
-        // signed.
-        Stage = EtrnStateMachine.StageAfter(kind);
+        // signed; a pending cancellation keeps its stage until the operator answers it.
+        if (Stage != EtrnDocumentStage.CancelRequested)
+            Stage = EtrnStateMachine.StageAfter(kind);
         NextCheckAt = null;
         Record(at, EtrnEventKind.CounterpartyTitle, kind, EtrnStateMachine.RoleOf(kind).ToString(),
             providerStatus + (providerTitleId is null ? "" : $" ({providerTitleId})"));
