@@ -237,7 +237,8 @@ public sealed class WarehouseTask
         // Automatic shortages and excesses detected from the counts are reassessed at the next completion.
         _discrepancies.RemoveAll(d =>
             d.IsOpen && d.IsAutomatic && d.RawPayload is null &&
-            d.Type is DiscrepancyType.Shortage or DiscrepancyType.Excess);
+            (d.Type == DiscrepancyType.Shortage
+             || (d.Type == DiscrepancyType.Excess && Type == WarehouseTaskType.Inventory)));
     }
 
     /// <summary>Confirm the physical result after the review, with discrepancies settled.</summary>
@@ -432,8 +433,13 @@ public sealed class WarehouseTask
             return (ScanResult.UnexpectedProduct, null, 0, 0);
 
         // Scans fill the first matching line that still has room. When every match is full, the
-        // first match takes the scan, so the overflow is judged against that line.
-        var line = matches.FirstOrDefault(l => l.RemainingQuantity > 0) ?? matches[0];
+        // first match takes the scan, so the overflow is judged against that line. A marking code
+        // goes first to a marked line with room that expects it.
+        var line = (code.Kind == CodeKind.MarkingCode
+                       ? matches.FirstOrDefault(l => l.Mode != ReconciliationMode.Quantity
+                           && l.RemainingQuantity > 0 && l.ExpectsCode(code.IdentityKey!))
+                       : null)
+                   ?? matches.FirstOrDefault(l => l.RemainingQuantity > 0) ?? matches[0];
 
         if (line.Mode != ReconciliationMode.Quantity && code.Kind != CodeKind.MarkingCode)
         {

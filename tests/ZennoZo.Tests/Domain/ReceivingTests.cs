@@ -31,6 +31,10 @@ public sealed class ReceivingTests
         Assert.Equal(WarehouseTaskStatus.NeedsReview, task.FinishScanning("кладовщик", T));
         var excess = Assert.Single(task.Discrepancies);
         Assert.Equal((DiscrepancyType.Excess, 2m), (excess.Type, excess.Quantity));
+        // Back to scanning and done again: the excess found at scan time is still there.
+        task.ReturnToScanning();
+        Assert.Equal(WarehouseTaskStatus.NeedsReview, task.FinishScanning("кладовщик", T));
+        Assert.Equal(excess, Assert.Single(task.Discrepancies));
         task.ResolveDiscrepancy(excess.Id, DiscrepancyResolution.Accepted, "старший", T);
         task.ConfirmAfterReview("старший", T);
         Assert.Equal(WarehouseTaskStatus.PhysicallyConfirmed, task.Status);
@@ -73,6 +77,20 @@ public sealed class ReceivingTests
         task.ConfirmAfterReview("старший", T);
 
         Assert.Equal(new[] { "010400638133393121AAA0001" }, PutAwayPlanner.Plan(task).Single().MarkedCodes);
+    }
+
+    [Fact]
+    public void A_marking_code_goes_to_the_line_of_the_same_product_that_expects_it()
+    {
+        var rig = new DomainRig();
+        var product = Guid.NewGuid();
+        var task = Started(rig,
+            new TaskLineSpec(1, product, "Сыр", "04006381333931", "шт", 1, ReconciliationMode.Individual, ExpectedCodes: ["010400638133393121AAA0001"]),
+            new TaskLineSpec(2, product, "Сыр", "04006381333931", "шт", 1, ReconciliationMode.Individual, ExpectedCodes: ["010400638133393121AAA0002"]));
+
+        var scan = task.RegisterScan(new ScanInput(Guid.NewGuid(), Device, "010400638133393121AAA0002\u001D", T), T);
+        Assert.Equal((ScanResult.Match, (int?)2), (scan.Result, scan.LineNo));
+        Assert.Empty(task.Discrepancies);
     }
 
     [Fact]
