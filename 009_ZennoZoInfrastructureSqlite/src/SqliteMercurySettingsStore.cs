@@ -25,6 +25,7 @@ public sealed class SqliteMercurySettingsStore : IMercurySettingsStore
     private MercurySettings _defaults;
     private readonly object _gate;
     private MercurySettings _current;
+    private long _version;
 
     public SqliteMercurySettingsStore(SqliteDatabase db, MercurySettings defaults)
     {
@@ -50,6 +51,9 @@ public sealed class SqliteMercurySettingsStore : IMercurySettingsStore
     public async Task<MercurySettings> LoadAsync(CancellationToken ct = default)
     {
         MercurySettings settings;
+        long version;
+        lock (_gate)
+            version = _version;
         try
         {
             await using var lease = await _db.LeaseAsync(ct);
@@ -67,9 +71,15 @@ public sealed class SqliteMercurySettingsStore : IMercurySettingsStore
             // следующее обращение снова попробовало прочитать настройки из БД.
             return _defaults.Clone();
         }
-        // The cache is set only after a successful read, never on the failure path.
+        // The cache is set only after a successful read, never on the failure path, and only
+        // if no save updated it while the read was running.
         lock (_gate)
-            _current = settings;
+        {
+            if (_version == version)
+                _current = settings;
+            else
+                settings = _current;
+        }
         return settings;
     }
 
@@ -92,7 +102,10 @@ ON CONFLICT (Id) DO UPDATE SET Settings = excluded.Settings, UpdatedAt = exclude
             await cmd.ExecuteNonQueryAsync(ct);
             // A clone is cached, so later edits to the caller's object do not leak into Current.
             lock (_gate)
+            {
                 _current = settings.Clone();
+                _version++;
+            }
         }, ct);
     }
 }
