@@ -17,6 +17,7 @@ public sealed class SqliteEdoSettingsStore : IEdoSettingsStore
     private readonly EdoSettings _defaults;
     private readonly object _gate = new();
     private EdoSettings? _current;
+    private long _version;
 
     public SqliteEdoSettingsStore(SqliteDatabase db, EdoSettings defaults)
     {
@@ -34,6 +35,8 @@ public sealed class SqliteEdoSettingsStore : IEdoSettingsStore
     public async Task<EdoSettings> LoadAsync(CancellationToken ct = default)
     {
         EdoSettings loaded;
+        long version;
+        lock (_gate) version = _version;
         try
         {
             await using var lease = await _db.LeaseAsync(ct);
@@ -49,7 +52,12 @@ public sealed class SqliteEdoSettingsStore : IEdoSettingsStore
             // was, so the next read tries the database again.
             return _defaults.Clone();
         }
-        lock (_gate) _current = loaded;
+        // A save that updated the cache while this read ran keeps its settings.
+        lock (_gate)
+        {
+            if (_version == version) _current = loaded;
+            else loaded = _current!;
+        }
         return loaded;
     }
 
@@ -70,7 +78,11 @@ ON CONFLICT (Id) DO UPDATE SET Settings = excluded.Settings, UpdatedAt = exclude
             await cmd.ExecuteNonQueryAsync(ct);
             // A clone is cached so later edits to the caller's object don't change the cached
             // settings.
-            lock (_gate) _current = settings.Clone();
+            lock (_gate)
+            {
+                _current = settings.Clone();
+                _version++;
+            }
         }, ct);
     }
 }

@@ -24,6 +24,7 @@ public sealed class SqliteEtrnSettingsStore : IEtrnSettingsStore
     private EtrnSettings _defaults;          // defaults when no row exists
     private readonly object _gate = new();
     private EtrnSettings? _current;
+    private long _version;
 
     public SqliteEtrnSettingsStore(SqliteDatabase db, EtrnSettings defaults)
     {
@@ -48,6 +49,9 @@ public sealed class SqliteEtrnSettingsStore : IEtrnSettingsStore
 
     public async Task<EtrnSettings> LoadAsync(CancellationToken ct = default)
     {
+        long version;
+        lock (_gate)
+            version = _version;
         await using var leaseA = await _db.LeaseAsync(ct);
         await using var cmdA = leaseA.Command("SELECT Settings FROM EtrnSettings WHERE Id = 1;");
         EtrnSettings etrnSettings;
@@ -66,9 +70,13 @@ public sealed class SqliteEtrnSettingsStore : IEtrnSettingsStore
             // JsonException and propagates to the caller.
             return _defaults.Clone(); // table not available yet; the snapshot is left unset
         }
+        // A save that updated the snapshot while this read ran keeps its settings.
         lock (_gate)
         {
-            _current = etrnSettings;
+            if (_version == version)
+                _current = etrnSettings;
+            else
+                etrnSettings = _current!;
         }
         return etrnSettings;
     }
@@ -92,6 +100,7 @@ public sealed class SqliteEtrnSettingsStore : IEtrnSettingsStore
                 // readers. It is set before the transaction commits, so a failed commit leaves it
                 // ahead of the stored row.
                 _current = settings.Clone();
+                _version++;
             }
         }, ct);
 }
