@@ -33,7 +33,7 @@ public static class OneCIntegrationApi
         reason = s.Capabilities?.Reason,
         editionCode = s.Capabilities is null ? null : OneCCompatibilityReport.Code(s.Capabilities.Edition),
         source = s.Capabilities?.Source.ToString().ToUpperInvariant(),
-        configuration = s.Capabilities is null ? null : new
+        configuration = s.Capabilities?.Configuration is null ? null : new
         {
             name = s.Capabilities.Configuration.Name,
             synonym = s.Capabilities.Configuration.Synonym,
