@@ -1,4 +1,4 @@
-// Stand-in for the Честный ЗНАК True API (ГИС МТ), as 001's TrueApiClient and ChestnyZnakAdapter call it.
+// Stand-in for the Честный ЗНАК True API (ГИС МТ), as ZennoZo.Adapters.ChestnyZnak's TrueApiClient and ChestnyZnakAdapter call it.
 // Base URL for the agent: ChestnyZnak:BaseUrl = http://127.0.0.1:PORT/crpt/ (the client's paths are relative).
 // The paths, query arguments and the fields read come from the client code; the request and answer
 // shapes of auth/key and simpleSignIn, the document record of doc/info and doc/list beyond the fields the

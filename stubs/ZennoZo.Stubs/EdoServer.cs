@@ -1,5 +1,5 @@
 // Stands in for Astral.ЭДО, the REST API of the ЭДО operator «Астрал» (public description:
-// https://astral.ru/api/edo_c/edo_external_openapi.yaml), under /edo, for the calls 002's AstralEdoAdapter
+// https://astral.ru/api/edo_c/edo_external_openapi.yaml), under /edo, for the calls ZennoZo.Adapters.Edo's AstralEdoAdapter
 // makes: token and certificate sign-in, abonent, counterparties, incoming docflows, a docflow with its
 // documents, the PATCH that drafts the buyer title, AttachActionSign, a new docflow, outgoing search,
 // rejection and cancellation. Organisations and docflows come from the "edo" data section and change

@@ -1,5 +1,5 @@
 // Stands in for the Astral platform (event bus and file store of the ЭПД/ЭТрН exchange, REST with X-API-Key)
-// under /etrn, for the calls 003's AstralPlatformClient makes: events (long poll, unconfirmed, confirm,
+// under /etrn, for the calls ZennoZo.Adapters.Etrn's AstralPlatformClient makes: events (long poll, unconfirmed, confirm,
 // publish) and files (upload, download). Participants and incoming transport documents come from the
 // "etrn" data section. A published epd.doc.send is checked (files, detached signature, the title's КНД)
 // and gets its epd.docflow child, epd.doc.status.info steps up to ПринятВГИС, the docflow's status events

@@ -1,9 +1,9 @@
-// Stand-in for the 1С HTTP service of the ZennoZo extension package (contract "zennozo.1c.v1"), as 005's
+// Stand-in for the 1С HTTP service of the ZennoZo extension package (contract "zennozo.1c.v1"), as ZennoZo.Adapters.OneC's
 // OneCHttpAdapter reads it. Base URL for the agent: the 1С publication root = http://127.0.0.1:PORT/onec/
 // (OneC:BaseUrl / «Мастер настройки → 1С»); paths are relative to it.
 // capabilities, warehouses, products, tasks, counterparties and orders follow the adapter's DTOs (OneCWire:
-// 007's SourceTask, Counterparty and OneCOrder in camelCase); the lists are served as the data file holds
-// them. The write-back is 005's OneCWriteBack:
+// ZennoZo.Application's SourceTask, Counterparty and OneCOrder in camelCase); the lists are served as the data file holds
+// them. The write-back is ZennoZo.Adapters.OneC's OneCWriteBack:
 // POST tasks/{id}/documents with the payload of OneCContract (its "type": ACCEPTANCE, PLACEMENT, PICKING,
 // SHIPMENT) answered with OneCSubmissionResult's fields: 201 recorded, 200 duplicate (a document of that
 // type already stands for the task), 422 refused, 501 switched off — {"error","message"} as the adapter

@@ -10,7 +10,7 @@
 // Requests are read by local element names. Business entities, enterprises, ВСД and stock entries come
 // from the "vetis" data section; a submitted application is applied to them at once and answered
 // IN_PROCESS for "pollsInProcess" polls, then COMPLETED with its result or REJECTED with its errors.
-// Error codes MERC24008/24009/24091/14105 are those 004's fake uses; MERC10xxx are the stand-in's own.
+// Error codes MERC24008/24009/24091/14105 are those ZennoZo.Adapters.Mercury's fake uses; MERC10xxx are the stand-in's own.
 // The agent points Mercury TestEndpoint at http://127.0.0.1:PORT/vetis (ServicePath appended), with the API
 // login/password (HTTP Basic), apiKey and initiator login of the data section and an issuer (business
 // entity) and enterprise GUIDs from its "businessEntities".

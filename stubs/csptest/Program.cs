@@ -1,4 +1,4 @@
-// Stand-in for CryptoPro CSP's csptest, for 011's CsptestCms (Signing:Strategy = Csptest,
+// Stand-in for CryptoPro CSP's csptest, for ZennoZo.Signing's CsptestCms (Signing:Strategy = Csptest,
 // Signing:CsptestPath = the built stubs/csptest program). It takes the arguments CsptestCms builds:
 //   -sfsign -sign -in <file> -out <file> -my|-MY <thumbprint> [-add] [-addsigtime] [-detached] [-password <PIN>] [-silent]
 // signs the file with that certificate from CurrentUser\My (-my) or LocalMachine\My (-MY) through .NET's
