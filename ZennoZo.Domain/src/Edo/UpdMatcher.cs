@@ -44,10 +44,10 @@ public static class UpdMatcher
                 reasons.Add("ИНН поставщика совпадает");
             }
 
-            var updNumber = Normalize(candidate.Number);
+            var candidateNumber = Normalize(candidate.Number);
             // The Length check keeps two blank or all-zero numbers from counting as a match, since
             // both normalize to "".
-            if (updNumber is { Length: > 0 } && updNumber == Normalize(upd.Number))
+            if (candidateNumber is { Length: > 0 } && candidateNumber == Normalize(upd.Number))
             {
                 score += 30;
                 reasons.Add($"номер документа {upd.Number}");

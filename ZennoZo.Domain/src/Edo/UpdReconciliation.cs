@@ -35,7 +35,7 @@ public static class UpdReconciliation
         var listedCodes = upd.Codes.ToHashSet(StringComparer.Ordinal);
 
         // Codeless received pools per product, for the products the UPD accounts by quantity.
-        var product = received
+        var receivedPools = received
             .Where(r => r.Gtin is not null)
             .GroupBy(r => r.Gtin!)
             .ToDictionary(g => g.Key, g => g.Sum(r => r.Accepted));
@@ -74,13 +74,13 @@ public static class UpdReconciliation
                 // Only the codeless pool is reduced by scanned codes, so a product appearing in
                 // both code and quantity lines is not counted twice. A GTIN with no codeless
                 // received row has no pool and is skipped.
-                if (line.Gtin is not null && product.ContainsKey(line.Gtin))
+                if (line.Gtin is not null && receivedPools.ContainsKey(line.Gtin))
                 {
-                    product[line.Gtin] -= taken.Count;
+                    receivedPools[line.Gtin] -= taken.Count;
                     damaged[line.Gtin] -= takenDamaged.Count;
                 }
             }
-            else if (line.Gtin is not null && product.TryGetValue(line.Gtin, out var pool))
+            else if (line.Gtin is not null && receivedPools.TryGetValue(line.Gtin, out var pool))
             {
                 // No codes in the UPD line: deduct the received quantity against it up to the line value;
                 // only the surplus is beyond the document.
@@ -88,7 +88,7 @@ public static class UpdReconciliation
                 // The pool may go negative only through code-line deductions; clamping to zero
                 // above keeps an overdrawn pool from shortening this line twice. Example: pool 7,
                 // line 5 leaves 2 for later lines or surplus.
-                product[line.Gtin] = pool - fromLine;
+                receivedPools[line.Gtin] = pool - fromLine;
                 accepted.Add(new UpdAcceptedLine(line.LineNo, line.Gtin, line.Quantity, fromLine, [], []));
                 if (fromLine < line.Quantity)
                     discrepancies.Add(new UpdDiscrepancy(line.LineNo, line.Gtin, UpdDiscrepancyKind.Shortage, line.Quantity - fromLine, [],
@@ -126,7 +126,7 @@ public static class UpdReconciliation
         // A positive remainder means more arrived than all UPD lines of that product absorbed.
         // Products present in the UPD only by code lines also reach here when their codeless rows
         // exceed the scanned codes.
-        foreach (var (gtin, leftover) in product.Where(p => p.Value > 0))
+        foreach (var (gtin, leftover) in receivedPools.Where(p => p.Value > 0))
         {
             var unexpected = received.Where(r => r.Gtin == gtin).SelectMany(r => r.TakenCodes)
                 .Where(c => !listedCodes.Contains(c)).ToList();

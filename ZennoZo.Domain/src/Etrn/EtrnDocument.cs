@@ -547,8 +547,8 @@ public sealed class EtrnDocument
 
         if (EtrnStateMachine.Previous(kind) is { } previous)
         {
-            var prev = Title(previous)?.Status;
-            if (prev != EtrnTitleStatus.Succeeded)
+            var previousStatus = Title(previous)?.Status;
+            if (previousStatus != EtrnTitleStatus.Succeeded)
                 throw new DomainException("etrn.illegal_transition", $"Title {kind} of {Number} needs {previous} accepted first.");
         }
     }

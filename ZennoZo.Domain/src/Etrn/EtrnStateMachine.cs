@@ -67,7 +67,7 @@ public static class EtrnStateMachine
     /// A target missing from the table, e.g. Prepared, can never be reached.
     /// </summary>
     public static bool CanMove(EtrnTitleStatus from, EtrnTitleStatus to)
-        => Allowed.TryGetValue(to, out var from1) && Array.IndexOf(from1, from) >= 0;
+        => Allowed.TryGetValue(to, out var sources) && Array.IndexOf(sources, from) >= 0;
 
     public static void EnsureMove(EtrnTitleKind kind, EtrnTitleStatus from, EtrnTitleStatus to)
     {

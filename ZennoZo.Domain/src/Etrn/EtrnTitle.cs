@@ -31,19 +31,19 @@ public sealed class EtrnTitle
     {
         // Goes through the constructor so that the hash is recomputed from the stored XML, then
         // overwrites status and history directly without the state machine.
-        var t = new EtrnTitle(s.Kind, s.Origin, s.FileName, s.Xml, s.CreatedAt)
+        var title = new EtrnTitle(s.Kind, s.Origin, s.FileName, s.Xml, s.CreatedAt)
         {
             Status = s.Status, ProviderTitleId = s.ProviderTitleId, CertificateThumbprint = s.CertificateThumbprint,
             SignedAt = s.SignedAt, SubmittedAt = s.SubmittedAt, SettledAt = s.SettledAt,
             Attempts = s.Attempts, NextAttemptAt = s.NextAttemptAt, LastError = s.LastError,
             ProviderStatus = s.ProviderStatus,
         };
-        t._signature = s.Signature;
+        title._signature = s.Signature;
         // Compared only when both hashes exist; a restored title with XML but no stored hash is
         // accepted.
-        if (s.XmlSha256 is not null && t.XmlSha256 is not null && !s.XmlSha256.Equals(t.XmlSha256, StringComparison.OrdinalIgnoreCase))
+        if (s.XmlSha256 is not null && title.XmlSha256 is not null && !s.XmlSha256.Equals(title.XmlSha256, StringComparison.OrdinalIgnoreCase))
             throw new DomainException("etrn.title_tampered", $"Stored title {s.Kind} does not match its SHA-256.");
-        return t;
+        return title;
     }
 
     public EtrnTitleKind Kind { get; }

@@ -156,11 +156,11 @@ public sealed partial class StockLedger
         // Registered only after the placement accepts the reservation, so a refused reserve leaves
         // no reservation behind.
         placement.Reserve(quantity, at);
-        var r = new Reservation(reservationId, placementId, taskId, quantity, quantity, ReservationStatus.Active, at);
-        _reservations[reservationId] = r;
+        var reservation = new Reservation(reservationId, placementId, taskId, quantity, quantity, ReservationStatus.Active, at);
+        _reservations[reservationId] = reservation;
         _changed[placement.Id] = placement;
-        _changedReservations[reservationId] = r;
-        return r;
+        _changedReservations[reservationId] = reservation;
+        return reservation;
     }
 
     /// <summary>
@@ -168,13 +168,13 @@ public sealed partial class StockLedger
     /// </summary>
     public void Release(Guid reservationId, DateTimeOffset at)
     {
-        var r = _reservations.GetValueOrDefault(reservationId)
+        var reservation = _reservations.GetValueOrDefault(reservationId)
             ?? throw new DomainException("reservation.not_found", "Reservation not found.");
         // Single throws if the reservation's placement is not loaded in this ledger.
-        var placement = _placements.Values.Single(p => p.Id == r.PlacementId);
-        placement.Unreserve(r.Release(at), at);
+        var placement = _placements.Values.Single(p => p.Id == reservation.PlacementId);
+        placement.Unreserve(reservation.Release(at), at);
         _changed[placement.Id] = placement;
-        _changedReservations[reservationId] = r;
+        _changedReservations[reservationId] = reservation;
     }
 
     /// <summary>
@@ -183,13 +183,13 @@ public sealed partial class StockLedger
     /// </summary>
     public void ReleasePart(Guid reservationId, decimal quantity, DateTimeOffset at)
     {
-        var r = _reservations.GetValueOrDefault(reservationId)
+        var reservation = _reservations.GetValueOrDefault(reservationId)
             ?? throw new DomainException("reservation.not_found", "Reservation not found.");
-        var placement = _placements.Values.Single(p => p.Id == r.PlacementId);
+        var placement = _placements.Values.Single(p => p.Id == reservation.PlacementId);
         // The reservation is reduced first, so a quantity it refuses never reaches the placement.
-        r.ReleasePart(quantity, at);
+        reservation.ReleasePart(quantity, at);
         placement.Unreserve(quantity, at);
         _changed[placement.Id] = placement;
-        _changedReservations[reservationId] = r;
+        _changedReservations[reservationId] = reservation;
     }
 }

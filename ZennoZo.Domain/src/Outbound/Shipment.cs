@@ -1071,8 +1071,8 @@ public sealed class Shipment
                 }
                 if (_loadedCodes.Contains(c))
                     throw new DomainException("return.unload_first", $"Code {c} is on the vehicle; unload it first.");
-                if (input.StopSequence is { } stopAny && pick.StopSequence != stopAny)
-                    throw new DomainException("return.wrong_stop", $"Code {c} was picked for stop {pick.StopSequence}, not stop {stopAny}.");
+                if (input.StopSequence is { } stopSequence && pick.StopSequence != stopSequence)
+                    throw new DomainException("return.wrong_stop", $"Code {c} was picked for stop {pick.StopSequence}, not stop {stopSequence}.");
                 if (input.StagingLocationId is { } stagingAt && pick.StagingLocationId != stagingAt)
                     throw new DomainException("return.not_at_staging", $"Code {c} waits at another staging location.");
             }
@@ -1087,8 +1087,8 @@ public sealed class Shipment
         {
             if (input.LineNo is not { } no) throw new DomainException("return.line_required", "A quantity return must name its line.");
             line = Line(no);
-            if (input.StopSequence is { } at && line.StopSequence != at)
-                throw new DomainException("return.wrong_stop", $"Line {no} goes to stop {line.StopSequence}, not stop {at}.");
+            if (input.StopSequence is { } stopSequence && line.StopSequence != stopSequence)
+                throw new DomainException("return.wrong_stop", $"Line {no} goes to stop {line.StopSequence}, not stop {stopSequence}.");
             if (line.Tracking == LineTracking.Individual)
                 throw new DomainException("return.codes_required", "Marked goods are returned by scanning each unit's code.");
             if (input.Quantity <= 0m) throw new DomainException("return.invalid_quantity", "Returned quantity must be positive.");
@@ -1132,11 +1132,11 @@ public sealed class Shipment
 
         // Re-hold or record the gap: a live shipment re-reserves the returned units at
         // the bin they went back to, one reservation per staging pile.
-        var holdUnscanned = !IsCancelling && input.KeepReserved != false;
+        var keepReserved = !IsCancelling && input.KeepReserved != false;
         var reholds = new List<Guid>();
         // Units are re-reserved only while both the shipment and the line's stop still accept
         // allocation. Otherwise the returned quantity can at most become a shortage.
-        if (holdUnscanned && OutboundStateMachine.AcceptsAllocation(Status) && OutboundStateMachine.AcceptsAllocation(Stop(line.StopSequence).Status))
+        if (keepReserved && OutboundStateMachine.AcceptsAllocation(Status) && OutboundStateMachine.AcceptsAllocation(Stop(line.StopSequence).Status))
         {
             var backToBin = portions.GroupBy(p => p.pick.StagedKey(StockState.Picked).Canonical).ToList();
             for (var i = 0; i < backToBin.Count; i++)

@@ -10,6 +10,6 @@ public sealed class DefaultLocationSuggestionPolicy : ILocationSuggestionPolicy
     /// <summary>
     /// Passes the request through unchanged; the returned value is null when no location fits.
     /// </summary>
-    public Guid? Suggest(SuggestionRequest r) =>
-        LocationSuggester.Suggest(r.ProductId, r.State, r.WarehouseId, r.Locations, r.Placements);
+    public Guid? Suggest(SuggestionRequest request) =>
+        LocationSuggester.Suggest(request.ProductId, request.State, request.WarehouseId, request.Locations, request.Placements);
 }

@@ -151,10 +151,10 @@ public sealed class PutAwayTask
         var resolved = ResolveCodes(line, quantity, codes);
         // Accepted goods leave Receiving as available stock; every other state keeps the state it
         // was received in.
-        var dest = line.State == StockState.Receiving ? StockState.Available : line.State;
+        var targetState = line.State == StockState.Receiving ? StockState.Available : line.State;
 
         var movement = new Movement(movementId, MovementType.PutAway, line.ProductId, quantity,
-            ReceivingLocationId, line.State, target.Id, dest, at, actor, null, null, null, null,
+            ReceivingLocationId, line.State, target.Id, targetState, at, actor, null, null, null, null,
             ReceivingTaskId, Id, null, line.SuggestedLocationId, deviceId, null, resolved, null, null, null);
 
         // The placement is recorded only after every check has passed, so a rejected call leaves

@@ -61,16 +61,16 @@ public sealed class RegulatoryProfileResolver
         // Если победила ручная запись, первое неручное правило среди кандидатов
         // считается переопределённым: оно попадает в обоснование вместе с
         // предупреждением «Используется ручное правило вместо данных …».
-        var source = candidates[0].Source == ProfileSource.Manual
+        var overridden = candidates[0].Source == ProfileSource.Manual
             ? candidates.FirstOrDefault(p => p.Source != ProfileSource.Manual)
             : null;
         // The overridden record is the first non-manual one in sort order, so it may be a
         // GTIN-level record. For example, a manual product record can beat a Chestny ZNAK GTIN
         // record, and that GTIN record is then reported as overridden.
-        var warning = source is null ? null : OverrideWarning(source.Source);
+        var warning = overridden is null ? null : OverrideWarning(overridden.Source);
         var explanation = Explain(candidates[0]);
-        if (source is not null)
-            explanation = $"{warning}. {explanation} Вместо: {Explain(source)}";
+        if (overridden is not null)
+            explanation = $"{warning}. {explanation} Вместо: {Explain(overridden)}";
 
         // Every flag comes from the winning record alone. Nothing is merged from the overridden
         // one.
@@ -82,7 +82,7 @@ public sealed class RegulatoryProfileResolver
             EtrnRequired: candidates[0].EtrnRequired,
             Profile: candidates[0],
             Reason: explanation,
-            Overrides: source,
+            Overrides: overridden,
             Warning: warning);
     }
 

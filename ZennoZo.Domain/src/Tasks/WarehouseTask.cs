@@ -412,8 +412,8 @@ public sealed class WarehouseTask
         {
             // An SSCC is only passed on for outside validation when some line reconciles by
             // aggregate. Otherwise it is treated as invalid.
-            var hasLines = _lines.Any(l => l.Mode == ReconciliationMode.Aggregate);
-            return hasLines
+            var hasAggregateLines = _lines.Any(l => l.Mode == ReconciliationMode.Aggregate);
+            return hasAggregateLines
                 ? (ScanResult.NeedsExternalValidation, null, 0, 0)
                 : (ScanResult.InvalidCode, null, 0, 0);
         }
@@ -561,27 +561,27 @@ public sealed class WarehouseTask
         if (!TaskStateMachine.IsBeforePhysicalConfirmation(Status) || Status == WarehouseTaskStatus.Blocked)
             throw new DomainException("task.not_reviewable", $"Discrepancies cannot be resolved while the task is {Status}.");
 
-        var d = _discrepancies.SingleOrDefault(x => x.Id == discrepancyId)
+        var discrepancy = _discrepancies.SingleOrDefault(x => x.Id == discrepancyId)
             ?? throw new DomainException("discrepancy.not_found", "Discrepancy not found.");
 
-        d.Resolve(resolution, by, at, note);
+        discrepancy.Resolve(resolution, by, at, note);
 
         // Accepting an excess as part of the order raises the line's expected quantity by the
         // finding's quantity. Inventory is excluded because its excess is already measured against
         // the count.
-        if (d is { Type: DiscrepancyType.Excess, Resolution: DiscrepancyResolution.Accepted,
+        if (discrepancy is { Type: DiscrepancyType.Excess, Resolution: DiscrepancyResolution.Accepted,
                     LineNo: { } lineNo }
             && Type != WarehouseTaskType.Inventory)
         {
-            _lines.Single(l => l.LineNo == lineNo).AcceptExcess(d.Quantity);
+            _lines.Single(l => l.LineNo == lineNo).AcceptExcess(discrepancy.Quantity);
         }
     }
 
     private Discrepancy Raise(DiscrepancyType type, int? lineNo, decimal quantity, string? raw, string? note, bool automatic, string by, DateTimeOffset at)
     {
-        var d = new Discrepancy(Guid.NewGuid(), type, lineNo, quantity, raw, note, automatic, at, by);
-        _discrepancies.Add(d);
-        return d;
+        var discrepancy = new Discrepancy(Guid.NewGuid(), type, lineNo, quantity, raw, note, automatic, at, by);
+        _discrepancies.Add(discrepancy);
+        return discrepancy;
     }
 
     // Guardas
