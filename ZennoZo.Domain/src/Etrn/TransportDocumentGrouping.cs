@@ -5,7 +5,7 @@ using ZennoZo.Domain.Outbound;
 
 namespace ZennoZo.Domain.Etrn;
 
-/// <summary>Правило по ТЗ п.8.3: «разные грузополучатели — разные ТТН, разные грузоотправители — разные ТТН».</summary>
+/// <summary>Правило: «разные грузополучатели — разные ТТН, разные грузоотправители — разные ТТН».</summary>
 public static class TransportDocumentGrouping
 {
     /// <summary>Одна накладная — одна остановка (грузополучатель) и отгруженные на нее строки.</summary>

@@ -5,7 +5,7 @@ using System.Linq;
 namespace ZennoZo.Domain.Mercury
 {
     /// <summary>
-    /// Read-only audit reconciliation (spec 02 §3.3, 09 §9, 11 §6): compares our expected EXPENSE
+    /// Read-only audit reconciliation: compares our expected EXPENSE
     /// entries against the stock-entry SNAPSHOT received from Mercury and reports mismatches. "No
     /// match — no auto-correction": never edits either side; status is NeedsReview.
     /// </summary>

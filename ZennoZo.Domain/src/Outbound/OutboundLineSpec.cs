@@ -7,7 +7,7 @@ namespace ZennoZo.Domain.Outbound;
 /// <c>СтатусУказанияСерий</c> and <c>ФлагОбязательнуюМаркировку</c>: the first decides
 /// whether the per-unit IDENTITY (SSCC) is mandatory for the line, the second whether
 /// the identity must carry individual CODES (per-unit IDENTITY alone with per-series /
-/// per-batch codes is a real configuration — цикл-25). On Tip-2 the reader authors the
+/// per-batch codes is a real configuration). On Tip-2 the reader authors the
 /// grouping (USE/ASSOCIATE); the server verifies it.
 /// </summary>
 public sealed record OutboundLineSpec(

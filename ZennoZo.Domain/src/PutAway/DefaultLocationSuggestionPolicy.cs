@@ -1,8 +1,8 @@
 namespace ZennoZo.Domain.PutAway;
 
 /// <summary>
-/// The built-in suggestion policy: the tree-first algorithm of TZ §9.3, wrapping
-/// <see cref="LocationSuggester"/>. Replaceable without touching consumers (SPEC-11); declared
+/// The built-in suggestion policy: the tree-first algorithm, wrapping
+/// <see cref="LocationSuggester"/>. Replaceable without touching consumers; declared
 /// Suggested/Built-in in PLUGIN_CATALOG.
 /// </summary>
 public sealed class DefaultLocationSuggestionPolicy : ILocationSuggestionPolicy

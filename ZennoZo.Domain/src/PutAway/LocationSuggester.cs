@@ -4,7 +4,7 @@ using ZennoZo.Domain.Locations;
 namespace ZennoZo.Domain.PutAway;
 
 /// <summary>
-/// TZ §9.3. A default, NEVER a constraint: the storage area is searched — first where the product
+/// A default, NEVER a constraint: the storage area is searched — first where the product
 /// lies, then an empty storage leaf, then any storage leaf. QUARANTINE only ever looks for a
 /// quarantine node.
 /// </summary>

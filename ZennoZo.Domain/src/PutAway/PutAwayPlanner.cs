@@ -5,8 +5,8 @@ using ZennoZo.Domain.Tasks;
 namespace ZennoZo.Domain.PutAway;
 
 /// <summary>
-/// TZ §9. Turns a CONFIRMED task into the abstract line of a PUTAWAY task: a deterministic
-/// function of the task's own lines and discrepancy decisions (SPEC-03 §9). Resolving a
+/// Turns a CONFIRMED task into the abstract line of a PUTAWAY task: a deterministic
+/// function of the task's own lines and discrepancy decisions. Resolving a
 /// discrepancy is a property of the DECISION, not of the original line:
 ///   - Accepted   — goods that DID arrive; they are usable stock, joining the sellable RECEIVING
 ///                  pool (Excess→Accepted) or DAMAGED (Damaged/Expired→Accepted). Not a shortage,
@@ -84,7 +84,7 @@ public static class PutAwayPlanner
 
     private static void PlanMarked(WarehouseTask receipt, TaskLine line, List<PutAwayLineSpec> result)
     {
-        // SPEC-09 §9 [11]: accepted codes form the RECEIVING line. Excess resolved Accepted
+        // Accepted codes form the RECEIVING line. Excess resolved Accepted
         // APPENDS to the codes accepted so far; Excess and WrongCode resolved Quarantined go to
         // QUARANTINE. Quarantined / Rejected / Damaged / Expired codes MOVE out of the accepted set
         // into their own lines, per the decision in the same line's discrepancy record — never

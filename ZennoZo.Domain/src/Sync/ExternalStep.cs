@@ -4,11 +4,11 @@ using ZennoZo.Domain.Common;
 
 /// <summary>
 /// One delivery of an operation to one external system: <c>{идентификатор задания}:{система}</c>
-/// (строка 8 07-42 — what makes the endpoints safe against resend). Put it from 1С into the
+/// (what makes the endpoints safe against resend). Put it from 1С into the
 /// field «Код» of the «ПоступлениеТоваровУслуг»: the agent finds the document by the value it
-/// self assigns, it never invents a second number (Regulations v2.0.1 §3.3.2). <see cref="ExternalReference"/>
-/// still holds 1С's number — what the website shows the person (067 §16.4.1).
-/// Attempt history is ours (067 §1.8 rule C), not the contract's: 07-42 fixes no such method.
+/// self assigns, it never invents a second number. <see cref="ExternalReference"/>
+/// still holds 1С's number — what the website shows the person.
+/// Attempt history is ours, not the contract's: the contract fixes no such method.
 /// </summary>
 public sealed partial class ExternalStep
 {
@@ -49,37 +49,37 @@ public sealed partial class ExternalStep
 
     public ExternalSystem System { get; }
 
-    /// <summary>Acceptance-scoped: <c>{идентификатор задания}:{система}</c> (строка 8 07-42).</summary>
+    /// <summary>Acceptance-scoped: <c>{идентификатор задания}:{система}</c>.</summary>
     public string IdempotencyKey { get; }
 
     /// <summary>
     /// For «1С» this is the whole document, exactly as the agent fills the not-loading ЭСФ —
-    /// assigned by the portal in agent order 2.1 (Regulations v2.0.1 §3.3.1), because the agent
-    /// has no other source for the card's fields (067 §12.6.1). <see langword="null"/> — the
+    /// assigned by the portal in agent order 2.1, because the agent
+    /// has no other source for the card's fields. <see langword="null"/> — the
     /// order has not named this step yet.
     /// </summary>
     public string? Payload { get; }
     public ExternalStepStatus Status { get; private set; }
 
-    /// <summary>Derived from the attempt history — the live sender mixed up attempts per step (067 §1.8 rule C).</summary>
+    /// <summary>Derived from the attempt history — the live sender mixed up attempts per step.</summary>
     public int Attempts => _history.Count;
     public string? LastError { get; private set; }
 
     /// <summary>What the other system returned: 1С's <c>Ref_Key</c>.</summary>
     public string? ExternalReference { get; private set; }
 
-    /// <summary>Why the step was left out — contract numbers with the person's note attached (067 §14.2).</summary>
+    /// <summary>Why the step was left out — contract numbers with the person's note attached.</summary>
     public string? SkipReason { get; private set; }
 
     public IReadOnlyList<StepAttempt> History => _history;
 
-    /// <summary>The failure is transient: another attempt may be made no earlier than this instant (067 §16.6).</summary>
+    /// <summary>The failure is transient: another attempt may be made no earlier than this instant.</summary>
     public DateTimeOffset? NotBefore { get; private set; }
 
     /// <summary>An uncertain step whose lookup could not be read: a person has to look at it.</summary>
     public bool AwaitsPerson { get; private set; }
 
-    /// <summary>1С's own status of the document, observed after submit (067 §18.5).</summary>
+    /// <summary>1С's own status of the document, observed after submit.</summary>
     public string? ProviderStatus { get; private set; }
 
     /// <summary>The status a refused read returns to once it is retried.</summary>
@@ -148,7 +148,7 @@ public sealed partial class ExternalStep
     }
 
     /// <summary>
-    /// Refused by the external system itself, not transiently: СОВЕТ 22.1's validation and the
+    /// Refused by the external system itself, not transiently: its validation and the
     /// like. Retrying sends the same payload and gets the same answer — the view must tell a
     /// person to fix it, not to "try again".
     /// </summary>
@@ -245,7 +245,7 @@ public sealed partial class ExternalStep
     }
 
     /// <summary>
-    /// «Заменить ключ и повторить» belongs to the reader command (088 §3.3 — «возобновить
+    /// «Заменить ключ и повторить» belongs to the reader command («возобновить
     /// прочитку»), not to the update command. Sending the update under it was the defect this
     /// closes.
     /// </summary>
@@ -256,7 +256,7 @@ public sealed partial class ExternalStep
     /// <summary>
     /// «Результат не получен»: 1С took none in, or the call timed out — either way the agent
     /// cannot say that the document is not there. It is not «Не удалось отправить» either: a
-    /// resend there is one decision away, and this needs a look first (067 §16.6).
+    /// resend there is one decision away, and this needs a look first.
     /// </summary>
     internal void MarkUncertain(string error, DateTimeOffset at)
     {
@@ -270,7 +270,7 @@ public sealed partial class ExternalStep
     }
 
     /// <summary>
-    /// The step asked whether the document is there and it is (067 §16.4). It becomes Submitted:
+    /// The step asked whether the document is there and it is. It becomes Submitted:
     /// the call happened but 1С's verdict on the document is not known yet.
     /// </summary>
     internal void Found(string externalReference, DateTimeOffset at)
@@ -281,7 +281,7 @@ public sealed partial class ExternalStep
         LastError = null;
         AwaitsPerson = false;
         ProviderStatus = null;
-        // Sets Outcome, so the journal does not count it as unsettled (067 §17.14): it said
+        // Sets Outcome, so the journal does not count it as unsettled: it said
         // Submitted «Результат неизвестен» forever.
         _history[^1] = _history[^1] with
         {
@@ -291,7 +291,7 @@ public sealed partial class ExternalStep
         };
     }
 
-    /// <summary>The document was not found — only now is the step pending again (067 §16.4.2).</summary>
+    /// <summary>The document was not found — only now is the step pending again.</summary>
     internal void NotFound(string note)
     {
         Ensure(ExternalStepStatus.Uncertain);
@@ -305,7 +305,7 @@ public sealed partial class ExternalStep
     /// The Agent asked 1С about the document and got no answer about it — the lookup itself
     /// could not be read. A tablet with lost connectivity asks «информация не получена» this
     /// way. It is not a verdict on the document, and it must not be the same step's verdict on
-    /// the whole acceptance: стр. 9, 23 say one step's failure never belongs to the whole of
+    /// the whole acceptance: one step's failure never belongs to the whole of
     /// them. The step stays uncertain and waits for a person.
     /// </summary>
     internal void LookupInconclusive(string note)
@@ -318,7 +318,7 @@ public sealed partial class ExternalStep
 
     /// <summary>
     /// 1С's own status of the document. Core rule: it reflects state, it does not move the
-    /// operation's verdict (067 §18.5).
+    /// operation's verdict.
     /// </summary>
     internal void Observe(string providerStatus)
     {
@@ -330,12 +330,12 @@ public sealed partial class ExternalStep
     /// One step falling out. Allowed only for a step that still needs a run or new credentials —
     /// a resend is pointless once the document is posted; resending it would create a second one.
     /// A document that is there and unknown is «Submitted», and it cannot be withdrawn: the
-    /// object exists at the other side (067 §16.4).
+    /// object exists at the other side.
     /// </summary>
     internal void Withdraw(string reason)
     {
         // Guard the covenant of FORBIDDEN_MEANING_READ: reading the other side has declared it
-        // cannot be withdrawn once the agent knows it is, or may be, at that side (067 §16.3).
+        // cannot be withdrawn once the agent knows it is, or may be, at that side.
         if (ReadRefused)
             throw new DomainException(
                 "step.not_withdrawable",
@@ -365,7 +365,7 @@ public sealed partial class ExternalStep
         // The error is dropped for Succeeded, so a caller passing one with success leaves no stale
         // error behind.
         LastError = outcome == ExternalStepStatus.Succeeded ? null : error;
-        // null — 1С said nothing about it, the earlier status stays (067 §18.5).
+        // null — 1С said nothing about it, the earlier status stays.
         ProviderStatus = providerStatus ?? ProviderStatus;
         // Rewrites the attempt Submit already closed, so the settled outcome replaces Submitted in
         // the journal without adding an attempt.
@@ -395,12 +395,12 @@ public sealed partial class ExternalStep
             Status = ExternalStepStatus.Pending;
             NotBefore = null;
         }
-        // _history keeps the failed attempt: attempt numbers stay unique (067 §1.8 rule C).
+        // _history keeps the failed attempt: attempt numbers stay unique.
     }
 
     /// <summary>
     /// An in-flight step that the agent lost track of: the fate is unknown — either the
-    /// external call landed or it did not (067 §15.4, 067 §16.4.2). Failed, so a retry is
+    /// external call landed or it did not. Failed, so a retry is
     /// one decision away; the text says what to do first.
     /// </summary>
     internal void Interrupted(DateTimeOffset at)

@@ -7,7 +7,7 @@ using ZennoZo.Domain.Common;
 /// problem this system exists to solve. <c>OperationStatus</c> is deliberately not stored: it
 /// is derived from the steps, so a stored value could only ever disagree with them. And the
 /// fan-out must not stop at the first failure: a broken at 1С and the data still returns in
-/// one pass. Same shape as <c>UploadBatch</c> (phase 2).
+/// one pass. Same shape as <c>UploadBatch</c>.
 /// </summary>
 public sealed class OperationExecution
 {
@@ -69,18 +69,18 @@ public sealed class OperationExecution
     public Guid TaskId { get; }
     public DateTimeOffset CreatedAt { get; }
 
-    /// <summary>What this operation delivers — receipt стороны 2 07-42.</summary>
+    /// <summary>What this operation delivers.</summary>
     public OperationKind Kind { get; }
 
     /// <summary>
-    /// The operation this one belongs to: a placement report's parent is an acceptance (стр. 2
-    /// 07-42 lists the placement documents as inside АПП).
+    /// The operation this one belongs to: a placement report's parent is an acceptance (the
+    /// placement documents are inside АПП).
     /// </summary>
     public Guid? ParentId { get; }
 
     /// <summary>
     /// Which consignment this operation is about — the ЭДО title's name and the sender's
-    /// document number key (стр. 2 07-42). A 1С acceptance identifies its shipment another
+    /// document number key. A 1С acceptance identifies its shipment another
     /// way (the code of the goods), so it carries none. A Честный ЗНАК acceptance must carry one.
     /// </summary>
     public string? Subject { get; }
@@ -112,7 +112,7 @@ public sealed class OperationExecution
 
     /// <summary>
     /// Plans an operation that is not 1С's reception acceptance: its kind and the steps it
-    /// needs, each with the payload the worker will send (стр. 2 07-42 via agent order 2.1).
+    /// needs, each with the payload the worker will send (via agent order 2.1).
     /// </summary>
     public static OperationExecution Plan(
         Guid id,
@@ -133,7 +133,7 @@ public sealed class OperationExecution
     /// <summary>
     /// An operation that names what it is about (its ЭДО title). Agent order 2.2 delivers the
     /// list first and sends nothing until it is confirmed, so every operation from the
-    /// screen carries its subject; an operation without one is rejected (строки 11–12 07-42).
+    /// screen carries its subject; an operation without one is rejected.
     /// </summary>
     public static OperationExecution Plan(
         Guid id,
@@ -197,7 +197,7 @@ public sealed class OperationExecution
 
     /// <summary>
     /// The one step by its system. Agent order 2.1 never gets the payload of a step that does
-    /// not concern the agent (строка 23 07-42), so there is no generic «run this payload».
+    /// not concern the agent, so there is no generic «run this payload».
     /// </summary>
     public ExternalStep Step(ExternalSystem system)
     {
@@ -226,7 +226,7 @@ public sealed class OperationExecution
         => Step(system).Reject(error, at);
 
     /// <summary>
-    /// Agent order 2.1 (строки 23 и 24 07-42) does not say who decides a retry — that question
+    /// Agent order 2.1 does not say who decides a retry — that question
     /// is open on the contractor's side (в повестке точек согласования). What is defined is
     /// the agent's obligation: retry what «Не удалось отправить» names, and refuse by its own
     /// rule what «Отклонено партнёром» names. Until a decision exists the agent err on the
@@ -238,7 +238,7 @@ public sealed class OperationExecution
     /// <summary>
     /// «Прервано»: the agent lost the step in flight and has no result for it
     /// (<c>OutcomeUncertainException</c> at boot). The transport holder cannot hold a
-    /// one-shot result (067 §15.4), so the step explains itself. <see cref="ExternalStep.Interrupted"/> holds his wording.
+    /// one-shot result, so the step explains itself. <see cref="ExternalStep.Interrupted"/> holds his wording.
     /// </summary>
     public void StepInterrupted(ExternalSystem system, DateTimeOffset at)
         => Step(system).Interrupted(at);
@@ -256,7 +256,7 @@ public sealed class OperationExecution
         => Step(system).MarkUncertain(error, at);
 
     /// <summary>
-    /// The account refused the step: 403 (067 §12.3). Before the add-on the storage raised
+    /// The account refused the step: 403. Before the add-on the storage raised
     /// this only through the background poll's catch-all — now the rejection has a named path.
     /// </summary>
     public void StepAuthRequired(ExternalSystem system, string error, DateTimeOffset at)
@@ -264,7 +264,7 @@ public sealed class OperationExecution
 
     /// <summary>
     /// The token was refused, the agent has no key for the system it reads, or 1С refused the
-    /// credential that asked for its stored one (088 §5). The step stops until a person
+    /// credential that asked for its stored one. The step stops until a person
     /// confirms new ones.
     /// </summary>
     public void StepForbidden(ExternalSystem system, string error, DateTimeOffset at)
@@ -286,7 +286,7 @@ public sealed class OperationExecution
     /// <summary>
     /// What the other side returns here is not a number but a verdict on the whole envelope:
     /// the content the reader signed is acceptance, which cannot be signed inside it, so 1С
-    /// reports «Отклонен» (088 §5.4.8). The step must wait for signature first and go again —
+    /// reports «Отклонен». The step must wait for signature first and go again —
     /// otherwise it looks like a defect in the document.
     /// </summary>
     public void StepWaitingForSignature(ExternalSystem system, string error, DateTimeOffset at)
@@ -295,7 +295,7 @@ public sealed class OperationExecution
     /// <summary>
     /// On the first attempt the agent cannot tell «the request did not reach the call» from
     /// «it reached and the result was lost». This is what the step learns when it asks about
-    /// a call it did not see the result of (generic documentation §16.4):
+    /// a call it did not see the result of:
     /// the step becomes <see cref="ExternalStepStatus.Submitted"/> with its document number.
     /// </summary>
     public void StepFound(ExternalSystem system, string externalReference, DateTimeOffset at)
@@ -303,13 +303,13 @@ public sealed class OperationExecution
 
     /// <summary>
     /// The document is genuinely absent — only then does «Отправить заново» create a second
-    /// document (generic documentation §16.6).
+    /// document.
     /// </summary>
     public void StepNotFound(ExternalSystem system, string note)
         => Step(system).NotFound(note);
 
     /// <summary>
-    /// 1С's status, reported by the agent. Only the operational outcomes (067 §16.7):
+    /// 1С's status, reported by the agent. Only the operational outcomes:
     /// everything posted stays Submitted, which is the agent's own successful result.
     /// <paramref name="providerStatus"/> — 1С's own status of the document, passed through.
     /// </summary>
@@ -331,7 +331,7 @@ public sealed class OperationExecution
 
     /// <summary>
     /// What 1С says about the document afterwards — «Проверено», «Выполнено», «Отклонен».
-    /// Only observed (067 §18.4): the operational outcome is known at submit time and moved
+    /// Only observed: the operational outcome is known at submit time and moved
     /// nothing, and a verdict here is not an operation outcome. It shows on the website
     /// beside the technical «Отправлено».
     /// </summary>
@@ -339,7 +339,7 @@ public sealed class OperationExecution
         => Step(system).Observe(providerStatus);
 
     /// <summary>
-    /// One external system must not stop the operation (067 §14.2): a single system may be
+    /// One external system must not stop the operation: a single system may be
     /// withdrawn while the rest finish. «Отменено» is ours — the other side may still deliver
     /// the head: the cancel reached it, or the operation was deleted at the source. <see cref="ExternalStep.Withdraw"/> holds his reading.
     /// </summary>
