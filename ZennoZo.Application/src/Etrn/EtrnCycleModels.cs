@@ -1,6 +1,6 @@
 namespace ZennoZo.Application.Etrn;
 
-/// <summary>Сводка контура в жизненном цикле кассы без HTTP и CommonLib (ТЗ-ЭТрН-РФ-v2 §5.1).</summary>
+/// <summary>Сводка контура в жизненном цикле кассы без HTTP и CommonLib.</summary>
 public sealed record EtrnCycleSummary(
     bool InShift,
     bool MandatoryOnline,

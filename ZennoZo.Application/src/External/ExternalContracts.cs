@@ -9,7 +9,7 @@ namespace ZennoZo.Application.External;
 /// reader may touch after the rules run.
 /// </summary>
 /// <remarks>
-/// External APIs sign the body, so folding in ADR 0008 means the <i>exact bytes signed</i> are
+/// External APIs sign the body, so the <i>exact bytes signed</i> are
 /// the ones recorded here and the ones stored in the handoff package; later regulation changes
 /// and later reads use this copy, never a rebuild from the live workspace.
 /// </remarks>
