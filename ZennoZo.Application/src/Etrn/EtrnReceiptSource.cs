@@ -49,7 +49,7 @@ public sealed class EtrnReceiptSource : IEtrnReceiptSource
         }
 
         var facts = FrozenAcceptanceFacts.Parse(frozenFacts);
-        var sender = settings.Current;
+        var current = settings.Current;
         var gaps = new List<string>();
         var lines = new List<EtrnReceivedLine>();
         // Lines with nothing accepted never reach the waybill, and line-number order keeps its
@@ -62,7 +62,7 @@ public sealed class EtrnReceiptSource : IEtrnReceiptSource
             // reported under the fallback line name.
             var measures = taskLine is null
                 ? null
-                : sender.ProductMeasures.GetValueOrDefault(taskLine.ProductId);
+                : current.ProductMeasures.GetValueOrDefault(taskLine.ProductId);
 
             if (measures?.GrossKg is null)
             {
@@ -98,7 +98,7 @@ public sealed class EtrnReceiptSource : IEtrnReceiptSource
 
         // A blank or whitespace-only address counts as missing. It is trimmed when the cargo is
         // built.
-        if (string.IsNullOrWhiteSpace(sender.LoadingAddress))
+        if (string.IsNullOrWhiteSpace(current.LoadingAddress))
         {
             gaps.Add("адрес склада (Настройка → ЭТрН → адрес погрузки/выгрузки)");
         }
@@ -112,7 +112,7 @@ public sealed class EtrnReceiptSource : IEtrnReceiptSource
 
         // «Без повреждений» ставится только когда так действительно было при приёмке;
         // иначе перечисляются строки с повреждениями и карантином.
-        var situation = lines.All(l => l.Condition == "Без повреждений")
+        var cargoCondition = lines.All(l => l.Condition == "Без повреждений")
             ? "Груз принят без повреждений, упаковка не нарушена"
             : string.Join("; ", lines.Where(l => l.Condition != "Без повреждений")
                 .Select(l => $"{l.Name}: {l.Condition}"));
@@ -125,12 +125,12 @@ public sealed class EtrnReceiptSource : IEtrnReceiptSource
             // В фиксации приёмки отдельного времени исполнения нет: все даты — момент приёмки.
             facts.OccurredAt,
             facts.OccurredAt,
-            sender.LoadingAddress.Trim(),
+            current.LoadingAddress.Trim(),
             lines.Sum(l => l.Places),
             lines.Sum(l => l.GrossKg!.Value),
             lines.All(l => l.NetKg is not null) ? lines.Sum(l => l.NetKg!.Value) : null,
             lines.All(l => l.VolumeM3 is not null) ? lines.Sum(l => l.VolumeM3!.Value) : null,
-            situation,
+            cargoCondition,
             lines,
             null), Array.Empty<string>());
     }

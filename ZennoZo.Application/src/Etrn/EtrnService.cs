@@ -123,11 +123,11 @@ public sealed class EtrnService : IExternalOperationSource
     {
         var facts = await shipments.FindDispatchFactsAsync(shipmentId, ct)
                     ?? throw new DomainException("etrn.not_dispatched", "A waybill is built from dispatch facts: the shipment is not dispatched yet.");
-        var s = settings.Current;
+        var current = settings.Current;
         // Precedence of unit measures: settings first, then 1C master data, then the caller's
         // measures, each overriding by product id. Example: a product at 2 kg in settings, 2.5 kg
         // in master data and 3 kg from the caller ends up at 3 kg.
-        var merged = new Dictionary<Guid, EtrnUnitMeasures>(s.ProductMeasures ?? new Dictionary<Guid, EtrnUnitMeasures>());
+        var merged = new Dictionary<Guid, EtrnUnitMeasures>(current.ProductMeasures ?? new Dictionary<Guid, EtrnUnitMeasures>());
         if (masterData is not null)
         {
             foreach (var (productId, product) in await masterData.ListProductMeasuresAsync(ct))
@@ -146,10 +146,10 @@ public sealed class EtrnService : IExternalOperationSource
         // Our party is omitted only when both name and INN are blank; with an INN alone the name
         // becomes "".
         var context = new EtrnDraftContext(
-            string.IsNullOrWhiteSpace(s.OrganizationName) && string.IsNullOrWhiteSpace(s.Inn)
+            string.IsNullOrWhiteSpace(current.OrganizationName) && string.IsNullOrWhiteSpace(current.Inn)
                 ? null
-                : new EtrnParty(s.OrganizationName ?? "", Blank(s.Inn), Blank(s.Kpp), Blank(s.LoadingAddress), Blank(s.ParticipantId), null),
-            Blank(s.LoadingAddress),
+                : new EtrnParty(current.OrganizationName ?? "", Blank(current.Inn), Blank(current.Kpp), Blank(current.LoadingAddress), Blank(current.ParticipantId), null),
+            Blank(current.LoadingAddress),
             merged);
         // Without a stop the whole shipment is planned; with one, only the groups of that stop.
         var groups = stopSequence is null
@@ -172,8 +172,8 @@ public sealed class EtrnService : IExternalOperationSource
             var draft = EtrnDraftFactory.ForGroup(facts, group, context);
             var now = clock.UtcNow;
             // On our own waybill the customer is the consignee: its title 3 is awaited, not built here.
-            var doc = EtrnDocument.Create(Guid.NewGuid(), draft, s.Roles.Where(r => r != EtrnRole.Consignee),
-                s.HasProvider ? s.Provider : "none",
+            var doc = EtrnDocument.Create(Guid.NewGuid(), draft, current.Roles.Where(r => r != EtrnRole.Consignee),
+                current.HasProvider ? current.Provider : "none",
                 actor, now);
             var missing = draft.MissingForTitle1();
             // Title 1 is built only when we hold the shipper role and the draft lacks nothing;
@@ -183,11 +183,11 @@ public sealed class EtrnService : IExternalOperationSource
                 // Signer throws when no signer name is set. Because this happens before the save
                 // below, this group's document is not stored, while groups handled earlier in the
                 // loop already are.
-                PrepareTitle1(doc, s, actor, now);
+                PrepareTitle1(doc, current, actor, now);
                 // Тихая отправка — только если разрешена автоотправка.
-                if (queue && s.AutoSubmit && s.HasProvider)
+                if (queue && current.AutoSubmit && current.HasProvider)
                 {
-                    doc.RequestSubmit(EtrnTitleKind.T1, s.Provider, actor, now);
+                    doc.RequestSubmit(EtrnTitleKind.T1, current.Provider, actor, now);
                 }
             }
 
@@ -344,10 +344,10 @@ public sealed class EtrnService : IExternalOperationSource
 
         var now = clock.UtcNow;
         doc.PrepareTitle(kind, file.FileName, file.Xml, actor, now);
-        var s = settings.Current;
+        var current = settings.Current;
         // Unlike title 1 in CreateDraftsAsync, this also requires the adapter to be configured,
         // and the adapter's provider is used.
-        if (queue && s.AutoSubmit && s.HasProvider && adapter.IsConfigured)
+        if (queue && current.AutoSubmit && current.HasProvider && adapter.IsConfigured)
         {
             doc.RequestSubmit(kind, adapter.Provider, actor, now);
         }
@@ -359,7 +359,7 @@ public sealed class EtrnService : IExternalOperationSource
     /// со списком того, чего не хватает.</summary>
     private async Task<(EtrnTitleFile? File, IReadOnlyList<string> Missing)> FollowUpAsync(EtrnDocument doc, EtrnTitleKind kind, CancellationToken ct)
     {
-        var s = settings.Current;
+        var current = settings.Current;
         var missing = new List<string>();
 
         // Previous is non-null for T2–T4, the only kinds that reach here. All missing items are
@@ -384,7 +384,7 @@ public sealed class EtrnService : IExternalOperationSource
             missing.Add("УИД ТрН (присваивает ГИС ЭПД; приходит от оператора после принятия титула 1)");
         }
 
-        if (string.IsNullOrWhiteSpace(s.SignerName))
+        if (string.IsNullOrWhiteSpace(current.SignerName))
         {
             missing.Add("подписант (Настройка → ЭТрН)");
         }
@@ -415,7 +415,7 @@ public sealed class EtrnService : IExternalOperationSource
 
         // WaybillUid is non-null here because a blank one was reported as missing. A fresh Guid is
         // used on every build, so two builds of the same title differ.
-        var context = new EtrnFollowUpContext(Signer(s), s.TitleProfile, Guid.NewGuid(), clock.UtcNow, doc.WaybillUid!,
+        var context = new EtrnFollowUpContext(Signer(current), current.TitleProfile, Guid.NewGuid(), clock.UtcNow, doc.WaybillUid!,
             precedingReference, null, ProgramVersion);
         // A DomainException from the builder becomes a missing item; any other exception
         // propagates to the caller.
@@ -441,10 +441,10 @@ public sealed class EtrnService : IExternalOperationSource
     /// <returns>Созданные документы.</returns>
     public async Task<IReadOnlyList<EtrnDocument>> SyncIncomingAsync(DateTimeOffset? since = null, CancellationToken ct = default)
     {
-        var s = settings.Current;
+        var current = settings.Current;
         // Incoming notes are fetched only when we act as recipient. Every failure here and below
         // is skipped silently, without an audit entry.
-        if (!s.HasProvider || !adapter.IsConfigured || !s.Roles.Contains(EtrnRole.Consignee))
+        if (!current.HasProvider || !adapter.IsConfigured || !current.Roles.Contains(EtrnRole.Consignee))
         {
             return [];
         }
@@ -472,15 +472,15 @@ public sealed class EtrnService : IExternalOperationSource
                 continue;
             }
 
-            var xml = EtrnTitle1Reader.Read(file.Xml);
-            if (xml is null)
+            var title1 = EtrnTitle1Reader.Read(file.Xml);
+            if (title1 is null)
             {
                 continue;
             }
 
             // The INN filter applies only when both our INN and the consignee INN are present. A
             // note without a consignee INN is accepted.
-            if (!string.IsNullOrWhiteSpace(s.Inn) && xml.Consignee.Inn is { } consigneeInn && consigneeInn != s.Inn.Trim())
+            if (!string.IsNullOrWhiteSpace(current.Inn) && title1.Consignee.Inn is { } consigneeInn && consigneeInn != current.Inn.Trim())
             {
                 continue;
             }
@@ -491,17 +491,17 @@ public sealed class EtrnService : IExternalOperationSource
             // title 1 file id come from the operator's sender (shipper) and our own settings (consignee).
             var draft = EtrnDraftFactory.ForIncoming(
                 remote.ProviderDocumentId,
-                xml.Number ?? remote.Number,
-                xml.Date ?? remote.Date ?? DateOnly.FromDateTime(now.UtcDateTime),
-                xml.Shipper with { ParticipantId = xml.Shipper.ParticipantId ?? Blank(remote.Shipper?.ExternalId) },
-                xml.Consignee with { ParticipantId = xml.Consignee.ParticipantId ?? Blank(s.ParticipantId) },
-                xml.Carrier,
-                xml.DeliveryAddress);
+                title1.Number ?? remote.Number,
+                title1.Date ?? remote.Date ?? DateOnly.FromDateTime(now.UtcDateTime),
+                title1.Shipper with { ParticipantId = title1.Shipper.ParticipantId ?? Blank(remote.Shipper?.ExternalId) },
+                title1.Consignee with { ParticipantId = title1.Consignee.ParticipantId ?? Blank(current.ParticipantId) },
+                title1.Carrier,
+                title1.DeliveryAddress);
             var doc = EtrnDocument.CreateIncoming(Guid.NewGuid(), draft, adapter.Provider, remote.ProviderDocumentId,
                 adapter.Provider, now);
             // The file name falls back to the XML file id when the operator gives none.
             doc.CounterpartyTitleSigned(EtrnTitleKind.T1, remote.Status.Title(EtrnTitleKind.T1)?.ProviderTitleId,
-                remote.Status.ProviderStatus, now, file with { FileName = file.FileName ?? xml.FileId });
+                remote.Status.ProviderStatus, now, file with { FileName = file.FileName ?? title1.FileId });
             doc.RegisterWaybillUid(remote.Status.WaybillUid, now);
             // Титулы, которые контрагент уже подписал, — сразу в документ.
             await ObserveCounterpartyTitlesAsync(doc, remote.Status, ct);
@@ -664,13 +664,13 @@ public sealed class EtrnService : IExternalOperationSource
             }
 
             // An operation whose handler the coordinator no longer knows is left untouched.
-            var transport = coordinator.HandlerFor(operation);
-            if (transport is null)
+            var handler = coordinator.HandlerFor(operation);
+            if (handler is null)
             {
                 continue;
             }
 
-            var (didChange, titleNotes) = await sync.ApplyAsync(doc, title, operation, transport.Timing,
+            var (didChange, titleNotes) = await sync.ApplyAsync(doc, title, operation, handler.Timing,
                 settings.Current.NormalizedThumbprint, ct);
             changed |= didChange;
             notes.AddRange(titleNotes);
@@ -1105,11 +1105,11 @@ public sealed class EtrnService : IExternalOperationSource
     /// <summary>Проверка подключения: учётная запись оператора, участник, API, подпись, контрагент и приём титула 1.</summary>
     public async Task<EtrnCheckReport> CheckAsync(string? counterpartyInn, string actor, CancellationToken ct = default)
     {
-        var s = settings.Current;
+        var current = settings.Current;
         var checks = new List<DiagnosticCheck>();
         var now = clock.UtcNow;
 
-        if (!s.HasProvider)
+        if (!current.HasProvider)
         {
             checks.Add(new DiagnosticCheck("operator", "Учётная запись оператора", false, "Оператор ИС ЭПД не выбран.", false));
             // Skip(1) relies on "operator" being the first entry in Steps.
@@ -1130,7 +1130,7 @@ public sealed class EtrnService : IExternalOperationSource
                             || connection.Error?.Kind is not (RegulatoryErrorKind.NotConfigured or RegulatoryErrorKind.Unauthorized));
         checks.Add(new DiagnosticCheck("operator", "Учётная запись оператора", adapter.IsConfigured && accountOk,
             adapter.IsConfigured
-                ? accountOk ? adapter.Provider + ", контур " + s.Environment : connection.Error?.Message
+                ? accountOk ? adapter.Provider + ", контур " + current.Environment : connection.Error?.Message
                 : connection.Error?.Message ?? "Нет учётных данных оператора в настройках Агента.",
             false));
 
@@ -1141,14 +1141,14 @@ public sealed class EtrnService : IExternalOperationSource
             // A blank participant id or INN in settings counts as a match. The participant id is
             // compared case-insensitively; the INN is compared exactly after trimming.
             var matches = organization.Succeeded && org is not null
-                          && (string.IsNullOrWhiteSpace(s.ParticipantId)
-                              || string.Equals(org.ParticipantId, s.ParticipantId.Trim(), StringComparison.OrdinalIgnoreCase))
-                          && (string.IsNullOrWhiteSpace(s.Inn) || org.Inn == s.Inn.Trim());
+                          && (string.IsNullOrWhiteSpace(current.ParticipantId)
+                              || string.Equals(org.ParticipantId, current.ParticipantId.Trim(), StringComparison.OrdinalIgnoreCase))
+                          && (string.IsNullOrWhiteSpace(current.Inn) || org.Inn == current.Inn.Trim());
             checks.Add(new DiagnosticCheck("participant", "Идентификатор участника", matches,
                 !organization.Succeeded ? organization.Error!.Message
                 : org is null ? "Оператор не вернул данные участника."
                 : matches ? $"{org.Name}, ИНН {org.Inn}, участник {org.ParticipantId}"
-                : $"Оператор знает участника {org.ParticipantId} (ИНН {org.Inn}); в настройках {s.ParticipantId} (ИНН {s.Inn}).",
+                : $"Оператор знает участника {org.ParticipantId} (ИНН {org.Inn}); в настройках {current.ParticipantId} (ИНН {current.Inn}).",
                 false));
         }
         else
@@ -1164,7 +1164,7 @@ public sealed class EtrnService : IExternalOperationSource
 
         // With operator signing only the operator's capability is checked; local signing checks
         // the module, the thumbprint and the certificate.
-        if (!s.LocalSigning)
+        if (!current.LocalSigning)
         {
             var capabilities = connection.Connected ? (await adapter.GetCapabilitiesAsync(ct)).Value : null;
             checks.Add(new DiagnosticCheck("signature", "Подпись", capabilities?.OperatorSigning ?? false,
@@ -1175,13 +1175,13 @@ public sealed class EtrnService : IExternalOperationSource
         {
             checks.Add(new DiagnosticCheck("signature", "Подпись", false, "Модуль подписи (ISignatureProvider) не установлен в Агенте.", false));
         }
-        else if (s.NormalizedThumbprint.Length == 0)
+        else if (current.NormalizedThumbprint.Length == 0)
         {
             checks.Add(new DiagnosticCheck("signature", "Подпись", false, "Не выбран сертификат (отпечаток).", false));
         }
         else
         {
-            var report = await provider.TestAsync(s.NormalizedThumbprint, ct);
+            var report = await provider.TestAsync(current.NormalizedThumbprint, ct);
             // Only the first non-skipped failed sub-check is shown.
             var failed = report.Checks.FirstOrDefault(c => !c.Ok && !c.Skipped);
             checks.Add(new DiagnosticCheck("signature", "Подпись", report.Ok,
@@ -1235,10 +1235,10 @@ public sealed class EtrnService : IExternalOperationSource
         {
             // Each check is audited as "ok", "FAIL" or "—" for skipped.
             await AuditAsync(actor, "check",
-                $"{s.Provider}/{s.Environment}: " +
+                $"{current.Provider}/{current.Environment}: " +
                 string.Join("; ", checks.Select(c => c.Key + " " + (c.Skipped ? "—" : c.Ok ? "ok" : "FAIL"))),
                 ct);
-            return new EtrnCheckReport(ok, s.Provider, s.Environment, checks, now);
+            return new EtrnCheckReport(ok, current.Provider, current.Environment, checks, now);
         }
     }
 

@@ -35,10 +35,10 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
             title.Status is EtrnTitleStatus.Queued or EtrnTitleStatus.WaitingForSignature
                 or EtrnTitleStatus.FailedRetryable or EtrnTitleStatus.AuthRequired)
         {
-            var raw = await operations.FindAttachmentAsync(operation.Id, ExternalSystem.Etrn, "signature", ct);
-            if (raw != null)
+            var storedSignature = await operations.FindAttachmentAsync(operation.Id, ExternalSystem.Etrn, "signature", ct);
+            if (storedSignature != null)
             {
-                doc.Signed(kind, Convert.FromBase64String(raw), thumbprint, at);
+                doc.Signed(kind, Convert.FromBase64String(storedSignature), thumbprint, at);
                 notes.Add(new EtrnAuditNote("signer", "title_signed",
                     $"{doc.Number}: {(kind)} подписан (сертификат {thumbprint})"));
                 changed = true;
@@ -105,13 +105,13 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
                 // Record the operator reference first, so a title that was never marked sent is
                 // submitted before its provider status is compared.
                 ApplyReference(ref changed);
-                var processing = step.ProviderStatus;
-                if (processing is not null && (title.Status == EtrnTitleStatus.Submitted ||
-                    (title.Status == EtrnTitleStatus.Processing && title.ProviderStatus != processing)))
+                var providerStatus = step.ProviderStatus;
+                if (providerStatus is not null && (title.Status == EtrnTitleStatus.Submitted ||
+                    (title.Status == EtrnTitleStatus.Processing && title.ProviderStatus != providerStatus)))
                 {
                     // Update only when the operator reported a status, and either the title is
                     // just sent or the status differs from the stored one.
-                    doc.Processing(kind, processing, now, pollAt);
+                    doc.Processing(kind, providerStatus, now, pollAt);
                     changed = true;
                 }
                 break;
@@ -136,17 +136,17 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
             case ExternalStepStatus.Failed:
                 // Повтор по расписанию: задержка по числу попыток,
                 // но не раньше срока, названного движком.
-                var delayFailed = at + timing.RetryDelay(step.Attempts);
+                var retryAt = at + timing.RetryDelay(step.Attempts);
                 var notBeforeFailed = step.NotBefore;
                 // The engine's not-before time wins when it is later. For example, at 10:00 with
                 // RetryDelay 5 min gives 10:05, but a NotBefore of 10:20 moves the retry to 10:20.
-                if (notBeforeFailed is { } failedReplayAt && failedReplayAt > delayFailed)
-                    delayFailed = failedReplayAt;
+                if (notBeforeFailed is { } failedReplayAt && failedReplayAt > retryAt)
+                    retryAt = failedReplayAt;
                 // The same retry time with no new attempt means nothing changed, so no duplicate
                 // note is written.
                 if (title.Status == EtrnTitleStatus.FailedRetryable &&
-                    title.NextAttemptAt == delayFailed && title.Attempts >= step.Attempts) break;
-                doc.FailedRetryable(kind, step.LastError ?? "", now, delayFailed,
+                    title.NextAttemptAt == retryAt && title.Attempts >= step.Attempts) break;
+                doc.FailedRetryable(kind, step.LastError ?? "", now, retryAt,
                     title.Attempts < step.Attempts);
                 notes.Add(new EtrnAuditNote(provider, "title_failed",
                     $"{doc.Number}: {(kind)}: {step.LastError}"));
@@ -156,7 +156,7 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
                 // Человеческий поиск не заводит очередь: автоповтор только
                 // после явного «дошёл/не дошёл». Авторежим ждёт короткую задержку
                 // и выполняет lookup.
-                DateTimeOffset? nextAttemptUncertain = step.AwaitsPerson ? null : at + timing.UncertainLookupDelay;
+                DateTimeOffset? nextAttemptAt = step.AwaitsPerson ? null : at + timing.UncertainLookupDelay;
 
                 // A title already sent or processing is first moved to retryable with no counted
                 // attempt. It is then marked uncertain below.
@@ -166,7 +166,7 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
                 if (title.Status != EtrnTitleStatus.Uncertain)
                 {
                     doc.Uncertain(kind, "Неизвестно, дошёл ли титул до оператора: сначала проверка у оператора, без повтора. " + step.LastError,
-                        now, nextAttemptUncertain);
+                        now, nextAttemptAt);
                     notes.Add(new EtrnAuditNote(provider, "title_uncertain",
                         $"{doc.Number}: {(kind)}: {step.LastError}"));
                     changed = true;
@@ -175,7 +175,7 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
                 {
                     doc.LookupInconclusive(kind,
                         step.AwaitsPerson ? step.LastError ?? "" : title.LastError ?? "",
-                        now, nextAttemptUncertain);
+                        now, nextAttemptAt);
                     if (step.AwaitsPerson)
                         notes.Add(new EtrnAuditNote(provider, "lookup_inconclusive",
                             $"{doc.Number}: {(kind)}: {step.LastError}"));

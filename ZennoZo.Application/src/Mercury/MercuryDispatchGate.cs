@@ -14,9 +14,9 @@ public sealed class MercuryDispatchGate : IShipmentDispatchGate
     /// <summary>
     /// The gate holds no state of its own; every call forwards to this service instance.
     /// </summary>
-    private MercuryService bot = null!;
+    private MercuryService service = null!;
 
-    public MercuryDispatchGate(MercuryService mercury) => bot = mercury;
+    public MercuryDispatchGate(MercuryService mercury) => service = mercury;
 
     /// <summary>
     /// Only a Loaded shipment that is not being cancelled is frozen; any other status or a
@@ -27,19 +27,19 @@ public sealed class MercuryDispatchGate : IShipmentDispatchGate
         // Рейс готов, но ещё не отправлен: он замораживается сразу.
         // Если этот же рейс уже отменяют — замораживать нечего.
         if (shipment.Status == OutboundStatus.Loaded && !shipment.IsCancelling)
-            await bot.FreezeReadyAsync(shipment, "СкладСкан (автоматически)", false, ct);
+            await service.FreezeReadyAsync(shipment, "СкладСкан (автоматически)", false, ct);
     }
 
     public Task<DispatchReadiness> ReadinessAsync(Shipment shipment, CancellationToken ct = default)
-        => bot.DispatchReadinessAsync(shipment, ct);
+        => service.DispatchReadinessAsync(shipment, ct);
 
     public Task VerifyDispatchedAsync(Shipment shipment, ShipmentFacts facts, CancellationToken ct = default)
-        => bot.VerifyDispatchedAsync(shipment, facts, ct);
+        => service.VerifyDispatchedAsync(shipment, facts, ct);
 
     /// <summary>
     /// Forwards the change description and actor unchanged, so any rejection comes from the service
     /// before the change is applied.
     /// </summary>
     public Task BeforeChangeAsync(Shipment shipment, string change, string actor, CancellationToken ct = default)
-        => bot.BeforeShipmentChangeAsync(shipment, change, actor, ct);
+        => service.BeforeShipmentChangeAsync(shipment, change, actor, ct);
 }

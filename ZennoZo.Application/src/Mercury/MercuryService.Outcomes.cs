@@ -35,7 +35,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             return;
         }
 
-        var appDocumentId = $"application {outcome.ApplicationId}";
+        var entrySource = $"application {outcome.ApplicationId}";
         switch (meta.Kind)
         {
             case MercuryApplicationKind.ProcessIncomingConsignment:
@@ -57,7 +57,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 // Every returned stock entry is recorded, not only the one chosen for the lot.
                 foreach (var stockEntry in outcome.StockEntries)
                 {
-                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
+                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), entrySource, ct);
                 }
 
                 Guid? lotId = document.LotId;
@@ -121,7 +121,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             {
                 foreach (var stockEntry in outcome.StockEntries)
                 {
-                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
+                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), entrySource, ct);
                 }
 
                 // Only outgoing and outgoing-transport certificates are stored as issued
@@ -156,7 +156,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             {
                 foreach (var stockEntry in outcome.StockEntries)
                 {
-                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
+                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), entrySource, ct);
                 }
 
                 await AuditAsync("mercury.outgoing.withdrawn", new
@@ -167,22 +167,22 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                     created = outcome.StockEntries.Select(e => new { e.StockEntryGuid, e.StockEntryUuid, e.Quantity })
                 });
 
-                var shipment = await CurrentSnapshotAsync(operation.TaskId, ct);
-                if (shipment is not null)
+                var snapshot = await CurrentSnapshotAsync(operation.TaskId, ct);
+                if (snapshot is not null)
                 {
                     // Annul the shipment only when every other issued certificate has a confirmed
                     // Mercury withdrawal. The certificate in this outcome is skipped because this
                     // outcome is its own withdrawal. If there are no other certificates, the
                     // shipment is annulled.
                     var allWithdrawn = true;
-                    foreach (var document in await IssuedDocumentsAsync(shipment, ct))
+                    foreach (var document in await IssuedDocumentsAsync(snapshot, ct))
                     {
                         if (document.Uuid == meta.VetDocumentUuid)
                         {
                             continue;
                         }
 
-                        var withdrawn = await WithdrawalOfAsync(shipment.ShipmentId, document.Uuid, ct);
+                        var withdrawn = await WithdrawalOfAsync(snapshot.ShipmentId, document.Uuid, ct);
                         if (withdrawn?.Step(ExternalSystem.Mercury).Status != ExternalStepStatus.Succeeded)
                         {
                             allWithdrawn = false;
@@ -192,7 +192,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                     if (allWithdrawn)
                     {
                         // When the withdrawal carries no title, a fixed default reason is used.
-                        await DiscardAsync(shipment, "ANNULLED", meta.Title ?? "эВСД аннулированы", AuditActor, ct);
+                        await DiscardAsync(snapshot, "ANNULLED", meta.Title ?? "эВСД аннулированы", AuditActor, ct);
                     }
                 }
 
@@ -202,7 +202,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             {
                 foreach (var stockEntry in outcome.StockEntries)
                 {
-                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), appDocumentId, ct);
+                    await _repository.RecordStockEntryAsync(Normalized(stockEntry, meta), entrySource, ct);
                 }
 
                 // Close a source only if its current stock entry still has the UUID sent in the
@@ -220,7 +220,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                             Quantity = 0,
                             Status = MercuryStockEntryStatus.Consumed,
                             UpdatedAt = at
-                        }, appDocumentId, ct);
+                        }, entrySource, ct);
                     }
                 }
 

@@ -129,7 +129,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     public async Task<MercuryOutboundPlan?> PlanStopAsync(MercuryShipmentSnapshot snapshot, string consignment,
         IReadOnlyList<int> mercuryLines, CancellationToken ct = default)
     {
-        var s = _settings.Current;
+        var settings = _settings.Current;
         var shipmentId = snapshot.ShipmentId;
         var subject = snapshot.Subject(consignment);
         var facts = snapshot.Facts;
@@ -161,12 +161,12 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 + ". Верните груз как был или пересоберите сведения («Меркурий» → «Пересобрать»).",
                 null, null, null);
 
-        var enterprise = s.EnterpriseFor(shipment.WarehouseLocationId);
-        if (enterprise is null || string.IsNullOrWhiteSpace(s.BusinessEntityGuid))
+        var enterprise = settings.EnterpriseFor(shipment.WarehouseLocationId);
+        if (enterprise is null || string.IsNullOrWhiteSpace(settings.BusinessEntityGuid))
             return await Plan("NEEDS_CONFIGURATION",
                 "Не настроены организация и площадка Меркурия («Настройка → Меркурий»).", null, null, null);
 
-        var consignor = new MercuryParty(s.OrganizationName, s.BusinessEntityGuid, s.Inn, enterprise.Guid);
+        var consignor = new MercuryParty(settings.OrganizationName, settings.BusinessEntityGuid, settings.Inn, enterprise.Guid);
         var destination = stop.Destination;
         var consignee = new MercuryParty(destination.Name, destination.Ids.MercuryBusinessEntityGuid,
             destination.Ids.Inn, destination.Ids.MercuryEnterpriseGuid);
@@ -175,7 +175,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             return await Plan("NEEDS_CONFIGURATION", decision.Reason, null, null, null);
 
         var demand = Demand(stop, mercuryLines);
-        var policy = s.PolicyFor(enterprise);
+        var policy = settings.PolicyFor(enterprise);
         var existing = (await _repository.ListAllocationsAsync(shipmentId, subject, ct)).ToList();
         IReadOnlyList<MercuryAllocation> allocations;
         // Saved choices, manual or from an earlier automatic pass, are reused rather than
@@ -220,14 +220,14 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // "SS-OUT-" plus 32 hex digits is 39 characters. Cutting to 32 keeps the prefix and the
         // first 25 hex digits of the operation id.
         var requestGuid = $"SS-OUT-{operationId:N}".Substring(0, 32);
-        var request = new MercuryOutgoingRequest(requestGuid, s.InitiatorLogin ?? "", facts.FrozenAt,
+        var request = new MercuryOutgoingRequest(requestGuid, settings.InitiatorLogin ?? "", facts.FrozenAt,
             consignor, consignee,
             allocations.Select((a, i) => new MercuryOutgoingConsignment($"c{i + 1}",
                 a.MercuryStockEntryGuid, a.MercuryStockEntryUuid, a.AllocatedQuantity, a.Unit,
                 UnitGuid: null!)).ToList(),
             decision.Type!.Value, facts.Route.Vehicle.Plate, facts.Route.Vehicle.TrailerPlate, facts.Number,
             DateOnly.FromDateTime(facts.FrozenAt.UtcDateTime),
-            s.OutgoingPurposeGuid, s.CargoExpertized);
+            settings.OutgoingPurposeGuid, settings.CargoExpertized);
         var meta = new MercuryOperationMeta(MercuryApplicationKind.PrepareOutgoingConsignment, requestGuid, enterprise.Guid,
             null, null,
             allocations.Select(a => new MercuryOperationSource(a.MercuryStockEntryGuid,
@@ -303,12 +303,12 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
     private static List<MercuryDemand> Demand(StopFacts stop, IReadOnlyList<int> mercuryLines)
     {
         var demand = new List<MercuryDemand>();
-        foreach (var l in stop.Lines.Where(x => mercuryLines.Contains(x.LineNo)))
+        foreach (var line in stop.Lines.Where(x => mercuryLines.Contains(x.LineNo)))
         {
-            if (l.Lots.Count == 0 || l.Lots.All(x => string.IsNullOrWhiteSpace(x.Lot)))
-                demand.Add(new MercuryDemand(l.LineNo, l.ProductId, l.ShippedQuantity, l.Unit));
+            if (line.Lots.Count == 0 || line.Lots.All(x => string.IsNullOrWhiteSpace(x.Lot)))
+                demand.Add(new MercuryDemand(line.LineNo, line.ProductId, line.ShippedQuantity, line.Unit));
             else
-                demand.AddRange(l.Lots.Select(x => new MercuryDemand(l.LineNo, l.ProductId, x.Quantity, l.Unit, x.Lot, x.ExpiryDate)));
+                demand.AddRange(line.Lots.Select(x => new MercuryDemand(line.LineNo, line.ProductId, x.Quantity, line.Unit, x.Lot, x.ExpiryDate)));
         }
         return demand;
     }

@@ -55,15 +55,15 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         string? number = null;
         if (_edo is not null)
         {
-            var byTask =
+            var edoDocument =
                 (await _edo.ListAsync(task.Id, 20, ct)).FirstOrDefault();
-            if (byTask is not null)
+            if (edoDocument is not null)
             {
                 // The supplier's ИНН from 1С takes precedence; the document's ИНН only fills a
                 // gap. Name and number always come from the document.
-                sellerInn ??= byTask.Document.Seller.Inn;
-                sellerName = byTask.Document.Seller.Name;
-                number = byTask.Document.Number;
+                sellerInn ??= edoDocument.Document.Seller.Inn;
+                sellerName = edoDocument.Document.Seller.Name;
+                number = edoDocument.Document.Number;
             }
         }
 
@@ -79,7 +79,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             // Certificates are matched to a line by product name, case-insensitively, so every
             // incoming document with that name but the excluded one adds to this line. An accepted volume, when set,
             // replaces the document's own volume.
-            var business = incoming
+            var certifiedVolume = incoming
                 .Where(d => d.Id != exclude && string.Equals(d.Document.ProductName, taskLine.ProductName, StringComparison.OrdinalIgnoreCase))
                 .Sum(d => d.AcceptedVolume ?? d.Document.Volume);
             links.TryGetValue(taskLine.ProductId, out var link);
@@ -87,7 +87,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
             lines.Add(new MercuryReceiptLine(
                 line.LineNo, taskLine.ProductId, taskLine.ProductName, taskLine.Gtin, taskLine.Unit,
                 line.Accepted,
-                perUnit is > 0m ? business / perUnit.Value : business,
+                perUnit is > 0m ? certifiedVolume / perUnit.Value : certifiedVolume,
                 link?.ProductItemGuid, link?.SubProductGuid, perUnit));
         }
 

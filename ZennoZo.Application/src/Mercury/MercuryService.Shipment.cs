@@ -120,14 +120,14 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 + "Измените груз или пересоберите сведения («Меркурий» → «Пересобрать»), чтобы оформить эВСД заново.");
 
         // A snapshot can exist before its plan is ready. Dispatch waits for the plan.
-        var ready2 = await ReadyPlanAsync(shipment.Id, ct);
-        if (ready2 is null)
+        var readyPlan = await ReadyPlanAsync(shipment.Id, ct);
+        if (readyPlan is null)
             return new DispatchReadiness(false, NotIssuedCode,
                 "Нельзя отправить машину: сведения для Меркурия зафиксированы, но эВСД ещё не запланирован. "
                 + "Повторите через минуту.");
         // груз разошёлся со сведениями — отправку не пускаем
         var factsDifferences = MercuryShipmentFacts.Differences(snapshot.Facts, shipment.ReadyFacts(_clock.UtcNow),
-            MercuryLines(ready2));
+            MercuryLines(readyPlan));
         if (factsDifferences.Count > 0)
             return new DispatchReadiness(false, FactsChangedCode,
                 "Нельзя отправить машину: груз не совпадает со сведениями, по которым оформляется эВСД — "
@@ -135,7 +135,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 + ". Верните груз как был или пересоберите сведения на странице «Меркурий».");
         // A stop that is Done but annulled still blocks dispatch, the same as one that is not
         // done.
-        var states = (await StopStatesAsync(snapshot, ready2, ct)).Where(x => x.State != ExternalActionState.Succeeded || x.Annulled).ToList();
+        var states = (await StopStatesAsync(snapshot, readyPlan, ct)).Where(x => x.State != ExternalActionState.Succeeded || x.Annulled).ToList();
         if (states.Count == 0)
             return DispatchReadiness.Yes;   // все точки оформлены — машина к отправке готова
         // Licensing is reported before configuration. Only one of the two notes is added.
