@@ -685,16 +685,16 @@ public sealed class ExternalOperationCoordinator(
             return new SignedRequest(prepared?.Content ?? request.Body, Convert.FromBase64String(stored),
                 prepared?.Reference, prepared?.FileName ?? request.FileName);
 
-        var requirement = await handler.SignRequirementsAsync(operation, request, prepared, ct);
-        if (!requirement.Succeeded) return requirement.Error!;
-        var r = requirement.Value!;
+        var required = await handler.SignRequirementsAsync(operation, request, prepared, ct);
+        if (!required.Succeeded) return required.Error!;
+        var requirement = required.Value!;
         // SignatureKind.None yields a successful result with no signature; the submit path reads
         // that as an unsigned send.
-        if (r.Kind == SignatureKind.None) return (SignedRequest?)null;
+        if (requirement.Kind == SignatureKind.None) return (SignedRequest?)null;
 
         // The prepared document is built only once; AttachOnceAsync returns whatever is stored, so
         // a concurrent writer's copy wins and is reread.
-        if (prepared is null && r.Content is { } toPrepare)
+        if (prepared is null && requirement.Content is { } toPrepare)
         {
             var state = JsonSerializer.Serialize(new PreparedState(toPrepare.Reference, toPrepare.FileName,
                 ExternalHash.Sha256(toPrepare.Content), Convert.ToBase64String(toPrepare.Content)), FrozenEnvelope.Json);
@@ -704,14 +704,14 @@ public sealed class ExternalOperationCoordinator(
 
         var content = prepared?.Content ?? request.Body;
         RegulatoryResult<byte[]> signature;
-        if (r.Kind == SignatureKind.Delegated)
-            signature = await r.Sign(content, ct);
+        if (requirement.Kind == SignatureKind.Delegated)
+            signature = await requirement.Sign(content, ct);
         else
         {
-            var signer = r.Signer ?? defaultSigner();
+            var signer = requirement.Signer ?? defaultSigner();
             // A missing signer is reported as waiting for a signature, which can be retried; a
             // signer without a thumbprint is a configuration error.
-            if (signer is null || string.IsNullOrWhiteSpace(r.Thumbprint))
+            if (signer is null || string.IsNullOrWhiteSpace(requirement.Thumbprint))
                 signature = signer is null
                     ? new RegulatoryError(RegulatoryErrorKind.Unavailable, "WAITING_FOR_SIGNATURE",
                         "[SIGNER_UNAVAILABLE] Подпись недоступна: в этом Агенте нет подписывающего модуля.", null)
@@ -722,8 +722,8 @@ public sealed class ExternalOperationCoordinator(
                 SignatureResult result;
                 // The purpose scope is disposed right after the call, so it covers only this
                 // signing.
-                using (SigningPurpose.Use(r.Purpose))
-                    result = await signer.SignCmsAsync(r.Thumbprint, content, r.Detached, ct);
+                using (SigningPurpose.Use(requirement.Purpose))
+                    result = await signer.SignCmsAsync(requirement.Thumbprint, content, requirement.Detached, ct);
                 var error = SignatureErrors.ToRegulatoryError(result, handler.AuditActor);
                 signature = error is not null ? error : result.Signature;
             }
@@ -830,23 +830,23 @@ public sealed class ExternalOperationCoordinator(
             return true;
         }
 
-        var s = result.Value!;
-        var errors = s.ErrorList.Count > 0 ? string.Join("; ", s.ErrorList) : null;
-        switch (s.State)
+        var outcome = result.Value!;
+        var errors = outcome.ErrorList.Count > 0 ? string.Join("; ", outcome.ErrorList) : null;
+        switch (outcome.State)
         {
             case ExternalPollState.Succeeded:
                 _polls.TryRemove(operationId, out _);
                 await RecordAsync(handler, operationId,
-                    o => o.StepSettled(system, ExternalStepStatus.Succeeded, null, clock.UtcNow, s.ProviderStatus),
-                    "status", new { reference, providerStatus = s.ProviderStatus, state = "succeeded" }, ct);
+                    o => o.StepSettled(system, ExternalStepStatus.Succeeded, null, clock.UtcNow, outcome.ProviderStatus),
+                    "status", new { reference, providerStatus = outcome.ProviderStatus, state = "succeeded" }, ct);
                 break;
             case ExternalPollState.Rejected:
                 _polls.TryRemove(operationId, out _);
                 await RecordAsync(handler, operationId,
                     o => o.StepSettled(system, ExternalStepStatus.Rejected,
-                        s.Note ?? "Документ отклонён (" + s.ProviderStatus + "): " + (errors ?? "без пояснений"),
-                        clock.UtcNow, s.ProviderStatus),
-                    "status", new { reference, providerStatus = s.ProviderStatus, state = "rejected", errors = s.ErrorList }, ct);
+                        outcome.Note ?? "Документ отклонён (" + outcome.ProviderStatus + "): " + (errors ?? "без пояснений"),
+                        clock.UtcNow, outcome.ProviderStatus),
+                    "status", new { reference, providerStatus = outcome.ProviderStatus, state = "rejected", errors = outcome.ErrorList }, ct);
                 break;
             case ExternalPollState.FailedRetryable:
                 // A retryable technical failure moves the step back to Failed, so the next pass
@@ -854,18 +854,18 @@ public sealed class ExternalOperationCoordinator(
                 _polls.TryRemove(operationId, out _);
                 await RecordAsync(handler, operationId,
                     o => o.StepSettled(system, ExternalStepStatus.Failed,
-                        s.Note ?? $"Техническая ошибка ({s.ProviderStatus}): {errors ?? "без пояснений"} — будет отправлен снова",
-                        clock.UtcNow, s.ProviderStatus),
-                    "status", new { reference, providerStatus = s.ProviderStatus, state = "technical-error", errors = s.ErrorList }, ct);
+                        outcome.Note ?? $"Техническая ошибка ({outcome.ProviderStatus}): {errors ?? "без пояснений"} — будет отправлен снова",
+                        clock.UtcNow, outcome.ProviderStatus),
+                    "status", new { reference, providerStatus = outcome.ProviderStatus, state = "technical-error", errors = outcome.ErrorList }, ct);
                 break;
             default:
                 // Still processing: only a changed provider status is written to the step.
-                if (s.ProviderStatus is not null && s.ProviderStatus != step.ProviderStatus)
-                    await RecordAsync(handler, operationId, o => o.StepObserved(system, s.ProviderStatus),
-                        "status", new { reference, providerStatus = s.ProviderStatus, state = "processing" }, ct);
+                if (outcome.ProviderStatus is not null && outcome.ProviderStatus != step.ProviderStatus)
+                    await RecordAsync(handler, operationId, o => o.StepObserved(system, outcome.ProviderStatus),
+                        "status", new { reference, providerStatus = outcome.ProviderStatus, state = "processing" }, ct);
                 else
                     await AuditAsync(handler, "status", op!,
-                        new { reference, providerStatus = s.ProviderStatus, state = "processing" }, ct);
+                        new { reference, providerStatus = outcome.ProviderStatus, state = "processing" }, ct);
                 break;
         }
         return true;
@@ -883,9 +883,9 @@ public sealed class ExternalOperationCoordinator(
     // A read refused because of the account's identity (authentication, permission, credentials) stops the
     // step in a state of its own rather than looping the read.
     private async Task<bool> RefuseReadIfIdentityAsync(IExternalOperationHandler handler, Guid operationId,
-        RegulatoryError e, string stage, CancellationToken ct)
+        RegulatoryError error, string stage, CancellationToken ct)
     {
-        (ExternalStepStatus? Status, string Event) refusal = handler.ClassifyError(e) switch
+        (ExternalStepStatus? Status, string Event) refusal = handler.ClassifyError(error) switch
         {
             ExternalErrorClass.AuthRequired      => (ExternalStepStatus.AuthRequired, "auth-required"),
             ExternalErrorClass.Forbidden         => (ExternalStepStatus.Forbidden, "forbidden"),
@@ -897,38 +897,38 @@ public sealed class ExternalOperationCoordinator(
         // A read refused for the account's identity ends this poll schedule; the step leaves
         // Processing, so the read is not repeated every cycle.
         _polls.TryRemove(operationId, out _);
-        await RecordAsync(handler, operationId, o => o.StepReadRefused(handler.System, status, ErrorText(e)),
+        await RecordAsync(handler, operationId, o => o.StepReadRefused(handler.System, status, ErrorText(error)),
             refusal.Event, new
             {
-                stage, code = e.Code, kind = e.Kind.ToString(), error = e.Message, provider = e.ProviderMessage,
+                stage, code = error.Code, kind = error.Kind.ToString(), error = error.Message, provider = error.ProviderMessage,
                 readRefused = true,
             }, ct);
         return true;
     }
 
-    private static string ErrorText(RegulatoryError e)
-        => e.ProviderMessage is { Length: > 0 } provider
-            ? $"{e.Code}: {e.Message} ({provider})"
-            : e.Code + ": " + e.Message;
+    private static string ErrorText(RegulatoryError error)
+        => error.ProviderMessage is { Length: > 0 } provider
+            ? $"{error.Code}: {error.Message} ({provider})"
+            : error.Code + ": " + error.Message;
 
-    private Task RecordErrorAsync(IExternalOperationHandler handler, Guid operationId, RegulatoryError e, string stage,
+    private Task RecordErrorAsync(IExternalOperationHandler handler, Guid operationId, RegulatoryError error, string stage,
         CancellationToken ct)
     {
         var system = handler.System;
-        var text = ErrorText(e);
+        var text = ErrorText(error);
         var now = clock.UtcNow;
         // Retry-After is honoured, capped by the handler's longest retry.
-        DateTimeOffset? notBefore = e.RetryAfter is { } after && after > TimeSpan.Zero
+        DateTimeOffset? notBefore = error.RetryAfter is { } after && after > TimeSpan.Zero
             ? now + (after < handler.Timing.RetryMax ? after : handler.Timing.RetryMax)
             : null;
         var details = new
         {
-            stage, code = e.Code, kind = e.Kind.ToString(), error = e.Message, provider = e.ProviderMessage,
-            retryAfterSeconds = e.RetryAfter is { } wait ? (int)wait.TotalSeconds : (int?)null,
+            stage, code = error.Code, kind = error.Kind.ToString(), error = error.Message, provider = error.ProviderMessage,
+            retryAfterSeconds = error.RetryAfter is { } wait ? (int)wait.TotalSeconds : (int?)null,
         };
         // Only the default branch applies NotBefore; every classified error moves the step to its
         // own status instead.
-        return handler.ClassifyError(e) switch
+        return handler.ClassifyError(error) switch
         {
             ExternalErrorClass.WaitingForSignature => RecordAsync(handler, operationId,
                 o => o.StepWaitingForSignature(system, text, now), "waiting-for-signature", details, ct),
