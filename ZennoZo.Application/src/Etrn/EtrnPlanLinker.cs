@@ -223,9 +223,8 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
         {
             // К приёмке — только титул 3, и только входящий (его заводит
             // грузоотправитель); свои титулы к приёмке не привязываются.
-            IReadOnlyList<EtrnDocument> result = kind == EtrnTitleKind.T3
+            return kind == EtrnTitleKind.T3
                 ? await repository.ListByReceiptAsync(plan.SubjectId, ct) : Array.Empty<EtrnDocument>();
-            return result;
         }
 
         // Действие отгрузки привязано к остановке рейса кодом «stop-N».
@@ -268,5 +267,5 @@ public sealed class EtrnPlanLinker : IEtrnActionLinker
         consignment is not null && consignment.StartsWith("stop-", StringComparison.Ordinal) &&
         int.TryParse(consignment["stop-".Length..], out var stop)
             ? stop
-            : (int?)null;
+            : null;
 }

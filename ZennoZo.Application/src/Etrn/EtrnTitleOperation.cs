@@ -321,7 +321,7 @@ public sealed class EtrnTitleOperation(
         // Only this title's own status decides the outcome; if the snapshot has no line for this
         // kind yet, the poll stays Processing rather than reading the waybill-wide status as the
         // title's fate.
-        var result = ourTitle?.Status switch
+        return ourTitle?.Status switch
         {
             EtrnRemoteTitleStatus.Accepted => new ExternalPollResult(ExternalPollState.Succeeded, status),
             EtrnRemoteTitleStatus.Rejected => new ExternalPollResult(
@@ -330,7 +330,6 @@ public sealed class EtrnTitleOperation(
                 ExternalPollState.Processing, status ?? "Processing"),
             _ => new ExternalPollResult(ExternalPollState.Processing),
         };
-        return result;
     }
 
     public ExternalErrorClass ClassifyError(RegulatoryError error) => ExternalErrors.Classify(error);

@@ -137,11 +137,10 @@ internal sealed class EtrnTitleSync(IOperationRepository operations, IClock cloc
                 // Повтор по расписанию: задержка по числу попыток,
                 // но не раньше срока, названного движком.
                 var retryAt = at + timing.RetryDelay(step.Attempts);
-                var notBeforeFailed = step.NotBefore;
                 // The engine's not-before time wins when it is later. For example, at 10:00 with
                 // RetryDelay 5 min gives 10:05, but a NotBefore of 10:20 moves the retry to 10:20.
-                if (notBeforeFailed is { } failedReplayAt && failedReplayAt > retryAt)
-                    retryAt = failedReplayAt;
+                if (step.NotBefore is { } notBefore && notBefore > retryAt)
+                    retryAt = notBefore;
                 // The same retry time with no new attempt means nothing changed, so no duplicate
                 // note is written.
                 if (title.Status == EtrnTitleStatus.FailedRetryable &&

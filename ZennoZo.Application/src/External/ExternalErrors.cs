@@ -11,7 +11,7 @@ public static class ExternalErrors
     /// System is set through an initializer because the constructor takes no system argument.
     /// </summary>
     public static RegulatoryError Inconclusive(string message, string? system = null) =>
-        new(RegulatoryErrorKind.Unavailable, LookupInconclusive, message, (string?)null) { System = system };
+        new(RegulatoryErrorKind.Unavailable, LookupInconclusive, message, null) { System = system };
 
     public static ExternalErrorClass Classify(RegulatoryError error)
     {

@@ -73,7 +73,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // configured Manual policy becomes null because no entry was picked.
         var policy = stockEntryGuid is { Length: > 0 }
             ? MercuryAllocationPolicy.Manual
-            : (settings.PolicyFor(enterprise) != MercuryAllocationPolicy.Manual ? settings.PolicyFor(enterprise) : (MercuryAllocationPolicy?)null);
+            : (settings.PolicyFor(enterprise) != MercuryAllocationPolicy.Manual ? settings.PolicyFor(enterprise) : null);
         var allocationResult = MercuryAllocator.Allocate(demands, candidates, policy,
             stockEntryGuid is { Length: > 0 } ? new[] { new MercuryManualChoice(1, stockEntryGuid, quantity) } : null);
         // An incomplete allocation freezes nothing; the problems are joined into one message for

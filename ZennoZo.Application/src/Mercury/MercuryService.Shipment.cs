@@ -212,8 +212,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
         // AnnulmentRequestedAsync is queried only when nothing is in flight. Either condition
         // throws, so the discard below runs only when nothing is issued, in flight or awaiting
         // annulment.
-        var annulmentRequested = busy.Count > 0 || await AnnulmentRequestedAsync(snapshot, ct);
-        if (annulmentRequested)
+        if (busy.Count > 0 || await AnnulmentRequestedAsync(snapshot, ct))
             throw new DomainException("shipment.mercury_in_progress",
                 change + " нельзя: заявка на эВСД уже в Меркурии и ответа ещё нет ("
                 + string.Join("; ", busy.Select(o => StopLabel(snapshot, o.Subject ?? ""))) + "). Дождитесь результата: оформленный эВСД "
