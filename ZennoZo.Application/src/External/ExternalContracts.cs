@@ -90,7 +90,7 @@ public sealed record SignatureRequirement
 public sealed record ExternalSubmission(string ExternalReference, bool Settled = false);
 
 /// <summary>The outcome of one status poll of an external request.</summary>
-/// <param name="State"><see cref="ExternalPollState.StillPending"/> leaves the item parked for another round.</param>
+/// <param name="State"><see cref="ExternalPollState.Processing"/> leaves the item parked for another round.</param>
 public sealed record ExternalPollResult(ExternalPollState State, string? ProviderStatus = null,
     IReadOnlyList<string>? Errors = null, string? Note = null)
 {
