@@ -10,7 +10,7 @@ using ZennoZo.Domain.Sync;
 namespace ZennoZo.Application.Edo;
 
 /// <summary>
-/// Выставление УПД покупателям (#23) и титулов покупателя (#25) через ЭДО — провайдер-независимо.
+/// Выставление УПД покупателям и титулов покупателя через ЭДО — провайдер-независимо.
 /// Подготовка и подпись титула, отправка, поиск отправленного после сбоя и опрос статуса документооборота.
 /// </summary>
 public sealed class EdoTitleOperation : IExternalOperationHandler<EdoTitleInput>
@@ -123,7 +123,7 @@ public sealed class EdoTitleOperation : IExternalOperationHandler<EdoTitleInput>
                 prepare.Value!.Reference, prepare.Value!.FileName);
         }
 
-        // Без локальной подписи титул подписывает оператор (#24); локальная подпись — только
+        // Без локальной подписи титул подписывает оператор; локальная подпись — только
         // с выбранным сертификатом.
         if (!settings.LocalSigning)
             return SignatureRequirement.Delegated(purpose, async (bytes, token) =>
@@ -173,7 +173,7 @@ public sealed class EdoTitleOperation : IExternalOperationHandler<EdoTitleInput>
             // answer has gone out. A failed status query returns an error, not "not sent".
             var status = await _adapter.GetStatusAsync(meta.DocflowId!, ct);
             if (!status.Succeeded) return status.Error!;
-            // Титул покупателя отвечает во входящий документооборот (#25): найден, если ответ уже отправлен.
+            // Титул покупателя отвечает во входящий документооборот: найден, если ответ уже отправлен.
             return status.Value!.AnswerSent ? meta.DocflowId : null;
         }
         // Исходящий ищем по получателю, номеру УПД и файлу — с запасом до первой отправки:

@@ -33,11 +33,11 @@ public interface IZennoZo1CAdapter
     Task<OneCSubmissionResult> SubmitPickingAsync(OneCSubmission submission, CancellationToken ct = default);
     Task<OneCSubmissionResult> SubmitShipmentAsync(OneCSubmission submission, CancellationToken ct = default);
 
-    /// <summary>5.5.4-C. По умолчанию адаптер контрагентов не отдает.</summary>
+    /// <summary>По умолчанию адаптер контрагентов не отдает.</summary>
     Task<IReadOnlyList<Counterparty>> GetCounterpartiesAsync(CancellationToken ct = default)
         => throw new OneCNotSupportedException($"Адаптер 1С {Id} не отдает контрагентов");
 
-    /// <summary>5.5.5-D. По умолчанию адаптер заказов на отгрузку не отдает.</summary>
+    /// <summary>По умолчанию адаптер заказов на отгрузку не отдает.</summary>
     Task<IReadOnlyList<OneCOrder>> GetOrdersAsync(CancellationToken ct = default)
         => throw new OneCNotSupportedException($"Адаптер 1С {Id} не отдает заказы на отгрузку");
 }

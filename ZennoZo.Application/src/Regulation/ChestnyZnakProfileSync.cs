@@ -15,11 +15,11 @@ using ZennoZo.Domain.Regulation;
 /// <remarks>
 /// <para><b>Choir, Diversity.</b> Each source keeps its own voice and its own record: Честный
 /// ЗНАК, 1С and manual entry may know the same artikul, and none of the three is made to filter
-/// or rescue the others (Russian chestny-znak, "Система взаимного отражения"). What this
+/// or rescue the others. What this
 /// service does is only write what the register said, the way the register said it — a card
 /// found → "На обороте: Да", per the schema. A disagreement is therefore both visible and
 /// double: "Честный ЗНАК: На обороте: Нет" next to "Данные 1С: На обороте: Да".</para>
-/// <para><b>Ground rule (chestny-znak §2).</b> A profile is recorded — or replaced — only on a
+/// <para><b>Ground rule.</b> A profile is recorded — or replaced — only on a
 /// positive answer saying "В обороте". Silence (no card), an outage, a refusal, an unanswered
 /// request: the previous profile stays in force, and the product is not "not marked" because a
 /// server did not answer. The refresh here records what the register says now.</para>
@@ -38,8 +38,8 @@ public sealed class ChestnyZnakProfileSync
     public const string RefreshRequested = "regulation.cz_refresh";
 
     /// <summary>
-    /// How long one answer is reused. A day is the spec's own reading of "daily freshness"
-    /// (chestny-znak §5.3, the common access tier): a terminal looking up the artikul of a
+    /// How long one answer is reused. A day is the reading of "daily freshness":
+    /// a terminal looking up the artikul of a
     /// parcel already looked up an hour ago costs the customer nothing new and the server a
     /// request. The operator can force a refresh — the button does, since pressing it is an
     /// explicit demand for a new answer.
@@ -86,11 +86,11 @@ public sealed class ChestnyZnakProfileSync
         _pausedUntil = DateTimeOffset.MinValue;
     }
 
-    /// <summary>Is the source configured to be asked at all (chestny-znak §8)?</summary>
+    /// <summary>Is the source configured to be asked at all?</summary>
     public bool IsConfigured => _chestnyZnak.IsConfigured;
 
     /// <summary>
-    /// Automatic freshness (chestny-znak.md §8 и теория документа): called on scanning an
+    /// Automatic freshness: called on scanning an
     /// artikul. A recent answer is reused without a request; a failed request pauses the next
     /// ones for a while. The refresh itself is one more record with its basis — the current
     /// profile is replaced only by what the register now says.
@@ -147,10 +147,10 @@ public sealed class ChestnyZnakProfileSync
     }
 
     /// <summary>
-    /// Manual update from the Agent (chestny-znak §1.3): for one product (GTIN taken from its
+    /// Manual update from the Agent: for one product (GTIN taken from its
     /// record), for a whole request — or, without arguments, for every artikul of the
     /// catalogue that has a GTIN. Each artikul is asked once; the answers are applied at once
-    /// (и теория документа, «совпадение не удаляет ни одно из отражений») — an artikul found
+    /// — an artikul found
     /// in the register gets its profile, silence and outages leave the current one in force.
     /// </summary>
     public async Task<IReadOnlyList<ChestnyZnakRefreshOutcome>> RefreshAsync(
@@ -226,7 +226,7 @@ public sealed class ChestnyZnakProfileSync
     }
 
     /// <summary>
-    /// The last recorded answer about a GTIN — GET /api/products/{gtin}/chestny-znak (API doc).
+    /// The last recorded answer about a GTIN — GET /api/products/{gtin}/chestny-znak.
     /// Null if the service has never asked about this GTIN. Writes nothing.
     /// </summary>
     public Task<ChestnyZnakProductCheck?> LastCheckAsync(string gtin14, CancellationToken ct = default) =>
@@ -234,7 +234,7 @@ public sealed class ChestnyZnakProfileSync
 
     /// <summary>
     /// The register is asked: the card exists and is ready for circulation → это
-    /// Честный ЗНАК. No such card (§2 и up) is the register's honest answer, recorded so the
+    /// Честный ЗНАК. No such card is the register's honest answer, recorded so the
     /// answer page can say "Проверен: нет карточки" — which is a basis, not a gap. Silence and
     /// transport failures are not a register answer and pause the next lookups.
     /// </summary>
@@ -285,7 +285,7 @@ public sealed class ChestnyZnakProfileSync
 
     /// <summary>
     /// Turns one register answer into the profile that now says it. Only for the product:
-    /// a GTIN known to nothing in the JT has no profile to write (chestny-znak §1.3).
+    /// a GTIN known to nothing in the JT has no profile to write.
     /// </summary>
     private async Task<ChestnyZnakRefreshOutcome> ApplyAsync(
         Product? product, string gtin14, ChestnyZnakProductCheck check, bool fromCache, CancellationToken ct)
@@ -304,7 +304,7 @@ public sealed class ChestnyZnakProfileSync
         // Nothing is superseded, and the profile already in force is returned as it was.
         if (!check.Found || check.ProductGroup is null || !check.ReadyForCirculation)
         {
-            // §2: no card — not "не обязательно". The products stay mandatorily marked
+            // No card — not "не обязательно". The products stay mandatorily marked
             // by whatever source said so, and what the register says is its own line on the
             // answer page (RegulatoryProfileReview.CheckingNote: the plainest reading —
             // "no such code in the register").

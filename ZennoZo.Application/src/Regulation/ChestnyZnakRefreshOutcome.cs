@@ -3,7 +3,7 @@ namespace ZennoZo.Application.Regulation;
 using ZennoZo.Domain.Regulation;
 
 /// <summary>
-/// What one Честный ЗНАК lookup does to one product (Russian chestny-znak §2): a profile
+/// What one Честный ЗНАК lookup does to one product: a profile
 /// is recorded — or stays current — only on a positive answer ("В обороте"); silence,
 /// outages and refusals leave the ground where it is, and never recorded as "not required".
 /// <paramref name="Profile"/> is the profile now in force for the product: the new one, or

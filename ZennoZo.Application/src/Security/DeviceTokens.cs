@@ -4,7 +4,7 @@ using System.Text;
 namespace ZennoZo.Application.Security;
 
 /// <summary>
-/// Коды привязки и токены устройств (#57). Токен выдаётся один раз и в открытом виде нигде не
+/// Коды привязки и токены устройств. Токен выдаётся один раз и в открытом виде нигде не
 /// хранится: в БД лежит только его хеш.
 /// </summary>
 public static class DeviceTokens

@@ -13,7 +13,7 @@ public sealed record StoredRulePack(
     string InstalledBy,
     byte[] Pack);
 
-/// <summary>Представление пака планирования для офисного экрана (L3.4);
+/// <summary>Представление пака планирования для офисного экрана;
 /// <see cref="Problem"/> содержит причину непригодности пака, если она есть.</summary>
 public sealed record RulePackView(
     string Version,
