@@ -51,7 +51,7 @@ public sealed class EdoService : IExternalOperationSource
     /// <summary>
     /// Сериализатор записей журнала: camelCase, без HTML-экранирования — текст остаётся читаемым.
     /// </summary>
-    private static readonly JsonSerializerOptions FrozenEnvelopeJson = new()
+    private static readonly JsonSerializerOptions AuditJson = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
@@ -134,9 +134,9 @@ public sealed class EdoService : IExternalOperationSource
         // trimmed and lowercased, so " Abc " becomes "abc".
         value.Provider = string.IsNullOrWhiteSpace(value.Provider) ? "none" : value.Provider.Trim().ToLowerInvariant();
 
-        IReadOnlyList<string> p = value.Validate();
-        if (p.Count > 0)
-            throw new DomainException("edo.settings_invalid", string.Join(" ", p));
+        IReadOnlyList<string> errors = value.Validate();
+        if (errors.Count > 0)
+            throw new DomainException("edo.settings_invalid", string.Join(" ", errors));
         value.UpdatedAt = _clock.UtcNow;
 
         await _settings.SaveAsync(value, actor, ct);
@@ -160,17 +160,17 @@ public sealed class EdoService : IExternalOperationSource
     /// <summary>Проверка подключения: провайдер, учётные данные, организация, подпись, контрагент, входящие.</summary>
     public async Task<EdoCheckReport> CheckAsync(string? counterpartyInn, string actor, CancellationToken ct = default)
     {
-        EdoSettings s = _settings.Current;
+        EdoSettings settings = _settings.Current;
         List<DiagnosticCheck> checks = new();
 
         void Add(string key, string title, bool ok, string? detail = null, bool skipped = false) =>
             checks.Add(new DiagnosticCheck(key, title, ok, detail, skipped));
 
-        Add("provider", "Провайдер ЭДО выбран", s.HasProvider,
-            s.HasProvider ? _oper.Provider + " (" + s.Environment + ")" : "не выбран — ничего не отправляется");
+        Add("provider", "Провайдер ЭДО выбран", settings.HasProvider,
+            settings.HasProvider ? _oper.Provider + " (" + settings.Environment + ")" : "не выбран — ничего не отправляется");
         // Without a provider or credentials the report stops early, and the failing check makes it
         // not Ok.
-        if (!s.HasProvider)
+        if (!settings.HasProvider)
             return await Report(checks, actor, ct);
 
         Add("credentials", "Учётные данные оператора", _oper.IsConfigured,
@@ -192,15 +192,15 @@ public sealed class EdoService : IExternalOperationSource
             EdoOrganization org = organization.Value!;
             // A blank INN in settings accepts any organization INN. Otherwise the trimmed setting
             // must equal the operator's value exactly.
-            bool innOk = string.IsNullOrWhiteSpace(s.Inn) || org.Inn == s.Inn.Trim();
+            bool innOk = string.IsNullOrWhiteSpace(settings.Inn) || org.Inn == settings.Inn.Trim();
             Add("organization", "Организация у оператора", innOk,
                 org.Name + ", ИНН " + org.Inn + (org.Kpp is null ? "" : "/" + org.Kpp)
-                + (innOk ? "" : " — в настройках ИНН " + s.Inn));
+                + (innOk ? "" : " — в настройках ИНН " + settings.Inn));
             // This passes when either side is blank; otherwise the values are compared
             // case-insensitively.
-            bool participantOk = string.IsNullOrWhiteSpace(s.ParticipantId)
+            bool participantOk = string.IsNullOrWhiteSpace(settings.ParticipantId)
                 || string.IsNullOrWhiteSpace(org.ParticipantId)
-                || string.Equals(org.ParticipantId, s.ParticipantId.Trim(), StringComparison.OrdinalIgnoreCase);
+                || string.Equals(org.ParticipantId, settings.ParticipantId.Trim(), StringComparison.OrdinalIgnoreCase);
             Add("participant", "Идентификатор участника ЭДО", participantOk, org.ParticipantId ?? "оператор не сообщил");
         }
         else
@@ -208,12 +208,12 @@ public sealed class EdoService : IExternalOperationSource
             Add("organization", "Организация у оператора", false, Describe(organization.Error!));
         }
 
-        if (s.LocalSigning)
+        if (settings.LocalSigning)
         {
             ISignatureProvider? signer = _signer();
             // The thumbprint is checked before the signing module, so a missing certificate choice
             // is reported even where no module exists.
-            if (s.NormalizedThumbprint.Length != 40)
+            if (settings.NormalizedThumbprint.Length != 40)
             {
                 Add("signature", "Сертификат подписи", false, "не выбран");
             }
@@ -225,7 +225,7 @@ public sealed class EdoService : IExternalOperationSource
             {
                 try
                 {
-                    SignatureTestReport test = await signer.TestAsync(s.NormalizedThumbprint, false, ct);
+                    SignatureTestReport test = await signer.TestAsync(settings.NormalizedThumbprint, false, ct);
                     SigningCertificate? cert = test.Certificate;
                     Add("signature", "Сертификат подписи", test.Ok,
                         cert is null
@@ -952,7 +952,7 @@ public sealed class EdoService : IExternalOperationSource
             // and write failures are swallowed.
             await _audit.WriteAsync(new AuditEvent(
                 _clock.UtcNow, AuditActor, action, null,
-                JsonSerializer.Serialize(new { actor, details }, FrozenEnvelopeJson)), CancellationToken.None);
+                JsonSerializer.Serialize(new { actor, details }, AuditJson)), CancellationToken.None);
         }
         catch (Exception) { /* журнал не должен ломать оборот */ }
     }

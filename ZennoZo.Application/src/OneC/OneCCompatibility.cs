@@ -69,8 +69,8 @@ public static class OneCCompatibilityReport
     /// <summary>«1С: Управление торговлей 11.5»; для прочих редакций синоним (или имя) конфигурации с версией.</summary>
     public static string DisplayName(OneCEdition edition, OneCConfigurationInfo configuration)
     {
-        var minor = (configuration?.Version ?? "").Split('.');
-        var releaseLine = minor.Length < 2 ? (configuration?.Version ?? "") : $"{minor[0]}.{minor[1]}";
+        var versionParts = (configuration?.Version ?? "").Split('.');
+        var releaseLine = versionParts.Length < 2 ? (configuration?.Version ?? "") : $"{versionParts[0]}.{versionParts[1]}";
         return edition switch
         {
             OneCEdition.UT11 => $"1С: Управление торговлей {releaseLine}".Trim(),

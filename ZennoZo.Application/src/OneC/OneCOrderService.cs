@@ -286,21 +286,21 @@ public sealed class OneCOrderService
         }
 
         var build = await CommandAsync(picked.Select(p => p.Order).ToList(), command, ct);
-        var shipment2 = await _outbound.CreateAsync(build, ct);
+        var created = await _outbound.CreateAsync(build, ct);
         // The shipment baseline is the content stored at the last sync, not a fresh read from 1C.
         foreach (var pick in picked)
             await _orders.SaveAsync(pick with
             {
-                ShipmentId = shipment2.Id,
+                ShipmentId = created.Id,
                 ShipmentSha256 = pick.ContentSha256,
                 Flag = null,
                 UpdatedAt = _clock.UtcNow,
             }, ct);
         await AuditAsync(actor, "shipment_created",
-            $"{shipment2.Number} ({shipment2.Id}) из заказов 1С "
+            $"{created.Number} ({created.Id}) из заказов 1С "
             + $"{string.Join(", ", picked.Select(p => p.Order.Number))}: "
-            + $"{shipment2.Stops.Count} точ., машина {shipment2.Route.Vehicle.Plate}", ct);
-        return shipment2;
+            + $"{created.Stops.Count} точ., машина {created.Route.Vehicle.Plate}", ct);
+        return created;
     }
 
     /// <summary>Собирает команду на отгрузку из заказов 1С: машина, водитель и

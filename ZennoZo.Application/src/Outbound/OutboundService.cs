@@ -65,13 +65,13 @@ public sealed class OutboundService
     public async Task<Shipment> GetAsync(Guid id, CancellationToken ct = default) =>
         await shipments.FindAsync(id, ct) ?? throw new DomainException("shipment.not_found", "Shipment not found.");
 
-    public Task<Shipment> CreateAsync(CreateShipmentCommand c, CancellationToken ct = default) =>
+    public Task<Shipment> CreateAsync(CreateShipmentCommand command, CancellationToken ct = default) =>
         uow.InTransactionAsync(async () =>
         {
             // A caller-supplied id makes creation repeatable: if a shipment with that id already
             // exists, it is returned as it stands. License checks and the order cap are not run
             // again in that case.
-            if (c.Id is Guid id && await shipments.FindAsync(id, ct) is { } existing)
+            if (command.Id is Guid id && await shipments.FindAsync(id, ct) is { } existing)
             {
                 return existing;
             }
@@ -80,7 +80,7 @@ public sealed class OutboundService
             IReadOnlyList<Product> catalog = await products.ListAsync(ct);
             DateTimeOffset now = clock.UtcNow;
             var stops = new List<StopSpec>();
-            foreach (CreateStopCommand stop in c.Stops)
+            foreach (CreateStopCommand stop in command.Stops)
             {
                 var lines = new List<OutboundLineSpec>();
                 foreach (CreateLineCommand l in stop.Lines)
@@ -109,10 +109,10 @@ public sealed class OutboundService
                 stops.Add(new StopSpec(stop.Sequence, stop.Destination, lines, stop.Documents));
             }
 
-            (Guid? withWarehouse, Guid staging) = await StagingAsync(c.WarehouseLocationId, c.StagingLocation, ct);
-            var shipment = Shipment.Create(c.Id ?? Guid.NewGuid(), c.Number,
-                new RouteInfo(c.Vehicle, c.PlannedDate, c.Driver, c.RouteId, c.Carrier), stops, now,
-                c.Documents, c.Consignor, withWarehouse, staging, c.Policy);
+            (Guid? warehouseId, Guid staging) = await StagingAsync(command.WarehouseLocationId, command.StagingLocation, ct);
+            var shipment = Shipment.Create(command.Id ?? Guid.NewGuid(), command.Number,
+                new RouteInfo(command.Vehicle, command.PlannedDate, command.Driver, command.RouteId, command.Carrier), stops, now,
+                command.Documents, command.Consignor, warehouseId, staging, command.Policy);
 
             // An order may not be promised to more across all its shipments than the
             // order calls for.
@@ -145,9 +145,9 @@ public sealed class OutboundService
     /// already applied is not repeated.
     /// </summary>
     public async Task<(Shipment From, Shipment To)> MoveAllocationAsync(Guid shipmentId,
-        Guid reservationId, MoveAllocationCommand c, CancellationToken ct = default)
+        Guid reservationId, MoveAllocationCommand command, CancellationToken ct = default)
     {
-        Guid targetId = c.ToShipmentId ?? shipmentId;
+        Guid targetId = command.ToShipmentId ?? shipmentId;
         // Attempt counter for the optimistic-concurrency retry loop below.
         int attempt = 1;
         while (true)
@@ -163,7 +163,7 @@ public sealed class OutboundService
                     // The move id becomes the reservation id on the target. If the target already
                     // holds an allocation with that id, this move was applied by an earlier call
                     // or attempt, and both shipments are returned unchanged.
-                    if (to.Lines.SelectMany(l => l.Allocations).Any(a => a.ReservationId == c.MoveId))
+                    if (to.Lines.SelectMany(l => l.Allocations).Any(a => a.ReservationId == command.MoveId))
                     {
                         return (from, to);
                     }
@@ -174,7 +174,7 @@ public sealed class OutboundService
                     // stays on its own line. For another shipment, the line with the same order
                     // line key is used, and it is an error when the source line has no key or the
                     // target has no such line.
-                    int targetLine = c.ToLineNo ?? (to != from
+                    int targetLine = command.ToLineNo ?? (to != from
                         ? line.OrderLineKey is { } key
                           && to.Lines.FirstOrDefault(l => l.OrderLineKey == key) is { } onto
                               ? onto.LineNo
@@ -185,11 +185,11 @@ public sealed class OutboundService
                     // Codes are reduced to their identity form before any lookup, so a code
                     // scanned with or without extra data finds the same marked unit and the same
                     // reservations.
-                    List<string> codes = (c.Codes ?? Array.Empty<string>()).Select(OutboundCodes.Identity).ToList();
+                    List<string> codes = (command.Codes ?? Array.Empty<string>()).Select(OutboundCodes.Identity).ToList();
                     // The ledger covers both shipments, the scanned codes and the target
                     // placement, so every piece of stock the move can touch is loaded before it
                     // changes.
-                    StockLedger ledger = await LedgerAsync(new[] { from, to }, codes, c.ToPlacementId is { } p ? new[] { p } : Array.Empty<Guid>(), ct, null);
+                    StockLedger ledger = await LedgerAsync(new[] { from, to }, codes, command.ToPlacementId is { } p ? new[] { p } : Array.Empty<Guid>(), ct, null);
                     // With no codes there is nothing another shipment could hold, so the
                     // reservation store is not queried. Both the source and the target shipment
                     // are left out, because a move between them must not count their own holdings
@@ -199,8 +199,8 @@ public sealed class OutboundService
                         : new OutboundCodeRegistry((await shipments.ActiveCodeReservationsAsync(codes, ct))
                             .Where(r => r.ShipmentId != from.Id && r.ShipmentId != to.Id));
 
-                    from.MoveAllocation(reservationId, c.Quantity, c.Codes, to, targetLine, c.ToPlacementId,
-                        c.MoveId, ledger, clock.UtcNow, others);
+                    from.MoveAllocation(reservationId, command.Quantity, command.Codes, to, targetLine, command.ToPlacementId,
+                        command.MoveId, ledger, clock.UtcNow, others);
 
                     await stock.SaveAsync(ledger.ChangedPlacements, ledger.ChangedReservations,
                         ledger.AppliedMovements, ledger.ChangedMarkedUnits, ledger.DepartedMarkedUnits, ct);
@@ -328,7 +328,7 @@ public sealed class OutboundService
     /// <summary>
     /// Records goods picked from a bin.
     /// </summary>
-    public async Task<(Shipment Shipment, PickRecord Record)> PickAsync(Guid shipmentId, PickCommand c,
+    public async Task<(Shipment Shipment, PickRecord Record)> PickAsync(Guid shipmentId, PickCommand command,
         Guid deviceId, string actor, CancellationToken ct = default)
     {
         PickRecord? record = null;
@@ -336,23 +336,23 @@ public sealed class OutboundService
         {
             // A pick whose event id is already recorded returns its original record and writes
             // nothing, so a repeated scan is ignored.
-            if (s.Picks.FirstOrDefault(p => p.EventId == c.EventId) is { } replay)
+            if (s.Picks.FirstOrDefault(p => p.EventId == command.EventId) is { } replay)
             {
                 record = replay;
                 return (null, false);
             }
 
-            Location bin = Resolve(tree, c.Location);
-            Guid? staging = c.Staging is null ? null : Resolve(tree, c.Staging).Id;
-            var ids = (c.Codes ?? Array.Empty<string>()).Select(OutboundCodes.Identity).ToList();
+            Location bin = Resolve(tree, command.Location);
+            Guid? staging = command.Staging is null ? null : Resolve(tree, command.Staging).Id;
+            var ids = (command.Codes ?? Array.Empty<string>()).Select(OutboundCodes.Identity).ToList();
             IReadOnlyList<MarkedUnit> units = await stock.FindMarkedUnitsAsync(ids, ct);
             // Marked units are looked up before the ledger, because the code decides which
             // placement the pick draws from. That placement must then be in the ledger.
-            Guid placementId = PlacementForPick(s, c, bin, units);
+            Guid placementId = PlacementForPick(s, command, bin, units);
 
             StockLedger ledger = await LedgerAsync(s, ids, new[] { placementId }, ct, staging);
-            var input = new PickInput(c.EventId, c.StopSequence, placementId, actor, clock.UtcNow,
-                c.LineNo, c.Quantity, c.Codes, deviceId, staging);
+            var input = new PickInput(command.EventId, command.StopSequence, placementId, actor, clock.UtcNow,
+                command.LineNo, command.Quantity, command.Codes, deviceId, staging);
             OutboundCodeRegistry others = await OthersAsync(s, ids, ct);
             record = s.Pick(input, ledger, others);
             return (ledger, true);
@@ -391,23 +391,23 @@ public sealed class OutboundService
     /// <summary>
     /// Records goods loaded in the warehouse yard onto a vehicle.
     /// </summary>
-    public async Task<(Shipment Shipment, LoadRecord Record)> LoadAsync(Guid shipmentId, LoadCommand c,
+    public async Task<(Shipment Shipment, LoadRecord Record)> LoadAsync(Guid shipmentId, LoadCommand command,
         Guid deviceId, string actor, CancellationToken ct = default)
     {
         LoadRecord? record = null;
         Shipment shipment = await MutateAsync(shipmentId, async (s, tree) =>
         {
-            if (s.Loads.FirstOrDefault(l => l.EventId == c.EventId) is { } replay)
+            if (s.Loads.FirstOrDefault(l => l.EventId == command.EventId) is { } replay)
             {
                 record = replay;
                 return (null, false);
             }
 
             // The staging reference is optional; without it the source is left null.
-            Guid? source = c.Staging is null ? null : Resolve(tree, c.Staging).Id;
+            Guid? source = command.Staging is null ? null : Resolve(tree, command.Staging).Id;
             StockLedger ledger = await LedgerAsync(s, Array.Empty<string>(), Array.Empty<Guid>(), ct);
-            var input = new LoadInput(c.EventId, c.StopSequence, c.Vehicle, actor, clock.UtcNow,
-                c.LineNo, c.Quantity, c.Codes, c.OutOfSequenceReason, deviceId, source);
+            var input = new LoadInput(command.EventId, command.StopSequence, command.Vehicle, actor, clock.UtcNow,
+                command.LineNo, command.Quantity, command.Codes, command.OutOfSequenceReason, deviceId, source);
             record = s.Load(input, ledger);
             return (ledger, true);
         }, ct);
@@ -510,30 +510,30 @@ public sealed class OutboundService
     /// <summary>
     /// Records goods unloaded from the vehicle.
     /// </summary>
-    public async Task<(Shipment Shipment, UnloadRecord Record)> UnloadAsync(Guid shipmentId, UnloadCommand c,
+    public async Task<(Shipment Shipment, UnloadRecord Record)> UnloadAsync(Guid shipmentId, UnloadCommand command,
         Guid deviceId, string actor, CancellationToken ct = default)
     {
         UnloadRecord? record = null;
         Shipment shipment = await MutateAsync(shipmentId, async (s, tree) =>
         {
-            if (s.Unloads.FirstOrDefault(u => u.EventId == c.EventId) is { } replay)
+            if (s.Unloads.FirstOrDefault(u => u.EventId == command.EventId) is { } replay)
             {
                 record = replay;
                 return (null, false);
             }
 
             // The vehicle check runs only when a plate was scanned. A blank plate skips it.
-            if (!string.IsNullOrWhiteSpace(c.Vehicle) && !s.Route.Vehicle.Matches(c.Vehicle))
+            if (!string.IsNullOrWhiteSpace(command.Vehicle) && !s.Route.Vehicle.Matches(command.Vehicle))
             {
                 throw new DomainException("unload.wrong_vehicle",
-                    $"Shipment {s.Number} is on vehicle {s.Route.Vehicle.Plate}, not {c.Vehicle}.");
+                    $"Shipment {s.Number} is on vehicle {s.Route.Vehicle.Plate}, not {command.Vehicle}.");
             }
 
             await BeforeChangeAsync(s, "Выгрузить товар из машины", actor, ct);
-            Guid? source = c.Staging is null ? null : Resolve(tree, c.Staging).Id;
+            Guid? source = command.Staging is null ? null : Resolve(tree, command.Staging).Id;
             StockLedger ledger = await LedgerAsync(s, Array.Empty<string>(), Array.Empty<Guid>(), ct);
-            var input = new UnloadInput(c.EventId, c.StopSequence, actor, clock.UtcNow,
-                c.LineNo, c.Quantity, c.Codes, deviceId, source, c.Reason);
+            var input = new UnloadInput(command.EventId, command.StopSequence, actor, clock.UtcNow,
+                command.LineNo, command.Quantity, command.Codes, deviceId, source, command.Reason);
             record = s.Unload(input, ledger);
             return (ledger, true);
         }, ct);
@@ -544,25 +544,25 @@ public sealed class OutboundService
     /// Returns goods from the yard to a storage cell.
     /// </summary>
     public async Task<(Shipment Shipment, ReturnRecord Record)> ReturnToStorageAsync(Guid shipmentId,
-        ReturnToStorageCommand c, Guid? deviceId, string actor, CancellationToken ct = default)
+        ReturnToStorageCommand command, Guid? deviceId, string actor, CancellationToken ct = default)
     {
         ReturnRecord? record = null;
         Shipment shipment = await MutateAsync(shipmentId, async (s, tree) =>
         {
-            if (s.Returns.FirstOrDefault(r => r.EventId == c.EventId) is { } replay)
+            if (s.Returns.FirstOrDefault(r => r.EventId == command.EventId) is { } replay)
             {
                 record = replay;
                 return (null, false);
             }
 
             await BeforeChangeAsync(s, "Вернуть товар на хранение", actor, ct);
-            Location target = Resolve(tree, c.Location);
-            Guid? source = c.Staging is null ? null : Resolve(tree, c.Staging).Id;
+            Location target = Resolve(tree, command.Location);
+            Guid? source = command.Staging is null ? null : Resolve(tree, command.Staging).Id;
             // The return target is passed so the ledger also loads the available-state placement
             // at that cell for each picked key.
             StockLedger ledger = await LedgerAsync(new[] { s }, Array.Empty<string>(), Array.Empty<Guid>(), ct, source, target.Id);
-            var input = new ReturnInput(c.EventId, target.Id, actor, clock.UtcNow, c.StopSequence,
-                c.LineNo, c.Quantity, c.Codes, source, deviceId, c.KeepReserved, c.Reason);
+            var input = new ReturnInput(command.EventId, target.Id, actor, clock.UtcNow, command.StopSequence,
+                command.LineNo, command.Quantity, command.Codes, source, deviceId, command.KeepReserved, command.Reason);
             record = s.ReturnToStorage(input, ledger);
             return (ledger, true);
         }, ct);
@@ -659,8 +659,8 @@ public sealed class OutboundService
         // Shipments are deduplicated by id so a move within one shipment does not load its stock
         // twice.
         list = list.DistinctBy(s => s.Id).ToList();
-        IReadOnlyList<Location> tree = await locations.ListAsync(ct);
-        var tree2 = new LocationTree(tree);
+        IReadOnlyList<Location> all = await locations.ListAsync(ct);
+        var tree = new LocationTree(all);
         var allocations = list.SelectMany(s => s.Lines.SelectMany(l => l.Allocations)).ToList();
         var placements = new Dictionary<Guid, StockPlacement>();
         foreach (StockPlacement p in await stock.FindPlacementsByIdAsync(
@@ -698,7 +698,7 @@ public sealed class OutboundService
             .SelectMany(s => s.CodeReservations.Where(r => r.IsActive).Select(r => r.Code))
             .Concat(extraCodes);
         IReadOnlyList<MarkedUnit> markedUnits = await stock.FindMarkedUnitsAsync(markedCodes, ct);
-        return new StockLedger(tree2, placements.Values, reservations, null, markedUnits);
+        return new StockLedger(tree, placements.Values, reservations, null, markedUnits);
     }
 
     /// <summary>
@@ -716,12 +716,12 @@ public sealed class OutboundService
     // cell that promises it, else one of the same product, lot and expiry not bound
     // to codes. Without codes: an allocation at the cell covering the quantity,
     // else any allocation there.
-    private static Guid PlacementForPick(Shipment s, PickCommand c, Location bin, IReadOnlyList<MarkedUnit> units)
+    private static Guid PlacementForPick(Shipment s, PickCommand command, Location bin, IReadOnlyList<MarkedUnit> units)
     {
         // Only allocations at the scanned cell with quantity left count, narrowed to the scanned
         // line when one is given.
-        var atCell = s.Stop(c.StopSequence).Lines
-            .Where(l => c.LineNo is not { } wanted || l.LineNo == wanted)
+        var atCell = s.Stop(command.StopSequence).Lines
+            .Where(l => command.LineNo is not { } wanted || l.LineNo == wanted)
             .SelectMany(l => l.Allocations.Where(a => a.LocationId == bin.Id && a.RemainingQuantity > 0)
                 .Select(a => (Line: l, Alloc: a))).ToList();
 
@@ -737,8 +737,8 @@ public sealed class OutboundService
                 return promised.PlacementId;
             }
         }
-        else if (c.Codes is not { Count: > 0 }
-                 && (atCell.FirstOrDefault(x => x.Alloc.RemainingQuantity >= c.Quantity).Alloc
+        else if (command.Codes is not { Count: > 0 }
+                 && (atCell.FirstOrDefault(x => x.Alloc.RemainingQuantity >= command.Quantity).Alloc
                      ?? atCell.FirstOrDefault().Alloc) is { } any)
         {
             return any.PlacementId;

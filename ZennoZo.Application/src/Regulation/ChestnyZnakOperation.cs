@@ -96,11 +96,11 @@ public sealed class ChestnyZnakOperation :
         PreparedContent? prepared,
         CancellationToken ct)
     {
-        var provider = Frozen(request).ToDocument();
+        var document = Frozen(request).ToDocument();
         return Task.FromResult<RegulatoryResult<SignatureRequirement>>(
             SignatureRequirement.Delegated(
-                "Честный ЗНАК: " + provider.DocumentType,
-                (content, token) => _chestnyZnak.SignDocumentAsync(provider with { Body = content }, token)));
+                "Честный ЗНАК: " + document.DocumentType,
+                (content, token) => _chestnyZnak.SignDocumentAsync(document with { Body = content }, token)));
     }
 
     public async Task<RegulatoryResult<ExternalSubmission>> SubmitAsync(

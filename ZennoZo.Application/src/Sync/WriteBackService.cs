@@ -123,12 +123,12 @@ public sealed class WriteBackService
                     or WarehouseTaskStatus.SyncFailed))
                 return false;
 
-            var reports = await _operations.ListByTaskAsync(taskId, ct);
-            var acceptance = reports.FirstOrDefault(o => o.Kind == OperationKind.ReceiptAcceptance);
+            var operations = await _operations.ListByTaskAsync(taskId, ct);
+            var acceptance = operations.FirstOrDefault(o => o.Kind == OperationKind.ReceiptAcceptance);
             if (acceptance is null) return false;
 
             var putAway = await _putAways.FindByReceivingTaskIdAsync(taskId, ct);
-            var placement = reports.FirstOrDefault(o => o.Kind == OperationKind.ReceiptPlacement);
+            var placement = operations.FirstOrDefault(o => o.Kind == OperationKind.ReceiptPlacement);
             // A put-away exists but its placement is not planned yet. The status is left alone,
             // otherwise a confirmed acceptance alone would mark the receiving synchronized.
             if (putAway is not null && placement is null) return false;

@@ -127,20 +127,20 @@ public sealed class TaskImportService
             .Select(l => l.OneCId ?? $"id:{l.Id}")
             .ToList();
 
-    private async Task<Location> EnsureWarehouseAsync(SourceRef wh, CancellationToken ct)
+    private async Task<Location> EnsureWarehouseAsync(SourceRef warehouse, CancellationToken ct)
     {
         // A warehouse without a source id is keyed by its name, so renaming it in the backend
         // yields a new warehouse instead of a rename.
-        var key = wh.SourceId ?? "name:" + wh.Name;
+        var key = warehouse.SourceId ?? "name:" + warehouse.Name;
         var existing = await _locations.FindByOneCIdAsync(key, ct);
         if (existing is null)
         {
-            existing = Location.Root(Guid.NewGuid(), LocationKind.Warehouse, CodeFrom(wh.Name), wh.Name, key);
+            existing = Location.Root(Guid.NewGuid(), LocationKind.Warehouse, CodeFrom(warehouse.Name), warehouse.Name, key);
             await _locations.UpsertAsync(existing, ct);
         }
-        else if (existing.Name != wh.Name)
+        else if (existing.Name != warehouse.Name)
         {
-            existing.Rename(wh.Name);
+            existing.Rename(warehouse.Name);
             await _locations.UpsertAsync(existing, ct);
         }
 
@@ -153,7 +153,7 @@ public sealed class TaskImportService
     /// </summary>
     private async Task<IReadOnlyList<TaskLineSpec>> BuildLinesAsync(SourceTask doc, CancellationToken ct)
     {
-        var op = RegulatedOperations.From(doc.Type);
+        var operation = RegulatedOperations.From(doc.Type);
         // A document without a date is resolved against the regulation in force now, so its modes
         // may differ between imports.
         var at = doc.Date ?? _clock.UtcNow;
@@ -164,7 +164,7 @@ public sealed class TaskImportService
             var product = await MirrorProductAsync(src, ct);
             // The product is mirrored before the regulation is resolved, so resolution sees the
             // product's categories and recorded 1C profile from this line.
-            var regulation = await _regulation.ResolveAsync(product, op, at, ct);
+            var regulation = await _regulation.ResolveAsync(product, operation, at, ct);
             lines.Add(new TaskLineSpec(
                 i + 1, product.Id, product.Name, product.Gtin, product.Unit, src.Quantity,
                 regulation.ReconciliationMode));

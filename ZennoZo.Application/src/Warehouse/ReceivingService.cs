@@ -216,8 +216,8 @@ public sealed class ReceivingService
                 "The receipt has no warehouse, so goods cannot be placed.");
         // All locations are loaded once so the tree can be searched in memory for the warehouse
         // and its reception point.
-        var found = (await locations.ListAsync(ct)).ToList();
-        var tree = new LocationTree(found);
+        var all = (await locations.ListAsync(ct)).ToList();
+        var tree = new LocationTree(all);
         var warehouse = tree.Find(warehouseId)
             ?? throw new DomainException("location.not_found", "The receipt's warehouse location is missing.");
 
@@ -225,20 +225,20 @@ public sealed class ReceivingService
         // warehouse's first active point of reception; without one it is
         // created here.
         var subtree = tree.Subtree(warehouseId);
-        var unplaced = subtree.FirstOrDefault(
+        var receptionPoint = subtree.FirstOrDefault(
             l => l.Purpose == LocationPurpose.Receiving && l.IsActive);
-        if (unplaced is null)
+        if (receptionPoint is null)
         {
             // The new reception point's code is the warehouse code with "-RCV" appended, so a
             // warehouse coded A1 gets A1-RCV.
-            unplaced = warehouse.AddChild(
+            receptionPoint = warehouse.AddChild(
                 Guid.NewGuid(), LocationKind.Zone,
                 warehouse.Code + "-RCV", ReceivingAreaName,
                 LocationPurpose.Receiving);
-            await locations.UpsertAsync(unplaced, ct);
+            await locations.UpsertAsync(receptionPoint, ct);
             // The tree is rebuilt so the suggestion policy below can see the reception point just
             // created.
-            tree = new LocationTree([.. found, unplaced]);
+            tree = new LocationTree([.. all, receptionPoint]);
         }
 
         var lines = PutAwayPlanner.Plan(task);
@@ -260,7 +260,7 @@ public sealed class ReceivingService
         }).ToList();
 
         var putAwayTask = PutAwayTask.Create(
-            Guid.NewGuid(), task, warehouseId, unplaced.Id, withSuggestions, clock.UtcNow);
+            Guid.NewGuid(), task, warehouseId, receptionPoint.Id, withSuggestions, clock.UtcNow);
         await putAways.SaveAsync(putAwayTask, ct);
 
         // Stock moves onto the reception point only after the put-away is saved, in the same
