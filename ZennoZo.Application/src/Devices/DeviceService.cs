@@ -38,7 +38,7 @@ public sealed class DeviceService
     {
         // Tokens without the "sks_" prefix are dropped before any hashing or storage lookup. The
         // comparison is ordinal and case-sensitive.
-        if (string.IsNullOrWhiteSpace(token) || !token.StartsWith("sks_", StringComparison.Ordinal))
+        if (string.IsNullOrWhiteSpace(token) || !token.StartsWith(DeviceTokens.Prefix, StringComparison.Ordinal))
             return null;
         var device = await _devices.FindByTokenHashAsync(DeviceTokens.Hash(token), ct);
         // A revoked or inactive device is treated the same as an unknown token.

@@ -118,7 +118,7 @@ public sealed class EdoService : IExternalOperationSource
     /// <summary>
     /// The cast throws if the coordinator's "edo-title" handler is of another type.
     /// </summary>
-    private EdoTitleOperation Handler => (EdoTitleOperation)_coordinator.Handler("edo-title");
+    private EdoTitleOperation Handler => (EdoTitleOperation)_coordinator.Handler(EdoTitleOperation.HandlerKey);
 
     /// <summary>Оператор выбран и его учётные данные заданы.</summary>
     public bool Configured => _settings.Current.HasProvider && _oper.IsConfigured;
@@ -132,7 +132,7 @@ public sealed class EdoService : IExternalOperationSource
     {
         // The provider is normalized before validation: blank becomes "none", otherwise it is
         // trimmed and lowercased, so " Abc " becomes "abc".
-        value.Provider = string.IsNullOrWhiteSpace(value.Provider) ? "none" : value.Provider.Trim().ToLowerInvariant();
+        value.Provider = string.IsNullOrWhiteSpace(value.Provider) ? EdoSettings.ProviderNone : value.Provider.Trim().ToLowerInvariant();
 
         IReadOnlyList<string> errors = value.Validate();
         if (errors.Count > 0)
@@ -240,7 +240,7 @@ public sealed class EdoService : IExternalOperationSource
         }
         else
         {
-            bool operatorSigns = caps.Value?.Supports("operator-signature") ?? false;
+            bool operatorSigns = caps.Value?.Supports(EdoCapabilities.OperatorSignature) ?? false;
             Add("signature", "Подпись у оператора", operatorSigns,
                 operatorSigns ? "поддерживается" : "оператор не подписывает на своей стороне");
         }
@@ -667,7 +667,7 @@ public sealed class EdoService : IExternalOperationSource
             reconciliation,
             new UpdTitleContext(signer, ProgramVersion, _clock.UtcNow, titleId,
                 PartyId(settings.ParticipantId, settings.Inn), PartyId(seller.EdoId, seller.Inn), settings.OrganizationName));
-        EdoTitleMeta meta = new("BUYER", inbox.DocflowId, inbox.Id, inbox.Document.Number, inbox.Document.Date,
+        EdoTitleMeta meta = new(EdoTitleMeta.Buyer, inbox.DocflowId, inbox.Id, inbox.Document.Number, inbox.Document.Date,
             seller.Inn, seller.Kpp, seller.EdoId, signer, reconciliation, null);
 
         // When the planned action has no consignment, "supplier" is used.
@@ -801,7 +801,7 @@ public sealed class EdoService : IExternalOperationSource
             new UpdTitleContext(signer, ProgramVersion, _clock.UtcNow, titleId,
                 PartyId(settings.ParticipantId, settings.Inn), PartyId(recipientParticipantId, destination.Ids.Inn),
                 settings.OrganizationName));
-        EdoTitleMeta meta = new("SELLER", null, null, document.Number, document.Date,
+        EdoTitleMeta meta = new(EdoTitleMeta.Seller, null, null, document.Number, document.Date,
             destination.Ids.Inn, destination.Ids.Kpp, recipientParticipantId, signer, null, document);
 
         RegulatoryResult<FrozenOperation> frozen = await _coordinator.FreezeAsync(Handler,
@@ -907,7 +907,7 @@ public sealed class EdoService : IExternalOperationSource
 
         return new EdoTitleView(
             o.Id,
-            o.Kind == OperationKind.EdoSellerTitle ? "SELLER" : "BUYER",
+            o.Kind == OperationKind.EdoSellerTitle ? EdoTitleMeta.Seller : EdoTitleMeta.Buyer,
             o.Subject ?? "",
             UpperSnake(ExternalActionStates.From(step).ToString()),
             step.ExternalReference,

@@ -14,5 +14,5 @@ public sealed record CertificateOwner(
     string? ConfirmedBy = null)
 {
     /// <summary>Сопоставление подтверждено вручную.</summary>
-    public bool IsConfirmed => Source == "confirmed";
+    public bool IsConfirmed => Source == CertificateOwnerSource.Confirmed;
 }

@@ -27,7 +27,7 @@ public sealed record RulePackKey(
             // unchanged.
             if (ecdsa.KeySize != 256)
                 throw new RulePackException(
-                    "rule_pack.algorithm",
+                    RulePackCodes.AlgorithmUnsupported,
                     $"Key '{KeyId}' is not a P-256 key.");
             return ecdsa;
         }
@@ -35,7 +35,7 @@ public sealed record RulePackKey(
         {
             // On failure the caller never receives this instance, so it is released here.
             ecdsa.Dispose();
-            throw new RulePackException("rule_pack.unknown_key",
+            throw new RulePackException(RulePackCodes.UnknownKey,
                 $"Key '{KeyId}' cannot be read: {e.Message}");
         }
     }
