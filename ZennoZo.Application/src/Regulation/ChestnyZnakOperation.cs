@@ -63,9 +63,8 @@ public sealed class ChestnyZnakOperation :
         var prepared = _chestnyZnak.PrepareDocument(input.Request);
         if (!prepared.Succeeded) return prepared.Error!;
 
-        var doc = prepared.Value!;
         var frozen = ChestnyZnakAcceptanceService.FrozenDocument.From(
-            doc, input.OperationId, input.TaskId, input.ParentOperationId,
+            prepared.Value!, input.OperationId, input.TaskId, input.ParentOperationId,
             input.Request.SourceDocumentDate ?? input.Request.OccurredAt ?? DateTimeOffset.UtcNow,
             input.AcceptedCodes, input.RejectedCodes);
         return new BuiltOperation(

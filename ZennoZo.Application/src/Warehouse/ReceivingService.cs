@@ -201,7 +201,7 @@ public sealed class ReceivingService
     {
         // Write-back is planned before the put-away check, so it is also planned for receipts that
         // return early below.
-        var execution = await writeBack.PlanAcceptanceAsync(task, ct);
+        await writeBack.PlanAcceptanceAsync(task, ct);
         var putAway = await putAways.FindByReceivingTaskIdAsync(task.Id, ct);
         // An existing put-away means the goods were already accepted; creating a second one would
         // move the same stock off the dock twice.
