@@ -190,28 +190,28 @@ public sealed class EdoTitleOperation : IExternalOperationHandler<EdoTitleInput>
         var meta = Meta(request);
         var status = await _adapter.GetStatusAsync(externalReference, ct);
         if (!status.Succeeded) return status.Error!;
-        var s = status.Value!;
-        var detail = string.IsNullOrWhiteSpace(s.Message) ? "без пояснений" : s.Message!;
+        var docflow = status.Value!;
+        var detail = string.IsNullOrWhiteSpace(docflow.Message) ? "без пояснений" : docflow.Message!;
         // The Answering status counts as progress only for a buyer whose answer is already sent.
         // Every other unlisted status keeps polling through the default branch.
-        return s.Status switch
+        return docflow.Status switch
         {
-            EdoDocflowStatus.Completed => new ExternalPollResult(ExternalPollState.Succeeded, s.ProviderStatus),
+            EdoDocflowStatus.Completed => new ExternalPollResult(ExternalPollState.Succeeded, docflow.ProviderStatus),
             // Ответ покупателя уже отправлен — ждём завершения документооборота:
-            EdoDocflowStatus.Answering when meta.IsBuyer && s.AnswerSent
-                => new ExternalPollResult(ExternalPollState.Processing, s.ProviderStatus),
+            EdoDocflowStatus.Answering when meta.IsBuyer && docflow.AnswerSent
+                => new ExternalPollResult(ExternalPollState.Processing, docflow.ProviderStatus),
             // Отказ: оператор не принял титул покупателя либо покупатель отказался подписать УПД.
-            EdoDocflowStatus.Rejected => new ExternalPollResult(ExternalPollState.Rejected, s.ProviderStatus, new[] { detail },
+            EdoDocflowStatus.Rejected => new ExternalPollResult(ExternalPollState.Rejected, docflow.ProviderStatus, new[] { detail },
                 meta.IsBuyer
-                    ? $"Оператор ЭДО не принял титул покупателя ({s.ProviderStatus}): {detail}"
+                    ? $"Оператор ЭДО не принял титул покупателя ({docflow.ProviderStatus}): {detail}"
                     : $"Покупатель отказался подписать УПД № {meta.Number} (уточнение): {detail}"),
             // Документооборот аннулирован — ждать больше нечего.
-            EdoDocflowStatus.Cancelled => new ExternalPollResult(ExternalPollState.Rejected, s.ProviderStatus,
+            EdoDocflowStatus.Cancelled => new ExternalPollResult(ExternalPollState.Rejected, docflow.ProviderStatus,
                 new[] { detail },
                     $"Документооборот аннулирован: {detail}"),
-            EdoDocflowStatus.Failed => new ExternalPollResult(ExternalPollState.FailedRetryable, s.ProviderStatus,
-                new[] { detail }, $"Оператор ЭДО не смог доставить документ ({s.ProviderStatus}): {detail} — будет отправлен снова"),
-            _ => new ExternalPollResult(ExternalPollState.Processing, s.ProviderStatus)
+            EdoDocflowStatus.Failed => new ExternalPollResult(ExternalPollState.FailedRetryable, docflow.ProviderStatus,
+                new[] { detail }, $"Оператор ЭДО не смог доставить документ ({docflow.ProviderStatus}): {detail} — будет отправлен снова"),
+            _ => new ExternalPollResult(ExternalPollState.Processing, docflow.ProviderStatus)
         };
     }
 
