@@ -20,9 +20,9 @@ using ZennoZo.Licensing;
 namespace ZennoZo.Agent.Maintenance;
 
 /// <summary>
-/// Пакет диагностики для поддержки. Собирается на ОС Агента (ВТ-09 п.8): состояние БД и
+/// Пакет диагностики для поддержки. Собирается на ОС Агента: состояние БД и
 /// миграций, статус 1С и интеграций, ошибки обмена, задания и операции, последние журналы
-/// и версии. Пароли, PIN-коды и токены телефонов заменяются ***REDACTED*** (ВТ-09 п.7, пп.1–2).
+/// и версии. Пароли, PIN-коды и токены телефонов заменяются ***REDACTED***.
 /// Архив не содержит самой БД: в ней накопленные данные подключений (пути к файловым базам),
 /// а сам файл занят SQLite — в поддержку уходят выгруженные из неё данные.
 /// </summary>
@@ -100,7 +100,7 @@ public sealed partial class DiagnosticsBundle
         this.licences = licences;
     }
 
-    /// <summary>Имя архива: «zennozo-diagnostics-WS-S01-20260516-103355.zip» (ВТ-09 п.8: диагностика).</summary>
+    /// <summary>Имя архива: «zennozo-diagnostics-WS-S01-20260516-103355.zip».</summary>
     public string FileName(DateTimeOffset now) => $"zennozo-diagnostics-{Environment.MachineName}-{now.ToLocalTime():yyyyMMdd-HHmmss}.zip";
 
     /// <summary>Каталог журналов: как его записывает Serilog (<see cref="AgentOptions.ResolveDataDirectory"/>/logs).</summary>
@@ -251,7 +251,7 @@ public sealed partial class DiagnosticsBundle
 
     /// <summary>
     /// Инвентарь таблиц (по спискам из скриптов миграций) и распределение состояний.
-    /// Только COUNT — без содержимого записей (ВТ-09 п.5: локальные данные мы не просматриваем).
+    /// Только COUNT — без содержимого записей: локальные данные мы не просматриваем.
     /// </summary>
     private async Task<object> DatabaseSnapshotAsync(long? schema, CancellationToken ct)
     {

@@ -25,7 +25,7 @@ public sealed class ExternalOperationsOptions
 }
 
 /// <summary>
-/// Регистрация подсистемы ЭДО (В2 011) и очереди внешних операций (В2 012).
+/// Регистрация подсистемы ЭДО и очереди внешних операций.
 /// </summary>
 public static class EdoRegistration
 {
@@ -43,7 +43,7 @@ public static class EdoRegistration
     };
     public static IServiceCollection AddExternalOperationsAndEdo(this IServiceCollection services, IConfiguration configuration)
     {
-        // Очередь внешних операций (В2 012).
+        // Очередь внешних операций.
         services.Configure<ExternalOperationsOptions>(configuration.GetSection(ExternalOperationsOptions.Section));
         services.AddSingleton<IExternalOperationHandler>(sp =>
         {

@@ -19,13 +19,13 @@ using ZennoZo.Domain.Etrn;
 
 namespace ZennoZo.Agent.Regulation;
 
-/// <summary>Wires the operator-agnostic ЭТрН engine (§1.2) and its ИС ЭПД operator adapters.</summary>
+/// <summary>Wires the operator-agnostic ЭТрН engine and its ИС ЭПД operator adapters.</summary>
 public static class EtrnRegistration
 {
     /// <summary>Each ИС ЭПД operator is its own adapter (own protocol, differing submission results):
     /// «Калуга Астрал» (готов), «Контур», «СБИС», «Такском» (допускаются оператором, пока недоступны).
     /// Выбранный оператор и реквизиты хранит <see cref="EtrnSettings"/> (<c>settings.db</c>); активный
-    /// адаптер резолвится по <c>provider</c> (§3.3, этап 2).</summary>
+    /// адаптер резолвится по <c>provider</c>.</summary>
     public static readonly (string Id, string Title, bool Available)[] Providers =
     [
         ("astral", "Калуга Астрал", true),
@@ -72,13 +72,13 @@ public static class EtrnRegistration
             // adapter falls back to the plain Etrn:Astral options.
             var setup = sp.GetService<SetupService>();
             return new AstralEtrnAdapter(
-                () => setup?.EffectiveEtrnAstral(opts.CurrentValue) ?? opts.CurrentValue, // §8.4: окружение мастерской
+                () => setup?.EffectiveEtrnAstral(opts.CurrentValue) ?? opts.CurrentValue, // окружение мастерской
                 () => store.Current,                                                      // реквизиты — живые
                 sp.GetRequiredService<IHttpClientFactory>().CreateClient("etrn-astral"),
                 sp.GetRequiredService<IAuditLog>(),
                 sp.GetRequiredService<IClock>());
         });
-        // Активный адаптер — по настройкам; «не настроено» — заглушка «ЭТрН не подключён» (§3.3).
+        // Активный адаптер — по настройкам; «не настроено» — заглушка «ЭТрН не подключён».
         services.AddSingleton<IEtrnOperatorAdapter>(sp =>
             new SelectingEtrnOperatorAdapter(sp, sp.GetRequiredService<IEtrnSettingsStore>(), sp.GetRequiredService<IClock>()));
 
