@@ -24,53 +24,53 @@ public static class MercuryAdminApi
 
     public static void MapMercuryAdminApi(this RouteGroupBuilder admin)
     {
-        var g = admin.MapGroup("/mercury");
+        var mercury = admin.MapGroup("/mercury");
 
         // === Настройки, подключение ===
 
-        g.MapGet("/settings", async (IMercurySettingsStore store, IMercuryAdapter adapter, MercuryService service, CancellationToken ct) =>
+        mercury.MapGet("/settings", async (IMercurySettingsStore store, IMercuryAdapter adapter, MercuryService service, CancellationToken ct) =>
         {
-            var s = await store.LoadAsync(ct);
+            var settings = await store.LoadAsync(ct);
             // Ключ и пароль наружу не отдаются — только признак, что они заданы.
             return Results.Ok(new
             {
                 settings = new
                 {
-                    provider = s.Provider,
-                    environment = s.Environment,
-                    organizationName = s.OrganizationName,
-                    inn = s.Inn,
-                    businessEntityGuid = s.BusinessEntityGuid,
-                    initiatorLogin = s.InitiatorLogin,
-                    apiLogin = s.ApiLogin,
+                    provider = settings.Provider,
+                    environment = settings.Environment,
+                    organizationName = settings.OrganizationName,
+                    inn = settings.Inn,
+                    businessEntityGuid = settings.BusinessEntityGuid,
+                    initiatorLogin = settings.InitiatorLogin,
+                    apiLogin = settings.ApiLogin,
                     service = "mercury-g2b.service:2.1",
                     servicePath = "/platform/services/2.1/ApplicationManagementService",
-                    testEndpoint = s.TestEndpoint,
-                    productionEndpoint = s.ProductionEndpoint,
-                    enterprises = s.Enterprises,
-                    defaultAllocationPolicy = s.DefaultAllocationPolicy is { } pol ? ApiEnum.Name(pol) : null,
-                    autoExtinguish = s.AutoExtinguish,
-                    outgoingPurposeGuid = s.OutgoingPurposeGuid,
-                    cargoExpertized = s.CargoExpertized,
-                    updatedAt = s.UpdatedAt,
-                    updatedBy = s.UpdatedBy,
+                    testEndpoint = settings.TestEndpoint,
+                    productionEndpoint = settings.ProductionEndpoint,
+                    enterprises = settings.Enterprises,
+                    defaultAllocationPolicy = settings.DefaultAllocationPolicy is { } pol ? ApiEnum.Name(pol) : null,
+                    autoExtinguish = settings.AutoExtinguish,
+                    outgoingPurposeGuid = settings.OutgoingPurposeGuid,
+                    cargoExpertized = settings.CargoExpertized,
+                    updatedAt = settings.UpdatedAt,
+                    updatedBy = settings.UpdatedBy,
                 },
-                apiKeySet = !string.IsNullOrEmpty(s.ProtectedApiKey),
-                passwordSet = !string.IsNullOrEmpty(s.ProtectedPassword),
-                providers = MercuryRegistration.Providers.Select(p => new { id = p.Item1, title = p.Item2, available = p.Item3 }),
+                apiKeySet = !string.IsNullOrEmpty(settings.ProtectedApiKey),
+                passwordSet = !string.IsNullOrEmpty(settings.ProtectedPassword),
+                providers = MercuryRegistration.Providers.Select(p => new { id = p.Id, title = p.Label, available = p.Available }),
                 configured = service.Configured,
                 licensed = service.Licensed,
-                issues = s.Validate(),
+                issues = settings.Validate(),
             });
         });
 
-        g.MapPut("/settings", async (SettingsBody b, IMercurySettingsStore store, MercuryService service, CancellationToken ct) =>
+        mercury.MapPut("/settings", async (SettingsBody body, IMercurySettingsStore store, MercuryService service, CancellationToken ct) =>
         {
             // A clone is edited so the loaded settings stay untouched until SaveSettingsAsync
             // accepts the result.
-            var s = (await store.LoadAsync(ct)).Clone();
+            var settings = (await store.LoadAsync(ct)).Clone();
             // Провайдер выбирается здесь, и только из тех, что объявлены в MercuryRegistration.Providers.
-            var provider = (b.Provider ?? s.Provider).Trim().ToLowerInvariant();
+            var provider = (body.Provider ?? settings.Provider).Trim().ToLowerInvariant();
             // "none" is always accepted. Any other id must be a declared provider that is
             // available, and it is compared after trimming and lower-casing.
             if (provider != "none" && !MercuryRegistration.Providers.Any(p => p.Id == provider && p.Available))
@@ -80,38 +80,38 @@ public static class MercuryAdminApi
             MercuryAllocationPolicy? policy = null;
             // An empty value or "AUTO" saves no default policy (null). Any other value has to be a
             // MercuryAllocationPolicy name, case ignored.
-            if (!string.IsNullOrWhiteSpace(b.DefaultAllocationPolicy) && b.DefaultAllocationPolicy != "AUTO")
+            if (!string.IsNullOrWhiteSpace(body.DefaultAllocationPolicy) && body.DefaultAllocationPolicy != "AUTO")
             {
-                if (!Enum.TryParse<MercuryAllocationPolicy>(b.DefaultAllocationPolicy, ignoreCase: true, out var p))
+                if (!Enum.TryParse<MercuryAllocationPolicy>(body.DefaultAllocationPolicy, ignoreCase: true, out var p))
                     return Problem("mercury.policy", "Политика распределения: FEFO, FIFO или MANUAL.");
                 policy = p;
             }
             // Environment, Enterprises and AutoExtinguish keep their stored values when the body
             // leaves them out. The other text fields are overwritten as sent, so a missing field
             // clears the stored value.
-            s.Provider = provider;
-            s.Environment = b.Environment ?? s.Environment;
-            s.OrganizationName = b.OrganizationName;
-            s.Inn = b.Inn;
-            s.BusinessEntityGuid = b.BusinessEntityGuid;
-            s.InitiatorLogin = b.InitiatorLogin;
-            s.ApiLogin = b.ApiLogin;
-            s.TestEndpoint = b.TestEndpoint;
-            s.ProductionEndpoint = b.ProductionEndpoint;
-            s.Enterprises = b.Enterprises ?? s.Enterprises;
-            s.DefaultAllocationPolicy = policy;
-            s.AutoExtinguish = b.AutoExtinguish ?? s.AutoExtinguish;
-            s.OutgoingPurposeGuid = b.OutgoingPurposeGuid;
-            s.CargoExpertized = b.CargoExpertized;
+            settings.Provider = provider;
+            settings.Environment = body.Environment ?? settings.Environment;
+            settings.OrganizationName = body.OrganizationName;
+            settings.Inn = body.Inn;
+            settings.BusinessEntityGuid = body.BusinessEntityGuid;
+            settings.InitiatorLogin = body.InitiatorLogin;
+            settings.ApiLogin = body.ApiLogin;
+            settings.TestEndpoint = body.TestEndpoint;
+            settings.ProductionEndpoint = body.ProductionEndpoint;
+            settings.Enterprises = body.Enterprises ?? settings.Enterprises;
+            settings.DefaultAllocationPolicy = policy;
+            settings.AutoExtinguish = body.AutoExtinguish ?? settings.AutoExtinguish;
+            settings.OutgoingPurposeGuid = body.OutgoingPurposeGuid;
+            settings.CargoExpertized = body.CargoExpertized;
             // When validation returns issues, the response is 422 with all issues joined into one
             // message and also listed separately.
-            var issues = await service.SaveSettingsAsync(s, apiKey: b.ApiKey, password: b.Password, actor: "admin@local", ct);
+            var issues = await service.SaveSettingsAsync(settings, apiKey: body.ApiKey, password: body.Password, actor: "admin@local", ct);
             return issues.Count > 0
                 ? Results.Json(new { error = new { code = "mercury.settings_invalid", message = string.Join(" ", issues) }, issues }, statusCode: StatusCodes.Status422UnprocessableEntity)
                 : Results.Ok(new { saved = true });
         });
 
-        g.MapPost("/check", async (IMercuryAdapter adapter, CancellationToken ct) =>
+        mercury.MapPost("/check", async (IMercuryAdapter adapter, CancellationToken ct) =>
         {
             var result = await adapter.TestConnectionAsync(ct);
             return Results.Ok(new
@@ -128,7 +128,7 @@ public static class MercuryAdminApi
         // Готовит просроченные действия и прогоняет их через общий координатор внешних операций.
         // Без настроенного провайдера ничего не отправляется.
 
-        g.MapPost("/process", async (MercuryService service, ExternalOperationCoordinator coordinator, CancellationToken ct) =>
+        mercury.MapPost("/process", async (MercuryService service, ExternalOperationCoordinator coordinator, CancellationToken ct) =>
         {
             // Without a configured provider the request returns an error before anything is
             // prepared or sent.
@@ -144,7 +144,7 @@ public static class MercuryAdminApi
         // === Входящие эВСД приёмки ===
         // Связь «эВСД — строка приёмки». Confirm ниже только фиксирует сопоставление.
 
-        g.MapGet("/receipts/{taskId:guid}", async (Guid taskId, IMercuryRepository repo,
+        mercury.MapGet("/receipts/{taskId:guid}", async (Guid taskId, IMercuryRepository repo,
             IOperationRepository operations, ITaskRepository tasks, RegulatoryPlanningService planning,
             CancellationToken ct) =>
         {
@@ -176,7 +176,7 @@ public static class MercuryAdminApi
             });
         });
 
-        g.MapGet("/incoming", async (IMercuryRepository repo, IOperationRepository operations, CancellationToken ct) =>
+        mercury.MapGet("/incoming", async (IMercuryRepository repo, IOperationRepository operations, CancellationToken ct) =>
         {
             var recon = await repo.LatestReconciliationAsync(ct);
             var list = new List<object>();
@@ -186,13 +186,13 @@ public static class MercuryAdminApi
             return Results.Ok(list);
         });
 
-        g.MapPost("/incoming/{id:guid}/confirm", async (Guid id, ConfirmBody b, MercuryService service, CancellationToken ct) =>
-            Results.Ok(await service.ConfirmIncomingAsync(id, b.TaskId, b.LineNo, b.Reason, actor: "admin@local", ct)));
+        mercury.MapPost("/incoming/{id:guid}/confirm", async (Guid id, ConfirmBody body, MercuryService service, CancellationToken ct) =>
+            Results.Ok(await service.ConfirmIncomingAsync(id, body.TaskId, body.LineNo, body.Reason, actor: "admin@local", ct)));
 
         // === Отгрузки: снимок отгрузки и состояние по остановкам ===
         // Состав строк берётся из фактов текущего снимка, а не из текущего состояния отгрузки.
 
-        g.MapGet("/shipments/{shipmentId:guid}", async (Guid shipmentId, IMercuryRepository repo,
+        mercury.MapGet("/shipments/{shipmentId:guid}", async (Guid shipmentId, IMercuryRepository repo,
             IShipmentRepository shipments, MercuryService service, OutboundService outbound, CancellationToken ct) =>
         {
             var shipment = await shipments.FindAsync(shipmentId, ct);
@@ -210,33 +210,33 @@ public static class MercuryAdminApi
             var outboundPlans = await repo.ListOutboundPlansAsync(shipmentId, ct);
             var stops = new List<object>();
             if (current is not null)
-                foreach (var st in await service.StopStatesAsync(current, plan, ct))
+                foreach (var stopState in await service.StopStatesAsync(current, plan, ct))
                 {
                     // Each stop state is expected to have a Mercury action for its consignment in
                     // the ready plan. If none is found, First() throws and the whole request
                     // fails.
-                    var action = plan.Actions.First(a => a.System == ExternalSystem.Mercury && a.Consignment == st.Consignment);
-                    var facts = current.Facts.Stops.FirstOrDefault(s => s.Sequence == st.Stop);
+                    var action = plan.Actions.First(a => a.System == ExternalSystem.Mercury && a.Consignment == stopState.Consignment);
+                    var facts = current.Facts.Stops.FirstOrDefault(s => s.Sequence == stopState.Stop);
                     // The outbound plan and the allocations are matched by the stop's Subject,
                     // while the action is matched by Consignment.
-                    var outboundPlan = outboundPlans.FirstOrDefault(x => x.Consignment == st.Subject);
+                    var outboundPlan = outboundPlans.FirstOrDefault(x => x.Consignment == stopState.Subject);
                     stops.Add(new
                     {
-                        consignment = st.Consignment,
-                        stop = st.Stop,
-                        destination = st.Destination,
+                        consignment = stopState.Consignment,
+                        stop = stopState.Stop,
+                        destination = stopState.Destination,
                         unconfirmed = action.Outcome == PlannedActionOutcome.NeedsConfiguration,
-                        state = ApiEnum.Name(st.State),
-                        note = st.Note,
-                        annulled = st.Annulled,
+                        state = ApiEnum.Name(stopState.State),
+                        note = stopState.Note,
+                        annulled = stopState.Annulled,
                         planState = outboundPlan?.State,
                         policy = outboundPlan?.Policy is { } pol ? ApiEnum.Name(pol) : null,
                         transactionType = outboundPlan?.TransactionType is { } tx ? ApiEnum.Name(tx) : null,
-                        transactionTypeText = outboundPlan?.TransactionType is { } tx2 ? MercuryTransactionTypes.Title(tx2) : null,
+                        transactionTypeText = outboundPlan?.TransactionType is { } transactionType ? MercuryTransactionTypes.Title(transactionType) : null,
                         // Что уехало на этой остановке — по фактам снимка.
                         lines = facts?.Lines.Where(l => action.Lines.Contains(l.LineNo))
                             .Select(l => new { lineNo = l.LineNo, productName = l.ProductName, quantity = l.ShippedQuantity, unit = l.Unit }),
-                        allocations = consignments.Where(x => x.Consignment == st.Subject).Select(x => new
+                        allocations = consignments.Where(x => x.Consignment == stopState.Subject).Select(x => new
                         {
                             lineNo = x.LineNo,
                             lotNumber = lots.GetValueOrDefault(x.ZennoZoLotId)?.LotNumber,
@@ -248,7 +248,7 @@ public static class MercuryAdminApi
                             policy = ApiEnum.Name(x.PolicyUsed),
                             by = x.AllocatedBy,
                         }),
-                        documents = st.Documents.Select(o => new
+                        documents = stopState.Documents.Select(o => new
                         {
                             uuid = MercuryAllocator.Short(o.Uuid),
                             number = o.Number,
@@ -256,7 +256,7 @@ public static class MercuryAdminApi
                             unit = o.Unit,
                             status = o.Status,
                         }),
-                        operation = st.OperationId,
+                        operation = stopState.OperationId,
                     });
                 }
             return Results.Ok(new
@@ -284,7 +284,7 @@ public static class MercuryAdminApi
         });
 
         // Кандидаты на распределение по товарам остановки из текущего снимка.
-        g.MapGet("/shipments/{shipmentId:guid}/stops/{stop:int}/candidates", async (Guid shipmentId, int stop,
+        mercury.MapGet("/shipments/{shipmentId:guid}/stops/{stop:int}/candidates", async (Guid shipmentId, int stop,
             MercuryService service, IShipmentRepository shipments, IMercurySettingsStore store, CancellationToken ct) =>
         {
             var shipment = await shipments.FindAsync(shipmentId, ct);
@@ -308,31 +308,31 @@ public static class MercuryAdminApi
                 uuid = MercuryAllocator.Short(c.Entry.StockEntryUuid), available = c.Available, unit = c.Entry.Unit }));
         });
 
-        g.MapPost("/shipments/{shipmentId:guid}/rebuild", async (Guid shipmentId, ReasonBody b, MercuryService service,
+        mercury.MapPost("/shipments/{shipmentId:guid}/rebuild", async (Guid shipmentId, ReasonBody body, MercuryService service,
             CancellationToken ct) =>
-            Results.Ok(new { revision = (await service.RebuildAsync(shipmentId, reason: b.Reason ?? "", actor: "admin@local", ct))?.Revision }));
+            Results.Ok(new { revision = (await service.RebuildAsync(shipmentId, reason: body.Reason ?? "", actor: "admin@local", ct))?.Revision }));
 
-        g.MapPost("/shipments/{shipmentId:guid}/annul", async (Guid shipmentId, ReasonBody b, MercuryService service, CancellationToken ct) =>
-            Results.Ok(new { annulled = await service.AnnulOutgoingAsync(shipmentId, reason: b.Reason ?? "", actor: "admin@local", ct) }));
+        mercury.MapPost("/shipments/{shipmentId:guid}/annul", async (Guid shipmentId, ReasonBody body, MercuryService service, CancellationToken ct) =>
+            Results.Ok(new { annulled = await service.AnnulOutgoingAsync(shipmentId, reason: body.Reason ?? "", actor: "admin@local", ct) }));
 
-        g.MapPost("/shipments/{shipmentId:guid}/stops/{stop:int}/allocation", async (Guid shipmentId, int stop, AllocationBody b, MercuryService service, CancellationToken ct) =>
-            Results.Ok(new { written = (await service.SetManualAllocationAsync(shipmentId, stop, b.Choices!, actor: "admin@local", ct)).Count }));
+        mercury.MapPost("/shipments/{shipmentId:guid}/stops/{stop:int}/allocation", async (Guid shipmentId, int stop, AllocationBody body, MercuryService service, CancellationToken ct) =>
+            Results.Ok(new { written = (await service.SetManualAllocationAsync(shipmentId, stop, body.Choices!, actor: "admin@local", ct)).Count }));
 
         // === Списание: реализация в розницу, утилизация, порча/потеря ===
 
-        g.MapPost("/dispositions", async (DispositionBody b, MercuryService service, CancellationToken ct) =>
+        mercury.MapPost("/dispositions", async (DispositionBody body, MercuryService service, CancellationToken ct) =>
         {
             // Underscores are removed before parsing, so "RETAIL_SALE" parses the same as
             // "RetailSale". Case is ignored.
-            if (!Enum.TryParse<MercuryDispositionKind>(b.Kind.Replace("_", ""), ignoreCase: true, out var kind))
+            if (!Enum.TryParse<MercuryDispositionKind>(body.Kind.Replace("_", ""), ignoreCase: true, out var kind))
                 return Problem("mercury.kind", "Вид списания: RETAIL_SALE, DISPOSAL или LOSS.");
-            var result = await service.RecordDispositionAsync(kind, b.ProductId, b.Quantity, b.Reason, b.StockEntryGuid,
+            var result = await service.RecordDispositionAsync(kind, body.ProductId, body.Quantity, body.Reason, body.StockEntryGuid,
                 actor: "admin@local", ct);
             return Results.Ok(new { id = result.Disposition.Id, outcome = result.PlanSummary, operationId = result.OperationId,
                 allocationCount = result.Allocations.Count, note = result.Note });
         });
 
-        g.MapGet("/dispositions", async (IMercuryRepository repo, IOperationRepository operations, CancellationToken ct) =>
+        mercury.MapGet("/dispositions", async (IMercuryRepository repo, IOperationRepository operations, CancellationToken ct) =>
         {
             var all = await repo.ListDispositionsAsync(ct);
             var list = new List<object>();
@@ -355,10 +355,10 @@ public static class MercuryAdminApi
         // === Сверка с Меркурием ===
         // Запуск отсюда возвращает выжимку запуска вместе с найденными несоответствиями.
 
-        g.MapPost("/reconciliation", async (MercuryService service, CancellationToken ct) =>
+        mercury.MapPost("/reconciliation", async (MercuryService service, CancellationToken ct) =>
             Results.Ok(ReconciliationView(await service.ReconcileAsync(actor: "admin@local", ct), null)));
 
-        g.MapGet("/reconciliation", async (IMercuryRepository repo, CancellationToken ct) =>
+        mercury.MapGet("/reconciliation", async (IMercuryRepository repo, CancellationToken ct) =>
         {
             var lots = (await repo.ListLotsAsync(ct: ct)).ToDictionary(l => l.Id);
             var run = await repo.LatestReconciliationAsync(ct);
@@ -368,7 +368,7 @@ public static class MercuryAdminApi
 
         // === Остатки: текущие записи складского журнала Меркурия и номер связанной нашей партии ===
 
-        g.MapGet("/stock-entries", async (IMercuryRepository repo, CancellationToken ct) =>
+        mercury.MapGet("/stock-entries", async (IMercuryRepository repo, CancellationToken ct) =>
         {
             var lots = (await repo.ListLotsAsync(ct: ct)).ToDictionary(l => l.Id);
             // Links are keyed by stock entry GUID, so a duplicate GUID would throw.
@@ -386,27 +386,27 @@ public static class MercuryAdminApi
         // Только для демо-провайдера. По каждой строке приёмки — Split документов: поровну целыми,
         // остаток — на последнем.
 
-        g.MapPost("/demo/incoming", async (DemoIncomingBody b, MercuryService service, IMercurySettingsStore store, FakeMercuryAdapter fake, CancellationToken ct) =>
+        mercury.MapPost("/demo/incoming", async (DemoIncomingBody body, MercuryService service, IMercurySettingsStore store, FakeMercuryAdapter fake, CancellationToken ct) =>
         {
             // This compares the provider in the current settings without regard to case. Seeding
             // through the fake adapter only runs when that provider is "fake".
             if (!store.Current.Provider.Equals("fake", StringComparison.OrdinalIgnoreCase))
                 return Problem("mercury.demo_only", "Тестовые эВСД — только с демо-Меркурием.");
             // A receipt with no context here returns 422 without creating anything.
-            var ctx = (await service.ReceiptContextsAsync(ct)).FirstOrDefault(c => c.TaskId == b.TaskId);
+            var ctx = (await service.ReceiptContextsAsync(ct)).FirstOrDefault(c => c.TaskId == body.TaskId);
             if (ctx is null)
                 return Problem("mercury.no_receipt", "У этой приёмки нет строк под ветконтролем (или она ещё не подтверждена).");
             var created = 0;
             foreach (var line in ctx.Lines)
-                for (var n = 0; n < Math.Max(1, b.Split ?? 1); n++)
+                for (var n = 0; n < Math.Max(1, body.Split ?? 1); n++)
                 {
                     // For the last part the quantity is whatever remains after the equal whole
                     // parts, so the parts always add up to the accepted quantity. Example:
                     // Accepted 10 with Split 3 gives 3, 3 and 4. With a fractional Accepted such
                     // as 7.5 and Split 2 this gives 3 and 4.5.
-                    var qty = n == Math.Max(1, b.Split ?? 1) - 1
-                        ? line.Accepted - Math.Floor(line.Accepted / Math.Max(1, b.Split ?? 1)) * (Math.Max(1, b.Split ?? 1) - 1)
-                        : Math.Floor(line.Accepted / Math.Max(1, b.Split ?? 1));
+                    var qty = n == Math.Max(1, body.Split ?? 1) - 1
+                        ? line.Accepted - Math.Floor(line.Accepted / Math.Max(1, body.Split ?? 1)) * (Math.Max(1, body.Split ?? 1) - 1)
+                        : Math.Floor(line.Accepted / Math.Max(1, body.Split ?? 1));
                     // Each part uses the first configured enterprise as the recipient, so at least
                     // one enterprise is required; otherwise First() throws. The expiry date moves
                     // one day later per part, and the batch id is made from the line number and
@@ -417,7 +417,7 @@ public static class MercuryAdminApi
                         line.ProductName, line.Gtin,
                         quantity: qty, unit: line.Unit,
                         productionDate: null,
-                        expiryDate: b.ExpiryDate?.AddDays(n),
+                        expiryDate: body.ExpiryDate?.AddDays(n),
                         batchId: $"П-{line.LineNo}-{n + 1}",
                         waybillNumber: ctx.UpdNumber ?? ctx.Number);
                     created++;
