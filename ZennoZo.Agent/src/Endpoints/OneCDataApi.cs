@@ -31,18 +31,18 @@ public static class OneCDataApi
             {
                 // Both sync and shipment creation are recorded under the fixed actor
                 // "admin@local", not the calling user.
-                var r = await service.SyncAsync("admin@local", ct);
+                var result = await service.SyncAsync("admin@local", ct);
                 // The full list is read again after the sync, so the response shows the import
                 // states and shipment links that the sync just produced, along with its counters.
                 var all = await service.ListAsync(ct);
                 return Results.Ok(new
                 {
-                    r.New,
-                    r.Unchanged,
-                    r.Updated,
-                    r.Rebuilt,
-                    r.Flagged,
-                    r.Errors,
+                    result.New,
+                    result.Unchanged,
+                    result.Updated,
+                    result.Rebuilt,
+                    result.Flagged,
+                    result.Errors,
                     Orders = all.Select(OrderDto.From),
                 });
             }));

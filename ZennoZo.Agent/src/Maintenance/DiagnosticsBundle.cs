@@ -112,7 +112,7 @@ public sealed partial class DiagnosticsBundle
     /// </summary>
     public async Task<byte[]> BuildAsync(CancellationToken ct = default)
     {
-        var o = options.Value;
+        var agent = options.Value;
         var now = clock.UtcNow;
 
         var buffer = new MemoryStream();
@@ -126,19 +126,19 @@ public sealed partial class DiagnosticsBundle
             {
                 generatedAt = now,
                 agentVersion = DeviceApi.AgentVersion,
-                name = o.Name,
+                name = agent.Name,
                 agentId = installation.IdText,
                 machine = Environment.MachineName,
                 system = RuntimeInformation.OSDescription,
                 architecture = RuntimeInformation.OSArchitecture.ToString(),
                 framework = RuntimeInformation.FrameworkDescription,
                 process = RuntimeInformation.ProcessArchitecture.ToString(),
-                serviceMode = o.ServiceMode,
+                serviceMode = agent.ServiceMode,
                 account = $"{Environment.UserDomainName}\\{Environment.UserName}",
                 pid = runtime.ProcessId,
                 startedAt = runtime.StartedAt,
                 uptime = (now - runtime.StartedAt).ToString(@"d\.hh\:mm\:ss"),
-                dataDirectory = o.ResolveDataDirectory(),
+                dataDirectory = agent.ResolveDataDirectory(),
                 schemaVersion = schema.Value,
                 latestSchemaVersion = SqliteDatabase.LatestSchemaVersion
             });

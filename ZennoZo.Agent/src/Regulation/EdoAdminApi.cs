@@ -241,7 +241,7 @@ public static class EdoAdminApi
                     var tax = l.VatRate == "без НДС" ? null : (decimal?)decimal.Round(net * decimal.Parse((l.VatRate ?? "20%").TrimEnd('%'), System.Globalization.CultureInfo.InvariantCulture) / 100m, 2);
                     return new UpdLine(i + 1, l.Name, l.Gtin, l.Quantity, "796", "шт",
                         l.Price, net, l.VatRate ?? "20%", tax, net + (tax ?? 0m),
-                        l.Codes is { Count: > 0 } cz ? cz : null);
+                        l.Codes is { Count: > 0 } lineCodes ? lineCodes : null);
                 }).ToList();
                 // The default number is built from the UTC time to the second, so two seeds within
                 // one second get the same number.

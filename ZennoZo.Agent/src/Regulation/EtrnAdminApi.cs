@@ -143,7 +143,7 @@ public static class EtrnAdminApi
                 SetupService setup, CancellationToken ct) =>
         {
             var settings = await store.LoadAsync(ct);
-            var a = setup.EffectiveEtrnAstral(astral.CurrentValue);
+            var effective = setup.EffectiveEtrnAstral(astral.CurrentValue);
             return Results.Ok(new
             {
                 settings,
@@ -155,10 +155,10 @@ public static class EtrnAdminApi
                     connection = new
                     {
                         // не ключ — только «задан ли»: секрет не уходит пользователю
-                        apiKeyPresent = !string.IsNullOrWhiteSpace(a.ApiKey),
+                        apiKeyPresent = !string.IsNullOrWhiteSpace(effective.ApiKey),
                         authorOrgId = setup.EtrnAstralView(),
-                        testBaseUrl = a.TestBaseUrl,
-                        productionBaseUrl = a.ProductionBaseUrl,
+                        testBaseUrl = effective.TestBaseUrl,
+                        productionBaseUrl = effective.ProductionBaseUrl,
                         testStreamDomain = "demo.platform.astral.ru:9445",
                         productionStreamDomain = "platform.astral.ru:9445"
                     }

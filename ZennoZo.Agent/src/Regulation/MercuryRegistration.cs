@@ -48,19 +48,19 @@ public static class MercuryRegistration
         {
             // Конфиг Меркурия — исходные значения; секреты из него не берём,
             // они читаются из SQLite (там они хранятся защищёнными).
-            var planned = new MercurySettings();
+            var initial = new MercurySettings();
             // Binds the Mercury configuration section as the initial settings. Values persisted in
             // SQLite are handled by the store.
-            section.Bind(planned);
+            section.Bind(initial);
             // Secrets from configuration are dropped so that only the protected values stored in
             // SQLite are used. A plain-text key in the config file never reaches the store.
-            planned.ProtectedApiKey = null;
-            planned.ProtectedPassword = null;
+            initial.ProtectedApiKey = null;
+            initial.ProtectedPassword = null;
             // Normalises the provider so that later comparisons need no extra trimming. A missing
             // or blank value becomes "none"; for example, " VetIs " becomes "vetis".
-            planned.Provider = string.IsNullOrWhiteSpace(planned.Provider)
-                ? "none" : planned.Provider.Trim().ToLowerInvariant();
-            return new SqliteMercurySettingsStore(sp.GetRequiredService<SqliteDatabase>(), planned);
+            initial.Provider = string.IsNullOrWhiteSpace(initial.Provider)
+                ? "none" : initial.Provider.Trim().ToLowerInvariant();
+            return new SqliteMercurySettingsStore(sp.GetRequiredService<SqliteDatabase>(), initial);
         });
         services.AddSingleton<IMercuryRepository, SqliteMercuryRepository>();
 

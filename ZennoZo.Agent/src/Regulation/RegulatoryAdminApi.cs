@@ -97,24 +97,24 @@ public static class RegulatoryAdminApi
 
                 var prepared = cz.PrepareDocument(request);
                 if (!prepared.Succeeded) return ErrorResult(prepared.Error!);
-                var p = prepared.Value!;
+                var document = prepared.Value!;
                 // bodySha256 is taken over the exact bytes that get signed and submitted, letting
                 // a caller confirm that a later non-dry-run call sent the same body it previewed.
-                var preview = new { documentType = p.DocumentType, documentFormat = p.DocumentFormat, productGroup = p.ProductGroup,
-                    bodySha256 = Convert.ToHexString(SHA256.HashData(p.Body)), body = Encoding.UTF8.GetString(p.Body) };
+                var preview = new { documentType = document.DocumentType, documentFormat = document.DocumentFormat, productGroup = document.ProductGroup,
+                    bodySha256 = Convert.ToHexString(SHA256.HashData(document.Body)), body = Encoding.UTF8.GetString(document.Body) };
 
                 // dryRun defaults to true — never transmit unless explicitly asked, even when submission is enabled.
                 if (r.DryRun ?? true) return Results.Ok(new { dryRun = true, preview });
 
                 // Signing happens only after the dry-run check, so a preview never touches the
                 // signing key.
-                var signed = await cz.SignDocumentAsync(p, ct);
+                var signed = await cz.SignDocumentAsync(document, ct);
                 if (!signed.Succeeded) return ErrorResult(signed.Error!);
 
                 // The same IdempotencyKey generated for this request is passed on submit, so a
                 // retry of this one call by the adapter cannot create a second document; a new
                 // HTTP call gets a new key.
-                var submitted = await cz.SubmitPreparedAsync(p, signed.Value!, request.IdempotencyKey, ct);
+                var submitted = await cz.SubmitPreparedAsync(document, signed.Value!, request.IdempotencyKey, ct);
                 return submitted.Succeeded
                     ? Results.Ok(new { dryRun = false, preview, operationId = submitted.Value!.OperationId })
                     : Results.Json(new { error = submitted.Error, mayHaveBeenApplied = submitted.Error!.MayHaveBeenApplied, preview },

@@ -94,37 +94,37 @@ public static class SigningRegistration
     /// key is absent, so an explicit new value always wins. Service mode is applied last and
     /// overrides any AllowPinPrompt source.
     /// </summary>
-    public static void ApplyLegacyAndServiceMode(SigningOptions o, IConfiguration c)
+    public static void ApplyLegacyAndServiceMode(SigningOptions options, IConfiguration configuration)
     {
-        if (c["Signing:Strategy"] is null)
+        if (configuration["Signing:Strategy"] is null)
         {
-            var legacy = c["ChestnyZnak:Signer"];
+            var legacy = configuration["ChestnyZnak:Signer"];
             // An empty or unparseable legacy value leaves the bound Strategy unchanged instead of
             // failing startup.
-            if (legacy is { Length: > 0 } && Enum.TryParse<SigningStrategy>(legacy, ignoreCase: true, out var s)) o.Strategy = s;
+            if (legacy is { Length: > 0 } && Enum.TryParse<SigningStrategy>(legacy, ignoreCase: true, out var strategy)) options.Strategy = strategy;
         }
-        if (!c.GetSection("Signing:Stores").Exists())
+        if (!configuration.GetSection("Signing:Stores").Exists())
         {
-            var store = c["ChestnyZnak:CertificateStore"];
+            var store = configuration["ChestnyZnak:CertificateStore"];
             // The named store is searched first and the other one is kept as a fallback. Any value
             // other than "LocalMachine" puts "CurrentUser" first.
             if (store is { Length: > 0 })
-                o.Stores = store.Equals("LocalMachine", StringComparison.OrdinalIgnoreCase)
+                options.Stores = store.Equals("LocalMachine", StringComparison.OrdinalIgnoreCase)
                     ? ["LocalMachine", "CurrentUser"] : ["CurrentUser", "LocalMachine"];
         }
-        if (c["Signing:Pin"] is null)
+        if (configuration["Signing:Pin"] is null)
         {
-            var pin = c["ChestnyZnak:CertificatePin"];
-            if (pin is { Length: > 0 }) o.Pin = pin;
+            var pin = configuration["ChestnyZnak:CertificatePin"];
+            if (pin is { Length: > 0 }) options.Pin = pin;
         }
-        if (c["Signing:AllowPinPrompt"] is null && bool.TryParse(c["ChestnyZnak:AllowPinPrompt"], out var pp)) o.AllowPinPrompt = pp;
-        if (c["Signing:CsptestPath"] is null)
+        if (configuration["Signing:AllowPinPrompt"] is null && bool.TryParse(configuration["ChestnyZnak:AllowPinPrompt"], out var allowPinPrompt)) options.AllowPinPrompt = allowPinPrompt;
+        if (configuration["Signing:CsptestPath"] is null)
         {
-            var csptest = c["ChestnyZnak:CsptestPath"];
-            if (csptest is { Length: > 0 }) o.CsptestPath = csptest;
+            var csptest = configuration["ChestnyZnak:CsptestPath"];
+            if (csptest is { Length: > 0 }) options.CsptestPath = csptest;
         }
         // Runs after the legacy mapping on purpose: in service mode there is nobody to answer a
         // PIN dialog, so prompting is forced off even if configured on.
-        if (bool.TryParse(c["Agent:ServiceMode"], out var svc) && svc) o.AllowPinPrompt = false;
+        if (bool.TryParse(configuration["Agent:ServiceMode"], out var serviceMode) && serviceMode) options.AllowPinPrompt = false;
     }
 }

@@ -32,15 +32,15 @@ public sealed record OneCPackageProvenance(
         // source_dirty is read from a JSON boolean, or from a string that bool.TryParse accepts,
         // such as "True" or "false"; any other value passes null. The third resolved value is
         // discarded.
-        var (tree, boolDirty, _, diag) = ProvenanceContract.ResolveMarkerIdentity(
+        var (tree, dirty, _, diagnostic) = ProvenanceContract.ResolveMarkerIdentity(
             Str("source_status"),
-            marker.TryGetProperty("source_tree_hash", out var hp)
-                && hp.ValueKind == JsonValueKind.String ? hp.GetString() : null,
-            marker.TryGetProperty("source_dirty", out var dp)
-                && dp.ValueKind is JsonValueKind.True or JsonValueKind.False ? dp.GetBoolean()
-                : marker.TryGetProperty("source_dirty", out var dx)
-                    && dx.ValueKind == JsonValueKind.String
-                    && bool.TryParse(dx.GetString(), out var pb) ? pb : (bool?)null);
+            marker.TryGetProperty("source_tree_hash", out var treeHash)
+                && treeHash.ValueKind == JsonValueKind.String ? treeHash.GetString() : null,
+            marker.TryGetProperty("source_dirty", out var dirtyFlag)
+                && dirtyFlag.ValueKind is JsonValueKind.True or JsonValueKind.False ? dirtyFlag.GetBoolean()
+                : marker.TryGetProperty("source_dirty", out var dirtyText)
+                    && dirtyText.ValueKind == JsonValueKind.String
+                    && bool.TryParse(dirtyText.GetString(), out var parsedDirty) ? parsedDirty : (bool?)null);
 
         // A caller-supplied error takes precedence over the resolved diagnostic; sha256 and intact
         // come from the caller, not the marker.
@@ -49,13 +49,13 @@ public sealed record OneCPackageProvenance(
             Version:        Str("package_version"),
             Commit:         Str("source_commit"),
             ShortCommit:    Str("source_short_commit"),
-            SourceDirty:    boolDirty,
+            SourceDirty:    dirty,
             SourceTreeHash: tree,
             Platform:       Str("platform"),
             BuiltAt:        Str("built_at"),
             BuiltBy:        Str("built_by"),
             Sha256:         sha256,
             Intact:         intact,
-            Error:          error ?? diag);
+            Error:          error ?? diagnostic);
     }
 }

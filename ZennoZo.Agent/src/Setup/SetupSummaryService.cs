@@ -90,10 +90,10 @@ public sealed class SetupSummaryService
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {
-                var spe = e as SignatureProviderUnavailableException;
+                var unavailable = e as SignatureProviderUnavailableException;
                 // A provider-unavailable error keeps its code in brackets, for example "message
                 // [CODE]", so the cause can be told apart on the board.
-                var problem = spe is not null ? $"{spe.Message} [{spe.Code}]" : e.Message;
+                var problem = unavailable is not null ? $"{unavailable.Message} [{unavailable.Code}]" : e.Message;
                 certificates = new SetupSummary.Certificates(_clock.UtcNow,
                     Array.Empty<SigningCertificate>(), problem);
             }
@@ -155,22 +155,22 @@ public sealed class SetupSummaryService
     /// Состояние регуляторного адаптера; проверка соединения выполняется только
     /// по явному запуску (<paramref name="run"/>).
     /// </summary>
-    private async Task<SetupSummary.Regulatory> RegulatoryAsync(IRegulatoryIntegration i, bool run, CancellationToken ct)
+    private async Task<SetupSummary.Regulatory> RegulatoryAsync(IRegulatoryIntegration integration, bool run, CancellationToken ct)
     {
         ConnectionTestResult? test = null;
         // Unconfigured adapters are never tested, even when requested; test stays null.
-        if (run && i.IsConfigured)
+        if (run && integration.IsConfigured)
         {
-            try { test = await i.TestConnectionAsync(ct); }
+            try { test = await integration.TestConnectionAsync(ct); }
             catch (Exception e) when (e is not OperationCanceledException)
             {
-                test = new ConnectionTestResult(i.System, i.Provider, Connected: false, _clock.UtcNow,
-                    i.Capabilities, new Dictionary<string, string>(), new RegulatoryError(
+                test = new ConnectionTestResult(integration.System, integration.Provider, Connected: false, _clock.UtcNow,
+                    integration.Capabilities, new Dictionary<string, string>(), new RegulatoryError(
                         RegulatoryErrorKind.Unavailable, "CHECK_FAILED", e.Message, null)
-                    { System = i.System }, null);
+                    { System = integration.System }, null);
             }
         }
-        return new SetupSummary.Regulatory(i.IsConfigured, i.Provider, i.Capabilities, test, false);
+        return new SetupSummary.Regulatory(integration.IsConfigured, integration.Provider, integration.Capabilities, test, false);
     }
 
     /// <summary>Идентификаторы проверок, выполняемых переключателем «Выполнить проверку».</summary>
