@@ -218,11 +218,9 @@ public sealed partial class DiagnosticsBundle
 
             // database.json is always written: table counts that fail are reported through the
             // error field while path, size and migration inventory stay present.
-            var databaseState = await DatabaseSnapshotAsync(schema.Value, ct);
-            Add(zip, "database.json", databaseState);
+            Add(zip, "database.json", await DatabaseSnapshotAsync(schema.Value, ct));
 
-            var failed = await FailedOperationsAsync(ct);
-            Add(zip, "operations-failed.json", failed);
+            Add(zip, "operations-failed.json", await FailedOperationsAsync(ct));
 
             Add(zip, "backups.json", new { directory = backups.Directory, backups.Options.Enabled, backups.Options.Keep, list = backups.List() });
 

@@ -38,15 +38,15 @@ public static class SigningRegistration
             var audit = sp.GetRequiredService<IAuditLog>();
             var clock = sp.GetRequiredService<IClock>();
             return new SignerDirectory(() => monitor.CurrentValue, sp.GetRequiredService<ICertificateOwnerStore>(),
-                (ISignerSessions?)null,
-                (ISignerPipeIdentity?)null,
-                (Func<string, IReadOnlyList<string>>?)null,
+                null,
+                null,
+                null,
                 owner => AuditOwnerAsync(audit, clock, "signing.owner.learned", owner, "СкладСкан (автоматически)"),
                 () => clock.UtcNow);
         });
 
         services.AddKeyedSingleton<ISignatureProvider>(TrayKey, (sp, _) =>
-            new PipeSignatureProvider(sp.GetRequiredService<SignerDirectory>(), (ICmsVerifier?)null));
+            new PipeSignatureProvider(sp.GetRequiredService<SignerDirectory>(), null));
 
         // The unkeyed provider is the router, which chooses between the local and tray providers
         // by the current Mode.

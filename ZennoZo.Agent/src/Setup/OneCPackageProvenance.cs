@@ -40,7 +40,7 @@ public sealed record OneCPackageProvenance(
                 && dirtyFlag.ValueKind is JsonValueKind.True or JsonValueKind.False ? dirtyFlag.GetBoolean()
                 : marker.TryGetProperty("source_dirty", out var dirtyText)
                     && dirtyText.ValueKind == JsonValueKind.String
-                    && bool.TryParse(dirtyText.GetString(), out var parsedDirty) ? parsedDirty : (bool?)null);
+                    && bool.TryParse(dirtyText.GetString(), out var parsedDirty) ? parsedDirty : null);
 
         // A caller-supplied error takes precedence over the resolved diagnostic; sha256 and intact
         // come from the caller, not the marker.
