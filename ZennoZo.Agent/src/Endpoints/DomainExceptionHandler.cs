@@ -27,9 +27,9 @@ public sealed class DomainExceptionHandler : IExceptionHandler
 
         (int Status, string Code)? mapped = exception switch
         {
-            DomainException d => (d.Code.EndsWith(".not_found", StringComparison.Ordinal) ? 404 : 422, d.Code),
-            ConcurrencyException => (409, "concurrency"),
-            ArgumentException x when x is not ArgumentNullException => (400, "invalid_request"),
+            DomainException d => (d.Code.EndsWith(".not_found", StringComparison.Ordinal) ? StatusCodes.Status404NotFound : StatusCodes.Status422UnprocessableEntity, d.Code),
+            ConcurrencyException => (StatusCodes.Status409Conflict, "concurrency"),
+            ArgumentException x when x is not ArgumentNullException => (StatusCodes.Status400BadRequest, "invalid_request"),
             _ => null
         };
         // Unmapped exceptions are left unhandled. Domain codes ending in ".not_found" give 404,

@@ -52,7 +52,7 @@ public static class EdoAdminApi
             body.Provider = (body.Provider ?? "none").Trim().ToLowerInvariant();
             if (body.Provider != "none" && !EdoRegistration.Providers.Any(p => p.Value == body.Provider && p.Live))
                 return Results.Problem(title: $"Оператор ЭДО «{body.Provider}» пока не поддерживается.",
-                    statusCode: 422, extensions: new Dictionary<string, object?> { ["code"] = "edo.provider_unavailable" });
+                    statusCode: StatusCodes.Status422UnprocessableEntity, extensions: new Dictionary<string, object?> { ["code"] = "edo.provider_unavailable" });
             return Results.Ok(await service.SaveSettingsAsync(body, "admin@local", ct));
         });
 
@@ -180,7 +180,7 @@ public static class EdoAdminApi
             // adapter is left untouched.
             if (!current.Provider.Equals("fake", StringComparison.OrdinalIgnoreCase))
                 return Results.Problem(title: "Тестовые УПД — только с демо-оператором ЭДО.",
-                    statusCode: 409,
+                    statusCode: StatusCodes.Status409Conflict,
                     extensions: new Dictionary<string, object?> { ["code"] = "edo.fake_only" });
             var supplier = new UpdParty(body.SupplierName ?? "ООО «Поставщик (демо)»", body.SupplierInn ?? "7701234567",
                 body.SupplierKpp ?? "770101001", body.SupplierAddress ?? "г. Москва, ул. Складская, д. 1");
@@ -269,7 +269,7 @@ public static class EdoAdminApi
         });
     }
 
-    private static IResult NotFound() => Results.Problem(title: "Не найдено.", statusCode: 404,
+    private static IResult NotFound() => Results.Problem(title: "Не найдено.", statusCode: StatusCodes.Status404NotFound,
         extensions: new Dictionary<string, object?> { ["code"] = "edo.not_found" });
 
     public sealed record CheckRequest(string? CounterpartyInn);

@@ -179,7 +179,7 @@ public static class EtrnAdminApi
             // also Available, otherwise the settings are not saved.
             if (provider != "none"
                 && !EtrnRegistration.Providers.Any(p => p.Id == provider && p.Available))
-                return Results.Problem(statusCode: 422,
+                return Results.Problem(statusCode: StatusCodes.Status422UnprocessableEntity,
                     detail: $"Оператор «{provider}» пока не поддерживается.",
                     extensions: new Dictionary<string, object?> { ["code"] = "etrn.provider_unavailable" });
             return Results.Ok(await service.SaveSettingsAsync(body, "admin@local", ct));
@@ -211,7 +211,7 @@ public static class EtrnAdminApi
         {
             var doc = await repository.FindAsync(id, ct);
             return doc is null
-                ? Results.Problem(statusCode: 404, detail: "ЭТрН не найдена.",
+                ? Results.Problem(statusCode: StatusCodes.Status404NotFound, detail: "ЭТрН не найдена.",
                     extensions: new Dictionary<string, object?> { ["code"] = "etrn.not_found" })
                 : Results.Ok(await EtrnDocumentDto.FromAsync(doc, service, ct) with { Events = doc.Events });
         });
@@ -254,7 +254,7 @@ public static class EtrnAdminApi
             // An unknown title kind is reported as 404 with the same code as a missing document,
             // so callers cannot tell the two apart.
             if (!Enum.TryParse<EtrnTitleKind>(kind, true, out var titleKind))
-                return Results.Problem(statusCode: 404, detail: "Титул не найден.",
+                return Results.Problem(statusCode: StatusCodes.Status404NotFound, detail: "Титул не найден.",
                     extensions: new Dictionary<string, object?> { ["code"] = "etrn.not_found" });
             return Results.Ok(await EtrnDocumentDto.FromAsync(
                 await service.ResolveUncertainAsync(id, titleKind, body.Found,
@@ -285,7 +285,7 @@ public static class EtrnAdminApi
             // and a title whose Xml is null.
             if (doc is null || !Enum.TryParse<EtrnTitleKind>(kind, true, out var titleKind)
                 || doc.Title(titleKind) is not { Xml: { } xml } title)
-                return Results.Problem(statusCode: 404, detail: "Титул не найден.",
+                return Results.Problem(statusCode: StatusCodes.Status404NotFound, detail: "Титул не найден.",
                     extensions: new Dictionary<string, object?> { ["code"] = "etrn.not_found" });
             // The charset is declared as windows-1251, and the bytes are sent exactly as stored,
             // without re-encoding.

@@ -430,7 +430,7 @@ public static class MercuryAdminApi
     /// Every validation failure here uses the same shape and status 422.
     /// </summary>
     private static IResult Problem(string code, string message) =>
-        Results.Json(new { error = new { code, message } }, statusCode: 422);
+        Results.Json(new { error = new { code, message } }, statusCode: StatusCodes.Status422UnprocessableEntity);
     private static async Task<object> IncomingView(MercuryIncomingDocument d, IMercuryRepository repo, IOperationRepository operations, MercuryReconciliationRun? recon, CancellationToken ct)
     {
         // Статус обмена — из шага Меркурия в операции документа.

@@ -42,7 +42,7 @@ public static class RegulatoryAdminApi
             async (string code, IChestnyZnakAdapter cz, CancellationToken ct) =>
             {
                 // Checked here so a blank code never reaches the adapter.
-                if (string.IsNullOrWhiteSpace(code)) return Results.Problem(statusCode: 400, title: "Query parameter 'code' is required.");
+                if (string.IsNullOrWhiteSpace(code)) return Results.Problem(statusCode: StatusCodes.Status400BadRequest, title: "Query parameter 'code' is required.");
                 var result = await cz.GetCodeStatusAsync(code, ct);
                 return result.Succeeded ? Results.Ok(result.Value) : ErrorResult(result.Error!);
             });

@@ -71,10 +71,10 @@ public static class SigningOwnersAndRulePacksApi
             // record.
             var normalized = SigningCertificates.Normalize(thumbprint);
             if (normalized.Length != 40)
-                return Error(400, "signing.owner_invalid", "Отпечаток сертификата — 40 шестнадцатеричных знаков.");
+                return Error(StatusCodes.Status400BadRequest, "signing.owner_invalid", "Отпечаток сертификата — 40 шестнадцатеричных знаков.");
             // The SID is trimmed before it is validated. The same trimmed value is then stored.
             if (!SignerPipeNames.IsSid(r.UserSid?.Trim()))
-                return Error(400, "signing.owner_invalid", "userSid — SID пользователя Windows (S-1-5-21-…).");
+                return Error(StatusCodes.Status400BadRequest, "signing.owner_invalid", "userSid — SID пользователя Windows (S-1-5-21-…).");
 
             var sid = r.UserSid!.Trim();
             var previous = await directory.Owners.FindAsync(normalized, ct);
