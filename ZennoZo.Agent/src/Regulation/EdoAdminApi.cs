@@ -28,7 +28,7 @@ public static class EdoAdminApi
             // Astral flags and URLs reflect the effective settings from setup merged with the
             // options, not the raw configuration. Only the presence of the token and subscriber id
             // is reported, never their values.
-            var eff = setup.EffectiveEdoAstral(astral.CurrentValue);
+            var effective = setup.EffectiveEdoAstral(astral.CurrentValue);
             return Results.Ok(new
             {
                 settings,
@@ -36,8 +36,8 @@ public static class EdoAdminApi
                 configured = settings.HasProvider && adapter.IsConfigured,
                 astral = new
                 {
-                    hasApiToken = !string.IsNullOrWhiteSpace(eff.ApiToken), hasAbonentId = !string.IsNullOrWhiteSpace(eff.AbonentId), authMode = eff.AuthMode,
-                    productionBaseUrl = eff.ProductionBaseUrl, testBaseUrl = eff.TestBaseUrl,
+                    hasApiToken = !string.IsNullOrWhiteSpace(effective.ApiToken), hasAbonentId = !string.IsNullOrWhiteSpace(effective.AbonentId), authMode = effective.AuthMode,
+                    productionBaseUrl = effective.ProductionBaseUrl, testBaseUrl = effective.TestBaseUrl,
                     setup = setup.EdoAstralView(),
                 },
                 formatVersion = format.FormatVersion,
