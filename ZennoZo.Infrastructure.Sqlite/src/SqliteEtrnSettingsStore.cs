@@ -52,12 +52,12 @@ public sealed class SqliteEtrnSettingsStore : IEtrnSettingsStore
         long version;
         lock (_gate)
             version = _version;
-        await using var leaseA = await _db.LeaseAsync(ct);
-        await using var cmdA = leaseA.Command("SELECT Settings FROM EtrnSettings WHERE Id = 1;");
+        await using var lease = await _db.LeaseAsync(ct);
+        await using var cmd = lease.Command("SELECT Settings FROM EtrnSettings WHERE Id = 1;");
         EtrnSettings etrnSettings;
         try
         {
-            var o = await cmdA.ExecuteScalarAsync(ct);
+            var o = await cmd.ExecuteScalarAsync(ct);
             // A NULL value or a JSON literal null yields a clone of the defaults, so callers never
             // share the defaults instance.
             etrnSettings = (o as string) is { } json
@@ -84,16 +84,16 @@ public sealed class SqliteEtrnSettingsStore : IEtrnSettingsStore
     public Task SaveAsync(EtrnSettings settings, string actor, CancellationToken ct = default) =>
         _db.InTransactionAsync(async () =>
         {
-            await using var leaseA = await _db.LeaseAsync(ct);
-            await using var cmdA = leaseA.Command(
+            await using var lease = await _db.LeaseAsync(ct);
+            await using var cmd = lease.Command(
                 "INSERT INTO EtrnSettings (Id, Settings, UpdatedAt, UpdatedBy) VALUES (1, $s, $at, $by)\r\n" +
                 "ON CONFLICT (Id) DO UPDATE SET Settings = excluded.Settings, UpdatedAt = excluded.UpdatedAt, UpdatedBy = excluded.UpdatedBy;");
-            cmdA.Parameters.AddWithValue("$s", JsonSerializer.Serialize(settings, Json));
+            cmd.Parameters.AddWithValue("$s", JsonSerializer.Serialize(settings, Json));
             // An UpdatedAt already on the settings is stored as given. The current UTC time is
             // used only when it is null.
-            cmdA.Parameters.AddWithValue("$at", SqliteDatabase.ToDb(settings.UpdatedAt ?? DateTimeOffset.UtcNow));
-            cmdA.Parameters.AddWithValue("$by", actor);
-            await cmdA.ExecuteNonQueryAsync(ct);
+            cmd.Parameters.AddWithValue("$at", SqliteDatabase.ToDb(settings.UpdatedAt ?? DateTimeOffset.UtcNow));
+            cmd.Parameters.AddWithValue("$by", actor);
+            await cmd.ExecuteNonQueryAsync(ct);
             lock (_gate)
             {
                 // The snapshot gets a clone, so later changes to the caller's object do not reach

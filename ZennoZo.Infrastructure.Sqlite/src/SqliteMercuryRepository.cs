@@ -36,9 +36,9 @@ public sealed class SqliteMercuryRepository : IMercuryRepository
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
-    private SqliteDatabase Db;
+    private SqliteDatabase _db;
 
-    public SqliteMercuryRepository(SqliteDatabase db) => Db = db;
+    public SqliteMercuryRepository(SqliteDatabase db) => _db = db;
 
     /// <summary>
     /// Stores an enum as its member name in upper snake case, for example ExpiryFirst becomes
@@ -86,7 +86,7 @@ public sealed class SqliteMercuryRepository : IMercuryRepository
     {
         // The lease is disposed last because it is declared first, so the command, and in
         // QueryAsync also the reader, are released before the connection goes back.
-        await using var lease = await Db.LeaseAsync(ct);
+        await using var lease = await _db.LeaseAsync(ct);
         await using var cmd = lease.Command(sql);
         bind(cmd);
         return await cmd.ExecuteNonQueryAsync(ct);
@@ -98,7 +98,7 @@ public sealed class SqliteMercuryRepository : IMercuryRepository
     /// </summary>
     private async Task<List<T>> QueryAsync<T>(string sql, Action<SqliteCommand> bind, Func<SqliteDataReader, T> read, CancellationToken ct)
     {
-        await using var lease = await Db.LeaseAsync(ct);
+        await using var lease = await _db.LeaseAsync(ct);
         await using var cmd = lease.Command(sql);
         bind(cmd);
         var result = new List<T>();

@@ -64,7 +64,7 @@ public sealed class SqliteOneCOrderRepository : IOneCOrderRepository
         await using var r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
         {
-            var order = reader_order(r.GetString(0));
+            var order = ParseOrder(r.GetString(0));
             // FirstSeenAt and UpdatedAt are assumed non-null for every row; a null date throws
             // here.
             result.Add(new StoredOneCOrder(order, r.GetString(1), SqliteDatabase.ReadString(r, 2) is { } s ? Guid.Parse(s) : null, SqliteDatabase.ReadString(r, 3), SqliteDatabase.ReadString(r, 4), SqliteDatabase.ReadDate(r, 5)!.Value, SqliteDatabase.ReadDate(r, 6)!.Value));
@@ -72,7 +72,7 @@ public sealed class SqliteOneCOrderRepository : IOneCOrderRepository
         return result;
 
         // A column holding JSON null fails loudly instead of yielding a null order.
-        static OneCOrder reader_order(string json) =>
+        static OneCOrder ParseOrder(string json) =>
             JsonSerializer.Deserialize<OneCOrder>(json, Json) ?? throw new InvalidOperationException("Stored 1C order is empty.");
     }
 }

@@ -220,7 +220,7 @@ VALUES ($id, $system, $key, $payload, $sha);");
     }
 
     private async Task<IReadOnlyList<OperationExecution>> QueryAsync(
-        string sql, string? p, CancellationToken ct,
+        string sql, string? parameter, CancellationToken ct,
         string? kind = null, string? subject = null)
     {
         await using var lease = await _db.LeaseAsync(ct);
@@ -229,7 +229,7 @@ VALUES ($id, $system, $key, $payload, $sha);");
         var rows = new List<(string Id, int Version, string Json)>();
         await using (var command = lease.Command(sql))
         {
-            if (p is not null) command.Parameters.AddWithValue("$p", p);
+            if (parameter is not null) command.Parameters.AddWithValue("$p", parameter);
             if (kind is not null) command.Parameters.AddWithValue("$k", kind);
             if (subject is not null) command.Parameters.AddWithValue("$s", subject);
             await using var r = await command.ExecuteReaderAsync(ct);

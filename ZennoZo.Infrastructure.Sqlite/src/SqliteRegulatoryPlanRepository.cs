@@ -147,11 +147,11 @@ VALUES ($id, $key, $rev, $action, $system, $operation, $outcome, $title, $consig
     /// The single optional argument is always bound as $p, so each query passed here may reference
     /// at most that one parameter.
     /// </summary>
-    private async Task<IReadOnlyList<StoredRegulatoryPlan>> QueryAsync(string sql, string? p, CancellationToken ct)
+    private async Task<IReadOnlyList<StoredRegulatoryPlan>> QueryAsync(string sql, string? parameter, CancellationToken ct)
     {
         await using var lease = await database.LeaseAsync(ct);
         await using var command = lease.Command(sql);
-        if (p is not null) command.Parameters.AddWithValue("$p", p);
+        if (parameter is not null) command.Parameters.AddWithValue("$p", parameter);
         var plans = new List<StoredRegulatoryPlan>();
         await using (var r = await command.ExecuteReaderAsync(ct))
         {

@@ -173,11 +173,11 @@ public sealed class SqliteShipmentRepository(SqliteDatabase db) : IShipmentRepos
     /// </summary>
     private static async Task WriteProjectionsAsync(
         SqliteLease lease,
-        Shipment s,
+        Shipment shipment,
         string now,
         CancellationToken ct)
     {
-        var id = s.Id.ToString();
+        var id = shipment.Id.ToString();
 
         // Projections are rebuilt wholesale: every row for this shipment is deleted before
         // reinsertion. Reservations and allocations the shipment dropped therefore vanish, and its
@@ -190,7 +190,7 @@ public sealed class SqliteShipmentRepository(SqliteDatabase db) : IShipmentRepos
             await delete.ExecuteNonQueryAsync(ct);
         }
 
-        foreach (var stop in s.Stops)
+        foreach (var stop in shipment.Stops)
         {
             await ExecAsync(lease, """
                 INSERT INTO ShipmentStops (ShipmentId, Sequence, DestinationName, DestinationInn, Status)
@@ -217,7 +217,7 @@ public sealed class SqliteShipmentRepository(SqliteDatabase db) : IShipmentRepos
                         ("$ordered", Str(line.OrderedQuantity)), ("$picked", Str(line.PickedQuantity)), ("$loaded", Str(line.LoadedQuantity)),
                         ("$orderLine", line.OrderLineKey),
                         ("$orderQty", line.SourceOrderQuantity is { } q ? Str(q) : null),
-                        ("$committed", Str(OrderQuantityCap.Committed(s, line))));
+                        ("$committed", Str(OrderQuantityCap.Committed(shipment, line))));
                 }
                 catch (SqliteException error) when (error.SqliteErrorCode == 19
                     && error.Message.Contains("order.quantity_exceeded", StringComparison.Ordinal))
@@ -241,7 +241,7 @@ public sealed class SqliteShipmentRepository(SqliteDatabase db) : IShipmentRepos
 
         // Code reservations are written after the deletes above, so a unique-index violation here
         // can only come from a row held by another shipment.
-        foreach (var code in s.CodeReservations)
+        foreach (var code in shipment.CodeReservations)
         {
             try
             {
@@ -271,28 +271,28 @@ public sealed class SqliteShipmentRepository(SqliteDatabase db) : IShipmentRepos
     /// </summary>
     private static async Task WriteDispatchFactsOnceAsync(
         SqliteLease lease,
-        ShipmentFacts f,
+        ShipmentFacts facts,
         CancellationToken ct)
     {
         await using var exists = lease.Command("SELECT 1 FROM ShipmentDispatches WHERE ShipmentId = $id;");
-        exists.Parameters.AddWithValue("$id", f.ShipmentId.ToString());
+        exists.Parameters.AddWithValue("$id", facts.ShipmentId.ToString());
         // The first snapshot wins. Any later save in Shipped or Delivered status returns here
         // without writing, so the Delivered transition never overwrites what was recorded at
         // dispatch.
         if (await exists.ExecuteScalarAsync(ct) is not null) return;
 
-        var json = JsonSerializer.Serialize(f, Json);
-        var id = f.ShipmentId.ToString();
+        var json = JsonSerializer.Serialize(facts, Json);
+        var id = facts.ShipmentId.ToString();
         await ExecAsync(lease, """
             INSERT INTO ShipmentDispatches (ShipmentId, Number, VehicleId, DispatchedAt, DispatchedBy, Policy, Facts, FactsSha256)
             VALUES ($id, $number, $vehicle, $at, $by, $policy, $facts, $sha);
             """, ct,
-            ("$id", id), ("$number", f.Number), ("$vehicle", f.Route.Vehicle.Id),
-            ("$at", SqliteDatabase.ToDb(f.DispatchedAt)), ("$by", f.DispatchedBy),
-            ("$policy", f.Policy.ToString()), ("$facts", json),
+            ("$id", id), ("$number", facts.Number), ("$vehicle", facts.Route.Vehicle.Id),
+            ("$at", SqliteDatabase.ToDb(facts.DispatchedAt)), ("$by", facts.DispatchedBy),
+            ("$policy", facts.Policy.ToString()), ("$facts", json),
             ("$sha", Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(json)))));
 
-        foreach (var stop in f.Stops)
+        foreach (var stop in facts.Stops)
             foreach (var line in stop.Lines)
             {
                 await ExecAsync(lease, """

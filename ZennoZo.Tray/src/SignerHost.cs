@@ -85,15 +85,15 @@ public sealed class SignerHost : IDisposable
     }
 
     /// Строка журнала; ошибка записи файла сервер подписи не роняет.
-    private void Write(SignerLogEntry e)
+    private void Write(SignerLogEntry entry)
     {
         // Every entry is counted before the file write, so Served also includes requests whose log
         // line failed.
-        Last = e; Served++;
+        Last = entry; Served++;
         try
         {
             Directory.CreateDirectory(AgentProcess.LogDirectory);
-            File.AppendAllText(LogFile, $"{e.At:yyyy-MM-dd HH:mm:ss} {e.Op,-4} {e.Outcome,-9} {e.Code ?? "-"} client={e.Client ?? "?"} pid={e.ClientProcessId?.ToString() ?? "?"} cert={e.Thumbprint ?? "-"} bytes={e.Length} sha256={e.Sha256 ?? "-"} purpose=\"{e.Purpose ?? "-"}\"{Environment.NewLine}");
+            File.AppendAllText(LogFile, $"{entry.At:yyyy-MM-dd HH:mm:ss} {entry.Op,-4} {entry.Outcome,-9} {entry.Code ?? "-"} client={entry.Client ?? "?"} pid={entry.ClientProcessId?.ToString() ?? "?"} cert={entry.Thumbprint ?? "-"} bytes={entry.Length} sha256={entry.Sha256 ?? "-"} purpose=\"{entry.Purpose ?? "-"}\"{Environment.NewLine}");
         }
         catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException) { }
     }
