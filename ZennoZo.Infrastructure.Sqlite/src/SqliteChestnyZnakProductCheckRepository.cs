@@ -3,7 +3,7 @@ using ZennoZo.Application.Regulation;
 
 namespace ZennoZo.Infrastructure.Sqlite;
 
-/// <summary>SQLite-реализация <see cref="IChestnyZnakProductCheckRepository"/> (guide-08); единичная
+/// <summary>SQLite-реализация <see cref="IChestnyZnakProductCheckRepository"/>; единичная
 /// строка по GTIN (PK) — UPSERT на запись, SELECT-only на проверку.</summary>
 public sealed class SqliteChestnyZnakProductCheckRepository : IChestnyZnakProductCheckRepository
 {

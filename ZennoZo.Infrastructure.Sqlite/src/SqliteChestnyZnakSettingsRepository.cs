@@ -4,7 +4,7 @@ using ZennoZo.Application.Regulation;
 
 namespace ZennoZo.Infrastructure.Sqlite;
 
-/// <summary>SQLite-реализация <see cref="IChestnyZnakSettingsRepository"/> (guide-09): единственная
+/// <summary>SQLite-реализация <see cref="IChestnyZnakSettingsRepository"/>: единственная
 /// строка Id = 1 (паттерн CatalogSettings/LicenseSettings); «среда» в прототипе — столбец, в целевом
 /// продукте — deployment-конфиг; «адрес шлюза» — столбец, в целевом продукте — защищённый конфиг сервиса.
 /// <c>ProductGroups</c> сериализуется JSON-массивом.</summary>

@@ -135,7 +135,7 @@ public sealed class SqliteDatabase
         CREATE TRIGGER ScanEvents_NoDelete BEFORE DELETE ON ScanEvents
         BEGIN SELECT RAISE(ABORT, 'ScanEvents are immutable'); END;
         """,
-        // v3 — Stage 4: stock placements + movements (warehouse cells), reservations and put-away tasks.
+        // v3 — stock placements + movements (warehouse cells), reservations and put-away tasks.
         """
         -- Stage 4: goods placement.
         ALTER TABLE Locations ADD COLUMN Purpose INTEGER NOT NULL DEFAULT 0;
@@ -210,7 +210,7 @@ public sealed class SqliteDatabase
             UpdatedAt        TEXT NOT NULL
         );
         """,
-        // v4 — Stage 5b: individual marked units are individually located and tracked.
+        // v4 — individual marked units are individually located and tracked.
         """
         -- Stage 5b: individually marked units tied to their exact location.
         -- Where each marked unit is now (only units still in the warehouse).
@@ -237,7 +237,7 @@ public sealed class SqliteDatabase
         CREATE TRIGGER MovementMarkedUnits_NoDelete BEFORE DELETE ON MovementMarkedUnits
         BEGIN SELECT RAISE(ABORT, 'Movement history is immutable'); END;
         """,
-        // v5 — Stage 6: the OperationRecord journal of external actions.
+        // v5 — the OperationRecord journal of external actions.
         """
         CREATE TABLE Operations (
             Id          TEXT PRIMARY KEY,
@@ -268,7 +268,7 @@ public sealed class SqliteDatabase
         CREATE TRIGGER OperationPayloads_NoDelete BEFORE DELETE ON OperationPayloads
         BEGIN SELECT RAISE(ABORT, 'An operation payload is immutable'); END;
         """,
-        // v6 — Stage 7: regulatory profiles per product.
+        // v6 — regulatory profiles per product.
         """
         CREATE TABLE RegulatoryProfiles (
             Id                   TEXT PRIMARY KEY,
@@ -293,7 +293,7 @@ public sealed class SqliteDatabase
         CREATE TRIGGER RegulatoryProfiles_NoDelete BEFORE DELETE ON RegulatoryProfiles
         BEGIN SELECT RAISE(ABORT, 'Regulatory profiles are kept as history'); END;
         """,
-        // v7 — Stage 9: shipment order (outbound) documents.
+        // v7 — shipment order (outbound) documents.
         """
         ALTER TABLE MarkedUnits ADD COLUMN Lot TEXT NULL;
         ALTER TABLE MarkedUnits ADD COLUMN ExpiryDate TEXT NULL;
@@ -439,7 +439,7 @@ public sealed class SqliteDatabase
         CREATE TRIGGER ShipmentDispatchedUnits_NoDelete BEFORE DELETE ON ShipmentDispatchedUnits
         BEGIN SELECT RAISE(ABORT, 'Dispatch facts are immutable'); END;
         """,
-        // v8 — Stage 11: audit fields on regulatory profiles.
+        // v8 — audit fields on regulatory profiles.
         """
         ALTER TABLE RegulatoryProfiles ADD COLUMN ChangedAt TEXT NULL;
         ALTER TABLE RegulatoryProfiles ADD COLUMN ChangedBy TEXT NULL;
@@ -483,13 +483,13 @@ public sealed class SqliteDatabase
             LastErrorAt          TEXT NULL
         );
         """,
-        // v9 — Stage 11: two independent dispatch operations on one shipment (1C + Честный ЗНАК).
+        // v9 — two independent dispatch operations on one shipment (1C + Честный ЗНАК).
         """
         ALTER TABLE Operations ADD COLUMN Subject TEXT NOT NULL DEFAULT '';
         DROP INDEX UX_Operations_TaskKind;
         CREATE UNIQUE INDEX UX_Operations_TaskKindSubject ON Operations (TaskId, Kind, Subject);
         """,
-        // v10 — Stage 11: the Честный ЗНАК integration setup.
+        // v10 — the Честный ЗНАК integration setup.
         """
         CREATE TABLE ChestnyZnakSettings (
             Id                     INTEGER PRIMARY KEY CHECK (Id = 1),
@@ -503,7 +503,7 @@ public sealed class SqliteDatabase
             UpdatedBy              TEXT NOT NULL
         );
         """,
-        // v11 — Stage 12: the regulatory planner.
+        // v11 — the regulatory planner.
         """
         CREATE TABLE RegulatoryPlans (
             EventKey        TEXT NOT NULL,
@@ -561,7 +561,7 @@ public sealed class SqliteDatabase
           OR NEW.Reason IS NOT OLD.Reason
         BEGIN SELECT RAISE(ABORT, 'A planned action is immutable; only its operation can be linked, once'); END;
         """,
-        // v12 — Stage 13: ЭТрН contract and state.
+        // v12 — ЭТрН contract and state.
         """
         CREATE TABLE EtrnDocuments (
             Id                  TEXT PRIMARY KEY,
@@ -649,7 +649,7 @@ public sealed class SqliteDatabase
             UpdatedBy  TEXT NOT NULL
         );
         """,
-        // v13 — Stage 14: ЭДО — counterparties, product measures, task suppliers, 1C orders.
+        // v13 — ЭДО — counterparties, product measures, task suppliers, 1C orders.
         """
         CREATE TABLE Counterparties (
             OneCId             TEXT PRIMARY KEY,
@@ -695,7 +695,7 @@ public sealed class SqliteDatabase
         );
         CREATE INDEX IX_OneCOrders_Shipment ON OneCOrders (ShipmentId);
         """,
-        // v14 — Stage 14: ЭДО operations exist per shipment as well as per task.
+        // v14 — ЭДО operations exist per shipment as well as per task.
         """
         PRAGMA defer_foreign_keys = ON;
         CREATE TABLE Operations_v14 AS SELECT Id, TaskId, Kind, ParentId, Status, Version, State, CreatedAt, UpdatedAt, Subject FROM Operations;
@@ -771,7 +771,7 @@ public sealed class SqliteDatabase
             UpdatedBy  TEXT NOT NULL
         );
         """,
-        // v15 — Stage 15: one ЭТрН group per carrier/consignee run, not a waybill per stop.
+        // v15 — one ЭТрН group per carrier/consignee run, not a waybill per stop.
         """
         ALTER TABLE EtrnDocuments ADD COLUMN GroupKey TEXT NULL;
         ALTER TABLE EtrnDocuments ADD COLUMN Direction TEXT NOT NULL DEFAULT 'Outgoing';
@@ -817,7 +817,7 @@ public sealed class SqliteDatabase
         CREATE TRIGGER EtrnActionLinks_NoDelete BEFORE DELETE ON EtrnActionLinks
         BEGIN SELECT RAISE(ABORT, 'A planned ЭТрН action keeps its waybills'); END;
         """,
-        // v16 — Stage 24: rule packs and record-time integrity protection of plans.
+        // v16 — rule packs and record-time integrity protection of plans.
         """
         ALTER TABLE RegulatoryPlans ADD COLUMN RulePackSha256 TEXT NULL;
         ALTER TABLE PlannedActions ADD COLUMN RulePackVersion TEXT NULL;
@@ -851,7 +851,7 @@ public sealed class SqliteDatabase
             ConfirmedBy TEXT NULL
         );
         """,
-        // v17 — Stage 25: a shipment remembers which order lines it serves and the order cap cannot be exceeded.
+        // v17 — a shipment remembers which order lines it serves and the order cap cannot be exceeded.
         """
         ALTER TABLE ShipmentLines ADD COLUMN OrderLineKey TEXT NULL;
         ALTER TABLE ShipmentLines ADD COLUMN OrderQuantity TEXT NULL;
@@ -869,7 +869,7 @@ public sealed class SqliteDatabase
                      AND (CAST(Committed AS REAL) > 0 OR rowid = NEW.rowid)) + 0.000001;
         END;
         """,
-        // v18 — Stage 26: the Agent setup settings.
+        // v18 — the Agent setup settings.
         """
         CREATE TABLE AgentSetup (
             Id         INTEGER PRIMARY KEY CHECK (Id = 1),
@@ -878,7 +878,7 @@ public sealed class SqliteDatabase
             UpdatedBy  TEXT NOT NULL
         );
         """,
-        // v19 — Stage 27: an ЭТрН operation can belong to a stock-decreasing action of its own.
+        // v19 — an ЭТрН operation can belong to a stock-decreasing action of its own.
         """
         PRAGMA defer_foreign_keys = ON;
         CREATE TABLE Operations_v19 AS
@@ -939,7 +939,7 @@ public sealed class SqliteDatabase
             UpdatedAt TEXT NOT NULL
         );
         """,
-        // v21 — Stage 29: Mercury (VetIS Circulation) — settings, allocations, eVSD, documents, orders.
+        // v21 — Mercury (VetIS Circulation) — settings, allocations, eVSD, documents, orders.
         """
         CREATE TABLE MercurySettings (
             Id         INTEGER PRIMARY KEY CHECK (Id = 1),
@@ -1157,7 +1157,7 @@ public sealed class SqliteDatabase
           OR NEW.Subject IS NOT OLD.Subject OR NEW.ParentId IS NOT OLD.ParentId OR NEW.CreatedAt IS NOT OLD.CreatedAt
         BEGIN SELECT RAISE(ABORT, 'An operation keeps its subject, kind and parent'); END;
         """,
-        // v22 — Stage 30: the Честный ЗНАК environment URL on its own.
+        // v22 — the Честный ЗНАК environment URL on its own.
         """
         ALTER TABLE ChestnyZnakSettings ADD COLUMN BaseUrl TEXT NULL;
         """,
@@ -1198,7 +1198,7 @@ public sealed class SqliteDatabase
           OR NEW.EventAt IS NOT OLD.EventAt OR NEW.HeldAt IS NOT OLD.HeldAt
         BEGIN SELECT RAISE(ABORT, 'A backlog decision is final'); END;
         """,
-        // v24 — Stage 32 (P2-2): the Mercury pre-dispatch snapshot is frozen and kept per revision.
+        // v24 — the Mercury pre-dispatch snapshot is frozen and kept per revision.
         """
         CREATE TABLE MercuryShipmentSnapshots (
             ShipmentId     TEXT NOT NULL REFERENCES Shipments (Id),
