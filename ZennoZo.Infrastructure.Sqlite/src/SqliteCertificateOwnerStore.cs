@@ -58,8 +58,7 @@ public sealed class SqliteCertificateOwnerStore : ICertificateOwnerStore
         await using var lease = await db.LeaseAsync(ct);
         await using var del = lease.Command("DELETE FROM SigningCertificateOwners WHERE Thumbprint = $t;");
         del.Parameters.AddWithValue("$t", thumbprint.ToUpperInvariant());
-        var n = await del.ExecuteNonQueryAsync(ct);
-        return n == 1;
+        return await del.ExecuteNonQueryAsync(ct) == 1;
     }
 
     /// <summary>

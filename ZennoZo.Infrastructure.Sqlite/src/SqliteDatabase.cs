@@ -1428,7 +1428,7 @@ public sealed class SqliteDatabase
     /// </summary>
     internal static DateTimeOffset? ReadDate(SqliteDataReader reader, int ordinal) =>
         reader.IsDBNull(ordinal)
-            ? (DateTimeOffset?)null
+            ? null
             : DateTimeOffset.Parse(reader.GetString(ordinal), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 
     /// <summary>

@@ -25,8 +25,7 @@ public sealed class SqliteEtrnRepository : IEtrnRepository
 
     public async Task<EtrnDocument?> FindAsync(Guid id, CancellationToken ct = default)
     {
-        var rows = await QueryAsync(Select + " WHERE Id = $id;", c => c.Parameters.AddWithValue("$id", id.ToString()), ct);
-        return rows.SingleOrDefault();
+        return (await QueryAsync(Select + " WHERE Id = $id;", c => c.Parameters.AddWithValue("$id", id.ToString()), ct)).SingleOrDefault();
     }
 
     public async Task<EtrnDocument?> FindByStopAsync(Guid shipmentId, int stopSequence, CancellationToken ct = default)

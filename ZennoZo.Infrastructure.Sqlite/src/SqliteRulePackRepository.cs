@@ -54,10 +54,9 @@ public sealed class SqliteRulePackRepository : IRulePackRepository
         insert.Parameters.AddWithValue("$packSha", RulePack.Sha256(pack.Pack));
 
         // Конфликт: уже стоит — ничего, только не «ставили».
-        var wrote = await insert.ExecuteNonQueryAsync(ct);
         // ON CONFLICT DO NOTHING makes a duplicate report zero rows, so false means "already
         // installed", not a failure.
-        return wrote == 1;
+        return await insert.ExecuteNonQueryAsync(ct) == 1;
     }
 
     /// <summary>

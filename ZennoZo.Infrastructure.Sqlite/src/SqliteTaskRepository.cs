@@ -120,8 +120,7 @@ public SqliteTaskRepository(SqliteDatabase db) => database = db;
         }
         // The task reader has been closed by the end of the block above, so the scan query can run
         // on the same lease.
-        var scans = await LoadScansAsync(lease, id, ct);
-        return Restore(stateJson, version, scans);
+        return Restore(stateJson, version, await LoadScansAsync(lease, id, ct));
     }
 
     private static WarehouseTask Restore(string stateJson, int version, IReadOnlyList<ScanEvent> scans)
