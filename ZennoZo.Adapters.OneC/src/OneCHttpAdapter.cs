@@ -172,7 +172,7 @@ public abstract class OneCHttpAdapter : IZennoZo1CAdapter
             : OneCSubmissionResult.NotSupported($"1С ({Profile.Id}) не принимает {what}: {capabilities.Report}");
     }
 
-    // База без /capabilities: если /tasks отвечает — это HTTP-сервис этапа 6 в базовой конфигурации,
+    // База без /capabilities: если /tasks отвечает — это HTTP-сервис в базовой конфигурации,
     // иначе сервиса СкладСкан на этом адресе нет.
     private async Task<OneCCapabilities> LegacyCapabilitiesAsync(CancellationToken ct)
     {
@@ -202,7 +202,7 @@ public abstract class OneCHttpAdapter : IZennoZo1CAdapter
                     Source: OneCCapabilitiesSource.Legacy));
             }
 
-            // A successful /tasks is taken to mean the Generic edition with only the Stage6
+            // A successful /tasks is taken to mean the Generic edition with only the legacy
             // features; Judge then rejects it if the profile targets another edition.
             return Judge(new OneCCapabilities(
                 Id, OneCEdition.Generic, configuration, Package: null, Platform: null,

@@ -37,10 +37,10 @@ public sealed class AstralOptions
         return Uri.TryCreate(normalized, UriKind.Absolute, out var uri) ? uri : null;
     }
 
-    /// <summary>Таймаут HTTP-запроса к API (спека §3), сек.</summary>
+    /// <summary>Таймаут HTTP-запроса к API, сек.</summary>
     public int TimeoutSeconds { get; set; } = 30;
 
-    /// <summary>Сколько ждать новые файлы внутри одного запроса (спека §4), сек; 0 — без лонг-полла.</summary>
+    /// <summary>Сколько ждать новые файлы внутри одного запроса, сек; 0 — без лонг-полла.</summary>
     public int LongPollSeconds { get; set; } = 10;
 
     /// <summary>
@@ -48,6 +48,6 @@ public sealed class AstralOptions
     /// </summary>
     public int ResponseWaitSeconds { get; set; } = 30;
 
-    /// <summary>TTL наших исходящих файлов в кэше площадки, сек (спека §8.2). 0 — без TTL.</summary>
+    /// <summary>TTL наших исходящих файлов в кэше площадки, сек. 0 — без TTL.</summary>
     public int FileTtlSeconds { get; set; } = 2592000;
 }
