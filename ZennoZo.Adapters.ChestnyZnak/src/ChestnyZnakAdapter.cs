@@ -265,7 +265,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
         checks.Add(new DiagnosticCheck("participant", "Участник зарегистрирован", registered,
             status is null
                 ? "ИНН " + inn + " не найден среди участников ГИС МТ"
-                : (details.TryGetValue("participantName", out var name2) ? name2 + " — " : "") + status));
+                : (details.TryGetValue("participantName", out var participantName) ? participantName + " — " : "") + status));
 
         // 4. Выбранные товарные группы должны быть у участника подключены: иначе вход пройдёт,
         //    а документ в выбранной группе не примет.

@@ -18,7 +18,7 @@ internal sealed partial class TrueApiClient
     /// Формы запроса и ответа ({uuid, data} → {uuid, data: base64 CMS} → {token}) — по публичному описанию True API.
     /// </summary>
     private async Task<RegulatoryResult<CachedToken>> SignInAsync(
-        ChestnyZnakOptions o, int attempt, CancellationToken ct, List<DiagnosticCheck>? steps)
+        ChestnyZnakOptions options, int attempt, CancellationToken ct, List<DiagnosticCheck>? steps)
     {
         // 1. Challenge.
         var key = await SendOnceAsync(new TrueApiCall(
@@ -44,7 +44,7 @@ internal sealed partial class TrueApiClient
         // 2. Signature of the challenge, attached: the service reads data from the CMS itself.
         SignatureResult signed;
         using (SigningPurpose.Use("Честный ЗНАК: вход"))
-            signed = await _signer.SignCmsAsync(o.NormalizedThumbprint, Encoding.UTF8.GetBytes(data!), detached: false, ct);
+            signed = await _signer.SignCmsAsync(options.NormalizedThumbprint, Encoding.UTF8.GetBytes(data!), detached: false, ct);
         var signError = SignatureErrors.ToRegulatoryError(signed, System);
         steps?.Add(new DiagnosticCheck(StepSignature, "Подпись получена", signError is null,
             signError is null ? _signer.Kind : signError.Message + " (" + signError.Code + ")"));

@@ -65,8 +65,8 @@ internal sealed partial class TrueApiClient
     /// <summary>The cached token, for tests.</summary>
     internal CachedToken? Token => _token;
 
-    private static string Identity(ChestnyZnakOptions o) =>
-        $"{o.ResolveBaseUri()}|{o.NormalizedThumbprint}|{o.Inn}";
+    private static string Identity(ChestnyZnakOptions options) =>
+        $"{options.ResolveBaseUri()}|{options.NormalizedThumbprint}|{options.Inn}";
 
     public static RegulatoryError Error(RegulatoryErrorKind kind, string code, string message, string? providerMessage = null) =>
         new(kind, code, message, providerMessage) { System = System };
@@ -75,8 +75,8 @@ internal sealed partial class TrueApiClient
 
     public async Task<RegulatoryResult<TrueApiResponse>> SendAsync(TrueApiCall call, CancellationToken ct)
     {
-        var o = _options();
-        var attempts = Math.Max(1, o.MaxAttempts);
+        var options = _options();
+        var attempts = Math.Max(1, options.MaxAttempts);
         var renewed = false;
 
         // There is no loop bound here. Exit happens only through the returns, with attempts capped
@@ -128,7 +128,7 @@ internal sealed partial class TrueApiClient
             if (!error.Retryable || !retryable || attempt >= attempts)
                 return error;
 
-            await _delay(Backoff(o, attempt, retryAfter), ct);
+            await _delay(Backoff(options, attempt, retryAfter), ct);
         }
     }
 
@@ -144,10 +144,10 @@ internal sealed partial class TrueApiClient
     public async Task<RegulatoryResult<CachedToken>> GetTokenAsync(
         bool forceNew, CancellationToken ct, List<DiagnosticCheck>? steps = null)
     {
-        var o = _options();
-        var identity = Identity(o);
+        var options = _options();
+        var identity = Identity(options);
         // A negative margin is treated as zero, so a token is never used past its ExpiresAt.
-        var margin = TimeSpan.FromSeconds(Math.Max(0, o.TokenRefreshMarginSeconds));
+        var margin = TimeSpan.FromSeconds(Math.Max(0, options.TokenRefreshMarginSeconds));
 
         if (!forceNew)
         {
@@ -171,13 +171,13 @@ internal sealed partial class TrueApiClient
                     return again;
             }
 
-            var attempts = Math.Max(1, o.MaxAttempts);
+            var attempts = Math.Max(1, options.MaxAttempts);
             for (var attempt = 1; ; attempt++)
             {
                 // Steps are cleared on each attempt, so a diagnostic caller sees only the steps of
                 // the last sign-in try.
                 steps?.Clear();
-                var result = await SignInAsync(o, attempt, ct, steps);
+                var result = await SignInAsync(options, attempt, ct, steps);
 
                 if (result.Succeeded)
                 {
@@ -191,7 +191,7 @@ internal sealed partial class TrueApiClient
                 if (!result.Error.Retryable || result.Error.Code == "WAITING_FOR_SIGNATURE" || attempt >= attempts)
                     return result;
 
-                await _delay(Backoff(o, attempt, null), ct);
+                await _delay(Backoff(options, attempt, null), ct);
             }
         }
         finally { _authGate.Release(); }
@@ -202,8 +202,8 @@ internal sealed partial class TrueApiClient
     private async Task<RegulatoryResult<(TrueApiResponse Response, TimeSpan? RetryAfter)>> SendOnceAsync(
         TrueApiCall call, string? token, int attempt, CancellationToken ct)
     {
-        var o = _options();
-        var uri = new Uri(o.ResolveBaseUri(), call.Path);
+        var options = _options();
+        var uri = new Uri(options.ResolveBaseUri(), call.Path);
 
         using var request = new HttpRequestMessage(call.Method, uri);
         request.Headers.Accept.ParseAdd("*/*");
@@ -215,7 +215,7 @@ internal sealed partial class TrueApiClient
         // The timeout covers both the send and the body read, because both use the linked token.
         // The timeout is at least 1 s even when it is configured as zero or negative.
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeout.CancelAfter(TimeSpan.FromSeconds(Math.Max(1, o.TimeoutSeconds)));
+        timeout.CancelAfter(TimeSpan.FromSeconds(Math.Max(1, options.TimeoutSeconds)));
         var watch = Stopwatch.StartNew();
 
         try
@@ -245,7 +245,7 @@ internal sealed partial class TrueApiClient
                 operation = call.Operation, method = call.Method.Method, path = call.Path,
                 attempt, ms = watch.ElapsedMilliseconds, outcome = "timeout", summary = call.Summary,
             }, ct);
-            return Error(RegulatoryErrorKind.Unavailable, "TIMEOUT", $"Честный ЗНАК did not answer within {o.TimeoutSeconds} s.");
+            return Error(RegulatoryErrorKind.Unavailable, "TIMEOUT", $"Честный ЗНАК did not answer within {options.TimeoutSeconds} s.");
         }
         catch (HttpRequestException ex)
         {
@@ -308,12 +308,12 @@ internal sealed partial class TrueApiClient
             ? v.ValueKind switch { JsonValueKind.String => v.GetString(), JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => v.GetRawText(), _ => null }
             : null;
 
-    private static TimeSpan Backoff(ChestnyZnakOptions o, int attempt, TimeSpan? retryAfter)
+    private static TimeSpan Backoff(ChestnyZnakOptions options, int attempt, TimeSpan? retryAfter)
     {
         // A positive Retry-After from the service wins over the computed backoff but is capped at
         // 30 s; a zero or negative value falls through to the exponential schedule.
         if (retryAfter is { } after && after > TimeSpan.Zero) return after < TimeSpan.FromSeconds(30) ? after : TimeSpan.FromSeconds(30);
-        var baseMs = Math.Max(0, o.RetryBaseDelayMilliseconds);
+        var baseMs = Math.Max(0, options.RetryBaseDelayMilliseconds);
         // Exponential backoff plus jitter of up to half the base. With a 500 ms base: attempt 1
         // waits 500–750 ms, attempt 2 waits 1000–1250 ms, attempt 3 waits 2000–2250 ms. The result
         // is capped at MaxDelay (10 s).
