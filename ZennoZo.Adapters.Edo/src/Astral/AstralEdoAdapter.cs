@@ -187,12 +187,12 @@ public sealed class AstralEdoAdapter(
             ? (Json(connected.Value!.Text)?["data"] as JsonArray)?.OfType<JsonObject>()
                 .FirstOrDefault(c => Str(c["counterparty"], "inn") == inn)
             : null;
-        var cp = contact?["counterparty"];
+        var counterparty = contact?["counterparty"];
         return RegulatoryResult<EdoCounterparty?>.Ok(new EdoCounterparty(
-            Str(cp, "organizationName") ?? $"ИНН {inn}",
+            Str(counterparty, "organizationName") ?? $"ИНН {inn}",
             inn,
-            Str(cp, "kpp") ?? kpp,
-            Str(cp, "globalId") ?? first,
+            Str(counterparty, "kpp") ?? kpp,
+            Str(counterparty, "globalId") ?? first,
             contact is not null,
             Str(contact?["operator"], "name")));
     }
@@ -278,27 +278,27 @@ public sealed class AstralEdoAdapter(
     public async Task<RegulatoryResult<EdoPreparedTitle>> CreateBuyerTitleAsync(EdoBuyerTitleRequest request,
         CancellationToken ct = default)
     {
-        var d = request.Acceptance;
+        var acceptance = request.Acceptance;
         var body = new JsonObject
         {
             ["action"] = "Sign",
             ["answerTitleInfo"] = new JsonObject
             {
-                ["resultCode"] = (int)d.Result,
+                ["resultCode"] = (int)acceptance.Result,
                 // Дату принятия покупатель сам указывает московским временем.
-                ["acceptanceDate"] = new DateTimeOffset(d.AcceptedOn.ToDateTime(TimeOnly.MinValue), TimeSpan.FromHours(3))
+                ["acceptanceDate"] = new DateTimeOffset(acceptance.AcceptedOn.ToDateTime(TimeOnly.MinValue), TimeSpan.FromHours(3))
                     .ToString("O", CultureInfo.InvariantCulture),
-                ["contentOperation"] = d.Operation,
-                ["documentOnDisagreements"] = d.Result == UpdAcceptanceResult.Accepted || d.DiscrepancyDocument is null
+                ["contentOperation"] = acceptance.Operation,
+                ["documentOnDisagreements"] = acceptance.Result == UpdAcceptanceResult.Accepted || acceptance.DiscrepancyDocument is null
                     ? null
                     : new JsonObject
                     {
-                        ["name"] = d.DiscrepancyDocument.Name,
-                        ["number"] = d.DiscrepancyDocument.Number,
-                        ["date"] = new DateTimeOffset(d.DiscrepancyDocument.Date.ToDateTime(TimeOnly.MinValue), TimeSpan.FromHours(3))
+                        ["name"] = acceptance.DiscrepancyDocument.Name,
+                        ["number"] = acceptance.DiscrepancyDocument.Number,
+                        ["date"] = new DateTimeOffset(acceptance.DiscrepancyDocument.Date.ToDateTime(TimeOnly.MinValue), TimeSpan.FromHours(3))
                             .ToString("O", CultureInfo.InvariantCulture)
                     },
-                ["disagreementAdditionalInfoList"] = new JsonArray(d.Discrepancies.Select((x, i) => (JsonNode)new JsonObject
+                ["disagreementAdditionalInfoList"] = new JsonArray(acceptance.Discrepancies.Select((x, i) => (JsonNode)new JsonObject
                 {
                     // Ids are 1-based and follow list order: the first discrepancy is
                     // "Расхождение1". Each note is cut to its first 2000 characters; no note gives "".
@@ -374,23 +374,23 @@ public sealed class AstralEdoAdapter(
         // Parsed through Json, so a non-JSON 2xx body yields no docflow id and is reported
         // below as possibly applied.
         var arr = Json(r.Value!.Text) as JsonArray;
-        var d = arr?.OfType<JsonObject>().FirstOrDefault();
-        var docflowId = Str(d, "docflowId");
+        var docflow = arr?.OfType<JsonObject>().FirstOrDefault();
+        var docflowId = Str(docflow, "docflowId");
         if (string.IsNullOrWhiteSpace(docflowId))
             // 201 без id/ошибки — НЕИЗВЕСТНО, применилось ли действие: не предлагаем
             // повторять (риск дубля), требуем сверку на сервере.
             return Error(RegulatoryErrorKind.Unavailable, "ASTRAL_NO_DOCFLOW_ID",
                 "Астрал принял документ, но не вернул идентификатор документооборота.",
-                Str(d, "description") ?? Short(r.Value.Text), mayHaveBeenApplied: true);
+                Str(docflow, "description") ?? Short(r.Value.Text), mayHaveBeenApplied: true);
         // A docflow id can come back together with IsNotSent; that case is reported as a semantic
         // failure, not as success.
-        if (Str(d, "sendStatus") == "IsNotSent")
+        if (Str(docflow, "sendStatus") == "IsNotSent")
             return Error(RegulatoryErrorKind.Refused, "ASTRAL_NOT_SENT",
-                "Астрал не отправил документ.", Str(d, "description"));
+                "Астрал не отправил документ.", Str(docflow, "description"));
         // Без docflowStatus документооборот считается созданным.
-        var status = Str(d, "docflowStatus");
+        var status = Str(docflow, "docflowStatus");
         return RegulatoryResult<EdoSendReceipt>.Ok(
-            new EdoSendReceipt(docflowId, Str(d, "draftId"), status is null ? EdoDocflowStatus.Sent : Map(status)));
+            new EdoSendReceipt(docflowId, Str(docflow, "draftId"), status is null ? EdoDocflowStatus.Sent : Map(status)));
     }
 
     public async Task<RegulatoryResult<EdoStatus>> GetStatusAsync(string docflowId, CancellationToken ct = default)

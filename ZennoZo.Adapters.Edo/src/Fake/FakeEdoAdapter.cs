@@ -70,9 +70,9 @@ public sealed class FakeEdoAdapter
         var cfg = settings();
         // The at argument sets both the title date and CreatedAt. A past value therefore controls
         // whether GetIncomingDocumentsAsync returns the document for a given since.
-        var seller = at ?? clock.UtcNow;
+        var createdAt = at ?? clock.UtcNow;
         var file = format.BuildSellerTitle(document, new UpdTitleContext(
-            new UpdPerson("Поставщиков", "Пётр", "Петрович", "Директор"), "FakeEdo 1.0", seller,
+            new UpdPerson("Поставщиков", "Пётр", "Петрович", "Директор"), "FakeEdo 1.0", createdAt,
             Guid.NewGuid(), document.Seller.EdoId ?? "2FK-" + document.Seller.Inn,
             cfg.ParticipantId ?? "2FK-" + document.Buyer.Inn, document.Seller.Name));
         lock (_gate)
@@ -87,7 +87,7 @@ public sealed class FakeEdoAdapter
                 FileName = file.FileId + ".xml", Content = file.Xml,
                 Signature = Encoding.ASCII.GetBytes(SellerSignaturePrefix + ExternalHash.Sha256(file.Xml)),
                 Number = document.Number, CounterpartyInn = document.Seller.Inn,
-                CounterpartyName = document.Seller.Name, CreatedAt = seller, Status = EdoDocflowStatus.Sent,
+                CounterpartyName = document.Seller.Name, CreatedAt = createdAt, Status = EdoDocflowStatus.Sent,
             });
             return id;
         }
@@ -99,12 +99,12 @@ public sealed class FakeEdoAdapter
     {
         lock (_gate)
         {
-            var d = _docflows.FirstOrDefault(x => x.Id == docflowId);
+            var docflow = _docflows.FirstOrDefault(x => x.Id == docflowId);
             // For incoming docflows, return our stored answer, or null while none was sent. For
             // outgoing docflows, return the file we sent.
-            return d is null ? null : d.Incoming
-                ? d.Answer is null ? null : (d.Answer, d.AnswerSignature!)
-                : (d.Content, d.Signature);
+            return docflow is null ? null : docflow.Incoming
+                ? docflow.Answer is null ? null : (docflow.Answer, docflow.AnswerSignature!)
+                : (docflow.Content, docflow.Signature);
         }
     }
 
@@ -122,8 +122,8 @@ public sealed class FakeEdoAdapter
         lock (_gate)
         {
             // Single throws when the id is unknown. This test hook does not report a refusal.
-            var d = _docflows.Single(x => x.Id == docflowId);
-            (d.Status, d.Message) = (status, message);
+            var docflow = _docflows.Single(x => x.Id == docflowId);
+            (docflow.Status, docflow.Message) = (status, message);
         }
     }
 
@@ -206,11 +206,11 @@ public sealed class FakeEdoAdapter
         if (error is not null) return Task.FromResult<RegulatoryResult<EdoDocumentContent>>(error);
         lock (_gate)
         {
-            var d = _docflows.FirstOrDefault(x => x.Id == docflowId);
-            RegulatoryResult<EdoDocumentContent> content = d is null
+            var docflow = _docflows.FirstOrDefault(x => x.Id == docflowId);
+            RegulatoryResult<EdoDocumentContent> content = docflow is null
                 ? Refused("EDO_NOT_FOUND", "Документооборот " + docflowId + " не найден.")
-                : new EdoDocumentContent(d.Id, d.DocumentId, d.FileName, d.Content, d.Signature, d.Status,
-                    d.Status.ToString());
+                : new EdoDocumentContent(docflow.Id, docflow.DocumentId, docflow.FileName, docflow.Content, docflow.Signature, docflow.Status,
+                    docflow.Status.ToString());
             return Task.FromResult(content);
         }
     }
@@ -300,7 +300,7 @@ public sealed class FakeEdoAdapter
                 }
                 default:
                 {
-                    var d = new Docflow
+                    var docflow = new Docflow
                     {
                         Id = $"fake-out-{++_seq:0000}-{Guid.NewGuid():N}"[..25],
                         Incoming = false, DocumentId = Guid.NewGuid().ToString(),
@@ -308,8 +308,8 @@ public sealed class FakeEdoAdapter
                         Number = NumberOf(request.Content), CounterpartyInn = request.RecipientInn,
                         CreatedAt = clock.UtcNow, Status = EdoDocflowStatus.Sent,
                     };
-                    _docflows.Add(d);
-                    receipt = new EdoSendReceipt(d.Id, d.DocumentId, d.Status);
+                    _docflows.Add(docflow);
+                    receipt = new EdoSendReceipt(docflow.Id, docflow.DocumentId, docflow.Status);
                     break;
                 }
             }
@@ -342,26 +342,26 @@ public sealed class FakeEdoAdapter
         if (error is not null) return Task.FromResult<RegulatoryResult<EdoStatus>>(error);
         lock (_gate)
         {
-            var d = _docflows.FirstOrDefault(x => x.Id == docflowId);
-            if (d is null)
+            var docflow = _docflows.FirstOrDefault(x => x.Id == docflowId);
+            if (docflow is null)
                 return Task.FromResult<RegulatoryResult<EdoStatus>>(
                     Refused("EDO_NOT_FOUND", "Документооборот " + docflowId + " не найден."));
             // Демо: на исходящий опрос «оператор» доставляет ответ контрагента (негативный, если задан).
-            if (!d.Incoming && d.Status == EdoDocflowStatus.Sent && ++d.Polls >= PollsUntilCounterpartyAnswers)
+            if (!docflow.Incoming && docflow.Status == EdoDocflowStatus.Sent && ++docflow.Polls >= PollsUntilCounterpartyAnswers)
             {
                 if (CounterpartyRejects)
                 {
-                    d.Status = EdoDocflowStatus.Rejected;
-                    d.Message = "Количество не соответствует фактически полученному";
+                    docflow.Status = EdoDocflowStatus.Rejected;
+                    docflow.Message = "Количество не соответствует фактически полученному";
                 }
-                else d.Status = EdoDocflowStatus.Completed;
+                else docflow.Status = EdoDocflowStatus.Completed;
             }
             // The last argument tells whether the counterparty side has answered. For incoming
             // docflows that means our answer was stored or we disagreed. For outgoing ones it
             // means the simulated counterparty reached Completed or Rejected.
-            return Task.FromResult<RegulatoryResult<EdoStatus>>(new EdoStatus(d.Id, d.Status, d.Status.ToString(),
-                d.Message, d.Incoming ? d.Answer is not null || d.Status == EdoDocflowStatus.Rejected
-                    : d.Status is EdoDocflowStatus.Completed or EdoDocflowStatus.Rejected));
+            return Task.FromResult<RegulatoryResult<EdoStatus>>(new EdoStatus(docflow.Id, docflow.Status, docflow.Status.ToString(),
+                docflow.Message, docflow.Incoming ? docflow.Answer is not null || docflow.Status == EdoDocflowStatus.Rejected
+                    : docflow.Status is EdoDocflowStatus.Completed or EdoDocflowStatus.Rejected));
         }
     }
 
@@ -390,15 +390,15 @@ public sealed class FakeEdoAdapter
         if (error is not null) return Task.FromResult<RegulatoryResult<EdoStatus>>(error);
         lock (_gate)
         {
-            var d = _docflows.FirstOrDefault(x => x.Id == docflowId && x.Incoming);
-            if (d is null || d.Answer is not null)
+            var docflow = _docflows.FirstOrDefault(x => x.Id == docflowId && x.Incoming);
+            if (docflow is null || docflow.Answer is not null)
                 return Task.FromResult<RegulatoryResult<EdoStatus>>(Refused("EDO_CANNOT_REJECT",
                     "Отклонить можно только входящий документ без ответа."));
             // Отклонение входящего = запрос разногласий: документооборот расходится.
-            d.Status = EdoDocflowStatus.Rejected;
-            d.Message = reason;
-            return Task.FromResult<RegulatoryResult<EdoStatus>>(new EdoStatus(d.Id, d.Status,
-                d.Status.ToString(), reason, true));
+            docflow.Status = EdoDocflowStatus.Rejected;
+            docflow.Message = reason;
+            return Task.FromResult<RegulatoryResult<EdoStatus>>(new EdoStatus(docflow.Id, docflow.Status,
+                docflow.Status.ToString(), reason, true));
         }
     }
 
@@ -413,7 +413,7 @@ public sealed class FakeEdoAdapter
             if (_docflows.All(x => x.Id != docflowId || x.Incoming))
                 return Task.FromResult<RegulatoryResult<EdoSendReceipt>>(Refused("EDO_NOT_FOUND",
                     "Исправлять можно только наш исходящий УПД."));
-            var d = new Docflow
+            var docflow = new Docflow
             {
                 Id = $"fake-fix-{++_seq:0000}-{Guid.NewGuid():N}"[..25],
                 Incoming = false, DocumentId = Guid.NewGuid().ToString(),
@@ -421,8 +421,8 @@ public sealed class FakeEdoAdapter
                 Number = NumberOf(correction.Content), CounterpartyInn = correction.RecipientInn,
                 CreatedAt = clock.UtcNow, Status = EdoDocflowStatus.Sent, CorrectionOf = docflowId,
             };
-            _docflows.Add(d);
-            return Task.FromResult<RegulatoryResult<EdoSendReceipt>>(new EdoSendReceipt(d.Id, d.DocumentId, d.Status));
+            _docflows.Add(docflow);
+            return Task.FromResult<RegulatoryResult<EdoSendReceipt>>(new EdoSendReceipt(docflow.Id, docflow.DocumentId, docflow.Status));
         }
     }
 
@@ -435,14 +435,14 @@ public sealed class FakeEdoAdapter
         {
             // Any docflow, incoming or outgoing and in any status, can be cancelled here. Nothing
             // is checked except that it exists.
-            var d = _docflows.FirstOrDefault(x => x.Id == docflowId);
-            if (d is null)
+            var docflow = _docflows.FirstOrDefault(x => x.Id == docflowId);
+            if (docflow is null)
                 return Task.FromResult<RegulatoryResult<EdoStatus>>(
                     Refused("EDO_NOT_FOUND", "Документооборот " + docflowId + " не найден."));
-            d.Status = EdoDocflowStatus.Cancelled;
-            d.Message = reason;
-            return Task.FromResult<RegulatoryResult<EdoStatus>>(new EdoStatus(d.Id, d.Status,
-                d.Status.ToString(), reason, true));
+            docflow.Status = EdoDocflowStatus.Cancelled;
+            docflow.Message = reason;
+            return Task.FromResult<RegulatoryResult<EdoStatus>>(new EdoStatus(docflow.Id, docflow.Status,
+                docflow.Status.ToString(), reason, true));
         }
     }
 
