@@ -297,8 +297,8 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
         }
         // The file id is read from the title 1 reference inside the downloaded XML, not from the
         // event.
-        var independent = EtrnTitleReference.From(xml.Value!, [1]);
-        return RegulatoryResult<EtrnTitleFileContent?>.Ok(new EtrnTitleFileContent(independent?.FileId, xml.Value!, signature));
+        var titleReference = EtrnTitleReference.From(xml.Value!, [1]);
+        return RegulatoryResult<EtrnTitleFileContent?>.Ok(new EtrnTitleFileContent(titleReference?.FileId, xml.Value!, signature));
     }
 
     private static string? DocumentType(AstralEvent e)
@@ -388,11 +388,11 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
             .FirstOrDefault(x => x.Code == "epd.docflow")?.Str("Документооборот");
         if (docflow is null)
         {
-            var parked = _client.Journal.FirstOrDefault(
+            var incoming = _client.Journal.FirstOrDefault(
                 x => x.Code == "epd.incoming" && x.Str("Документооборот") == providerDocumentId);
             // The value returned here always equals providerDocumentId, so a null result means the
             // id is unknown as a docflow.
-            return parked?.Str("Документооборот"); // если задан providerDocumentId — это и есть документооборот
+            return incoming?.Str("Документооборот"); // если задан providerDocumentId — это и есть документооборот
         }
         return docflow;
     }
@@ -512,12 +512,12 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
             }
         }
         // Последний УИД ТрН из событий документооборота.
-        var note = docflow is null ? null
+        var waybillUid = docflow is null ? null
             : journal.Where(x => x.Str("Документооборот") == docflow || x.Parent == providerDocumentId)
                 .Select(x => x.Str("УИДТрН") ?? x.Str("УИД_ТрН") ?? x.Str("УИД"))
                 .LastOrDefault(v => !string.IsNullOrWhiteSpace(v));
         return new EtrnRemoteStatus(providerDocumentId, overall,
-            titles.Values.OrderBy(t => t.Kind).ToList(), lastRaw, lastError, note);
+            titles.Values.OrderBy(t => t.Kind).ToList(), lastRaw, lastError, waybillUid);
     }
 
     /// <summary>Статус документа титула (epd.doc.status.info.ТекущийСтатус).</summary>

@@ -319,10 +319,10 @@ internal sealed partial class AstralPlatformClient
         }
 
         // Retry-After is read before the response is disposed.
-        var last = Classify(response.StatusCode, Encoding.UTF8.GetString(bytes), RetryAfterOf(response));
+        var error = Classify(response.StatusCode, Encoding.UTF8.GetString(bytes), RetryAfterOf(response));
         response.Dispose();
-        await AuditAsync(operation, method, path, status, stopwatch.ElapsedMilliseconds, last.Code, ct);
-        return last;
+        await AuditAsync(operation, method, path, status, stopwatch.ElapsedMilliseconds, error.Code, ct);
+        return error;
     }
 
     /// <summary>«Retry-After» ответа как задержка: дельта-секунды либо дата (RFC 7231 §7.1.3).</summary>
