@@ -59,12 +59,12 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
     {
         get
         {
-            var s = _settings();
+            var settings = _settings();
             // The adapter counts as configured only when the fake provider is selected, a business
             // entity is set and at least one enterprise is listed.
-            return s.Provider.Equals(ProviderName, StringComparison.OrdinalIgnoreCase)
-                && !string.IsNullOrWhiteSpace(s.BusinessEntityGuid)
-                && s.EnterpriseGuids.Count > 0;
+            return settings.Provider.Equals(ProviderName, StringComparison.OrdinalIgnoreCase)
+                && !string.IsNullOrWhiteSpace(settings.BusinessEntityGuid)
+                && settings.EnterpriseGuids.Count > 0;
         }
     }
 
@@ -124,7 +124,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
         string? waybillNumber = null,
         string? productItemGuid = null)
     {
-        var s = _settings();
+        var settings = _settings();
         var document = new MercuryVetDocument(
             Uuid: NewGuid(),
             Type: MercuryVetDocumentType.Incoming,
@@ -132,7 +132,7 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
             Number: $"ВСД-{Interlocked.Increment(ref _ids):D5}",
             IssueDate: DateOnly.FromDateTime(_clock.UtcNow.UtcDateTime),
             Consignor: supplier,
-            Consignee: new MercuryParty(s.OrganizationName, s.BusinessEntityGuid, s.Inn, recipientEnterpriseGuid),
+            Consignee: new MercuryParty(settings.OrganizationName, settings.BusinessEntityGuid, settings.Inn, recipientEnterpriseGuid),
             ProductGuid: "product-" + StableHash(gtin ?? productName),
             SubProductGuid: "subproduct-" + StableHash(gtin ?? productName),
             ProductItemGuid: productItemGuid ?? (gtin is null ? null : "item-" + gtin),
@@ -194,12 +194,12 @@ public sealed class FakeMercuryAdapter : IMercuryAdapter
 
     public Task<ConnectionTestResult> TestConnectionAsync(CancellationToken ct = default)
     {
-        var s = _settings();
+        var settings = _settings();
         var checks = new List<DiagnosticCheck>
         {
             new("provider", "Демо-Меркурий внутри Агента (без сети)", true),
-            new("business-entity", "Хозяйствующий субъект указан", !string.IsNullOrWhiteSpace(s.BusinessEntityGuid)),
-            new("enterprises", $"Площадки: {s.EnterpriseGuids.Count}", s.EnterpriseGuids.Count > 0),
+            new("business-entity", "Хозяйствующий субъект указан", !string.IsNullOrWhiteSpace(settings.BusinessEntityGuid)),
+            new("enterprises", $"Площадки: {settings.EnterpriseGuids.Count}", settings.EnterpriseGuids.Count > 0),
         };
         // An outage takes precedence over configuration errors in the reported result, while the
         // individual checks are still listed.

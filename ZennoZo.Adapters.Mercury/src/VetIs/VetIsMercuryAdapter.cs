@@ -75,8 +75,8 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
 
     public async Task<ConnectionTestResult> TestConnectionAsync(CancellationToken ct = default)
     {
-        var s = _settings();
-        var problems = Problems(s);
+        var settings = _settings();
+        var problems = Problems(settings);
         var credentials = problems.Count == 0 ? _credentials() : null;
         var checks = new List<DiagnosticCheck>
         {
@@ -86,10 +86,10 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
         };
         var error = problems.Count > 0 ? NotConfigured(problems) : credentials is null ? NotConfigured([CredentialsProblem]) : null;
         if (error is null)
-            foreach (var enterprise in s.Enterprises.Where(e => !string.IsNullOrWhiteSpace(e.Guid)))
+            foreach (var enterprise in settings.Enterprises.Where(e => !string.IsNullOrWhiteSpace(e.Guid)))
             {
                 // Одна запись журнала площадки проверяет разом адрес, вход, apiKey, субъект, инициатора и площадку.
-                var read = await ReadAsync(s, credentials!, ReadRequest("getStockEntryListRequest", s,
+                var read = await ReadAsync(settings, credentials!, ReadRequest("getStockEntryListRequest", settings,
                     ListOptions(0, 1), new XElement(Dt + "enterpriseGuid", enterprise.Guid)), ct);
                 checks.Add(new("enterprise:" + enterprise.Guid, $"Площадка «{enterprise.Name ?? enterprise.Guid}»: журнал продукции читается",
                     read.Succeeded, read.Error?.Message));
@@ -98,9 +98,9 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
         return new ConnectionTestResult(System, Provider, error is null, _clock.UtcNow, Capabilities,
             new Dictionary<string, string>
             {
-                ["endpoint"] = Endpoint(s) ?? "",
+                ["endpoint"] = Endpoint(settings) ?? "",
                 ["serviceId"] = MercurySettings.ServiceId,
-                ["environment"] = s.Environment ?? "",
+                ["environment"] = settings.Environment ?? "",
             },
             error, checks);
     }
@@ -214,15 +214,15 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
     }
 
     /// <summary>Заявка на чтение: подаётся и опрашивается, пока не будет готова; готовая — её app:result.</summary>
-    private async Task<RegulatoryResult<XElement>> ReadAsync(MercurySettings s, VetIsCredentials c, XElement data, CancellationToken ct)
+    private async Task<RegulatoryResult<XElement>> ReadAsync(MercurySettings settings, VetIsCredentials credentials, XElement data, CancellationToken ct)
     {
-        var ticket = await SubmitAsync(s, c, data, applies: false, ct);
+        var ticket = await SubmitAsync(settings, credentials, data, applies: false, ct);
         if (!ticket.Succeeded) return ticket.Error!;
         var options = _options();
         for (var attempt = 0; attempt < Math.Max(1, options.ResultPollAttempts); attempt++)
         {
             await Task.Delay(Math.Max(0, options.ResultPollMilliseconds), ct);
-            var application = await ResultAsync(s, c, ticket.Value!.ApplicationId, ct);
+            var application = await ResultAsync(settings, credentials, ticket.Value!.ApplicationId, ct);
             if (!application.Succeeded) return application;
             switch (StatusOf(application.Value!))
             {
@@ -239,10 +239,10 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
     }
 
     /// <summary>Данные заявки на чтение: localTransactionId, инициатор (логин пользователя ВетИС) и условия.</summary>
-    private static XElement ReadRequest(string name, MercurySettings s, params object?[] content) =>
+    private static XElement ReadRequest(string name, MercurySettings settings, params object?[] content) =>
         new(Merc + name,
             new XElement(Merc + "localTransactionId", "read-" + Guid.NewGuid().ToString("N")),
-            new XElement(Merc + "initiator", new XElement(Vd + "login", s.InitiatorLogin)),
+            new XElement(Merc + "initiator", new XElement(Vd + "login", settings.InitiatorLogin)),
             content);
 
     private static XElement ListOptions(int offset, int count) =>
@@ -251,13 +251,13 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
     // ----------------------------------------------------------------- the two SOAP operations
 
     private async Task<RegulatoryResult<MercuryApplicationTicket>> SubmitAsync(
-        MercurySettings s, VetIsCredentials c, XElement data, bool applies, CancellationToken ct)
+        MercurySettings settings, VetIsCredentials credentials, XElement data, bool applies, CancellationToken ct)
     {
-        var application = await CallAsync(s, c, "submitApplicationRequest", new XElement(Ws + "submitApplicationRequest",
-            new XElement(Ws + "apiKey", c.ApiKey),
+        var application = await CallAsync(settings, credentials, "submitApplicationRequest", new XElement(Ws + "submitApplicationRequest",
+            new XElement(Ws + "apiKey", credentials.ApiKey),
             new XElement(App + "application",
                 new XElement(App + "serviceId", MercurySettings.ServiceId),
-                new XElement(App + "issuerId", s.BusinessEntityGuid),
+                new XElement(App + "issuerId", settings.BusinessEntityGuid),
                 new XElement(App + "issueDate", Iso(_clock.UtcNow)),
                 new XElement(App + "data", data))), applies, ct);
         if (!application.Succeeded) return application.Error!;
@@ -267,17 +267,17 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
         return new MercuryApplicationTicket(id, StatusOf(application.Value!));
     }
 
-    private Task<RegulatoryResult<XElement>> ResultAsync(MercurySettings s, VetIsCredentials c, string applicationId, CancellationToken ct) =>
-        CallAsync(s, c, "receiveApplicationResult", new XElement(Ws + "receiveApplicationResultRequest",
-            new XElement(Ws + "apiKey", c.ApiKey),
-            new XElement(Ws + "issuerId", s.BusinessEntityGuid),
+    private Task<RegulatoryResult<XElement>> ResultAsync(MercurySettings settings, VetIsCredentials credentials, string applicationId, CancellationToken ct) =>
+        CallAsync(settings, credentials, "receiveApplicationResult", new XElement(Ws + "receiveApplicationResultRequest",
+            new XElement(Ws + "apiKey", credentials.ApiKey),
+            new XElement(Ws + "issuerId", settings.BusinessEntityGuid),
             new XElement(Ws + "applicationId", applicationId)), false, ct);
 
     /// <summary>
     /// Один SOAP-вызов; ответ — его app:application. <paramref name="applies"/>: запрос меняет
     /// данные Меркурия, так что ответ, потерянный в пути, помечается «могло примениться».
     /// </summary>
-    private async Task<RegulatoryResult<XElement>> CallAsync(MercurySettings s, VetIsCredentials c, string action,
+    private async Task<RegulatoryResult<XElement>> CallAsync(MercurySettings settings, VetIsCredentials credentials, string action,
         XElement request, bool applies, CancellationToken ct)
     {
         var envelope = new XElement(Soap + "Envelope",
@@ -286,14 +286,14 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
             new XAttribute(XNamespace.Xmlns + "app", App),
             new XElement(Soap + "Header"),
             new XElement(Soap + "Body", request));
-        using var message = new HttpRequestMessage(HttpMethod.Post, Endpoint(s)!.Trim().TrimEnd('/') + MercurySettings.ServicePath)
+        using var message = new HttpRequestMessage(HttpMethod.Post, Endpoint(settings)!.Trim().TrimEnd('/') + MercurySettings.ServicePath)
         {
             Content = new StringContent("<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + envelope.ToString(SaveOptions.DisableFormatting),
                 Encoding.UTF8, "text/xml"),
         };
         message.Headers.TryAddWithoutValidation("SOAPAction", $"\"{action}\"");
         message.Headers.Authorization = new AuthenticationHeaderValue("Basic",
-            Convert.ToBase64String(Encoding.UTF8.GetBytes($"{c.Login}:{c.Password}")));
+            Convert.ToBase64String(Encoding.UTF8.GetBytes($"{credentials.Login}:{credentials.Password}")));
 
         HttpStatusCode status;
         string text;
@@ -360,19 +360,19 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
 
     // ----------------------------------------------------------------- vd:VetDocument, vd:StockEntry
 
-    private static MercuryVetDocument VetDocumentOf(XElement d)
+    private static MercuryVetDocument VetDocumentOf(XElement vetDocument)
     {
-        var consignment = d.Element(Vd + "certifiedConsignment");
+        var consignment = vetDocument.Element(Vd + "certifiedConsignment");
         var batch = consignment?.Element(Vd + "batch");
         var item = batch?.Element(Vd + "productItem");
         // Товарно-транспортная накладная — referencedDocument вида 1.
-        var waybill = d.Elements(Vd + "referencedDocument").FirstOrDefault(r => Text(r, Vd + "type") == "1");
+        var waybill = vetDocument.Elements(Vd + "referencedDocument").FirstOrDefault(r => Text(r, Vd + "type") == "1");
         return new MercuryVetDocument(
-            Uuid: Text(d, Bs + "uuid") ?? "",
-            Type: Enum.TryParse<MercuryVetDocumentType>(Text(d, Vd + "vetDType"), true, out var type) ? type : MercuryVetDocumentType.Incoming,
-            Status: Enum.TryParse<MercuryVetDocumentStatus>(Text(d, Vd + "vetDStatus"), true, out var status) ? status : MercuryVetDocumentStatus.Created,
-            Number: Text(d, Vd + "issueNumber") ?? "",
-            IssueDate: Day(Text(d, Vd + "issueDate")),
+            Uuid: Text(vetDocument, Bs + "uuid") ?? "",
+            Type: Enum.TryParse<MercuryVetDocumentType>(Text(vetDocument, Vd + "vetDType"), true, out var type) ? type : MercuryVetDocumentType.Incoming,
+            Status: Enum.TryParse<MercuryVetDocumentStatus>(Text(vetDocument, Vd + "vetDStatus"), true, out var status) ? status : MercuryVetDocumentStatus.Created,
+            Number: Text(vetDocument, Vd + "issueNumber") ?? "",
+            IssueDate: Day(Text(vetDocument, Vd + "issueDate")),
             Consignor: PartyOf(consignment?.Element(Vd + "consignor")),
             Consignee: PartyOf(consignment?.Element(Vd + "consignee")),
             ProductGuid: GuidOf(batch?.Element(Vd + "product")),
@@ -388,20 +388,20 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
             BatchId: Text(batch, Vd + "batchID"),
             WaybillNumber: Text(waybill, Vd + "issueNumber"),
             WaybillDate: Day(Text(waybill, Vd + "issueDate")),
-            SourceStockEntryGuid: GuidOf(d.Element(Vd + "sourceStockEntry")));
+            SourceStockEntryGuid: GuidOf(vetDocument.Element(Vd + "sourceStockEntry")));
     }
 
-    private MercuryStockEntry StockEntryOf(XElement e, string enterpriseGuid)
+    private MercuryStockEntry StockEntryOf(XElement entry, string enterpriseGuid)
     {
-        var batch = e.Element(Vd + "batch");
+        var batch = entry.Element(Vd + "batch");
         var item = batch?.Element(Vd + "productItem");
         // Неактивная версия: последняя — запись израсходована, не последняя — заменена новой.
-        var status = Text(e, Bs + "active") != "false" ? MercuryStockEntryStatus.Active
-            : Text(e, Bs + "last") == "false" ? MercuryStockEntryStatus.Superseded : MercuryStockEntryStatus.Consumed;
+        var status = Text(entry, Bs + "active") != "false" ? MercuryStockEntryStatus.Active
+            : Text(entry, Bs + "last") == "false" ? MercuryStockEntryStatus.Superseded : MercuryStockEntryStatus.Consumed;
         return new MercuryStockEntry(
             EnterpriseGuid: enterpriseGuid,
-            StockEntryGuid: Text(e, Bs + "guid") ?? "",
-            StockEntryUuid: Text(e, Bs + "uuid") ?? "",
+            StockEntryGuid: Text(entry, Bs + "guid") ?? "",
+            StockEntryUuid: Text(entry, Bs + "uuid") ?? "",
             ProductGuid: GuidOf(batch?.Element(Vd + "product")) ?? "",
             SubProductGuid: GuidOf(batch?.Element(Vd + "subProduct")),
             ProductItemGuid: GuidOf(item),
@@ -410,14 +410,14 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
             ProductionDate: ComplexDate(batch?.Element(Vd + "dateOfProduction")),
             ExpiryDate: ComplexDate(batch?.Element(Vd + "expiryDate")),
             SourceVetDocumentGuid: null,
-            SourceVetDocumentUuid: Text(e.Element(Vd + "vetDocument"), Bs + "uuid"),
+            SourceVetDocumentUuid: Text(entry.Element(Vd + "vetDocument"), Bs + "uuid"),
             Status: status,
-            UpdatedAt: Stamp(Text(e, Bs + "updateDate")) ?? _clock.UtcNow,
-            EntryNumber: Text(e, Vd + "entryNumber"),
+            UpdatedAt: Stamp(Text(entry, Bs + "updateDate")) ?? _clock.UtcNow,
+            EntryNumber: Text(entry, Vd + "entryNumber"),
             BatchId: Text(batch, Vd + "batchID"),
             ProductName: Text(item, Dt + "name"),
             UnitGuid: GuidOf(batch?.Element(Vd + "unit")),
-            CreatedAt: Stamp(Text(e, Bs + "createDate")));
+            CreatedAt: Stamp(Text(entry, Bs + "createDate")));
     }
 
     private static MercuryParty PartyOf(XElement? party)
@@ -444,28 +444,28 @@ public sealed class VetIsMercuryAdapter : IMercuryAdapter
     private const string CredentialsProblem =
         "Ключ API или пароль ВетИС не удалось прочитать — сохраните их заново в «Настройка → Меркурий».";
 
-    private static List<string> Problems(MercurySettings s)
+    private static List<string> Problems(MercurySettings settings)
     {
         var problems = new List<string>();
-        if (!string.Equals(s.Provider, ProviderName, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(settings.Provider, ProviderName, StringComparison.OrdinalIgnoreCase))
             problems.Add("Выбран другой провайдер Меркурия.");
-        problems.AddRange(s.Validate());
-        if (string.IsNullOrWhiteSpace(Endpoint(s)))
-            problems.Add("Укажите адрес ВетИС.API для окружения «" + s.Environment + "».");
+        problems.AddRange(settings.Validate());
+        if (string.IsNullOrWhiteSpace(Endpoint(settings)))
+            problems.Add("Укажите адрес ВетИС.API для окружения «" + settings.Environment + "».");
         return problems;
     }
 
     /// <summary>Адрес окружения: production — боевой, иначе тестовый.</summary>
-    private static string? Endpoint(MercurySettings s) =>
-        string.Equals(s.Environment, "production", StringComparison.OrdinalIgnoreCase) ? s.ProductionEndpoint : s.TestEndpoint;
+    private static string? Endpoint(MercurySettings settings) =>
+        string.Equals(settings.Environment, "production", StringComparison.OrdinalIgnoreCase) ? settings.ProductionEndpoint : settings.TestEndpoint;
 
     private RegulatoryResult<(MercurySettings Settings, VetIsCredentials Credentials)> Ready()
     {
-        var s = _settings();
-        var problems = Problems(s);
+        var settings = _settings();
+        var problems = Problems(settings);
         if (problems.Count > 0) return NotConfigured(problems);
         if (_credentials() is not { } credentials) return NotConfigured([CredentialsProblem]);
-        return RegulatoryResult<(MercurySettings, VetIsCredentials)>.Ok((s, credentials));
+        return RegulatoryResult<(MercurySettings, VetIsCredentials)>.Ok((settings, credentials));
     }
 
     private RegulatoryError NotConfigured(IEnumerable<string> problems) =>
