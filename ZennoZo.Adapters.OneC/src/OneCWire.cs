@@ -32,7 +32,7 @@ internal static class OneCWire
     public static OneCOrder? ToOrder(OrderDto dto)
     {
         if (string.IsNullOrWhiteSpace(dto.Id)) return null;
-        var t = dto.Transport;
+        var transport = dto.Transport;
         return new OneCOrder(
             dto.Id.Trim(),
             dto.Number?.Trim() ?? "",
@@ -42,11 +42,11 @@ internal static class OneCWire
             dto.Customer is null ? null : ToCounterparty(dto.Customer),
             Blank(dto.DeliveryAddress),
             Day(dto.ShipmentDate),
-            t is null ? null : new ShipmentTransport(
-                Blank(t.LoadingAddress), Blank(t.UnloadingAddress), Blank(t.Vehicle), Blank(t.Trailer),
-                string.IsNullOrWhiteSpace(t.Driver?.Name) ? null
-                    : new Driver(t.Driver.Name.Trim(), Blank(t.Driver.LicenseNumber), Blank(t.Driver.Phone), Blank(t.Driver.Id)),
-                t.Carrier is null ? null : ToCounterparty(t.Carrier)),
+            transport is null ? null : new ShipmentTransport(
+                Blank(transport.LoadingAddress), Blank(transport.UnloadingAddress), Blank(transport.Vehicle), Blank(transport.Trailer),
+                string.IsNullOrWhiteSpace(transport.Driver?.Name) ? null
+                    : new Driver(transport.Driver.Name.Trim(), Blank(transport.Driver.LicenseNumber), Blank(transport.Driver.Phone), Blank(transport.Driver.Id)),
+                transport.Carrier is null ? null : ToCounterparty(transport.Carrier)),
             (dto.Lines ?? []).Select((l, i) => new OneCOrderLine(
                 l.LineNo ?? i + 1, ToRef(l.Product), Blank(l.Gtin), l.Quantity, l.Unit?.Trim() ?? "",
                 Blank(l.MarkingCategory), ToMeasures(l.Measures))).ToList());
