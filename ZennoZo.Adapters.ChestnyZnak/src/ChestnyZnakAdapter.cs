@@ -641,7 +641,7 @@ public sealed class ChestnyZnakAdapter : IChestnyZnakAdapter
             // A body with no document is reported as Unavailable INVALID_RESPONSE, not as a missing
             // operation.
             return TrueApiMapping.DocumentInfo(operationId, response.Value.Body) is { } status
-                ? (RegulatoryResult<RegulatoryOperationStatus>)status
+                ? status
                 : TrueApiClient.Error(RegulatoryErrorKind.Unavailable, "INVALID_RESPONSE", "doc/info returned no document.");
         }
         catch (JsonException)

@@ -303,7 +303,7 @@ public sealed partial class AstralEtrnAdapter : IEtrnOperatorAdapter
 
     private static string? DocumentType(AstralEvent e)
     {
-        return e.Str("ТипДокумента") ?? (e.Data["Документ"] as JsonNode)?["ТипДокумента"]?.ToString();
+        return e.Str("ТипДокумента") ?? e.Data["Документ"]?["ТипДокумента"]?.ToString();
     }
 
     public Task<RegulatoryResult<EtrnTitleReceipt>> SignAndSubmitTitleAsync(

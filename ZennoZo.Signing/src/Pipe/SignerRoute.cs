@@ -13,5 +13,5 @@ public sealed record SignerRoute(string? PipeName, string? Sid, CertificateOwner
     /// <summary>
     /// Only Result is set; pipe, Sid and Owner stay null.
     /// </summary>
-    public static SignerRoute Not(SignatureResult result) => new((string?)null, null, null, result);
+    public static SignerRoute Not(SignatureResult result) => new(null, null, null, result);
 }
