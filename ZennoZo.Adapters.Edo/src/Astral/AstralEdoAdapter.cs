@@ -373,8 +373,7 @@ public sealed class AstralEdoAdapter(
         if (!r.Succeeded) return r.Error!;
         // Parsed through Json, so a non-JSON 2xx body yields no docflow id and is reported
         // below as possibly applied.
-        var arr = Json(r.Value!.Text) as JsonArray;
-        var docflow = arr?.OfType<JsonObject>().FirstOrDefault();
+        var docflow = (Json(r.Value!.Text) as JsonArray)?.OfType<JsonObject>().FirstOrDefault();
         var docflowId = Str(docflow, "docflowId");
         if (string.IsNullOrWhiteSpace(docflowId))
             // 201 без id/ошибки — НЕИЗВЕСТНО, применилось ли действие: не предлагаем
