@@ -208,7 +208,7 @@ public abstract class OneCHttpAdapter : IZennoZo1CAdapter
                 Id, OneCEdition.Generic, configuration, Package: null, Platform: null,
                 Supported: true,
                 Reason: $"1С без /capabilities: HTTP-сервис этапа 6 в базовой конфигурации; обновите до пакета {Profile.Package}",
-                Features: OneCFeatures.Stage6,
+                Features: OneCFeatures.Legacy,
                 Missing: [],
                 Source: OneCCapabilitiesSource.Legacy));
         }

@@ -914,7 +914,7 @@ public sealed class SqliteDatabase
           OR NEW.Subject IS NOT OLD.Subject OR NEW.ParentId IS NOT OLD.ParentId OR NEW.CreatedAt IS NOT OLD.CreatedAt
         BEGIN SELECT RAISE(ABORT, 'An operation keeps its subject, kind and parent'); END;
         """,
-        // v20 — Stage 28: the licence store.
+        // v20 — the licence store.
         """
         CREATE TABLE Licenses (
             Seq            INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -1161,7 +1161,7 @@ public sealed class SqliteDatabase
         """
         ALTER TABLE ChestnyZnakSettings ADD COLUMN BaseUrl TEXT NULL;
         """,
-        // v23 — Stage 31: history of the licensed modules and the held-back operations.
+        // v23 — history of the licensed modules and the held-back operations.
         """
         CREATE TABLE LicenseModulePeriods (
             Module    TEXT NOT NULL,

@@ -15,8 +15,8 @@ public sealed record OneCFeatures(
     /// </summary>
     public static readonly OneCFeatures None = new(false, false, false, false, false, false, false, false);
 
-    /// <summary>Stage 6+: приёмка, размещение и маркировка.</summary>
-    public static readonly OneCFeatures Stage6 = new(true, true, true, true, false, false, false, false);
+    /// <summary>База без пакета (без /capabilities): приёмка, размещение и маркировка.</summary>
+    public static readonly OneCFeatures Legacy = new(true, true, true, true, false, false, false, false);
 }
 
 public sealed record OneCConfigurationInfo(string Name, string Synonym, string Version, string Vendor);

@@ -14,7 +14,7 @@ public sealed class OneCWriteBackTests
         public int Submitted;
         public string Id => "test";
         public Task<OneCCapabilities> GetCapabilitiesAsync(CancellationToken ct = default) => Task.FromResult(new OneCCapabilities(
-            "test", OneCEdition.Generic, new OneCConfigurationInfo("Торговля", "Торговля", "1.0", "test"), null, null, true, "", OneCFeatures.Stage6 with { Acceptance = false }, [], OneCCapabilitiesSource.Reported));
+            "test", OneCEdition.Generic, new OneCConfigurationInfo("Торговля", "Торговля", "1.0", "test"), null, null, true, "", OneCFeatures.Legacy with { Acceptance = false }, [], OneCCapabilitiesSource.Reported));
         public Task<IReadOnlyList<OneCWarehouse>> GetWarehousesAsync(CancellationToken ct = default) => throw new NotSupportedException();
         public Task<IReadOnlyList<OneCProduct>> GetProductsAsync(CancellationToken ct = default) => throw new NotSupportedException();
         public Task<IReadOnlyList<SourceTask>> GetTasksAsync(CancellationToken ct = default) => throw new NotSupportedException();

@@ -53,7 +53,7 @@ public sealed class OneCAdapterTests : IAsyncLifetime
         OneC["legacy"] = true;
         var legacy = await Adapter().GetCapabilitiesAsync();
         Assert.Equal((true, OneCCapabilitiesSource.Legacy), (legacy.Supported, legacy.Source));
-        Assert.Equal(OneCFeatures.Stage6, legacy.Features);
+        Assert.Equal(OneCFeatures.Legacy, legacy.Features);
         await Assert.ThrowsAsync<OneCNotSupportedException>(() => Adapter().GetOrdersAsync());
     }
 
