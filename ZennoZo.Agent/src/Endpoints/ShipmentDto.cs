@@ -91,7 +91,7 @@ public sealed record ShipmentDto(
             : ((blocking.Count > 0 && !(s.Policy == ShortShipmentPolicy.AllowShortShipment && blocking.All(d => d.Type == DiscrepancyType.Shortage)))
                 ? "shipment.open_discrepancies"
                 : (regulatory is { Allowed: false } ? regulatory.Code ?? "shipment.not_ready" : null));
-        // Текст под блокировкой — деталь (что именно не готово), из ДоменнойОшибки; код — контракт.
+        // Текст под блокировкой — деталь (что именно не готово), из DomainException; код — контракт.
         string? blockedMessage = blockedBy is not null && regulatory is { Allowed: false } && blockedBy == regulatory.Code ? regulatory.Message : null;
         // CanDispatch is derived from blockedBy, so the two never disagree. A message is sent only
         // when the reason code came from regulatory.Code. A null Code yields shipment.not_ready

@@ -32,7 +32,7 @@ public sealed record SignedRequest(byte[] Content, byte[] Signature, string Refe
 
 /// <summary>
 /// What the regulation asks the sender to place on a request — resolved at the consuming
-/// boundary (the <see cref="ExternalWorkRunner"/> on send, the package assembler and the verify
+/// boundary (the <see cref="ExternalOperationCoordinator"/> on send, the package assembler and the verify
 /// helper on fallback), never baked into the request body.
 /// </summary>
 public sealed record SignatureRequirement
@@ -85,7 +85,7 @@ public sealed record SignatureRequirement
 /// <param name="Settled">
 /// When true no separate poll is needed and the runner skips straight to the success transition
 /// — synchronous-ack operators (the ASK KISM upload) set this; status-polling operators (ISFER)
-/// do not, and the item parks for <see cref="IExternalPollable"/> to finish it.
+/// do not, and the item parks for <see cref="IExternalOperationHandler.PollAsync"/> to finish it.
 /// </param>
 public sealed record ExternalSubmission(string ExternalReference, bool Settled = false);
 
