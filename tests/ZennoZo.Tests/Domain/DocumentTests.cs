@@ -5,7 +5,7 @@ using ZennoZo.Domain.Scanning;
 
 namespace ZennoZo.Tests.Domain;
 
-/// <summary>Scan codes as the terminal sends them, and ЭТрН drafts from dispatch facts.</summary>
+/// <summary>Scan codes as the terminal sends them, ЭТрН drafts from dispatch facts, and a waybill's pending cancellation.</summary>
 public sealed class DocumentTests
 {
     static readonly DateTimeOffset T = DomainRig.T;
@@ -57,5 +57,26 @@ public sealed class DocumentTests
         Assert.Contains("перевозчик", drafts[0].MissingForTitle1());
         Assert.Equal("etrn.stop_empty", Assert.Throws<DomainException>(() =>
             TransportDocumentGrouping.ForStop(facts with { Stops = [new StopFacts(4, cafe, [], [Line(6, "O1", 0)])] }, 4)).Code);
+    }
+
+    [Fact]
+    public void A_carrier_title_that_arrives_while_our_cancellation_waits_leaves_the_answer_to_the_operator()
+    {
+        var facts = new ShipmentFacts(Guid.NewGuid(), "ОТГ-6", [], DomainRig.Party("Склад", "7700000001"),
+            new RouteInfo(new Vehicle("V1", "А123ВС77"), DateOnly.FromDateTime(T.UtcDateTime)), T, "диспетчер",
+            [new StopFacts(1, DomainRig.Party("Магазин", "7701000001"), [], [Line(1, "O1", 5)])]);
+        var doc = EtrnDocument.Create(Guid.NewGuid(), EtrnDraftFactory.FromFacts(facts)[0], [EtrnRole.Shipper], "astral", "диспетчер", T);
+        doc.PrepareTitle(EtrnTitleKind.T1, "t1.xml", [1], "диспетчер", T);
+        doc.RequestSubmit(EtrnTitleKind.T1, "astral", "диспетчер", T);
+        doc.Signed(EtrnTitleKind.T1, [2], "AB", T);
+        doc.AssignProviderDocument("doc-1", T);
+        doc.Submitted(EtrnTitleKind.T1, null, T, T);
+        doc.Succeeded(EtrnTitleKind.T1, "accepted", T);
+        Assert.True(doc.RequestCancel("ошибка в адресе", "диспетчер", T));
+
+        doc.CounterpartyTitleSigned(EtrnTitleKind.T2, null, "signed", T);
+        Assert.Equal(EtrnDocumentStage.CancelRequested, doc.Stage);
+        doc.CancelRefused(T, "перевозчик принял груз");
+        Assert.Equal(EtrnDocumentStage.AcceptedByCarrier, doc.Stage);
     }
 }
