@@ -9,5 +9,5 @@ using ZennoZo.Domain.Etrn;
 /// </summary>
 /// <param name="Document">The active draft after the operation (existing or just-created).</param>
 /// <param name="Created">True when the draft was created by this call.</param>
-/// <param name="Missing">When <paramref name="Document"/> is null: human-readable list of what's missing (e.g. "tax code not configured for KKP 3040").</param>
+/// <param name="Missing">What the draft still lacks for its title 1, in words; empty when nothing is missing. The document is there either way.</param>
 public sealed record EtrnDraftResult(EtrnDocument Document, bool Created, IReadOnlyList<string> Missing);
