@@ -139,12 +139,11 @@ ON CONFLICT DO NOTHING;"))
         var newVersion = operation.Version + 1;
         // Only UpdatedAt takes the current time. CreatedAt always comes from the operation itself.
         var now = SqliteDatabase.ToDb(DateTimeOffset.UtcNow);
-        // Version is the optimistic key: a stale writer is rejected.
-        await using var lease = await _db.LeaseAsync(ct);
-        // The operation row and its payloads are written as one unit.
-        await ExecuteAsync(lease, "SAVEPOINT save_operation;", ct);
-        try
+        // Version is the optimistic key: a stale writer is rejected. The operation row and its
+        // payloads are written in one transaction.
+        await _db.InTransactionAsync(async () =>
         {
+        await using var lease = await _db.LeaseAsync(ct);
         // Version 0 means the operation has never been saved, so it is inserted. Any later version
         // is an update that matches only the row still holding the version this instance was
         // loaded with. A duplicate insert is swallowed by ON CONFLICT and affects zero rows.
@@ -200,23 +199,10 @@ VALUES ($id, $system, $key, $payload, $sha);");
                 await command.ExecuteNonQueryAsync(ct);
             }
         }
-        }
-        catch
-        {
-            await ExecuteAsync(lease,
-                "ROLLBACK TO save_operation; RELEASE save_operation;", CancellationToken.None);
-            throw;
-        }
-        await ExecuteAsync(lease, "RELEASE save_operation;", CancellationToken.None);
+        }, ct);
         // This runs only after every write has succeeded. If any statement throws, the instance
         // keeps its old version.
         operation.MarkPersisted(newVersion);
-    }
-
-    private static async Task ExecuteAsync(SqliteLease lease, string sql, CancellationToken ct)
-    {
-        await using var command = lease.Command(sql);
-        await command.ExecuteNonQueryAsync(ct);
     }
 
     private async Task<IReadOnlyList<OperationExecution>> QueryAsync(
