@@ -42,7 +42,7 @@ public sealed class QueueAndRulesJobTests
         });
 
         var documents = await agent.GetAsync("edo/documents");
-        for (var i = 0; i < 100 && documents.GetArrayLength() == 0; i++)
+        for (var i = 0; i < 100 && documents.GetArrayLength() < 2; i++)
         {
             await Task.Delay(200);
             documents = await agent.GetAsync("edo/documents");
