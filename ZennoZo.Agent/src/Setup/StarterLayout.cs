@@ -111,7 +111,7 @@ public static class StarterLayout
                 // no bins are made.
                 if (storage is { Kind: LocationKind.Zone, IsActive: true, ParentId: { } p } && p == warehouse.Id)
                     for (var i = 1; i <= bins; i++)
-                        await Ensure(storage, LocationKind.Bin, $"{prefix}-{i:00}", $"Ячейка {prefix}-{i:00}", LocationPurpose.Storage);
+                        await Ensure(storage, LocationKind.Bin, $"{wh}-{prefix}-{i:00}", $"Ячейка {prefix}-{i:00}", LocationPurpose.Storage);
             }
 
             if (r.Shipping != false && !subtree.Any(l => l.Purpose == LocationPurpose.Shipping && l.IsActive))

@@ -38,6 +38,9 @@ public sealed class SetupJobTests
         Assert.Equal("WAREHOUSE", layout.GetProperty("warehouse").GetProperty("kind").GetString());
         Assert.Empty((await agent.PostAsync("setup/locations/starter", new { warehouseName = "Основной склад", bins = 3 }))
             .GetProperty("created").EnumerateArray());
+        // A second warehouse with the same bin prefix gets its own bins.
+        var second = await agent.PostAsync("setup/locations/starter", new { warehouseName = "Второй склад", warehouseSourceId = "second", bins = 3 });
+        Assert.Empty(second.GetProperty("skipped").EnumerateArray());
 
         state = await agent.PutAsync("setup/wizard", new { currentStep = "summary", completed = new[] { "organization", "onec" }, finished = true });
         Assert.False(state.GetProperty("firstRun").GetBoolean());
