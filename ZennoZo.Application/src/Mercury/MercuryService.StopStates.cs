@@ -58,7 +58,7 @@ public sealed partial class MercuryService : IExternalOperationSource, IMercuryR
                 var failed = withdrawals.Select(w => w.Step(ExternalSystem.Mercury))
                     .FirstOrDefault(x => x.Status != ExternalStepStatus.Succeeded);
                 states.Add(new StopState(number, consignment, subject, customer,
-                    allDone ? ExternalActionState.Succeeded : failed is null ? ExternalActionState.FailedRetryable
+                    allDone ? ExternalActionState.Succeeded : failed is null ? ExternalActionState.Processing
                         : ExternalActionStates.From(failed),
                     allDone ? "эВСД аннулирован" : "идёт аннулирование эВСД" + (failed?.LastError is { } lastError ? ": " + lastError : ""),
                     documents, OperationId: null, Annulled: true));
